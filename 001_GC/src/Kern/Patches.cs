@@ -38,7 +38,7 @@ namespace GC.Kern
             if (!__instance.IsOwner() || !__instance.EasyFitInInventory((Player)character))
                 return true;
             grave.gameObject.AddComponent<GraveTakeAllWait>().Begin(grave);
-            nv.InvokeRPC(nameof(Container.RPC_RequestOpen), Game.instance.GetPlayerProfile().GetPlayerID());
+            nv.InvokeRPC("RequestOpen", Game.instance.GetPlayerProfile().GetPlayerID());
             __result = true;
             return false;
         }

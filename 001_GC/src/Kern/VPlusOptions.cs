@@ -96,7 +96,7 @@ internal static class VPlusOptions
 			Dictionary<string, string> descriptions = entries.ToDictionary(e => e.Definition.Key, e => e.Description?.Description ?? "", StringComparer.Ordinal);
 
 			string title = group.Key;
-			GcMenuGroup box = section.Group("vplus_" + group.Key, () => title, key => Text(key, descriptions));
+			GcMenuGroup box = section.Group("vplus_" + group.Key, () => title, key => Text(key, descriptions), "");
 			ConfigEntryBase enabled = entries.FirstOrDefault(e => e.Definition.Key == "enabled" && e.SettingType == typeof(bool));
 			if (enabled != null)
 			{

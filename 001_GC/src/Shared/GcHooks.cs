@@ -14,6 +14,14 @@ using UnityEngine;
 
 namespace GC.Shared
 {
+    // Wie sich eine Tierart zähmen lässt.
+    public enum GcTaming
+    {
+        Normal,
+        OneHit,
+        Impossible,
+    }
+
     // Gemeinsame Haken, über die sich die GC-Mods gegenseitig aufrufen.
     public static class GcHooks
     {

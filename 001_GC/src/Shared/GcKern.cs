@@ -118,7 +118,7 @@ namespace GC.Shared
                 string id = stufe == 0 ? "gc_kern" : "gc_stufe" + stufe;
                 // Stage 1 to 5 give orders 10 to 50, so the core section at 90 comes last.
                 int order = stufe == 0 ? 90 : stufe * 10;
-                section = KernPlugin.Menu.Section(id, order, key => GcLoc.Get(stufe == 0 ? "gck_kern_" + key : "gck_stufe" + stufe + "_" + key));
+                section = KernPlugin.Menu.Section(id, order, key => GcLoc.Get(stufe == 0 ? "gck_kern_" + key : "gck_stufe" + stufe + "_" + key), Guid);
                 // Each section is created once per stage and reused afterwards.
                 sections[stufe] = section;
             }

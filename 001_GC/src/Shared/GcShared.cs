@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using Jotunn.Configs;
 using UnityEngine;
 
 namespace GC.Shared {

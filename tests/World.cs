@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using System.Text;
+using GC.Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GC.Tests
+{
+    // The plug-ins patch the game once for the whole process, so the world is started once, as the example starts it.
+    // Before the start it lays down what a player's folder would hold: an old settings file and own translations.
+    public static class World
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "gc-tests-" + Guid.NewGuid().ToString("N"), "BepInEx");
+        static readonly StringBuilder log = new StringBuilder();
+        static readonly object gate = new object();
+        static bool started;
+
+        public static string Config(string file) => Path.Combine(Root, "config", file);
+
+        public static void Start()
+        {
+            lock (gate)
+            {
+                if (started) return;
+                started = true;
+                Directory.CreateDirectory(Path.Combine(Root, "config"));
+                File.WriteAllText(Config("sollavex.gc_server.cfg"), "[13 - Boss Progression]\nPercentPerBoss = 7\nUnknown = 1\n");
+                File.WriteAllText(Config("GC_Kern.English.yml"), "gck_test_greeting: \"Hello $1\"\ngck_test_english: only English\n");
+                File.WriteAllText(Config("GC_Kern.German.yml"), "# eigene Texte\ngck_test_greeting: Hallo $1\n");
+                System.Console.SetOut(TextWriter.Synchronized(new Tee(System.Console.Out)));
+                Host.Start(Root);
+            }
+        }
+
+        // Everything logged since the start.
+        public static string Log { get { lock (log) return log.ToString(); } }
+
+        public static void Frames(int count = 1)
+        {
+            for (int i = 0; i < count; i++) Engine.Tick();
+        }
+
+        sealed class Tee : TextWriter
+        {
+            readonly TextWriter inner;
+            public Tee(TextWriter inner) { this.inner = inner; }
+            public override Encoding Encoding => Encoding.UTF8;
+            public override void Write(char value) { lock (log) log.Append(value); }
+            public override void Write(string value) { lock (log) log.Append(value); }
+        }
+    }
+}
