@@ -24,7 +24,7 @@ namespace GC.Client.Fields
         internal static ManualLogSource Log = null;
         /// <summary>
         /// Master switch from the local config; the effective state is On, which also needs the
-        /// server rule, the GC_Field prefab and aw.Allowed and aw.OnServer.
+        /// server rule, the GC_Field prefab and ClientLayer.Allowed and ClientLayer.OnServer.
         /// </summary>
         internal static ConfigEntry<bool> Enabled = null;
         internal static ConfigEntry<FieldColor> Tint = null;
@@ -56,12 +56,12 @@ namespace GC.Client.Fields
             Enabled.Value
             && GC.Shared.GcFields.Get("enabled", true)
             && PrefabAvailable
-            && aw.Allowed
-            && aw.OnServer;
+            && ClientLayer.Allowed
+            && ClientLayer.OnServer;
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = aw.Log;
+            Log = ClientLayer.Log;
 
             Enabled = GC.Shared.Gc.Bind(Config, "12 - Fields", "Enabled", true,
                 "Felder mit dem Kultivator anzeigen, markieren und in Reihen bepflanzen (die Regeln gibt GC_Server vor).", null);

@@ -32,7 +32,7 @@ namespace GC.Mods.Blitzspule
                 // Written as the literal 4, not Stufe, so a change to Stufe must be made here as
                 // well.
                 info.Stufe = 4;
-                info.Seite = GcSeite.Server;
+                info.Seite = GcSeite.Alle;
                 info.Braucht = Array.Empty<string>();
                 info.Partner = Array.Empty<string>();
                 // EpicLoot is listed as a foreign mod; Recycling looks it up by the same GUID, and

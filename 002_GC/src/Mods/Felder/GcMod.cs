@@ -24,7 +24,7 @@ namespace GC.Mods.Felder
       Module = GcKern.Register( this, Logger, GcMod.Info );
       GC.Client.ClientLayer.Log    = Logger; GC.Client.ClientLayer.Module = Module;
       // Both layers must get the module and log before Init, because their code reads them.
-      GC.Server.ap.Log    = Logger; GC.Server.ap.Module = Module;
+      GC.Server.ServerState.Log    = Logger; GC.Server.ServerState.Module = Module;
 
       Harmony Harmony = new Harmony( GcMod.Guid );
       GC.Client.Fields.Plugin.Init( Config, Harmony );
@@ -84,7 +84,7 @@ namespace GC.Mods.Felder
         return new GcModInfo
         {
           Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-          Seite = GcSeite.Beide, Braucht = new string[ 0 ],
+          Seite = GcSeite.Alle, Braucht = new string[ 0 ],
           Partner = new string[ 0 ], Fremd = new string[ 0 ],
           AlteConfig = "sollavex.gc_client.cfg;sollavex.gc_server.cfg",
           Ausgleich = 0f

@@ -21,7 +21,7 @@ namespace GC.Mods.Futterfolge {
 
     public static GcModInfo Info => new GcModInfo {
       Id = Id, Guid = Guid, Name = Name, Version = Version,
-      Stufe = 4, Seite = GcSeite.Server,
+      Stufe = 4, Seite = GcSeite.Alle,
       Braucht = Array.Empty<string>(),
       Partner = new[] { "tiere" },
       Fremd = Array.Empty<string>(),

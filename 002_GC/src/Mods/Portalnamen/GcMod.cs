@@ -14,7 +14,7 @@ internal static class GcMod
 	public const int Stufe = 1;
 	public static readonly Type[] PatchTypes = { typeof(GC.Server.PortalNames.GameStartPatch) };
 	public static readonly System.Collections.Generic.List<string> FailedPatches = new();
-	public static GcModInfo Info => new() { Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe, Seite = GcSeite.Beide, Braucht = Array.Empty<string>(), Partner = new[] { "portalschutz" }, Fremd = Array.Empty<string>(), AlteConfig = "sollavex.gc_client.cfg;sollavex.gc_server.cfg", Ausgleich = 0f };
+	public static GcModInfo Info => new() { Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe, Seite = GcSeite.Alle, Braucht = Array.Empty<string>(), Partner = new[] { "portalschutz" }, Fremd = Array.Empty<string>(), AlteConfig = "sollavex.gc_client.cfg;sollavex.gc_server.cfg", Ausgleich = 0f };
 	public static void PatchAll(Harmony harmony)
 	{
 		foreach (Type t in PatchTypes)

@@ -175,7 +175,7 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning("Walküren-Transport: eigene Wetter nicht angelegt: " + e.Message);
+                gr.Log.LogWarning("Walküren-Transport: eigene Wetter nicht angelegt: " + e.Message);
             }
         }
         private static void Add(EnvMan man, EnvSetup setup)
@@ -210,7 +210,7 @@ namespace GC.Server.Courier
         {
             GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (g == null && Missing.Add(name))
-                Plugin.Log.LogInfo("Walküren-Transport: Effekt „" + name + "“ gibt es nicht, er entfällt.");
+                gr.Log.LogInfo("Walküren-Transport: Effekt „" + name + "“ gibt es nicht, er entfällt.");
             return g;
         }
 
@@ -309,7 +309,7 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning("Walküren-Transport: " + prefab.name + ": " + e.Message);
+                gr.Log.LogWarning("Walküren-Transport: " + prefab.name + ": " + e.Message);
             }
             // Joints go first because they reference Rigidbodies that are removed further down.
             foreach (Joint joint in copy.GetComponentsInChildren<Joint>(true))
@@ -523,7 +523,7 @@ namespace GC.Server.Courier
                 strikePrefab = incinerator != null && incinerator.m_lightingAOEs != null
                     ? incinerator.m_lightingAOEs
                     : Prefab("lightningAOE");
-                Plugin.Log.LogInfo(strikePrefab == null
+                gr.Log.LogInfo(strikePrefab == null
                     ? "Walküren-Transport: Vernichter-Blitz nicht gefunden."
                     : "Walküren-Transport: Vernichter-Blitz „" + strikePrefab.name + "“ ("
                       + (strikePrefab.GetComponent<ZNetView>() != null ? "Netzobjekt" : "örtlich") + ").");
@@ -896,7 +896,7 @@ namespace GC.Server.Courier
                 }
                 catch (Exception e)
                 {
-                    Plugin.Log.LogWarning("Walküren-Transport: Aufprall-Schaden nicht verteilt: " + e.Message);
+                    gr.Log.LogWarning("Walküren-Transport: Aufprall-Schaden nicht verteilt: " + e.Message);
                 }
             }
         }
@@ -966,7 +966,7 @@ namespace GC.Server.Courier
                 character.Damage(hit);
                 hits++;
             }
-            Plugin.Log.LogInfo(
+            gr.Log.LogInfo(
                 $"Walküren-Transport: Aufprall {weight:0} Stumpfschaden im Umkreis von {area.radius:0.#} m, {hits} getroffen.");
         }
 
@@ -1011,7 +1011,7 @@ namespace GC.Server.Courier
             }
             catch (Exception ex)
             {
-                Plugin.Log.LogError($"Walküren-Transport: Fracht nicht lesbar, sie bleibt in der Luft: {ex}");
+                gr.Log.LogError($"Walküren-Transport: Fracht nicht lesbar, sie bleibt in der Luft: {ex}");
                 return false;
             }
             count = 0;
@@ -1033,19 +1033,19 @@ namespace GC.Server.Courier
                     }
                     catch (Exception e)
                     {
-                        Plugin.Log.LogError("Walküren-Transport: " + item.m_shared?.m_name
+                        gr.Log.LogError("Walküren-Transport: " + item.m_shared?.m_name
                                         + " nicht abgeworfen: " + e.Message);
                     }
                 }
             }
             catch (Exception e)
             {
-                Plugin.Log.LogError("Walküren-Transport: Abwerfen nach " + count
+                gr.Log.LogError("Walküren-Transport: Abwerfen nach " + count
                                 + " Stapeln abgebrochen, der Rest fehlt (Datensatz beim Server): " + e);
             }
             if (count < total)
-                Plugin.Log.LogWarning($"Walküren-Transport: {total - count} von {total} Stapeln kennt dieses Spiel nicht (Mod fehlt?), sie fehlen.");
-            Plugin.Log.LogInfo($"Walküren-Transport: {count} Stapel abgeworfen.");
+                gr.Log.LogWarning($"Walküren-Transport: {total - count} von {total} Stapeln kennt dieses Spiel nicht (Mod fehlt?), sie fehlen.");
+            gr.Log.LogInfo($"Walküren-Transport: {count} Stapel abgeworfen.");
             // Returns true even after partial loss; false only when the cargo cannot be read,
             // which leaves the record with the server.
             return true;
@@ -1101,10 +1101,10 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                Plugin.Log.LogWarning("Walküren-Transport: Walküre nicht geladen: " + e.Message);
+                gr.Log.LogWarning("Walküren-Transport: Walküre nicht geladen: " + e.Message);
             }
             if (valkyriePrefab == null)
-                Plugin.Log.LogWarning("Walküren-Transport: Walküre nicht gefunden, der Karren steigt allein auf.");
+                gr.Log.LogWarning("Walküren-Transport: Walküre nicht gefunden, der Karren steigt allein auf.");
             return valkyriePrefab;
         }
 

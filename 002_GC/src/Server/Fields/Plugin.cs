@@ -29,7 +29,7 @@ namespace GC.Server.Fields
 
     internal static void Init( ConfigFile Config )
     {
-      Log = ap.Log;
+      Log = ServerState.Log;
 
       // The config group name also sets where these entries appear in the config file, so renaming
       // it moves existing settings.

@@ -133,12 +133,12 @@ namespace GC.Server.Leash
                 // Die Tierarten-Schalter gelten auch für den Sattel: sind Bär und Unbjørn weg,
                 // sind es ihre Werkstücke auch.
                 Species.Bear.Tameable.SettingChanged += (_, _) => ApplyRecipes();
-                Mod.Log.LogInfo($"Sättel: {made} Sättel für Bär und Unbjørn angelegt " +
+                ServerMod.Log.LogInfo($"Sättel: {made} Sättel für Bär und Unbjørn angelegt " +
                     $"(Modell {(Model() != null ? "geladen" : "fehlt")}), Lox- und Asksvin-Sattel als EpicLoot-Items.");
             }
             catch (Exception e)
             {
-                Mod.Log.LogWarning($"Sättel: nicht angelegt: {e}");
+                ServerMod.Log.LogWarning($"Sättel: nicht angelegt: {e}");
             }
         }
 
@@ -167,7 +167,7 @@ namespace GC.Server.Leash
                 // whole item is left out instead.
                 if (PrefabManager.Instance.GetPrefab(name) == null)
                 {
-                    Mod.Log.LogInfo($"Sättel: Zutat {name} gibt es im Spiel nicht, {fit.Item} entfällt.");
+                    ServerMod.Log.LogInfo($"Sättel: Zutat {name} gibt es im Spiel nicht, {fit.Item} entfällt.");
                     return false;
                 }
                 requirements.Add(new RequirementConfig(name, amount, 0, true));
@@ -201,7 +201,7 @@ namespace GC.Server.Leash
 
             if (!ItemManager.Instance.AddItem(item))
             {
-                Mod.Log.LogWarning($"Sättel: {fit.Item} konnte nicht registriert werden.");
+                ServerMod.Log.LogWarning($"Sättel: {fit.Item} konnte nicht registriert werden.");
                 return false;
             }
             fit.Custom = item;
@@ -283,7 +283,7 @@ namespace GC.Server.Leash
             }
             catch (Exception e)
             {
-                Mod.Log.LogWarning($"Sättel: Symbol nicht gerendert: {e.Message}");
+                ServerMod.Log.LogWarning($"Sättel: Symbol nicht gerendert: {e.Message}");
                 return null;
             }
         }
@@ -388,7 +388,7 @@ namespace GC.Server.Leash
             var spine = creature != null ? Utils.FindChild(creature.transform, fit.Bone) : null;
             if (creature == null || tameable == null || spine == null || fit.Custom == null)
             {
-                Mod.Log.LogWarning($"Sättel: {fit.Creature} ohne Zähm-Komponente oder Knochen {fit.Bone}, kein Sattel.");
+                ServerMod.Log.LogWarning($"Sättel: {fit.Creature} ohne Zähm-Komponente oder Knochen {fit.Bone}, kein Sattel.");
                 return false;
             }
 

@@ -311,7 +311,7 @@ namespace GC.Server.Leash
                         ItemDrop item = PrefabManager.Instance.GetPrefab(food)?.GetComponent<ItemDrop>();
                         if (item == null)
                         {
-                            dm.Log.LogInfo("Tierarten: Futter " + food + " gibt es im Spiel nicht.");
+                            ServerMod.Log.LogInfo("Tierarten: Futter " + food + " gibt es im Spiel nicht.");
                         }
                         else
                         {
@@ -332,7 +332,7 @@ namespace GC.Server.Leash
                         GameObject prefab = PrefabManager.Instance.GetPrefab(prefabName);
                         if (prefab == null)
                         {
-                            dm.Log.LogInfo("Tierarten: " + prefabName + " gibt es im Spiel nicht.");
+                            ServerMod.Log.LogInfo("Tierarten: " + prefabName + " gibt es im Spiel nicht.");
                             continue;
                         }
                         AddTameable(prefab, template);
@@ -360,7 +360,7 @@ namespace GC.Server.Leash
                         }
                         if (monster != null && kind.Optional)
                         {
-                            dm.Log.LogInfo(string.Format(
+                            ServerMod.Log.LogInfo(string.Format(
                                 "Tierarten: {0} frisst {1} (Suche {2} m alle {3} s, frisst ab {4} m; sieht {5} m, Alarm {6} m, flieht ohne Alarm {7}, Feuer {8}/{9}, Fraktion {10}).",
                                 prefabName,
                                 string.Join(", ", kind.AllFood.ConvertAll(food => food.name)),
@@ -413,13 +413,13 @@ namespace GC.Server.Leash
                 }
 
                 int adjusted = StarLooks.Apply();
-                dm.Log.LogInfo(string.Format(
+                ServerMod.Log.LogInfo(string.Format(
                     "Tierarten: Nixe, Hirsch, Hase, Robbe und Bär vorbereitet (zähmbar nur, wenn im Menü an), Bärenjunges und {0} weitere Junge angelegt, Sterne bei {1} Tieren angeglichen.",
                     youngCount, adjusted));
             }
             catch (Exception ex)
             {
-                dm.Log.LogWarning(string.Format("Tierarten: Vorbereitung fehlgeschlagen: {0}", ex));
+                ServerMod.Log.LogWarning(string.Format("Tierarten: Vorbereitung fehlgeschlagen: {0}", ex));
             }
         }
 
@@ -454,7 +454,7 @@ namespace GC.Server.Leash
             GameObject young = PrefabManager.Instance.CreateClonedPrefab(prefabName, adultPrefab.name);
             if (young == null)
             {
-                dm.Log.LogWarning("Tierarten: " + prefabName + " nicht angelegt, " + adultPrefab.name + " bekommt keine Jungen.");
+                ServerMod.Log.LogWarning("Tierarten: " + prefabName + " nicht angelegt, " + adultPrefab.name + " bekommt keine Jungen.");
                 return null;
             }
 
@@ -1073,7 +1073,7 @@ namespace GC.Server.Leash
                 // or resistances.
                 hit.m_damage.m_damage = bear.GetMaxHealth() * 10f + 1000f;
                 bear.Damage(hit);
-                dm.Log.LogInfo("Tierarten: " + deadName + " hat das verdorbene Fleisch nicht überlebt.");
+                ServerMod.Log.LogInfo("Tierarten: " + deadName + " hat das verdorbene Fleisch nicht überlebt.");
                 return;
             }
 
@@ -1138,7 +1138,7 @@ namespace GC.Server.Leash
             }
             // The bear is destroyed only after every copy from its ZDO is done.
             ZNetScene.instance.Destroy(bear.gameObject);
-            dm.Log.LogInfo(string.Format("Tierarten: {0} hat sich in einen Unbjørn verwandelt (zahm: {1}).", name, tamed));
+            ServerMod.Log.LogInfo(string.Format("Tierarten: {0} hat sich in einen Unbjørn verwandelt (zahm: {1}).", name, tamed));
         }
 
         private static List<long> SessionsNear(Vector3 position, float range)

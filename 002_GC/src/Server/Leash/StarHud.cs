@@ -94,7 +94,7 @@ namespace GC.Server.Leash
                 if (!reported)
                 {
                     reported = true;
-                    Mod.Log.LogWarning($"Tierarten: Valheims „level_3“ hat {images.Count} Sternbilder, mehr als zwei Sterne zeigt der Lebensbalken dann wie zwei.");
+                    ServerMod.Log.LogWarning($"Tierarten: Valheims „level_3“ hat {images.Count} Sternbilder, mehr als zwei Sterne zeigt der Lebensbalken dann wie zwei.");
                 }
                 // With fewer than two star images, no spacing can be determined, so the copy is
                 // shown unchanged; the warning appears only once.

@@ -22,7 +22,7 @@ namespace GC.Server.ModLeiter {
 
     public static GcModInfo Info => new GcModInfo {
       Id = Id, Guid = Guid, Name = Name, Version = Version,
-      Stufe = 4, Seite = GcSeite.Server,
+      Stufe = 4, Seite = GcSeite.Alle,
       Braucht = Array.Empty<string>(),
       Partner = Array.Empty<string>(),
       Fremd = Array.Empty<string>(),

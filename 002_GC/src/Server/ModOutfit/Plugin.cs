@@ -67,7 +67,7 @@ internal static class GcMod
         Name = Name,
         Version = Version,
         Stufe = Stufe,
-        Seite = GcSeite.Beides,
+        Seite = GcSeite.Alle,
         Braucht = System.Array.Empty<string>(),
         Partner = new[]
         {

@@ -19,7 +19,7 @@ namespace GC.Server.ModParade
         public static GcModInfo Info { get { return new GcModInfo
         {
             Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-            Seite = GcSeite.Beide,
+            Seite = GcSeite.Alle,
             Braucht = new string[] { }, Partner = new string[] { }, Fremd = new string[] { },
             AlteConfig = "sollavex.gc_server.cfg",
             Ausgleich = 2f,

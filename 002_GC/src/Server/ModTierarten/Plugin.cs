@@ -26,8 +26,8 @@ namespace GC.Server.ModTierarten
         private void Awake()
         {
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            dm.Log = Logger;
-            dm.Module = Module;
+            ServerMod.Log = Logger;
+            ServerMod.Module = Module;
             // The Harmony id matches the plugin GUID; GcMod.PatchAll below applies every patch
             // under this one instance.
             Harmony harmony = new Harmony("sollavex.gc.tierarten");
@@ -147,7 +147,7 @@ namespace GC.Server.ModTierarten
             Name = Name,
             Version = Version,
             Stufe = Stufe,
-            Seite = GcSeite.Server,
+            Seite = GcSeite.Alle,
             Braucht = new[] { "tiere" },
             Partner = System.Array.Empty<string>(),
             Fremd = System.Array.Empty<string>(),

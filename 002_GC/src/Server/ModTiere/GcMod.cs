@@ -32,7 +32,7 @@ namespace GC.Server.ModTiere
             Name = Name,
             Version = Version,
             Stufe = Stufe,
-            Seite = GcSeite.Server,
+            Seite = GcSeite.Alle,
             Braucht = Array.Empty<string>(),
             Partner = Array.Empty<string>(),
             Fremd = new[] { "randyknapp.mods.epicloot" },

@@ -16,7 +16,7 @@ namespace GC.Server.ModVorratsleiste
         public const int Stufe = 1;
         public static GcModInfo Info => new GcModInfo {
             Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-            Seite = GcSeite.Nur_Server, Braucht = new string[0], Partner = new string[0], Fremd = new string[0],
+            Seite = GcSeite.Alle, Braucht = new string[0], Partner = new string[0], Fremd = new string[0],
             AlteConfig = "", Ausgleich = 0f };
 
         /// <summary>

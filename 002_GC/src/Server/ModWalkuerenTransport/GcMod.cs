@@ -27,7 +27,7 @@ namespace GC.Server.ModWalkuerenTransport
         public static GcModInfo Info => new GcModInfo
         {
             Id = Id, Guid = Guid, Name = Name, Version = Version, Stufe = Stufe,
-            Seite    = GcSeite.ServerServer,
+            Seite    = GcSeite.Alle,
             Braucht  = new[] { "tiere" },
             Partner  = Array.Empty<string>(),
             Fremd    = Array.Empty<string>(),

@@ -63,7 +63,7 @@ internal static class GcMod
         Name = Name,
         Version = Version,
         Stufe = Stufe,
-        Seite = GcSeite.Server,
+        Seite = GcSeite.Alle,
         Braucht = System.Array.Empty<string>(),
         Partner = new[] { "tiere" },
         Fremd = System.Array.Empty<string>(),
