@@ -1,10 +1,12 @@
 // Stand-in for the game's own prefabs: plain objects, named as in the game, carrying just the components the code reads. Kept under an inactive root, so they never wake.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-internal static class VanillaPrefabs
+internal static partial class VanillaPrefabs
 {
     static GameObject s_root;
     static List<GameObject> s_all;
@@ -46,7 +48,15 @@ internal static class VanillaPrefabs
         Item("Stone", "$item_stone", 50, 2f);
         Item("Resin", "$item_resin", 50, 0.3f);
         Item("Coins", "$item_coins", 999, 0.1f);
+
+        // More prefabs come from the other files of this partial class: every method marked [More], by name.
+        foreach (MethodInfo more in typeof(VanillaPrefabs).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+            .Where(m => m.IsDefined(typeof(MoreAttribute))).OrderBy(m => m.Name))
+            more.Invoke(null, null);
     }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    sealed class MoreAttribute : Attribute { }
 
     static GameObject Make(string name, params Type[] components)
     {
