@@ -47,9 +47,12 @@ public partial class CraftingStation : MonoBehaviour
 
 public partial class ItemDrop
 {
-    public partial class SharedData
+    public partial class ItemData
     {
-        // The tool's piece table; null for items that build nothing.
-        public PieceTable m_buildPieces;
+        public partial class SharedData
+        {
+            // The tool's piece table; null for items that build nothing.
+            public PieceTable m_buildPieces;
+        }
     }
 }

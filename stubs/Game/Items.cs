@@ -63,14 +63,14 @@ public partial class ItemDrop : MonoBehaviour
             copy.m_customData = new Dictionary<string, string>(m_customData);
             return copy;
         }
-    }
 
-    [Serializable]
-    public partial class SharedData
-    {
-        public string m_name = "";
-        public int m_maxStackSize = 1;
-        public float m_weight = 1f;
+        [Serializable]
+        public partial class SharedData
+        {
+            public string m_name = "";
+            public int m_maxStackSize = 1;
+            public float m_weight = 1f;
+        }
     }
 }
 
@@ -78,9 +78,9 @@ public partial class ItemDrop : MonoBehaviour
 public partial class Inventory
 {
     readonly string m_name;
-    readonly int m_width;
-    readonly int m_height;
-    readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public int m_width;
+    public int m_height;
+    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)

@@ -29,6 +29,8 @@ namespace UnityEngine
         public static Texture2D whiteTexture => new Texture2D(4, 4);
         public Color GetPixel(int x, int y) => pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
+        // Reads from the active render texture; nothing is drawn, so the pixels stay as they are.
+        public void ReadPixels(Rect source, int destX, int destY) { }
         public Color[] GetPixels() => (Color[])pixels.Clone();
         public void SetPixels(Color[] colors) => pixels = (Color[])colors.Clone();
         public void Apply() { }
@@ -50,9 +52,11 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Rect textureRect => rect;
         public Bounds bounds => new Bounds(Vector3.zero, new Vector3(rect.width / 100f, rect.height / 100f, 0f));
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture?.name ?? "" };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
     }
 
     public sealed class Font : Object
@@ -120,6 +124,11 @@ namespace UnityEngine
         }
         public Rendering.IndexFormat indexFormat { get; set; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetVertices(Vector3[] v, int start, int length) => vertices = v.Skip(start).Take(length).ToArray();
+        public void SetNormals(Vector3[] n, int start, int length) => normals = n.Skip(start).Take(length).ToArray();
+        public void SetUVs(int channel, Vector2[] u, int start, int length) => uv = u.Skip(start).Take(length).ToArray();
+        public void SetTriangles(int[] t, int start, int length, int submesh, bool calculateBounds = true) => SetTriangles(t.Skip(start).Take(length).ToArray(), submesh);
+        public void MarkDynamic() { }
         public void SetNormals(List<Vector3> n) => normals = n.ToArray();
         public void SetUVs(int channel, List<Vector2> u) => uv = u.ToArray();
         public void SetTriangles(int[] t, int submesh) { subMeshCount = Math.Max(subMeshCount, submesh + 1); submeshes[submesh] = t; }
@@ -146,7 +155,7 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public bool shadowCastingMode { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }

@@ -91,6 +91,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 scrollDelta { get; set; }
+        public RaycastResult pointerPressRaycast { get; set; }
         public int clickCount { get; set; } = 1;
         public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
@@ -449,6 +450,7 @@ namespace TMPro
         public TMP_FontAsset font;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment;
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public bool enableWordWrapping = true;
         public bool richText = true;
         public bool enableAutoSizing;

@@ -85,7 +85,7 @@ namespace GC.Shared {
     /// Marked admin only for the configuration manager; the actual syncing to clients is done
     /// elsewhere.
     /// </summary>
-    public static ConfigEntry<T> BindSynced<T>(ConfigFile config, string section, string key, T value, string description,
+    public static ConfigEntry<T> BindSynced<T>(this ConfigFile config, string section, string key, T value, string description,
       AcceptableValueBase range = null) => config.Bind(section, key, value,
       new ConfigDescription(description, range, new ConfigurationManagerAttributes {
         IsAdminOnly = true

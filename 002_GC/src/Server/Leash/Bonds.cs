@@ -604,7 +604,7 @@ internal static class Bonds
 				Link link = Links.ForAnimal(animal);
 				if (link != null)
 				{
-					Links.Detach(link, "gcls_fainted", broadcast: true);
+					Links.Detach(link, "gcls_fainted", release: true);
 				}
 			}
 		}
@@ -630,7 +630,7 @@ internal static class Bonds
 		Link link = Links.ForAnimal(animal);
 		if (link != null)
 		{
-			Links.Detach(link, null, broadcast: true);
+			Links.Detach(link, null, release: true);
 		}
 		return true;
 	}

@@ -134,13 +134,13 @@ internal static class Countdown
     {
         var tame = animal.GetComponent<Tameable>();
         var path = SpeciesLink.Taming(animal);
-        if (path == GcTaming.Healer)
+        if (path == GcTaming.Impossible)
         {
             return null;
         }
         var baseAI = tame != null && tame.m_monsterAI != null
             ? tame.m_monsterAI
-            : path == GcTaming.Species ? animal.GetBaseAI() : null;
+            : path == GcTaming.OneHit ? animal.GetBaseAI() : null;
         if (tame == null || tame.m_nview == null || !tame.m_nview.IsValid() || baseAI == null)
         {
             return null;

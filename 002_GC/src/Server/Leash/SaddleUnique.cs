@@ -1,6 +1,5 @@
 using System;
 using GC.Shared;
-using GC.Server.Gates;
 using HarmonyLib;
 using UnityEngine;
 

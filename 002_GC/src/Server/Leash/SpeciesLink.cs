@@ -40,7 +40,7 @@ namespace GC.Server.Leash
         /// Without the hook every animal counts as tamed.
         /// </summary>
         internal static GcTaming Taming(Character animal) =>
-            GcHooks.SpeciesTaming == null ? GcTaming.Tamed : GcHooks.SpeciesTaming(animal);
+            GcHooks.SpeciesTaming == null ? GcTaming.Normal : GcHooks.SpeciesTaming(animal);
 
         internal static float FoodTaming(Tameable tame) =>
             FoodTamingOf == null ? 1f : FoodTamingOf(tame);
