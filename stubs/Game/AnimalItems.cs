@@ -201,6 +201,30 @@ public partial class ItemDrop
             || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Chest
             || m_shared.m_itemType == ItemType.Helmet || m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Shoulder;
 
+        // What a saved inventory keeps beyond name, stack and quality: slot, wear, variant and maker.
+        internal void SaveState(ZPackage pkg)
+        {
+            var state = new ZPackage();
+            state.Write(m_gridPos.x);
+            state.Write(m_gridPos.y);
+            state.Write(m_durability);
+            state.Write(m_variant);
+            state.Write(m_crafterID);
+            state.Write(m_crafterName);
+            state.Write(m_worldLevel);
+            pkg.Write(state.GetArray());
+        }
+
+        internal void LoadState(ZPackage state)
+        {
+            m_gridPos = new Vector2i(state.ReadInt(), state.ReadInt());
+            m_durability = state.ReadSingle();
+            m_variant = state.ReadInt();
+            m_crafterID = state.ReadLong();
+            m_crafterName = state.ReadString();
+            m_worldLevel = state.ReadInt();
+        }
+
         public bool IsWeapon() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
             || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.TwoHandedWeaponLeft;
 
@@ -286,7 +310,7 @@ public partial class Inventory
     // A stack of that item with room left, or null.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
-        m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_stack < i.m_shared.m_maxStackSize);
+        m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
 
     public Vector2i FindEmptySlot(bool topFirst)
     {

@@ -448,6 +448,13 @@ public partial class ZNetScene
     public bool OutsideActiveArea(Vector3 point) => false;
     public bool IsAreaReady(Vector3 point) => true;
 
+    // Objects whose ZDO is gone (removed by the server or another session) leave the scene.
+    public void Update()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> gone in m_instances.Where(p => !p.Key.IsValid()).ToList())
+            if (gone.Value != null) UnityEngine.Object.Destroy(gone.Value.gameObject);
+    }
+
     public void Destroy(GameObject go)
     {
         ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;

@@ -103,10 +103,8 @@ public partial class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
-        foreach (ItemDrop.ItemData stack in m_inventory)
+        for (ItemDrop.ItemData stack; left > 0 && (stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel)) != null;)
         {
-            if (left == 0) break;
-            if (!SameKind(stack, item)) continue;
             int add = Math.Min(left, stack.m_shared.m_maxStackSize - stack.m_stack);
             if (add <= 0) continue;
             stack.m_stack += add;
@@ -116,6 +114,7 @@ public partial class Inventory
         {
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            copy.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(copy);
             left -= copy.m_stack;
         }
@@ -152,6 +151,7 @@ public partial class Inventory
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
             pkg.Write(item.m_stack);
             pkg.Write(item.m_quality);
+            item.SaveState(pkg);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData)
             {
@@ -171,6 +171,7 @@ public partial class Inventory
             string prefabName = pkg.ReadString();
             int stack = pkg.ReadInt();
             int quality = pkg.ReadInt();
+            var state = new ZPackage(pkg.ReadByteArray());
             var custom = new Dictionary<string, string>();
             int customCount = pkg.ReadInt();
             for (int j = 0; j < customCount; j++) custom[pkg.ReadString()] = pkg.ReadString();
@@ -185,15 +186,12 @@ public partial class Inventory
             item.m_dropPrefab = prefab;
             item.m_stack = stack;
             item.m_quality = quality;
+            item.LoadState(state);
             item.m_customData = custom;
             m_inventory.Add(item);
         }
         Changed();
     }
-
-    static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
-        a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality
-        && a.m_customData.Count == b.m_customData.Count && !a.m_customData.Except(b.m_customData).Any();
 
     void Changed() => m_onChanged?.Invoke();
 }

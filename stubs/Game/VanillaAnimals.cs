@@ -1,0 +1,51 @@
+// Stand-in for the game's animal prefabs and the materials around them: boar and piglet, hen, egg and chick, hides and bars, berries, and the wooden pole.
+using UnityEngine;
+
+internal static partial class VanillaPrefabs
+{
+    [More]
+    static void Animals()
+    {
+        foreach (string hide in new[] { "DeerHide", "TrollHide", "WolfPelt", "LoxPelt", "ScaleHide", "AskHide", "MooseHide" })
+            Item(hide, "$item_" + hide.ToLowerInvariant(), 50, 1f);
+        foreach (string bar in new[] { "Iron", "BlackMetal", "FlametalNew", "Gold" })
+            Item(bar, "$item_" + bar.ToLowerInvariant(), 30, 1f);
+        Item("Raspberry", "$item_raspberries", 50, 0.1f);
+
+        GameObject pole = Make("wood_pole", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(BoxCollider));
+        pole.layer = LayerMask.NameToLayer("piece");
+        pole.GetComponent<Piece>().m_name = "$piece_woodpole";
+        BoxCollider post = pole.GetComponent<BoxCollider>();
+        post.center = new Vector3(0f, 1f, 0f);
+        post.size = new Vector3(0.2f, 2f, 0.2f);
+
+        GameObject boar = Animal("Boar", "$enemy_boar", 10f, typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
+        boar.GetComponent<MonsterAI>().m_consumeItems.Add(s_all.Find(p => p.name == "Raspberry").GetComponent<ItemDrop>());
+        GameObject piggy = Animal("Boar_piggy", "$enemy_boarpiggy", 5f, typeof(Growup));
+        piggy.GetComponent<Growup>().m_grownPrefab = boar;
+        boar.GetComponent<Procreation>().m_offspring = piggy;
+
+        GameObject hen = Animal("Hen", "$enemy_hen", 5f, typeof(Tameable), typeof(Procreation));
+        GameObject chick = Animal("Chicken", "$enemy_chicken", 2f, typeof(Growup));
+        chick.GetComponent<Growup>().m_grownPrefab = hen;
+        Item("ChickenEgg", "$item_chicken_egg", 20, 1f);
+        GameObject egg = s_all.Find(p => p.name == "ChickenEgg");
+        EggGrow grow = egg.AddComponent<EggGrow>();
+        grow.m_grownPrefab = chick;
+        grow.m_tamed = true;
+        hen.GetComponent<Procreation>().m_offspring = egg;
+    }
+
+    // A creature with a monster AI, standing on the ground.
+    static GameObject Animal(string name, string token, float health, params System.Type[] more)
+    {
+        GameObject go = Make(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CapsuleCollider));
+        go.layer = LayerMask.NameToLayer("character");
+        foreach (System.Type type in more) go.AddComponent(type);
+        Humanoid body = go.GetComponent<Humanoid>();
+        body.m_name = token;
+        body.m_health = health;
+        body.m_faction = Character.Faction.ForestMonsters;
+        return go;
+    }
+}

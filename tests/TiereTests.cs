@@ -1,0 +1,301 @@
+using System.Linq;
+using BepInEx.Bootstrap;
+using GC.Server.Leash;
+using UnityEngine;
+using Xunit;
+
+namespace GC.Tests
+{
+    public class TiereTests
+    {
+        static ZRoutedRpc session;
+
+        // A test that reconnected left a new session: the game starts it, which registers the RPCs on it.
+        public TiereTests()
+        {
+            World.Start();
+            if (session != ZRoutedRpc.instance) Game.instance.Start();
+            session = ZRoutedRpc.instance;
+        }
+
+        static Player Me => Player.m_localPlayer;
+
+        // A creature of the prefab near the player, tamed or wild.
+        static Humanoid Spawn(string prefab, Vector3 at, bool tamed = true)
+        {
+            Humanoid animal = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Humanoid>();
+            animal.SetTamed(tamed);
+            return animal;
+        }
+
+        // A leash of the tier into the player's slot, held in hand.
+        static ItemDrop.ItemData Leash(string material = "DeerHide", int x = 0, int y = 0, bool hold = true)
+        {
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("GC_Leash_" + material);
+            ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            Me.GetInventory().AddItem(item, new Vector2i(x, y));
+            if (hold) Me.EquipItem(item);
+            return item;
+        }
+
+        // Leashes off, animals and items gone, the player back at the start.
+        static void CleanUp(params Component[] animals)
+        {
+            foreach (Link link in Links.Active.ToList()) Links.Detach(link, null);
+            foreach (Component animal in animals) if (animal != null) Object.Destroy(animal.gameObject);
+            Me.UnequipAllItems();
+            Me.GetInventory().m_inventory.Clear();
+            Me.transform.position = Vector3.zero;
+            World.Frames();
+        }
+
+        static string Said => GameHost.LastMessage;
+
+        [Fact]
+        public void LeashItemsWithRecipesByTier()
+        {
+            Assert.IsType<GC.Server.ModTiere.Plugin>(Chainloader.PluginInfos["sollavex.gc.tiere"].Instance);
+            Assert.IsType<GC.Server.ModTierarten.Plugin>(Chainloader.PluginInfos["sollavex.gc.tierarten"].Instance);
+            foreach (Tier tier in Plugin.Tiers)
+            {
+                ItemDrop leash = ObjectDB.instance.GetItemPrefab(tier.PrefabName).GetComponent<ItemDrop>();
+                Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item == leash);
+                Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
+                Assert.Equal(tier.Station, recipe.m_minStationLevel);
+                Assert.Equal(tier.Bar.Length > 0 ? 2 : 1, recipe.m_resources.Length);
+                Assert.Equal(tier.Rank >= 3, recipe.m_resources.Any(r => r.m_resItem.name == tier.Bar));
+                Assert.Equal(4, leash.m_itemData.m_shared.m_maxQuality);
+                Assert.Equal(Mathf.RoundToInt(tier.Durability * 30), (int)leash.m_itemData.m_shared.m_maxDurability);
+            }
+            Recipe first = Plugin.Tiers[0].Item.Recipe.Recipe;
+            try
+            {
+                Plugin.Enabled.Value = false;
+                Assert.False(first.m_enabled);
+                Plugin.DurabilityStep.Value = 40;
+                Assert.Equal(40f, Plugin.Tiers[0].Prefab.m_itemData.m_shared.m_maxDurability);
+            }
+            finally
+            {
+                Plugin.Enabled.Value = true;
+                Plugin.DurabilityStep.Value = 30;
+            }
+            Assert.True(first.m_enabled);
+        }
+
+        [Fact]
+        public void ELeashesATameAndTakesTheLeashOff()
+        {
+            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            try
+            {
+                Leash();
+                Assert.True(tame.Interact(Me, false, false));
+                Assert.Contains("gcls_attached", Said);
+                ZDO zdo = boar.m_nview.GetZDO();
+                Assert.Equal(Links.Session(Me), zdo.GetLong(Plugin.HolderHash));
+                Assert.Equal(2, zdo.GetInt(Plugin.TierHash));
+                Assert.Equal(Me.gameObject, boar.GetBaseAI().GetFollowTarget());
+                Assert.True(tame.Interact(Me, false, false));
+                Assert.Contains("gcls_detached", Said);
+                Assert.Equal(0L, zdo.GetLong(Plugin.HolderHash));
+                Assert.Null(Links.ForTame(tame));
+            }
+            finally { CleanUp(boar); }
+        }
+
+        [Fact]
+        public void LeashRefusals()
+        {
+            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f), tamed: false);
+            Humanoid other = Spawn("Boar", new Vector3(-2f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            ZDO zdo = boar.m_nview.GetZDO();
+            try
+            {
+                ItemDrop.ItemData leash = Leash();
+                void Refused(string key)
+                {
+                    tame.Interact(Me, false, false);
+                    Assert.Contains(key, Said);
+                    Assert.Null(Links.ForTame(tame));
+                }
+                Refused("gcls_not_tamed");
+                boar.SetTamed(true);
+                zdo.Set(Plugin.HolderHash, 4242L);
+                Me.transform.position = Vector3.zero;
+                Player stranger = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(5f, 0f, 0f), Quaternion.identity).GetComponent<Player>();
+                stranger.m_nview.GetZDO().m_uid = new ZDOID(4242L, 1u);
+                Refused("gcls_other_holder");
+                Object.Destroy(stranger.gameObject);
+                zdo.Set(Plugin.HolderHash, 0L);
+                zdo.Set(Bonds.FaintHash, 1L);
+                Refused("gcls_is_fainted");
+                zdo.Set(Bonds.FaintHash, 0L);
+                leash.m_durability = 0f;
+                Refused("gcls_broken");
+                leash.m_durability = 10f;
+                leash.m_gridPos = new Vector2i(0, 1);
+                Refused("gcls_leash_hotbar");
+                leash.m_gridPos = new Vector2i(1, 0);
+                Me.UnequipAllItems();
+                Leash("TrollHide", 0, 0);
+                other.GetComponent<Tameable>().Interact(Me, false, false);
+                Me.EquipItem(leash);
+                Refused("gclb_hotbar_one_attach");
+            }
+            finally { CleanUp(boar, other); }
+        }
+
+        // A leashed boar that stands still where it is put.
+        static Humanoid Leashed(Vector3 at, string material = "DeerHide")
+        {
+            Humanoid boar = Spawn("Boar", at);
+            boar.m_speed = boar.m_runSpeed = 0f;
+            Leash(material);
+            boar.GetComponent<Tameable>().Interact(Me, false, false);
+            return boar;
+        }
+
+        [Fact]
+        public void LeashTickWritesLengthsWearsAndSnaps()
+        {
+            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            try
+            {
+                World.Frames();
+                ZDO zdo = boar.m_nview.GetZDO();
+                Assert.Equal(2f, zdo.GetFloat(Plugin.MinLengthHash));
+                Assert.Equal(5f, zdo.GetFloat(Plugin.MaxLengthHash));
+                Assert.Equal(0.1f, zdo.GetFloat(Plugin.BonusHash), 3);
+                ItemDrop.ItemData leash = Me.GetRightItem();
+                leash.m_durability = 1.5f;
+                boar.transform.position = new Vector3(8f, 0f, 0f);
+                World.Frames(110);
+                Assert.Equal(0.6f, leash.m_durability, 3);
+                World.Frames(50);
+                Assert.Equal(0f, leash.m_durability);
+                Assert.Contains("gcls_snapped", Said);
+                Assert.True(zdo.GetBool(Plugin.EscapedHash));
+                Assert.Null(boar.GetBaseAI().GetFollowTarget());
+                Assert.Empty(Links.Active);
+            }
+            finally { CleanUp(boar); }
+        }
+
+        [Fact]
+        public void LeashComesOffWhenLost()
+        {
+            Humanoid boar = null;
+            void Lost(string key, System.Action cause)
+            {
+                boar = Leashed(new Vector3(2f, 0f, 0f));
+                cause();
+                World.Frames();
+                Assert.Empty(Links.Active);
+                if (key != null) Assert.Contains(key, Said);
+                CleanUp(boar);
+            }
+            try
+            {
+                Lost("gcls_too_far", () => boar.transform.position = new Vector3(30f, 0f, 0f));
+                Lost("gcls_taken", () => boar.m_nview.GetZDO().Set(Plugin.HolderHash, 77L));
+                Lost("gcls_not_hotbar", () => Me.GetRightItem().m_gridPos = new Vector2i(2, 2));
+                Lost("gcls_detached", () => Plugin.Enabled.Value = false);
+                Plugin.Enabled.Value = true;
+                Lost(null, () => boar.ApplyDamage(new HitData { m_damage = { m_blunt = 1000f } }, false, false));
+            }
+            finally
+            {
+                Plugin.Enabled.Value = true;
+                CleanUp(boar);
+            }
+        }
+
+        [Fact]
+        public void LeashedAnimalsComeThroughPortals()
+        {
+            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            try
+            {
+                Assert.True(Me.TeleportTo(new Vector3(100f, 0f, 0f), Quaternion.identity, true));
+                World.Frames(110);
+                Assert.Equal(new Vector3(100f, 0f, 0f), Me.transform.position);
+                Assert.True(Vector3.Distance(new Vector3(100f, 0f, 1.5f), boar.transform.position) < 0.01f);
+                Assert.Equal(boar.transform.position, boar.m_nview.GetZDO().GetPosition());
+                Assert.Single(Links.Active);
+            }
+            finally { CleanUp(boar); }
+        }
+
+        [Fact]
+        public void LeashLoadBySpecies()
+        {
+            Assert.Contains("zähmbare Tiere und ihre Leinenlast: Boar 1, Boar_piggy 0.5", World.Log);
+            GameObject boar = ZNetScene.instance.GetPrefab("Boar");
+            Assert.Equal(1f, Ranks.Of(boar));
+            GameObject Beast(string name, float health = 10f)
+            {
+                var go = new GameObject(name);
+                go.SetActive(false);
+                go.AddComponent<Character>().m_health = health;
+                return go;
+            }
+            LeashApi.SetAnimalLoad("ApiBeast*", 2.5f);
+            Assert.Equal(2.5f, LeashApi.GetAnimalLoad(Beast("ApiBeast_big")));
+            Assert.Equal(2, LeashApi.GetAnimalRank(Beast("ApiBeast_big")));
+            LeashApi.AddRankProvider(go => go.name == "RankBeast" ? 3 : 0);
+            Assert.Equal(3f, Ranks.Of(Beast("RankBeast")));
+            GameObject heavy = Beast("HeavyBeast", 800f);
+            heavy.AddComponent<CapsuleCollider>().radius = 1f;
+            heavy.AddComponent<Rigidbody>().mass = 40f;
+            Assert.Equal(3f, Ranks.Of(heavy));
+            Assert.Contains("HeavyBeast hat keine feste Leinenlast, geschätzt 3", World.Log);
+            try
+            {
+                Plugin.AnimalRules.Value = "Boar=4.5, ApiBeast*=6";
+                Assert.Equal(4.5f, Ranks.Of(boar));
+                Assert.Equal(6f, Ranks.Of(Beast("ApiBeast_big")));
+            }
+            finally { Plugin.AnimalRules.Value = ""; }
+            Assert.Equal(1f, Ranks.Of(boar));
+        }
+
+        // A wooden pole standing at the point.
+        static LeashPost Pole(Vector3 at) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab("wood_pole"), at, Quaternion.identity).GetComponent<LeashPost>();
+
+        [Fact]
+        public void LeashTiedToAPostAndTakenBack()
+        {
+            LeashPost post = Pole(new Vector3(3f, 0f, 0f));
+            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            ZDO zdo = boar.m_nview.GetZDO();
+            try
+            {
+                Assert.NotNull(post);
+                Assert.True(post.Interact(Me, false, false));
+                Assert.Contains("gcls_tied", Said);
+                Assert.Equal(1, zdo.GetInt(Plugin.TiedHash));
+                Assert.Equal(0L, zdo.GetLong(Plugin.HolderHash));
+                Assert.Empty(Me.GetInventory().GetAllItems());
+                LeashKnot knot = Assert.Single(Posts.KnotsAt(post));
+                World.Frames();
+                Assert.Equal(new Vector3(3f, 1.1f, 0f), Posts.Pulling[boar]);
+                knot.GetComponent<WearNTear>().Damage(new HitData { m_damage = { m_slash = 20f } });
+                Assert.Equal(25f, knot.Health);
+                Assert.True(post.Interact(Me, false, false));
+                World.Frames();
+                Assert.Contains("gcls_untied", Said);
+                Assert.Equal(0, zdo.GetInt(Plugin.TiedHash));
+                Assert.Equal(25f, Me.GetInventory().GetItemAt(0, 0).m_durability);
+                Assert.NotNull(Links.ForTame(tame));
+                Assert.Empty(Posts.KnotsAt(post));
+            }
+            finally { CleanUp(boar, post); }
+        }
+    }
+}
