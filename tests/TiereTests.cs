@@ -46,6 +46,9 @@ namespace GC.Tests
             foreach (Component animal in animals) if (animal != null) Object.Destroy(animal.gameObject);
             Me.UnequipAllItems();
             Me.GetInventory().m_inventory.Clear();
+            LeashBar.Of(Me)?.m_inventory.Clear();
+            Me.GetSkills().m_skillData.Clear();
+            Me.m_customData.Clear();
             Me.transform.position = Vector3.zero;
             World.Frames();
         }
@@ -296,6 +299,157 @@ namespace GC.Tests
                 Assert.Empty(Posts.KnotsAt(post));
             }
             finally { CleanUp(boar, post); }
+        }
+
+        [Fact]
+        public void KnotsLostOrSeveralAtAPost()
+        {
+            LeashPost post = Pole(new Vector3(3f, 0f, 0f));
+            LeashPost other = Pole(new Vector3(-3f, 0f, 0f));
+            Humanoid lost = Leashed(new Vector3(2f, 0f, 0f));
+            Humanoid first = null, second = null;
+            try
+            {
+                post.Interact(Me, false, false);
+                Object.Destroy(post.gameObject);
+                World.Frames(400);
+                Assert.Contains("gcls_post_gone", Said);
+                Assert.Equal(0, lost.m_nview.GetZDO().GetInt(Plugin.TiedHash));
+                Assert.Contains(ItemDrop.s_instances, d => d != null && d.m_itemData.m_dropPrefab.name == "GC_Leash_DeerHide");
+                first = Leashed(new Vector3(-2f, 0f, 0f));
+                other.Interact(Me, false, false);
+                second = Leashed(new Vector3(-2f, 0f, 1f), "TrollHide");
+                other.Interact(Me, false, false);
+                Assert.Equal(2, Posts.KnotsAt(other).Count);
+                Me.GetSkills().GetSkill(Care.Skill).m_level = 30f;
+                Assert.True(other.Interact(Me, false, false));
+                Assert.True(LeashMenu.IsOpen);
+                GameObject menu = GameObject.Find("GC_LeashMenu");
+                menu.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "gcls_menu_take_all").onClick.Invoke();
+                World.Frames(2);
+                Assert.Empty(Posts.KnotsAt(other));
+                Assert.Equal(2, LeashBar.Of(Me).NrOfItems());
+                Assert.False(LeashMenu.IsOpen);
+            }
+            finally
+            {
+                LeashMenu.Close();
+                foreach (ItemDrop drop in ItemDrop.s_instances.ToList()) if (drop != null) Object.Destroy(drop.gameObject);
+                CleanUp(lost, first, second, other);
+            }
+        }
+
+        [Fact]
+        public void RopeDrawnAndStaleHolderCleared()
+        {
+            Humanoid boar = Leashed(new Vector3(3f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            try
+            {
+                World.Frames();
+                LineRenderer line = boar.GetComponentInChildren<LineRenderer>();
+                Assert.True(line.enabled);
+                Assert.Equal(24, line.positionCount);
+                Assert.Equal(new Vector3(0f, 1.1f, 0f), line.GetPosition(0));
+                Assert.Equal(3f, line.GetPosition(23).x, 3);
+                Links.Forget(Links.ForTame(tame));
+                World.Frames();
+                Assert.Equal(0L, boar.m_nview.GetZDO().GetLong(Plugin.HolderHash));
+                Assert.False(line.enabled);
+            }
+            finally { CleanUp(boar); }
+        }
+
+        [Fact]
+        public void LeashedAnimalsTargetFollowEatAndObey()
+        {
+            Humanoid boar = Leashed(new Vector3(4.8f, 0f, 0f));
+            Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(8f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            MonsterAI ai = (MonsterAI)boar.GetBaseAI();
+            Tameable tame = boar.GetComponent<Tameable>();
+            Link link = Links.ForTame(tame);
+            try
+            {
+                World.Frames();
+                Assert.True(boar.GetMoveDir().x < 0f);
+                link.AttackTarget = foe;
+                World.Frames();
+                Assert.Equal(foe, ai.m_targetCreature);
+                link.AttackTarget = null;
+                foe.transform.position = new Vector3(40f, 0f, 0f);
+                World.Frames();
+                Assert.Null(ai.m_targetCreature);
+                link.GoTo = new Vector3(10f, 0f, 0f);
+                Assert.False(ai.UpdateConsumeItem(boar, 0.02f));
+                link.ClearCommands();
+                Links.Detach(link, null);
+                boar.m_nview.GetZDO().Set(Plugin.EscapedHash, true);
+                tame.Command(Me);
+                Assert.Contains("gcls_escaped", Said);
+                Assert.Null(ai.GetFollowTarget());
+            }
+            finally { CleanUp(boar, foe); }
+        }
+
+        [Fact]
+        public void TetherPullsBackButNotOverADrop()
+        {
+            Humanoid boar = Leashed(new Vector3(6f, 0f, 0f));
+            GameObject ground = null;
+            Vector3 Pull(Vector3 at)
+            {
+                boar.transform.position = at;
+                Vector3 velocity = Vector3.zero;
+                boar.AddPushbackForce(ref velocity);
+                return velocity;
+            }
+            try
+            {
+                Assert.Equal(Vector3.zero, Pull(new Vector3(6f, 0f, 0f)));
+                ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
+                ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+                ground.transform.position = new Vector3(0f, -0.5f, 0f);
+                World.Frames(10);
+                Assert.Equal(-4.5f, Pull(new Vector3(6f, 0f, 0f)).x, 3);
+                Assert.Equal(Vector3.zero, Pull(new Vector3(3f, 0f, 0f)));
+            }
+            finally
+            {
+                Object.Destroy(ground);
+                CleanUp(boar);
+            }
+        }
+
+        [Fact]
+        public void HoverLinesAndPettingLeashedTames()
+        {
+            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            ZDO zdo = boar.m_nview.GetZDO();
+            try
+            {
+                zdo.Set(Care.LevelHash, 12f);
+                zdo.Set(Plugin.EscapedHash, true);
+                Leash(hold: false);
+                string hover = tame.GetHoverText();
+                Assert.StartsWith("$enemy_boar (Lvl 12) (", hover);
+                Assert.Contains("gcls_hover_escaped", hover);
+                Assert.Contains("gcls_hover_take_leash", hover);
+                Assert.Contains("gcls_hover_rank", hover);
+                Me.EquipItem(Me.GetInventory().GetItemAt(0, 0));
+                Assert.Contains("gcls_hover_attach", tame.GetHoverText());
+                tame.Interact(Me, false, false);
+                hover = tame.GetHoverText();
+                Assert.Contains("gcls_hover_leashed", hover);
+                Assert.Contains("gcls_hover_release", hover);
+                Assert.Contains("gcls_hover_cmd_", hover);
+                Me.UnequipAllItems();
+                World.Frames(51);
+                Assert.True(tame.Interact(Me, false, false));
+                Assert.Contains(GameHost.Messages, m => m.Text.EndsWith("(Lvl 12) $hud_tamelove"));
+                Assert.NotNull(Links.ForTame(tame));
+            }
+            finally { CleanUp(boar); }
         }
     }
 }

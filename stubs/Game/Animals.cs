@@ -29,7 +29,7 @@ public partial class Tameable : MonoBehaviour, Interactable
     public float m_tamingSpeedMultiplierRange = 60f;
     public float m_tamingBoostMultiplier = 2f;
     public bool m_nameBeforeText = true;
-    public string m_tameText = "$hud_tamedone";
+    public string m_tameText = "$hud_tamelove";
     public Func<string> m_tameTextGetter;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -59,7 +59,7 @@ public partial class Tameable : MonoBehaviour, Interactable
     public string GetHoverText()
     {
         if (m_nview == null || !m_nview.IsValid() || !IsTamed()) return "";
-        string text = GetHoverName() + " ( $hud_tame, " + GetStatusString() + " )";
+        string text = (m_character != null ? m_character.GetHoverName() : GetText()) + " ( $hud_tame, " + GetStatusString() + " )";
         text += "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet";
         return Localization.instance.Localize(text);
     }
@@ -95,7 +95,7 @@ public partial class Tameable : MonoBehaviour, Interactable
             m_lastPetTime = Time.time;
             m_petEffect.Create(transform.position, transform.rotation);
             if (m_commandable) Command(user);
-            else user.Message(MessageHud.MessageType.Center, GetHoverName() + " $hud_tamelove");
+            else user.Message(MessageHud.MessageType.Center, GetHoverName() + " " + m_tameText);
             return true;
         }
         return false;
