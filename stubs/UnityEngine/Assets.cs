@@ -146,7 +146,7 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public bool shadowCastingMode { get; set; }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }

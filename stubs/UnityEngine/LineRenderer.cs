@@ -1,0 +1,23 @@
+// Stand-in for the Unity engine's line renderer: the points of a line, kept as data; nothing is drawn.
+using System;
+
+namespace UnityEngine
+{
+    public class LineRenderer : Renderer
+    {
+        Vector3[] positions = Array.Empty<Vector3>();
+        public bool useWorldSpace = true;
+        public bool loop;
+        public float widthMultiplier = 1f;
+
+        public int positionCount
+        {
+            get => positions.Length;
+            set => Array.Resize(ref positions, Math.Max(0, value));
+        }
+
+        public void SetPositions(Vector3[] points) => Array.Copy(points, positions, Math.Min(points.Length, positions.Length));
+        public void SetPosition(int index, Vector3 point) => positions[index] = point;
+        public Vector3 GetPosition(int index) => positions[index];
+    }
+}

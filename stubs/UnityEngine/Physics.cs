@@ -1,0 +1,164 @@
+// Stand-in for the Unity engine's physics queries: colliders by their world box (rotation left out), rays and sphere overlaps over them, layers by name.
+using System;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public class Collider : Component
+    {
+        public bool enabled = true;
+        public bool isTrigger;
+
+        // The box in the world the collider fills, from its shape, place and scale.
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        internal Bounds Box(Vector3 center, Vector3 size)
+        {
+            Vector3 s = transform.lossyScale;
+            return new Bounds(transform.TransformPoint(center), new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), Math.Abs(size.z * s.z)));
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center = Vector3.zero;
+        public Vector3 size = Vector3.one;
+        public override Bounds bounds => Box(center, size);
+    }
+
+    public class SphereCollider : Collider
+    {
+        public Vector3 center = Vector3.zero;
+        public float radius = 0.5f;
+        public override Bounds bounds
+        {
+            get
+            {
+                Vector3 s = transform.lossyScale;
+                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
+            }
+        }
+    }
+
+    public class CapsuleCollider : Collider
+    {
+        public Vector3 center = Vector3.zero;
+        public float radius = 0.5f;
+        public float height = 2f;
+        public override Bounds bounds => Box(center, new Vector3(2f * radius, Math.Max(height, 2f * radius), 2f * radius));
+    }
+
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh;
+        public override Bounds bounds => sharedMesh != null ? Box(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+        public Collider collider;
+        public Transform transform => collider != null ? collider.transform : null;
+    }
+
+    // Layers by name; index = layer number.
+    public struct LayerMask
+    {
+        static readonly string[] names =
+        {
+            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain",
+            "item", "ghost", "character_trigger", "static_solid", "Default_small", "piece_nonsolid", "character_net",
+            "character_ghost", "hitbox", "character_noenv", "vehicle",
+        };
+
+        public int value;
+        public static implicit operator int(LayerMask mask) => mask.value;
+        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
+
+        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
+        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
+
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (string name in layerNames)
+            {
+                int layer = NameToLayer(name);
+                if (layer >= 0) mask |= 1 << layer;
+            }
+            return mask;
+        }
+    }
+
+    // Queries over the live, enabled, solid colliders of active objects.
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = -5;
+
+        static Collider[] Live(int layerMask) => Object.FindObjectsOfType<Collider>()
+            .Where(c => c.enabled && !c.isTrigger && (layerMask & (1 << c.gameObject.layer)) != 0).ToArray();
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
+            Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask);
+
+        // The nearest collider the ray enters within maxDistance; a ray starting inside a box hits it at once.
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        {
+            hitInfo = default;
+            Vector3 dir = direction.normalized;
+            float best = maxDistance;
+            foreach (Collider collider in Live(layerMask))
+            {
+                if (!Enter(collider.bounds, origin, dir, out float t, out Vector3 normal) || t > best) continue;
+                best = t;
+                hitInfo = new RaycastHit { point = origin + dir * t, normal = normal, distance = t, collider = collider };
+            }
+            return hitInfo.collider != null;
+        }
+
+        // Slab test: where the ray enters the box and through which face.
+        static bool Enter(Bounds box, Vector3 o, Vector3 d, out float t, out Vector3 normal)
+        {
+            float near = 0f, far = float.PositiveInfinity;
+            normal = -d;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float oa = o[axis], da = d[axis], lo = box.min[axis], hi = box.max[axis];
+                t = 0f;
+                if (Math.Abs(da) < 1e-9f)
+                {
+                    if (oa < lo || oa > hi) return false;
+                    continue;
+                }
+                float t1 = (lo - oa) / da, t2 = (hi - oa) / da;
+                if (t1 > t2) (t1, t2) = (t2, t1);
+                if (t1 > near)
+                {
+                    near = t1;
+                    normal = Vector3.zero;
+                    normal[axis] = da > 0f ? -1f : 1f;
+                }
+                far = Math.Min(far, t2);
+                if (near > far) return false;
+            }
+            t = near;
+            return true;
+        }
+
+        // Fills results with the colliders whose box the sphere touches; returns how many.
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1)
+        {
+            int count = 0;
+            foreach (Collider collider in Live(layerMask))
+            {
+                if (count == results.Length) break;
+                Bounds box = collider.bounds;
+                Vector3 closest = Vector3.Max(box.min, Vector3.Min(box.max, position));
+                if ((closest - position).sqrMagnitude <= radius * radius) results[count++] = collider;
+            }
+            return count;
+        }
+    }
+}
