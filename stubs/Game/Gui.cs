@@ -33,9 +33,10 @@ public partial class Menu : MonoBehaviour
     public void Hide() => m_root.SetActive(false);
     public void OnClose() => Hide();
 
-    // Stacks the buttons top down, 40 units apart, in sibling order.
+    // Escape opens the menu; stacks the buttons top down, 40 units apart, in sibling order.
     public void Update()
     {
+        if (Input.GetKeyDown(KeyCode.Escape) && m_root != null) m_root.SetActive(true);
         if (!m_rebuildLayout || m_settingsButton == null) return;
         m_rebuildLayout = false;
         Transform list = m_settingsButton.transform.parent;

@@ -81,7 +81,7 @@ public partial class ZNetScene : MonoBehaviour
 
     public List<GameObject> m_prefabs = new List<GameObject>();
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
-    readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+    public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     // The vanilla prefabs are there from the start.
     [MethodImpl(MethodImplOptions.NoInlining)]
