@@ -41,8 +41,6 @@ public partial class Player
     public enum RequirementMode
     {
         CanBuild,
-        IsKnown,
-        CanAlmostBuild,
     }
 
     public GameObject m_placementGhost;
@@ -268,14 +266,10 @@ public partial class Heightmap : MonoBehaviour
     {
         None = 0,
         Meadows = 1,
-        Swamp = 2,
         Mountain = 4,
-        BlackForest = 8,
         Plains = 16,
         AshLands = 32,
         DeepNorth = 64,
-        Ocean = 256,
-        Mistlands = 512,
     }
 
     static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();

@@ -17,7 +17,6 @@ namespace UnityEngine
         }
 
         public void SetPositions(Vector3[] points) => Array.Copy(points, positions, Math.Min(points.Length, positions.Length));
-        public void SetPosition(int index, Vector3 point) => positions[index] = point;
         public Vector3 GetPosition(int index) => positions[index];
     }
 }

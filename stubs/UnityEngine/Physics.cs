@@ -60,7 +60,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     // Layers by name; index = layer number.
@@ -73,12 +72,7 @@ namespace UnityEngine
             "character_ghost", "hitbox", "character_noenv", "vehicle",
         };
 
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < names.Length ? names[layer] : "";
 
         public static int GetMask(params string[] layerNames)
         {
