@@ -1,5 +1,5 @@
 // The start: does the host's part (the game with BepInEx) and no more. It sets the BepInEx root folder, runs the
-// Chainloader over the plug-in assemblies, starts the game's world, then ticks frames and hands each line read from
+// mod switch's preloader and then the Chainloader over the plug-in assemblies, starts the game's world, then ticks frames and hands each line read from
 // standard input to the game's console.
 using System;
 using System.IO;
@@ -12,10 +12,10 @@ namespace GC.Example
 {
     public static class Host
     {
-        // The plug-in assemblies the Chainloader looks through: Jotunn, DeepTip, GC_Kern and GC_Server.
+        // The plug-in assemblies the Chainloader looks through: Jotunn, DeepTip, ValheimPlus, GC_Kern and GC_Server.
         public static readonly Assembly[] Plugins =
         {
-            typeof(Jotunn.Main).Assembly, typeof(DeepTip.Api).Assembly, typeof(GC.Shared.GcKern).Assembly,
+            typeof(Jotunn.Main).Assembly, typeof(DeepTip.Api).Assembly, typeof(ValheimPlus.ValheimPlusPlugin).Assembly, typeof(GC.Shared.GcKern).Assembly,
             Assembly.Load("GC_Server"),
         };
 
@@ -23,6 +23,7 @@ namespace GC.Example
         public static void Start(string root)
         {
             Paths.SetRoot(root);
+            GC.Kern.ModSwitchPreloader.Initialize();
             Chainloader.Start(Plugins);
             GameHost.StartWorld();
             Engine.Tick();
