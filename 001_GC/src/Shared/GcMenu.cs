@@ -1131,7 +1131,7 @@ namespace GC.Shared
                 return;
             }
 
-            if (type.IsEnum)
+            if (type.IsEnum && type != typeof(KeyCode))
             {
                 Array values = Enum.GetValues(type);
                 int position = Array.IndexOf(values, row.Entry.BoxedValue);
