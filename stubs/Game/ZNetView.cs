@@ -19,6 +19,7 @@ public partial class ZNetView : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
+        if (m_forceDisableInit) return;
         ZDO zdo = s_initZDO;
         s_initZDO = null;
         if (zdo == null)

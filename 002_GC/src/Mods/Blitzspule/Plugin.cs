@@ -31,8 +31,8 @@ namespace GC.Mods.Blitzspule
                 .Sub("rate1", Coils.Rates[0], 5, " %")
                 .Sub("rate2", Coils.Rates[1], 5, " %")
                 .Sub("rate3", Coils.Rates[2], 5, " %")
-                .Sub("epicmin", Coils.EpicMin, 5, " %", when: () => Recycling.EpicLootLoaded)
-                .Sub("epicmax", Coils.EpicMax, 5, " %", when: () => Recycling.EpicLootLoaded);
+                .Sub("epicmin", Coils.EpicMin, 5, " %", requires: () => Recycling.EpicLootLoaded)
+                .Sub("epicmax", Coils.EpicMax, 5, " %", requires: () => Recycling.EpicLootLoaded);
         }
     }
 }
