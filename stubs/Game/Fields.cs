@@ -6,11 +6,6 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public partial class Character
-{
-    public bool IsDead() => GetHealth() <= 0f;
-}
-
 public partial class Humanoid
 {
     // The item in the right hand; a tool with a piece table puts the player in build mode.
@@ -27,25 +22,11 @@ public partial class Humanoid
 
 public partial class Player
 {
-    public enum PlacementStatus
-    {
-        Valid,
-        Invalid,
-        NoRayHits,
-        NeedCultivated,
-        PrivateZone,
-        NoBuildZone,
-        MoreSpace,
-    }
-
     public enum RequirementMode
     {
         CanBuild,
     }
 
-    public GameObject m_placementGhost;
-    public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
-    public bool m_placementGhostValid;
     public int m_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "vehicle");
     public float m_maxPlaceDistance = 8f;
     public Transform m_eye;
@@ -93,9 +74,8 @@ public partial class Player
             Hud.instance.m_pieceSelectionWindow.SetActive(!Hud.IsPieceSelectionVisible());
     }
 
-    // The ghost of the selected piece stands where the camera's ray meets the world, valid or not.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacementGhost(bool flashGuardStone)
+    // With a tool, the ghost of the selected piece stands where the camera's ray meets the world, valid or not.
+    public void UpdateToolGhost()
     {
         Piece selected = GetSelectedPiece();
         if (m_placementGhost != null && (selected == null || m_placementGhost.name != selected.name))
@@ -138,8 +118,6 @@ public partial class Player
         heightmap = hit.collider.GetComponent<Heightmap>();
         return true;
     }
-
-    public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
 
     // Places the selected piece at the ghost when the ghost is valid and the player has what it costs.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,6 @@
-// Stand-in for the Unity engine's physics queries: colliders by their world box (rotation left out), rays and sphere overlaps over them, layers by name.
+// Stand-in for the Unity engine's physics: colliders (by their world box, rotation left out), rigidbodies, layers by name, rays and sphere queries over the colliders.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
@@ -8,6 +9,7 @@ namespace UnityEngine
     {
         public bool enabled = true;
         public bool isTrigger;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         // The box in the world the collider fills, from its shape, place and scale.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
@@ -45,8 +47,12 @@ namespace UnityEngine
         public Vector3 center = Vector3.zero;
         public float radius = 0.5f;
         public float height = 2f;
+        // 0 = X, 1 = Y, 2 = Z.
+        public int direction = 1;
         public override Bounds bounds => Box(center, new Vector3(2f * radius, Math.Max(height, 2f * radius), 2f * radius));
     }
+
+    public class Rigidbody : Component { }
 
     public class MeshCollider : Collider
     {
@@ -62,28 +68,18 @@ namespace UnityEngine
         public Collider collider;
     }
 
-    // Layers by name; index = layer number.
+    // Layers get their numbers by name, in the order first asked for.
     public struct LayerMask
     {
-        static readonly string[] names =
-        {
-            "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain",
-            "item", "ghost", "character_trigger", "static_solid", "Default_small", "piece_nonsolid", "character_net",
-            "character_ghost", "hitbox", "character_noenv", "vehicle",
-        };
+        static readonly List<string> names = new List<string> { "Default" };
 
-        public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-
-        public static int GetMask(params string[] layerNames)
+        public static int NameToLayer(string layerName)
         {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                if (layer >= 0) mask |= 1 << layer;
-            }
-            return mask;
+            if (!names.Contains(layerName) && names.Count < 32) names.Add(layerName);
+            return names.IndexOf(layerName);
         }
+
+        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | 1 << l);
     }
 
     // Queries over the live, enabled, solid colliders of active objects.
@@ -140,6 +136,11 @@ namespace UnityEngine
             t = near;
             return true;
         }
+
+        // The active colliders on the masked layers whose object stands within the radius (a collider counts at its object's position).
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0
+                && Vector3.Distance(c.transform.position, position) <= radius).ToArray();
 
         // Fills results with the colliders whose box the sphere touches; returns how many.
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1)
