@@ -53,3 +53,36 @@ public partial class ItemDrop
         public PieceTable m_buildPieces;
     }
 }
+
+public partial class PieceTable
+{
+    // What the build menu offers: the pieces that are enabled.
+    public List<Piece> m_availablePieces = new List<Piece>();
+
+    public void UpdateAvailable()
+    {
+        m_availablePieces.Clear();
+        foreach (GameObject prefab in m_pieces)
+        {
+            Piece piece = prefab != null ? prefab.GetComponent<Piece>() : null;
+            if (piece != null && piece.m_enabled) m_availablePieces.Add(piece);
+        }
+    }
+}
+
+public partial class Player
+{
+    // The piece table of the tool in hand; the host or a test sets it.
+    public PieceTable m_buildPieces;
+
+    public void UpdateAvailablePiecesList()
+    {
+        if (m_buildPieces != null) m_buildPieces.UpdateAvailable();
+    }
+}
+
+// How much a built piece takes before it breaks.
+public partial class WearNTear : MonoBehaviour
+{
+    public float m_health = 100f;
+}

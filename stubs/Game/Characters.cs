@@ -51,6 +51,7 @@ public partial class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
+        BlockAttack(hit, hit.GetAttacker());
         m_nview.GetZDO().Set(ZDOVars.s_health, GetHealth() - hit.GetTotalDamage());
     }
 }
@@ -97,7 +98,7 @@ public partial class Player : Humanoid
 
     // Shown on the player's screen (MessageHud); GameHost.Messages records it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }
@@ -166,12 +167,20 @@ public partial class HitData
     {
         m_damage.Write(pkg);
         pkg.Write(m_attacker);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write(m_ranged);
+        pkg.Write((int)m_skill);
     }
 
     public void Deserialize(ZPackage pkg)
     {
         m_damage.Read(pkg);
         m_attacker = pkg.ReadZDOID();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_ranged = pkg.ReadBool();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
     }
 }
 

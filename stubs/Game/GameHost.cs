@@ -86,7 +86,8 @@ public static class GameHost
     }
 
     // Leaves the session and joins a new one in the given mode: the ZNet is destroyed (OnDestroy, its peers
-    // disconnect) and a new one wakes (Awake). The world's objects and ZDOs stay.
+    // disconnect) and a new one wakes (Awake), then the game starts in it again (Game.Start). The world's objects
+    // and ZDOs stay.
     public static void Reconnect(bool server)
     {
         ZNet old = ZNet.instance;
@@ -95,6 +96,7 @@ public static class GameHost
         ZNet.s_startAsServer = server;
         ZNet.s_startDedicated = false;
         holder.AddComponent<ZNet>();
+        if (Game.instance != null) Game.instance.Start();
     }
 
     // A second machine connects over a loopback pair: ZNet.OnNewConnection runs here with this side's peer, and the

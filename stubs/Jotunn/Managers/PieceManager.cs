@@ -40,7 +40,7 @@ namespace Jotunn.Managers
         }
 
         // The tables are found on the tools in the ObjectDB.
-        public PieceTable GetPieceTable(string name) => ObjectDB.instance == null ? null : ObjectDB.instance.m_items
+        static PieceTable GetPieceTable(string name) => ObjectDB.instance == null ? null : ObjectDB.instance.m_items
             .Select(item => item != null ? item.GetComponent<ItemDrop>() : null)
             .Select(drop => drop != null ? drop.m_itemData.m_shared.m_buildPieces : null)
             .FirstOrDefault(table => table != null && table.name == name);
@@ -48,7 +48,7 @@ namespace Jotunn.Managers
         // Into its table, once: the config's station, category and costs go onto the piece.
         static void Register(CustomPiece custom)
         {
-            PieceTable table = Instance.GetPieceTable(custom.Config.PieceTable);
+            PieceTable table = GetPieceTable(custom.Config.PieceTable);
             if (table == null)
             {
                 Log.LogError("Piece " + custom + ": no piece table " + custom.Config.PieceTable);
