@@ -1,4 +1,4 @@
-// Stand-in for the game's creature AI, taming and breeding: BaseAI (the live AIs), MonsterAI (what it eats, its food search), Tameable (hunger, hover text), Procreation (mating), Sadle, levels of characters.
+// Stand-in for the game's creature feeding: MonsterAI (what it eats, its food search), Sadle, levels of characters.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,7 +17,6 @@ public partial class Character
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
     }
 
-    public bool IsDead() => GetHealth() <= 0f;
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();
 }
 
@@ -31,26 +30,6 @@ public partial class ItemDrop
     public ZNetView m_nview;
 
     public void Awake() => m_nview = GetComponent<ZNetView>();
-}
-
-public partial class BaseAI : MonoBehaviour
-{
-    public static readonly List<BaseAI> BaseAIInstances = new List<BaseAI>();
-
-    public Character m_character;
-    public ZNetView m_nview;
-
-    public virtual void Awake()
-    {
-        m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
-        BaseAIInstances.Add(this);
-    }
-
-    public void OnDestroy() => BaseAIInstances.Remove(this);
-
-    // The stand-in's world has no obstacles: every point can be walked to.
-    public bool HavePath(Vector3 target) => true;
 }
 
 public partial class MonsterAI : BaseAI
@@ -82,69 +61,6 @@ public partial class MonsterAI : BaseAI
     }
 }
 
-// Tame and hungry until fed; fed for m_fedDuration seconds.
-public partial class Tameable : MonoBehaviour
-{
-    public Character m_character;
-    public ZNetView m_nview;
-    public MonsterAI m_monsterAI;
-    public Sadle m_saddle;
-    public float m_fedDuration = 30f;
-
-    public void Awake()
-    {
-        m_character = GetComponent<Character>();
-        m_nview = GetComponent<ZNetView>();
-        m_monsterAI = GetComponent<MonsterAI>();
-        m_saddle = GetComponentInChildren<Sadle>();
-    }
-
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
-
-    public bool IsHungry() => m_nview == null || !m_nview.IsValid()
-        || Time.time - m_nview.GetZDO().GetFloat(ZDOVars.s_tameLastFeeding, float.NegativeInfinity) > m_fedDuration;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnConsumedItem(ItemDrop item)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, Time.time);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => m_character == null ? "" : Localization.instance.Localize(m_character.m_name);
-}
-
-// A tame, fed animal with a tame partner of its kind in range becomes pregnant.
-public partial class Procreation
-{
-    public ZNetView m_nview;
-    public Character m_character;
-    public Tameable m_tameable;
-    public GameObject m_seperatePartner;
-    public float m_partnerCheckRange = 4f;
-
-    public void Awake()
-    {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        m_tameable = GetComponent<Tameable>();
-    }
-
-    public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_pregnant) != 0L;
-
-    public bool ReadyForProcreation() => m_character.IsTamed() && !IsPregnant() && !m_tameable.IsHungry();
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Procreate()
-    {
-        if (m_nview == null || !m_nview.IsOwner() || !ReadyForProcreation()) return;
-        string partner = m_seperatePartner != null ? m_seperatePartner.name : Utils.GetPrefabName(gameObject);
-        if (!BaseAI.BaseAIInstances.Any(ai => ai.m_character != m_character && ai.m_character.IsTamed() && Utils.GetPrefabName(ai.gameObject) == partner
-            && Vector3.Distance(ai.transform.position, transform.position) <= m_partnerCheckRange)) return;
-        m_nview.GetZDO().Set(ZDOVars.s_pregnant, DateTime.Now.Ticks);
-    }
-}
-
 // A saddle: in use while someone rides.
 public partial class Sadle : MonoBehaviour
 {
@@ -159,7 +75,6 @@ public static partial class ZDOVars
 {
     public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_alert = "alert".GetStableHashCode();
-    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
 }
