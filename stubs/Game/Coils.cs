@@ -189,8 +189,6 @@ public partial class Inventory
 
 public partial class Skills
 {
-    public enum SkillType { None, Crafting }
-
     // Level per skill, 0 to 100.
     public readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
 

@@ -8,15 +8,15 @@ using Object = UnityEngine.Object;
 
 public partial class Humanoid
 {
-    // The item in the right hand; a tool with a piece table puts the player in build mode.
-    public ItemDrop.ItemData m_rightItem;
-
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
 
+    // Into the right hand; a tool's piece table puts the player in build mode.
     public void EquipItem(ItemDrop.ItemData item)
     {
         m_rightItem = item;
-        if (this is Player player) player.UpdateAvailablePiecesList();
+        if (!(this is Player player)) return;
+        player.m_buildPieces = item?.m_shared.m_buildPieces;
+        player.UpdateAvailablePiecesList();
     }
 }
 
@@ -34,11 +34,8 @@ public partial class Player
     public float m_placePressedTime = -1000f;
     public float m_stamina = 100f;
 
-    PieceTable BuildPieces => m_rightItem?.m_shared.m_buildPieces;
-
-    public bool InPlaceMode() => BuildPieces != null;
-    public Piece GetSelectedPiece() => BuildPieces?.GetSelectedPiece();
-    public void UpdateAvailablePiecesList() => BuildPieces?.UpdateAvailable();
+    public bool InPlaceMode() => m_buildPieces != null;
+    public Piece GetSelectedPiece() => m_buildPieces?.GetSelectedPiece();
 
     public void Update()
     {
@@ -113,7 +110,8 @@ public partial class Player
         if (!Physics.Raycast(cam.position, cam.forward, out RaycastHit hit, 50f, m_placeRayMask)) return false;
         if (m_eye == null || Vector3.Distance(m_eye.position, hit.point) > m_maxPlaceDistance) return false;
         point = hit.point;
-        normal = hit.normal;
+        // The stand-in's ground is flat.
+        normal = Vector3.up;
         piece = hit.collider.GetComponentInParent<Piece>();
         heightmap = hit.collider.GetComponent<Heightmap>();
         return true;
@@ -194,16 +192,10 @@ public partial class Piece
     public float m_extraPlacementDistance;
 }
 
-// The enabled pieces are available; one of them is selected.
+// One of the available pieces is selected.
 public partial class PieceTable
 {
-    public List<Piece> m_availablePieces = new List<Piece>();
     public Piece m_selected;
-
-    public void UpdateAvailable()
-    {
-        m_availablePieces = m_pieces.Select(p => p != null ? p.GetComponent<Piece>() : null).Where(p => p != null && p.m_enabled).ToList();
-    }
 
     public Piece GetSelectedPiece() => m_selected != null && m_availablePieces.Contains(m_selected) ? m_selected : null;
 }

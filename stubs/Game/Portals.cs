@@ -74,7 +74,6 @@ public partial class ZNet
     // Host names of the admins.
     public List<string> m_adminList = new List<string>();
 
-    public static long GetUID() => ZDOMan.GetSessionID();
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 }
 

@@ -1,159 +1,154 @@
-// Stand-in for the Unity engine's physics: colliders (by their world box, rotation left out), rigidbodies, layers by name, rays and sphere queries over the colliders.
+// Stand-in for the Unity engine's physics: colliders (boxes, capsules at their position), rigid bodies, layers, and ray and overlap queries over the colliders by position. Nothing is simulated.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled = true;
         public bool isTrigger;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
-        // The box in the world the collider fills, from its shape, place and scale.
-        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-
-        internal Bounds Box(Vector3 center, Vector3 size)
-        {
-            Vector3 s = transform.lossyScale;
-            return new Bounds(transform.TransformPoint(center), new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), Math.Abs(size.z * s.z)));
-        }
+        // The point of this collider nearest to the given one (the point itself if inside).
+        internal virtual Vector3 Closest(Vector3 point) => transform.position;
+        // Where a ray enters this collider, as a distance along it; null if it misses.
+        internal virtual float? Enter(Vector3 origin, Vector3 direction) => null;
     }
 
-    public class BoxCollider : Collider
+    // A box in the object's space, scaled and turned with it.
+    public partial class BoxCollider : Collider
     {
         public Vector3 center = Vector3.zero;
         public Vector3 size = Vector3.one;
-        public override Bounds bounds => Box(center, size);
-    }
 
-    public class SphereCollider : Collider
-    {
-        public Vector3 center = Vector3.zero;
-        public float radius = 0.5f;
-        public override Bounds bounds
+        internal override Vector3 Closest(Vector3 point)
         {
-            get
+            var box = new Bounds(center, size);
+            return transform.TransformPoint(box.ClosestPoint(transform.InverseTransformPoint(point)));
+        }
+
+        internal override float? Enter(Vector3 origin, Vector3 direction)
+        {
+            Vector3 from = transform.InverseTransformPoint(origin);
+            Vector3 to = transform.InverseTransformPoint(origin + direction);
+            Vector3 min = center - size * 0.5f, max = center + size * 0.5f;
+            float near = 0f, far = float.MaxValue;
+            for (int axis = 0; axis < 3; axis++)
             {
-                Vector3 s = transform.lossyScale;
-                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * radius * Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)))));
+                float o = from[axis], d = to[axis] - from[axis];
+                if (Math.Abs(d) < 1e-9f)
+                {
+                    if (o < min[axis] || o > max[axis]) return null;
+                    continue;
+                }
+                float t1 = (min[axis] - o) / d, t2 = (max[axis] - o) / d;
+                near = Math.Max(near, Math.Min(t1, t2));
+                far = Math.Min(far, Math.Max(t1, t2));
+                if (near > far) return null;
             }
+            // The ray's parameter counts whole directions; the direction is a unit vector, so this is the distance.
+            return near;
         }
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center = Vector3.zero;
+        public Vector3 center;
         public float radius = 0.5f;
         public float height = 2f;
         // 0 = X, 1 = Y, 2 = Z.
         public int direction = 1;
-        public override Bounds bounds => Box(center, new Vector3(2f * radius, Math.Max(height, 2f * radius), 2f * radius));
     }
 
-    public class Rigidbody : Component { }
-
-    public class MeshCollider : Collider
+    public partial class Rigidbody : Component
     {
-        public Mesh sharedMesh;
-        public override Bounds bounds => sharedMesh != null ? Box(sharedMesh.bounds.center, sharedMesh.bounds.size) : base.bounds;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 linearVelocity { get; set; }
     }
+
+    // Levels of detail of a model; nothing is drawn, so it only stands on the object.
+    public partial class LODGroup : Component { }
+
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
     public struct RaycastHit
     {
-        public Vector3 point;
-        public Vector3 normal;
-        public float distance;
-        public Collider collider;
+        public Vector3 point { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+        public Transform transform => collider != null ? collider.transform : null;
     }
 
-    // Layers get their numbers by name, in the order first asked for.
-    public struct LayerMask
+    public partial struct LayerMask
     {
-        static readonly List<string> names = new List<string> { "Default" };
+        static readonly string[] names = new string[32];
 
+        static LayerMask()
+        {
+            names[0] = "Default";
+            names[9] = "character";
+            names[10] = "piece";
+            names[11] = "terrain";
+            names[15] = "static_solid";
+            names[16] = "Default_small";
+            names[28] = "vehicle";
+        }
+
+        // A name the game doesn't fix gets the first free layer.
         public static int NameToLayer(string layerName)
         {
-            if (!names.Contains(layerName) && names.Count < 32) names.Add(layerName);
-            return names.IndexOf(layerName);
+            int layer = Array.IndexOf(names, layerName);
+            if (layer < 0 && (layer = Array.IndexOf(names, null)) >= 0) names[layer] = layerName;
+            return layer;
         }
 
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, l) => mask | 1 << l);
+        public static int GetMask(params string[] layerNames) =>
+            layerNames.Select(NameToLayer).Where(layer => layer >= 0).Aggregate(0, (mask, layer) => mask | 1 << layer);
     }
 
-    // Queries over the live, enabled, solid colliders of active objects.
-    public static class Physics
+    public static partial class Physics
     {
-        public const int DefaultRaycastLayers = -5;
+        static Collider[] Candidates(int layerMask, QueryTriggerInteraction triggers) => Object.FindObjectsOfType<Collider>()
+            .Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore))
+            .ToArray();
 
-        static Collider[] Live(int layerMask) => Object.FindObjectsOfType<Collider>()
-            .Where(c => c.enabled && !c.isTrigger && (layerMask & (1 << c.gameObject.layer)) != 0).ToArray();
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(origin, direction, out RaycastHit _, maxDistance, layerMask);
-
-        // The nearest collider the ray enters within maxDistance; a ray starting inside a box hits it at once.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            Vector3 dir = direction.normalized;
+            Vector3 unit = direction.normalized;
             float best = maxDistance;
-            foreach (Collider collider in Live(layerMask))
+            bool found = false;
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
             {
-                if (!Enter(collider.bounds, origin, dir, out float t, out Vector3 normal) || t > best) continue;
-                best = t;
-                hitInfo = new RaycastHit { point = origin + dir * t, normal = normal, distance = t, collider = collider };
+                float? at = collider.Enter(origin, unit);
+                if (at == null || at.Value > best) continue;
+                best = at.Value;
+                found = true;
+                hitInfo = new RaycastHit { point = origin + unit * best, distance = best, collider = collider };
             }
-            return hitInfo.collider != null;
+            return found;
         }
 
-        // Slab test: where the ray enters the box and through which face.
-        static bool Enter(Bounds box, Vector3 o, Vector3 d, out float t, out Vector3 normal)
-        {
-            float near = 0f, far = float.PositiveInfinity;
-            normal = -d;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                float oa = o[axis], da = d[axis], lo = box.min[axis], hi = box.max[axis];
-                t = 0f;
-                if (Math.Abs(da) < 1e-9f)
-                {
-                    if (oa < lo || oa > hi) return false;
-                    continue;
-                }
-                float t1 = (lo - oa) / da, t2 = (hi - oa) / da;
-                if (t1 > t2) (t1, t2) = (t2, t1);
-                if (t1 > near)
-                {
-                    near = t1;
-                    normal = Vector3.zero;
-                    normal[axis] = da > 0f ? -1f : 1f;
-                }
-                far = Math.Min(far, t2);
-                if (near > far) return false;
-            }
-            t = near;
-            return true;
-        }
-
-        // The active colliders on the masked layers whose object stands within the radius (a collider counts at its object's position).
+        // The active colliders on the masked layers that reach within the radius of the position.
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = -1) =>
-            Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & 1 << c.gameObject.layer) != 0
-                && Vector3.Distance(c.transform.position, position) <= radius).ToArray();
+            Candidates(layerMask, QueryTriggerInteraction.UseGlobal).Where(c => Vector3.Distance(c.Closest(position), position) <= radius).ToArray();
 
-        // Fills results with the colliders whose box the sphere touches; returns how many.
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = -1)
+        // Colliders within radius of the segment from point0 to point1, checked at points along it.
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             int count = 0;
-            foreach (Collider collider in Live(layerMask))
+            foreach (Collider collider in Candidates(layerMask, queryTriggerInteraction))
             {
-                if (count == results.Length) break;
-                Bounds box = collider.bounds;
-                Vector3 closest = Vector3.Max(box.min, Vector3.Min(box.max, position));
-                if ((closest - position).sqrMagnitude <= radius * radius) results[count++] = collider;
+                if (count >= results.Length) break;
+                bool touches = Enumerable.Range(0, 9).Select(i => Vector3.Lerp(point0, point1, i / 8f))
+                    .Any(p => Vector3.Distance(collider.Closest(p), p) <= radius);
+                if (touches) results[count++] = collider;
             }
             return count;
         }
+
+        // Transforms moved in code reach the physics at once; the queries here always read the transforms.
+        public static void SyncTransforms() { }
     }
 }
