@@ -97,7 +97,7 @@ public partial class Player : Humanoid
 
     // Shown on the player's screen (MessageHud); GameHost.Messages records it.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
     {
         if (MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
     }

@@ -246,7 +246,7 @@ public partial class MessageHud
     public void ShowMessage(MessageType type, string text, int amount, Sprite icon, bool insertFront, bool localize) => ShowMessage(type, text, amount, icon);
 }
 
-public enum GlobalKeys { NoCraftCost }
+public enum GlobalKeys { NoCraftCost, KeepEquipped = 19, DeleteItems = 20, DeleteUnequipped = 21, NoGrave = 23 }
 
 public partial class ZoneSystem
 {

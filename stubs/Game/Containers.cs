@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 // The owner's side answers a request: granted unless the container is in use, and the requester becomes the owner.
-// The RPC names are the handler names without their RPC_ prefix: RequestOpen, OpenResponse, RequestTakeAll, TakeAllResponse.
+// The RPC names are the handler names without their RPC_ prefix: RequestOpen, OpenResponse, RequestTakeAll, TakeAllResponse, RequestStack, StackResponse.
 public partial class Container : MonoBehaviour
 {
     public string m_name = "Container";
@@ -25,6 +25,8 @@ public partial class Container : MonoBehaviour
         m_nview.Register<bool>("OpenResponse", RPC_OpenResponse);
         m_nview.Register<long>("RequestTakeAll", RPC_RequestTakeAll);
         m_nview.Register<bool>("TakeAllResponse", RPC_TakeAllResponse);
+        m_nview.Register<long>("RequestStack", RPC_RequestStack);
+        m_nview.Register<bool>("StackResponse", RPC_StackResponse);
         Load();
     }
 

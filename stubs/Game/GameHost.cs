@@ -178,6 +178,7 @@ public static class GameHost
         if (Minimap.instance == null) Part<Minimap>("Minimap");
         if (UnifiedPopup.instance == null) Part<UnifiedPopup>("UnifiedPopup");
         if (MaterialMan.instance == null) Part<MaterialMan>("MaterialMan");
+        if (InventoryGui.instance == null) Part<InventoryGui>("InventoryGui");
     }
 
     static T Part<T>(string name) where T : Component

@@ -79,8 +79,8 @@ public partial class Inventory
 {
     readonly string m_name;
     readonly int m_width;
-    readonly int m_height;
-    readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public int m_height;
+    public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
@@ -116,6 +116,7 @@ public partial class Inventory
         {
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
+            copy.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(copy);
             left -= copy.m_stack;
         }
@@ -152,6 +153,8 @@ public partial class Inventory
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
             pkg.Write(item.m_stack);
             pkg.Write(item.m_quality);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData)
             {
@@ -171,6 +174,7 @@ public partial class Inventory
             string prefabName = pkg.ReadString();
             int stack = pkg.ReadInt();
             int quality = pkg.ReadInt();
+            var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
             var custom = new Dictionary<string, string>();
             int customCount = pkg.ReadInt();
             for (int j = 0; j < customCount; j++) custom[pkg.ReadString()] = pkg.ReadString();
@@ -185,6 +189,7 @@ public partial class Inventory
             item.m_dropPrefab = prefab;
             item.m_stack = stack;
             item.m_quality = quality;
+            item.m_gridPos = pos;
             item.m_customData = custom;
             m_inventory.Add(item);
         }

@@ -440,6 +440,7 @@ namespace TMPro
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098 }
     public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
     public sealed class TMP_FontAsset : UnityEngine.Object { }
 
     public class TMP_Text : UnityEngine.UI.MaskableGraphic
@@ -447,6 +448,8 @@ namespace TMPro
         public string text = "";
         public float fontSize = 36f;
         public TMP_FontAsset font;
+        public UnityEngine.Material fontSharedMaterial;
+        public TextWrappingModes textWrappingMode = TextWrappingModes.Normal;
         public FontStyles fontStyle;
         public TextAlignmentOptions alignment;
         public bool enableWordWrapping = true;
