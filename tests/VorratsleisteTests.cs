@@ -206,5 +206,60 @@ namespace GC.Tests
             Assert.Equal(11, Count(chest.GetInventory(), "Raspberry"));
             Assert.Equal("gcvl_stored", GameHost.LastMessage);
         }
+        [Fact]
+        public void DeathRulesKeepOrDeleteTheBarAndAnEmptyBackpackStillGetsAGrave()
+        {
+            var before = Object.FindObjectsOfType<TombStone>().ToList();
+            Put(Bar, "Raspberry", 5, 0);
+            ZoneSystem.instance.SetGlobalKey("NoGrave");
+            Me.CreateTombStone();
+            Assert.Equal(1, Bar.NrOfItems());
+            ZoneSystem.instance.RemoveGlobalKey("NoGrave");
+            Me.CreateTombStone();
+            Assert.Equal(0, Bar.NrOfItems());
+            Put(Me.GetInventory(), "Wood", 1, 0);
+            Put(Bar, "ArrowWood", 5, 1);
+            ZoneSystem.instance.SetGlobalKey("DeleteItems");
+            Me.CreateTombStone();
+            World.Frames(1);
+            List<TombStone> graves = Object.FindObjectsOfType<TombStone>().Except(before).ToList();
+            made.AddRange(graves);
+            Assert.Equal(0, Bar.NrOfItems());
+            List<ItemDrop.ItemData> buried = graves.SelectMany(t => t.m_container.GetInventory().GetAllItems()).ToList();
+            Assert.Equal(new[] { "Raspberry", "Wood" }, buried.Select(i => i.m_dropPrefab.name).OrderBy(n => n));
+            Assert.All(buried, i => Assert.Empty(i.m_customData));
+        }
+
+        [Fact]
+        public void OnlyTheOpenChestFillsEmptyCellsKeepingOneAndAChestInUseRefuses()
+        {
+            Configuration.Current.CraftFromChest.IsEnabled = true;
+            Container busy = Chest(3f, ("ArrowWood", 30));
+            busy.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
+            busy.m_nview.GetZDO().SetOwner(999L);
+            Put(Bar, "ArrowWood", 10, 0);
+            Container open = Chest(-3f, ("Raspberry", 4));
+            Open(open);
+            Click("GC_SupplyFill");
+            World.Frames(2);
+            Assert.Equal(10, Bar.GetItemAt(0, 0).m_stack);
+            Assert.Equal(3, Bar.GetItemAt(1, 0).m_stack);
+            Assert.Equal(1, Count(open.GetInventory(), "Raspberry"));
+            Assert.Equal("gcvl_filled gcvl_refused", GameHost.LastMessage);
+        }
+
+        [Fact]
+        public void UnreadableSavedBarIsKeptAsideInsteadOfLost()
+        {
+            var pkg = new ZPackage();
+            pkg.Write(1);
+            pkg.Write("gc_supplybar");
+            pkg.Write("kaputt");
+            new Inventory("Inventory", null, 1, 1).Save(pkg);
+            Me.Load(new ZPackage(pkg.GetArray()));
+            Assert.Equal(0, Bar.NrOfItems());
+            Assert.Equal("kaputt", Me.m_customData["gc_supplybar_kaputt"]);
+            Me.m_customData.Remove("gc_supplybar_kaputt");
+        }
     }
 }
