@@ -8,14 +8,10 @@ namespace GC.Tests
 {
     public class TiereTests
     {
-        static ZRoutedRpc session;
-
-        // A test that reconnected left a new session: the game starts it, which registers the RPCs on it.
         public TiereTests()
         {
             World.Start();
-            if (session != ZRoutedRpc.instance) Game.instance.Start();
-            session = ZRoutedRpc.instance;
+            CleanUp();
         }
 
         static Player Me => Player.m_localPlayer;
@@ -48,6 +44,8 @@ namespace GC.Tests
             Me.GetInventory().m_inventory.Clear();
             LeashBar.Of(Me)?.m_inventory.Clear();
             Me.GetSkills().m_skillData.Clear();
+            Me.GetSkills().m_levels.Clear();
+            Me.m_nview.GetZDO().Set(Care.SkillHash, 0f);
             Me.m_customData.Clear();
             Me.transform.position = Vector3.zero;
             World.Frames();
@@ -236,7 +234,7 @@ namespace GC.Tests
         [Fact]
         public void LeashLoadBySpecies()
         {
-            Assert.Contains("zähmbare Tiere und ihre Leinenlast: Boar 1, Boar_piggy 0.5", World.Log);
+            Assert.Contains("zähmbare Tiere und ihre Leinenlast: Wolf_cub 1, Wolf 1.5, Hen 0.5, Boar 1, Boar_piggy 0.5", World.Log);
             GameObject boar = ZNetScene.instance.GetPrefab("Boar");
             Assert.Equal(1f, Ranks.Of(boar));
             GameObject Beast(string name, float health = 10f)
@@ -432,7 +430,7 @@ namespace GC.Tests
                 zdo.Set(Plugin.EscapedHash, true);
                 Leash(hold: false);
                 string hover = tame.GetHoverText();
-                Assert.StartsWith("$enemy_boar (Lvl 12) (", hover);
+                Assert.StartsWith("$enemy_boar (Lvl 12)\n", hover);
                 Assert.Contains("gcls_hover_escaped", hover);
                 Assert.Contains("gcls_hover_take_leash", hover);
                 Assert.Contains("gcls_hover_rank", hover);
@@ -450,6 +448,96 @@ namespace GC.Tests
                 Assert.NotNull(Links.ForTame(tame));
             }
             finally { CleanUp(boar); }
+        }
+
+        static float CareXp()
+        {
+            Skills.Skill skill = Me.GetSkills().GetSkill(Care.Skill);
+            return skill.m_level * 1000f + skill.m_accumulator;
+        }
+
+        // A greydwarf killed by the animal.
+        static void KilledBy(Character animal)
+        {
+            Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), animal.transform.position, Quaternion.identity).GetComponent<Character>();
+            var hit = new HitData { m_damage = { m_slash = 100f } };
+            hit.SetAttacker(animal);
+            foe.ApplyDamage(hit, false, false);
+        }
+
+        [Fact]
+        public void CareSkillFromFeedingPettingTamingAndKills()
+        {
+            Assert.Equal("8 - Animal Care", Care.Enabled.Definition.Section);
+            Humanoid boar = Spawn("Boar", new Vector3(0f, 0f, 1f));
+            Humanoid wild = Spawn("Boar", new Vector3(0f, 0f, -2f), tamed: false);
+            Humanoid held = Leashed(new Vector3(2f, 0f, 0f));
+            ZNetPeer peer = GameHost.ConnectPeer("Friend");
+            var routed = new System.Collections.Generic.List<string>();
+            peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => { pkg.ReadLong(); pkg.ReadLong(); routed.Add(pkg.ReadString()); });
+            try
+            {
+                GameObject berries = ObjectDB.instance.GetItemPrefab("Raspberry");
+                ItemDrop.ItemData food = berries.GetComponent<ItemDrop>().m_itemData.Clone();
+                food.m_dropPrefab = berries;
+                Me.GetInventory().AddItem(food);
+                Me.DropItem(Me.GetInventory(), Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab == berries), 1);
+                Assert.True(((MonsterAI)boar.GetBaseAI()).UpdateConsumeItem(boar, 11f));
+                float fed = CareXp();
+                Assert.True(fed > 0f);
+                Me.UnequipAllItems();
+                World.Frames(51);
+                boar.GetComponent<Tameable>().Interact(Me, false, false);
+                float petted = CareXp();
+                Assert.True(petted > fed);
+                Assert.Contains("gc_care_pet", Me.m_customData.Keys);
+                World.Frames(51);
+                boar.GetComponent<Tameable>().Interact(Me, false, false);
+                Assert.Equal(petted, CareXp());
+                wild.GetComponent<Tameable>().Tame();
+                float tamed = CareXp();
+                Assert.True(tamed > petted);
+                KilledBy(held);
+                Assert.True(CareXp() > tamed);
+                boar.m_nview.GetZDO().Set(Plugin.HolderHash, GameHost.LocalPeer(peer).m_uid);
+                KilledBy(boar);
+                GameHost.DeliverMessages();
+                Assert.Contains("GC_CareXP", routed);
+            }
+            finally
+            {
+                GameHost.DisconnectPeer(peer);
+                CleanUp(boar, wild, held);
+            }
+        }
+
+        [Fact]
+        public void CareAuraStrengthensTamesNearTheCarer()
+        {
+            Humanoid boar = Spawn("Boar", new Vector3(3f, 0f, 0f));
+            Humanoid wild = Spawn("Boar", new Vector3(-3f, 0f, 0f), tamed: false);
+            boar.m_speed = boar.m_runSpeed = 0f;
+            try
+            {
+                Me.GetSkills().GetSkill(Care.Skill).m_level = 50f;
+                boar.m_nview.GetZDO().Set(Care.LevelHash, 20f);
+                World.Frames(110);
+                Assert.Equal(50f, Me.m_nview.GetZDO().GetFloat(Care.SkillHash));
+                float level = Care.BonusShare * (10f + 0.5f * 50f);
+                Assert.Equal(10f * (1f + 2f * level / 100f), boar.GetMaxHealth(), 3);
+                var hit = new HitData { m_damage = { m_slash = 10f } };
+                boar.GetSEMan().ModifyAttack(Skills.SkillType.None, ref hit);
+                Assert.Equal(10f * (1f + level / 100f), hit.m_damage.m_slash, 3);
+                float speed = 1f;
+                boar.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+                Assert.Equal(1f + 0.5f * level / 100f, speed, 3);
+                boar.SetHealth(5f);
+                World.Frames(100);
+                Assert.True(boar.GetHealth() > 7f);
+                wild.GetComponent<Tameable>().DecreaseRemainingTime(3f);
+                Assert.Equal(1794f, wild.GetComponent<Tameable>().GetRemainingTime(), 3);
+            }
+            finally { CleanUp(boar, wild); }
         }
     }
 }

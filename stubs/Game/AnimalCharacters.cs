@@ -10,7 +10,6 @@ public partial class Character
     public SEMan m_seman;
     public BaseAI m_baseAI;
     public Tameable m_tameable;
-    public int m_level = 1;
     public bool m_boss;
     public bool m_flying;
     public float m_speed = 2f;
@@ -39,7 +38,6 @@ public partial class Character
     public GameObject m_visual;
     public bool m_tolerateFire;
     public bool m_tolerateWater = true;
-    public float m_maxAirAltitude = -10000f;
     public bool m_aiCannotTargetOthers;
     public Vector3 m_lookDir = Vector3.forward;
 
@@ -51,27 +49,8 @@ public partial class Character
             if (Vector3.Distance(character.transform.position, point) < radius) characters.Add(character);
     }
 
-    // Only a player's screen shows messages.
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-    }
-
     public SEMan GetSEMan() => m_seman ??= new SEMan(this, m_nview);
-    public BaseAI GetBaseAI() => m_baseAI != null ? m_baseAI : m_baseAI = GetComponent<BaseAI>();
     public string GetHoverName() => Localization.instance.Localize(m_tameable != null ? m_tameable.GetText() : m_name);
-
-    public int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level) : m_level;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetLevel(int level)
-    {
-        if (level < 1) return;
-        m_level = level;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
-        SetMaxHealth(m_health * level);
-        LevelEffects effects = GetComponentInChildren<LevelEffects>();
-        if (effects != null) effects.SetupLevelVisualization(level);
-    }
 
     public float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, m_health * GetLevel()) : m_health;
 
@@ -96,8 +75,6 @@ public partial class Character
         if (hp <= 0f || IsDead()) return;
         SetHealth(GetHealth() + hp);
     }
-
-    public bool IsDead() => m_dead;
 
     // The owner applies a hit: health drops, and at zero the character dies.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -181,7 +158,6 @@ public partial class Character
     public float GetRadius() => m_collider != null ? m_collider.bounds.extents.x : 0.5f;
     public float GetHeight() => 1.8f;
     public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
-    public Vector3 GetCenterPoint() => transform.position + Vector3.up * (GetHeight() / 2f);
     public bool IsSwimming() => transform.position.y < m_waterLevel - m_swimDepth;
     public bool IsFlying() => m_flying;
     public bool IsOnGround() => !IsSwimming() && !IsFlying();
@@ -208,8 +184,6 @@ public partial class Character
 
 public partial class Humanoid
 {
-    public ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData m_leftItem;
     public VisEquipment m_visEquipment;
     public GameObject[] m_defaultItems = new GameObject[0];
     public EffectList m_consumeItemEffects = new EffectList();
@@ -224,43 +198,15 @@ public partial class Humanoid
         return true;
     }
 
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
     public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item);
-    public bool InAttack(bool secondary) => false;
     public bool IsBlocking() => false;
-
-    // A one- or two-handed item goes into the right hand.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null || !item.IsEquipable()) return false;
-        if (!m_inventory.ContainsItem(item)) return false;
-        UnequipItem(m_rightItem, false);
-        m_rightItem = item;
-        item.m_equipped = true;
-        return true;
-    }
-
-    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
-    {
-        if (item == null) return;
-        if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
-        item.m_equipped = false;
-    }
 
     public void UnequipAllItems()
     {
         UnequipItem(m_rightItem, false);
         UnequipItem(m_leftItem, false);
-    }
-
-    public void ToggleEquipped(ItemDrop.ItemData item)
-    {
-        if (IsItemEquiped(item)) UnequipItem(item);
-        else EquipItem(item);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -282,19 +228,6 @@ public partial class Humanoid
         return drop != null;
     }
 
-    // Picks an item drop up into the inventory.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
-    {
-        ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-        if (drop == null || !drop.CanPickup()) return false;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        if (!m_inventory.CanAddItem(item)) return false;
-        m_inventory.AddItem(item);
-        drop.m_nview.Destroy();
-        return true;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void OnRagdollCreated(Ragdoll ragdoll)
     {
@@ -303,8 +236,6 @@ public partial class Humanoid
 
 public partial class Player
 {
-    public static List<Player> s_players = new List<Player>();
-    public Skills m_skills;
     public bool m_teleporting;
     public float m_teleportTimer;
     public Vector3 m_teleportTargetPos;
@@ -318,12 +249,9 @@ public partial class Player
     public float m_stealthFactorTarget;
     public float m_timeSinceDeath;
     public bool m_crouchToggled;
-    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public EffectList m_skillLevelupEffects = new EffectList();
     public readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
     public List<string> m_knownMaterial = new List<string>();
-
-    public static List<Player> GetAllPlayers() => FindObjectsOfType<Player>().ToList();
 
     public static Player GetPlayer(long playerID) => GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == playerID);
 
@@ -347,15 +275,10 @@ public partial class Player
 
     public Skills GetSkills()
     {
-        if (m_skills == null)
-        {
-            m_skills = GetComponent<Skills>() ?? gameObject.AddComponent<Skills>();
-            m_skills.m_player = this;
-        }
+        m_skills.m_player = this;
         return m_skills;
     }
 
-    public float GetSkillLevel(Skills.SkillType skillType) => GetSkills().GetSkillLevel(skillType);
     public float GetSkillFactor(Skills.SkillType skill) => GetSkills().GetSkillFactor(skill);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -392,14 +315,6 @@ public partial class Player
             if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().SetPosition(m_teleportTargetPos);
             m_teleporting = false;
         }
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update()
-    {
-        if (this != m_localPlayer) return;
-        UpdateTeleport(Time.deltaTime);
-        UpdateStealth(Time.deltaTime);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -452,33 +367,10 @@ public partial class Player
     public bool IsRiding() => m_doodadController is Sadle;
     public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Save(ZPackage pkg)
-    {
-        m_inventory.Save(pkg);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load(ZPackage pkg)
-    {
-        m_inventory.Load(pkg);
-    }
-
-    // Dying leaves a grave with the inventory in it.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CreateTombStone()
-    {
-        if (m_inventory.NrOfItems() == 0) return;
-        UnequipAllItems();
-        GameObject grave = Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), GetCenterPoint(), transform.rotation);
-        grave.GetComponent<Container>().GetInventory().MoveInventoryToGrave(m_inventory);
-    }
-
     public bool InCutscene() => false;
     public bool InEmote() => false;
     public override bool InDodge() => false;
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_equipQueue.Contains(item);
-    public void RemoveEquipAction(ItemDrop.ItemData item) => m_equipQueue.Remove(item);
     public bool TakeInput() => true;
     public Character GetHoverCreature() => m_hovering != null ? m_hovering.GetComponentInParent<Character>() : null;
 }
@@ -500,16 +392,8 @@ public partial class Sadle : IDoodadController
 }
 
 // The player's skills, with levels from 0 to 100 raised by use.
-public partial class Skills : MonoBehaviour
+public partial class Skills
 {
-    public enum SkillType
-    {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14,
-        Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Cooking = 105, Farming = 106, Crafting = 107,
-        Ride = 110, All = 999,
-    }
-
     [Serializable]
     public class SkillDef
     {
@@ -519,13 +403,24 @@ public partial class Skills : MonoBehaviour
         public float m_increseStep = 1f;
     }
 
+    // A skill's progress toward its next level; the level itself is kept in the owner's levels.
     public class Skill
     {
         public SkillDef m_info;
-        public float m_level;
         public float m_accumulator;
+        readonly Skills m_owner;
 
-        public Skill(SkillDef info) { m_info = info; }
+        public Skill(SkillDef info, Skills owner)
+        {
+            m_info = info;
+            m_owner = owner;
+        }
+
+        public float m_level
+        {
+            get => m_owner.GetSkillLevel(m_info.m_skill);
+            set => m_owner.m_levels[m_info.m_skill] = value;
+        }
 
         // Each point of use adds to the accumulator; at the next level's requirement the level goes up.
         public bool Raise(float factor)
@@ -550,7 +445,7 @@ public partial class Skills : MonoBehaviour
         if (m_skillData.TryGetValue(skillType, out Skill skill)) return skill;
         SkillDef def = GetSkillDef(skillType);
         if (def == null) return null;
-        return m_skillData[skillType] = new Skill(def);
+        return m_skillData[skillType] = new Skill(def, this);
     }
 
     public SkillDef GetSkillDef(SkillType type) =>
@@ -559,7 +454,6 @@ public partial class Skills : MonoBehaviour
     // Skills the mods add, known to every player.
     public static readonly List<SkillDef> SkillDefs = new List<SkillDef>();
 
-    public float GetSkillLevel(SkillType skillType) => GetSkill(skillType)?.m_level ?? 0f;
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
 
     public void RaiseSkill(SkillType skillType, float factor = 1f)
@@ -588,19 +482,9 @@ public partial class VisEquipment : MonoBehaviour
 
 public partial class HitData
 {
-    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
-
-    public Vector3 m_point;
-    public Vector3 m_dir;
-    public float m_pushForce;
     public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
-    public bool m_dodgeable;
-    public bool m_blockable;
     public int m_statusEffectHash;
-    public HitType m_hitType;
-    public Skills.SkillType m_skill;
-    public bool m_ranged;
     public float m_healthReturn;
     public float m_eitrAdd;
     public Collider m_hitCollider;
@@ -611,14 +495,5 @@ public partial class HitData
     {
         // Damage that only hurts creatures which are not players.
         public float m_nonPlayer;
-    }
-
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
-
-    // How a piece or creature takes each kind of damage.
-    [Serializable]
-    public partial struct DamageModifiers
-    {
-        public DamageModifier m_blunt, m_slash, m_pierce, m_chop, m_pickaxe, m_fire, m_frost, m_lightning, m_poison, m_spirit;
     }
 }

@@ -8,13 +8,11 @@ using UnityEngine;
 public partial class ItemDrop
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-    public ZNetView m_nview;
     public bool m_autoPickup = true;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
+    // Every drop in the world is listed; one made from a saved ZDO takes its item back from it.
+    partial void Awoken()
     {
-        m_nview = GetComponent<ZNetView>();
         s_instances.Add(this);
         if (m_itemData.m_dropPrefab == null && ZNetScene.instance != null) m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
         if (m_nview != null && m_nview.IsValid()) Load();
@@ -65,20 +63,6 @@ public partial class ItemDrop
         for (int i = 0; i < count; i++) m_itemData.m_customData[zdo.GetString("data_" + i)] = zdo.GetString("data__" + i);
     }
 
-    // Makes a drop of the item in the world.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        GameObject prefab = item.m_dropPrefab;
-        if (prefab == null) return null;
-        ItemDrop drop = Instantiate(prefab, position, rotation).GetComponent<ItemDrop>();
-        drop.m_itemData = item.Clone();
-        if (amount > 0) drop.m_itemData.m_stack = amount;
-        drop.Save();
-        OnCreateNew(drop, true);
-        return drop;
-    }
-
     // Every new drop in the world passes here once.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnCreateNew(GameObject go)
@@ -127,23 +111,14 @@ public partial class ItemDrop
 
     public partial class ItemData
     {
-        public enum ItemType
-        {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24,
-        }
-
         public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes }
 
         public enum AiTarget { Enemy, FriendHurt, Friend }
 
         public partial class SharedData
         {
-            public ItemType m_itemType = ItemType.Misc;
             public string m_description = "";
             public Sprite[] m_icons = new Sprite[0];
-            public int m_maxQuality = 1;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
@@ -152,7 +127,6 @@ public partial class ItemDrop
             public bool m_canBeReparied = true;
             public bool m_destroyBroken = true;
             public bool m_teleportable = true;
-            public bool m_questItem;
             public int m_value;
             public float m_equipDuration = 1f;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
@@ -163,17 +137,14 @@ public partial class ItemDrop
             public float m_backstabBonus = 4f;
             public bool m_dodgeable;
             public bool m_blockable;
-            public float m_blockPower = 10f;
             public float m_blockPowerPerLevel;
             public float m_deflectionForce;
             public float m_deflectionForcePerLevel;
-            public float m_timedBlockBonus = 1.5f;
             public float m_perfectBlockAdrenaline;
             public float m_aiAttackRange = 2f;
             public float m_aiAttackInterval = 2f;
             public bool m_aiAttackRangeMin;
             public GameObject m_attackStatusEffect;
-            public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
             public AiTarget m_aiTargetType;
             public float m_movementModifier;
@@ -186,8 +157,6 @@ public partial class ItemDrop
         }
 
         public float m_durability = 100f;
-        public bool m_equipped;
-        public Vector2i m_gridPos;
         public int m_variant;
         public long m_crafterID;
         public string m_crafterName = "";
@@ -196,10 +165,9 @@ public partial class ItemDrop
         public float m_lastAttackTime;
         public bool m_cheated;
 
-        public bool IsEquipable() => m_shared.m_itemType == ItemType.OneHandedWeapon || m_shared.m_itemType == ItemType.TwoHandedWeapon
-            || m_shared.m_itemType == ItemType.Tool || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Utility
-            || m_shared.m_itemType == ItemType.Torch || m_shared.m_itemType == ItemType.Bow || m_shared.m_itemType == ItemType.Chest
-            || m_shared.m_itemType == ItemType.Helmet || m_shared.m_itemType == ItemType.Legs || m_shared.m_itemType == ItemType.Shoulder;
+        public bool IsEquipable() => IsWeapon() || m_shared.m_itemType == ItemType.Shield || m_shared.m_itemType == ItemType.Utility
+            || m_shared.m_itemType == ItemType.Chest || m_shared.m_itemType == ItemType.Helmet || m_shared.m_itemType == ItemType.Legs
+            || m_shared.m_itemType == ItemType.Shoulder || m_shared.m_itemType == ItemType.Trinket || m_shared.m_itemType == ItemType.Ammo;
 
         // What a saved inventory keeps beyond name, stack and quality: slot, wear, variant and maker.
         internal void SaveState(ZPackage pkg)
@@ -237,9 +205,6 @@ public partial class ItemDrop
         public Sprite GetIcon() => m_shared.m_icons != null && m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
         public float GetWeight(int stackOverride = -1) => m_shared.m_weight * (stackOverride >= 0 ? stackOverride : m_stack);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public bool IsSameType(ItemData other) => other != null && m_shared.m_name == other.m_shared.m_name && (m_shared.m_maxQuality > 1 || m_quality == other.m_quality);
-
         public string GetTooltip(int stackOverride = -1) => GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
 
         // The item's tooltip: description, then its stats line by line.
@@ -256,7 +221,7 @@ public partial class ItemDrop
                 float max = item.GetMaxDurability(qualityLevel);
                 text.Append("\n$item_durability: <color=orange>" + Mathf.CeilToInt(crafting ? max : item.m_durability) + "/" + Mathf.CeilToInt(max) + "</color>");
             }
-            if (item.IsWeapon() || item.m_shared.m_itemType == ItemType.Tool)
+            if (item.IsWeapon())
                 text.Append("\n$item_backstab: <color=orange>" + item.m_shared.m_backstabBonus + "x</color>");
             return text.ToString();
         }
@@ -264,11 +229,9 @@ public partial class ItemDrop
 }
 
 // One attack of a weapon: its animation and costs.
-[Serializable]
 public partial class Attack
 {
     public string m_attackAnimation = "";
-    public float m_attackStamina = 20f;
     public float m_attackEitr;
     public float m_attackHealth;
     public float m_speedFactor = 0.2f;
@@ -279,75 +242,12 @@ public partial class Attack
 
 public partial class Inventory
 {
-    public int GetWidth() => m_width;
-    public int GetHeight() => m_height;
-    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
-    public ItemDrop.ItemData GetItemAt(int x, int y) => m_inventory.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
-
-    public bool HaveEmptySlot() => GetEmptySlots() > 0;
-
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1) => GetEmptySlots() > 0 || FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel) != null;
-
-    // Into that very slot, if free or holding the same kind.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool AddItem(ItemDrop.ItemData item, Vector2i pos)
-    {
-        ItemDrop.ItemData present = GetItemAt(pos.x, pos.y);
-        if (present != null)
-        {
-            if (!present.IsSameType(item) || present.m_stack + item.m_stack > present.m_shared.m_maxStackSize) return false;
-            present.m_stack += item.m_stack;
-        }
-        else
-        {
-            item.m_gridPos = pos;
-            m_inventory.Add(item);
-        }
-        Changed();
-        return true;
-    }
 
     // A stack of that item with room left, or null.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData FindFreeStackItem(string name, int quality, float worldLevel) =>
         m_inventory.FirstOrDefault(i => i.m_shared.m_name == name && i.m_quality == quality && i.m_worldLevel == (int)worldLevel && i.m_stack < i.m_shared.m_maxStackSize);
-
-    public Vector2i FindEmptySlot(bool topFirst)
-    {
-        for (int y = 0; y < m_height; y++)
-            for (int x = 0; x < m_width; x++)
-                if (GetItemAt(x, y) == null) return new Vector2i(x, y);
-        return new Vector2i(-1, -1);
-    }
-
-    public bool RemoveItem(ItemDrop.ItemData item, int amount)
-    {
-        if (!m_inventory.Contains(item)) return false;
-        item.m_stack -= amount;
-        if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed();
-        return true;
-    }
-
-    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
-    {
-        if (!AddItem(item.Clone())) return false;
-        fromInventory.RemoveItem(item);
-        return true;
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
-    {
-        ItemDrop.ItemData copy = item.Clone();
-        copy.m_stack = amount;
-        if (!AddItem(copy, new Vector2i(x, y))) return false;
-        fromInventory.RemoveItem(item, amount);
-        return true;
-    }
 
     // The worn (durability) items, for repairs.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -355,17 +255,6 @@ public partial class Inventory
     {
         foreach (ItemDrop.ItemData item in m_inventory)
             if (item.m_shared.m_useDurability && item.m_durability < item.GetMaxDurability()) worn.Add(item);
-    }
-
-    // The dead player's items go into the grave, each in its slot.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void MoveInventoryToGrave(Inventory original)
-    {
-        m_inventory.Clear();
-        foreach (ItemDrop.ItemData item in original.m_inventory) m_inventory.Add(item);
-        original.m_inventory.Clear();
-        Changed();
-        original.Changed();
     }
 }
 
@@ -384,8 +273,6 @@ public partial class ObjectDB
     }
 
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(e => e != null && e.NameHash() == nameHash);
-
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public partial class Recipe
@@ -393,174 +280,46 @@ public partial class Recipe
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
-    public bool m_requireOnlyOneIngredient;
     public int m_listSortWeight = 100;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
 }
 
-// The inventory and crafting window: the player's grid, an open container, the item being dragged, and crafting.
-public partial class InventoryGui : MonoBehaviour
+// The crafting part of the inventory window: the chosen recipe and the item to upgrade.
+public partial class InventoryGui
 {
-    public static InventoryGui instance;
-    public InventoryGrid m_playerGrid;
-    public InventoryGrid m_containerGrid;
     public RectTransform m_inventoryRoot;
-    public Container m_currentContainer;
-    public GameObject m_dragGo;
-    public ItemDrop.ItemData m_dragItem;
-    public Inventory m_dragInventory;
-    public int m_dragAmount;
-    public EffectList m_moveItemEffects = new EffectList();
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
     public int m_craftVariant;
-    public bool m_visible;
 
-    public void Awake() => instance = this;
-
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-
-    public void Update()
-    {
-        Player player = Player.m_localPlayer;
-        if (player == null || !m_visible) return;
-        UpdateInventory(player);
-        UpdateContainer(player, Time.deltaTime);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateInventory(Player player)
-    {
-        if (m_playerGrid != null) m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateContainer(Player player, float dt)
-    {
-        if (m_containerGrid != null && m_currentContainer != null) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
-    }
-
-    // Crafts the selected recipe, or upgrades the chosen item one quality level: the new item replaces the old.
+    // Crafts the chosen recipe, or upgrades the chosen item one quality level: the new item replaces the old.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null) return;
         Inventory inventory = player.GetInventory();
-        int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
-        if (m_craftUpgradeItem != null)
-        {
-            m_craftUpgradeItem.m_quality = quality;
-            m_craftUpgradeItem.m_durability = m_craftUpgradeItem.GetMaxDurability();
-            inventory.RemoveItem(m_craftUpgradeItem);
-            inventory.AddItem(m_craftUpgradeItem.m_dropPrefab.GetComponent<ItemDrop>().m_itemData.Clone() is ItemDrop.ItemData fresh ? Upgraded(fresh, quality, player) : null);
-            return;
-        }
         ItemDrop.ItemData made = m_craftRecipe.m_item.m_itemData.Clone();
         made.m_dropPrefab = m_craftRecipe.m_item.gameObject;
         made.m_stack = m_craftRecipe.m_amount;
-        Upgraded(made, quality, player);
+        made.m_quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
+        made.m_durability = made.GetMaxDurability();
+        made.m_crafterID = player.GetPlayerID();
+        made.m_crafterName = player.GetPlayerName();
+        if (m_craftUpgradeItem != null)
+        {
+            Vector2i slot = m_craftUpgradeItem.m_gridPos;
+            inventory.RemoveItem(m_craftUpgradeItem);
+            inventory.AddItem(made, slot);
+            return;
+        }
         inventory.AddItem(made);
     }
-
-    static ItemDrop.ItemData Upgraded(ItemDrop.ItemData item, int quality, Player player)
-    {
-        item.m_quality = quality;
-        item.m_durability = item.GetMaxDurability();
-        item.m_crafterID = player.GetPlayerID();
-        item.m_crafterName = player.GetPlayerName();
-        return item;
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
-    {
-        if (m_dragItem == null && item != null) SetupDragItem(item, grid.GetInventory(), item.m_stack);
-        else if (m_dragItem != null)
-        {
-            grid.DropItem(m_dragInventory, m_dragItem, m_dragAmount, pos);
-            SetupDragItem(null, null, 0);
-        }
-    }
-
-    public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos) { }
-
-    public void OnReleasedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos) { }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
-    {
-        m_dragItem = item;
-        m_dragInventory = inventory;
-        m_dragAmount = amount;
-    }
-
-    public bool CanDropDragOntoItem(ItemDrop.ItemData item) => m_dragItem != null && m_dragItem != item;
 }
 
-// A grid of inventory slots shown in the window.
-public partial class InventoryGrid : MonoBehaviour
+public partial class UITooltip
 {
-    public enum Modifier { Select, Split, Move, Drop }
-
-    public Inventory m_inventory;
-    public RectTransform m_gridRoot;
-    public GameObject m_elementPrefab;
-    public float m_elementSpace = 70f;
-    public List<Element> m_elements = new List<Element>();
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i, Modifier> m_onSelected;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onRightClick;
-    public Action<InventoryGrid, ItemDrop.ItemData, Vector2i> m_onReleased;
-    public Action<InventoryGrid, Vector2i> m_onEnter;
-    public Action<Vector2i> OnMoveToUpperInventoryGrid;
-    public Action<Vector2i> OnMoveToLowerInventoryGrid;
-    public Action<InventoryGrid> OnSetTouchSelection;
-    public Func<ItemDrop.ItemData, bool> CanDropDragOntoItem;
-    public UIGroupHandler m_uiGroup;
-
-    // One slot as shown.
-    public class Element : InventoryElement
-    {
-        public Vector2i m_pos;
-        public Vector2i Position => m_pos;
-        public UnityEngine.UI.Button m_button;
-        public GameObject m_go;
-        public UnityEngine.UI.Image m_icon;
-        public UnityEngine.UI.Text m_amount;
-        public UnityEngine.UI.Text m_quality;
-        public UnityEngine.UI.Image m_equiped;
-        public GuiBar m_durability;
-        public bool m_used;
-        public UITooltip m_tooltip;
-    }
-
-    public Inventory GetInventory() => m_inventory;
-
-    public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
-    {
-        m_inventory = inventory;
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
-    {
-        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
-    }
-}
-
-// The tooltip a UI element shows on hover.
-public partial class UITooltip : MonoBehaviour
-{
-    public string m_topic = "";
-    public string m_text = "";
-
     public void Set(string topic, string text)
     {
         m_topic = topic;
@@ -618,7 +377,6 @@ public partial class ItemStand : MonoBehaviour
 public partial class WearNTear : MonoBehaviour
 {
     public ZNetView m_nview;
-    public float m_health = 100f;
     public float m_healthPercentage = 1f;
     public bool m_noRoofWear = true;
     public bool m_noSupportWear = true;
@@ -626,11 +384,8 @@ public partial class WearNTear : MonoBehaviour
     public bool m_autoCreateFragments = true;
     public GameObject[] m_fragmentRoots = new GameObject[0];
     public Action m_onDestroyed;
-    public GameObject m_new, m_worn, m_broken, m_wet, m_snow, m_snowWorn, m_snowBroken;
+    public GameObject m_wet, m_snow, m_snowWorn, m_snowBroken;
     public Action m_onDamaged;
-    public EffectList m_destroyedEffect = new EffectList();
-    public EffectList m_hitEffect = new EffectList();
-    public HitData.DamageModifiers m_damages;
     public bool m_ashDamageImmune;
     public float m_comfort;
 
@@ -727,22 +482,7 @@ public partial class PickableItem : MonoBehaviour
     }
 }
 
-public partial class TombStone
+public partial class InventoryElement
 {
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Start()
-    {
-    }
-}
-
-// A UI element of an inventory slot.
-public partial class InventoryElement : MonoBehaviour { }
-
-// A group of UI elements the pad can switch between.
-public partial class UIGroupHandler : MonoBehaviour
-{
-    public bool m_active;
-    public int m_groupPriority;
-
-    public void SetActive(bool active) => m_active = active;
+    public UnityEngine.UI.Image m_icon;
 }

@@ -6,69 +6,19 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 // Effects (sounds, particles) spawned at a point; the stand-in makes the prefabs' objects and nothing more.
-[Serializable]
 public partial class EffectList
 {
-    public EffectData[] m_effectPrefabs = new EffectData[0];
+    // Made for an object (the ZDO it belongs to); the effects are made at the place as without one.
+    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, ZDOID targetZDO) =>
+        Create(basePos, baseRot, baseParent, scale, variant);
 
-    [Serializable]
-    public class EffectData
-    {
-        public GameObject m_prefab;
-        public bool m_enabled = true;
-        public bool m_attach;
-        public bool m_scale;
-    }
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1, ZDOID targetZDO = default)
-    {
-        var made = new List<GameObject>();
-        foreach (EffectData effect in m_effectPrefabs)
-        {
-            if (effect == null || !effect.m_enabled || effect.m_prefab == null) continue;
-            GameObject go = UnityEngine.Object.Instantiate(effect.m_prefab, basePos, baseRot);
-            if (effect.m_attach && baseParent != null) go.transform.SetParent(baseParent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
-
-    public bool HasEffects() => m_effectPrefabs.Any(e => e != null && e.m_enabled && e.m_prefab != null);
+    public bool HasEffects() => m_effectPrefabs.Any(e => e != null && e.m_prefab != null);
 }
 
-// What the crosshair can point at and use.
-public partial interface Hoverable
+public partial struct Vector2i
 {
-    string GetHoverText();
-    string GetHoverName();
-}
-
-public partial interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
-}
-
-// A slot position in an inventory grid.
-[Serializable]
-public partial struct Vector2i : IEquatable<Vector2i>
-{
-    public int x;
-    public int y;
-
-    public Vector2i(int x, int y)
-    {
-        this.x = x;
-        this.y = y;
-    }
-
     public static readonly Vector2i zero = new Vector2i(0, 0);
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i other && Equals(other);
-    public override int GetHashCode() => HashCode.Combine(x, y);
     public override string ToString() => "(" + x + ", " + y + ")";
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
 }
 
 // The health bars and star counts above creatures near the player.
@@ -150,18 +100,10 @@ public partial class EnemyHud : MonoBehaviour
 // The player's camera: distance by mouse wheel.
 public partial class GameCamera : MonoBehaviour
 {
-    public static GameCamera instance;
     public float m_distance = 4f;
     public float m_minDistance = 1f;
     public float m_maxDistance = 8f;
     public float m_zoomSens = 10f;
-
-    public void Awake() => instance = this;
-
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     public void LateUpdate() => UpdateCamera(Time.deltaTime);
 
@@ -192,13 +134,10 @@ public partial class SkillsDialog : MonoBehaviour
     }
 }
 
-// The ground's biomes.
+// The biome at a point.
 public partial class Heightmap : MonoBehaviour
 {
-    [Flags]
-    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
-
-    public static Biome FindBiome(Vector3 point) => Biome.Meadows;
+    public static Biome FindBiome(Vector3 point) => FindHeightmap(point)?.GetBiome(point) ?? Biome.Meadows;
 }
 
 public partial class Ragdoll
@@ -237,7 +176,6 @@ public partial class ZNet
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => Time.timeAsDouble;
     public static bool IsSinglePlayer => instance != null && instance.m_peers.Count == 0;
-    public long GetUID() => ZDOMan.GetSessionID();
 }
 
 public partial class ZNetView
@@ -255,21 +193,16 @@ public partial class ZNetView
 
 public static partial class ZDOVars
 {
-    public static readonly int s_level = "level".GetStableHashCode();
     public static readonly int s_maxHealth = "max_health".GetStableHashCode();
     public static readonly int s_tamedName = "TamedName".GetStableHashCode();
-    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
     public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     public static readonly int s_haveSaddleHash = "HaveSaddle".GetStableHashCode();
-    public static readonly int s_alert = "alert".GetStableHashCode();
     public static readonly int s_aggravated = "aggravated".GetStableHashCode();
     public static readonly int s_patrol = "patrol".GetStableHashCode();
     public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
-    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     public static readonly int s_spawnTime = "spawntime".GetStableHashCode();
     public static readonly int s_growStart = "GrowStart".GetStableHashCode();
-    public static readonly int s_user = "user".GetStableHashCode();
     public static readonly int s_stamina = "stamina".GetStableHashCode();
     public static readonly int s_stack = "stack".GetStableHashCode();
     public static readonly int s_quality = "quality".GetStableHashCode();
@@ -289,9 +222,6 @@ public static partial class ZDOVars
 
 public partial class ZDO
 {
-    // Values set by a client that is not the owner; the stand-in's one process owns everything alike.
-    public void Set(int hash, int value, bool okForNotOwner) => Set(hash, value);
-
     // A ZDOID is kept under two keys: its session and its number.
     public static KeyValuePair<int, int> GetHashZDOID(string name) => new KeyValuePair<int, int>((name + "_u").GetStableHashCode(), (name + "_i").GetStableHashCode());
 
@@ -398,12 +328,8 @@ public partial class Game
 
 public enum PlayerStatType { Deaths, CraftsOrUpgrades, Builds, TamingPets, CreatureTamed }
 
-public enum GlobalKeys { KeepInventory, DeathKeepEquip, DeathDeleteUnequipped, DeathDeleteItems, NoCraftCost }
-
 public partial class ZoneSystem
 {
-    public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
-
     // The ground below a point: the highest collider top under it.
     public bool FindFloor(Vector3 p, out float height)
     {
@@ -414,22 +340,6 @@ public partial class ZoneSystem
         }
         height = 0f;
         return false;
-    }
-}
-
-public partial class PrivateArea
-{
-    // Inside an enabled ward of someone else there is no access.
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
-    {
-        long me = Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
-        foreach (PrivateArea area in m_allAreas)
-        {
-            if (!area.IsEnabled() || !area.IsInside(point, radius)) continue;
-            Piece piece = area.GetComponent<Piece>();
-            if (piece == null || piece.GetCreator() != me) return false;
-        }
-        return true;
     }
 }
 
@@ -454,13 +364,6 @@ public partial class ZNetScene
         foreach (KeyValuePair<ZDO, ZNetView> gone in m_instances.Where(p => !p.Key.IsValid()).ToList())
             if (gone.Value != null) UnityEngine.Object.Destroy(gone.Value.gameObject);
     }
-
-    public void Destroy(GameObject go)
-    {
-        ZNetView view = go != null ? go.GetComponent<ZNetView>() : null;
-        if (view != null) view.Destroy();
-        else if (go != null) UnityEngine.Object.Destroy(go);
-    }
 }
 
 // The map: pins and which kinds are shown.
@@ -480,9 +383,6 @@ public partial class Minimap
 
     public bool[] m_visibleIconTypes = Enumerable.Repeat(true, 17).ToArray();
     public List<PinData> m_pins = new List<PinData>();
-    public GameObject m_largeRoot;
-
-    public static bool IsOpen() => instance != null && instance.m_largeRoot != null && instance.m_largeRoot.activeSelf;
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L, string author = "")
     {
@@ -494,34 +394,10 @@ public partial class Minimap
     public void RemovePin(PinData pin) => m_pins.Remove(pin);
 }
 
-// The screen's HUD: the hotbar, the build and radial menus.
-public partial class Hud : MonoBehaviour
-{
-    public static Hud instance;
-    public bool m_radialOpen;
-
-    public void Awake() => instance = this;
-
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
-
-    public static bool InRadial() => instance != null && instance.m_radialOpen;
-}
-
-// The game's input layer over the engine's: named buttons and the mouse wheel.
+// The game's input layer over the engine's: the mouse wheel.
 public static partial class ZInput
 {
-    static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
-    {
-        ["Use"] = KeyCode.E, ["Jump"] = KeyCode.Space, ["Attack"] = KeyCode.Mouse0, ["Block"] = KeyCode.Mouse1,
-        ["JoyUse"] = KeyCode.JoystickButton0, ["JoyJump"] = KeyCode.JoystickButton1, ["JoyButtonB"] = KeyCode.JoystickButton1,
-    };
-
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;
-    public static bool GetButton(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);
-    public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
 }
 
 // Texts above the players' and creatures' heads.

@@ -8,14 +8,9 @@ using UnityEngine;
 // Taming and the tame's commands. Tamed state, fed time and taming progress live in the ZDO.
 public partial class Tameable : MonoBehaviour, Interactable
 {
-    public ZNetView m_nview;
-    public Character m_character;
-    public MonsterAI m_monsterAI;
     public Procreation m_procreation;
-    public float m_fedDuration = 30f;
     public float m_tamingTime = 1800f;
     public bool m_commandable = true;
-    public Sadle m_saddle;
     public ItemDrop m_saddleItem;
     public bool m_dropSaddleOnDeath = true;
     public Vector3 m_dropSaddleOffset = new Vector3(0f, 1f, 0f);
@@ -32,37 +27,23 @@ public partial class Tameable : MonoBehaviour, Interactable
     public string m_tameText = "$hud_tamelove";
     public Func<string> m_tameTextGetter;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
+    // The tame's commands arrive by RPC; a wild one tames a little every few seconds.
+    partial void Awoken()
     {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        m_monsterAI = GetComponent<MonsterAI>();
         m_procreation = GetComponent<Procreation>();
-        if (m_saddle == null) m_saddle = GetComponentInChildren<Sadle>(true);
         if (m_character != null) m_character.m_tameable = this;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.Register<ZDOID, bool>("Command", RPC_Command);
-            m_nview.Register("AddSaddle", RPC_AddSaddle);
-            m_nview.Register<bool>("SetSaddle", RPC_SetSaddle);
-        }
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.Register<ZDOID, bool>("Command", RPC_Command);
+        m_nview.Register("AddSaddle", RPC_AddSaddle);
+        m_nview.Register<bool>("SetSaddle", RPC_SetSaddle);
     }
 
-    public bool IsTamed() => m_character != null && m_character.IsTamed();
+    public void Start() => InvokeRepeating(nameof(TamingUpdate), 3f, 3f);
+
     public bool HaveRider() => m_saddle != null && m_saddle.HaveValidUser();
     public string GetName() => GetText();
 
     public string GetHoverName() => Localization.instance.Localize(GetText());
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText()
-    {
-        if (m_nview == null || !m_nview.IsValid() || !IsTamed()) return "";
-        string text = (m_character != null ? m_character.GetHoverName() : GetText()) + " ( $hud_tame, " + GetStatusString() + " )";
-        text += "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_pet";
-        return Localization.instance.Localize(text);
-    }
 
     // The name set by the player, else the creature's own.
     public string GetText()
@@ -171,26 +152,9 @@ public partial class Tameable : MonoBehaviour, Interactable
         Instantiate(m_saddleItem.gameObject, transform.TransformPoint(m_dropSaddleOffset), Quaternion.identity);
     }
 
-    // Hungry once the last meal is longer ago than the fed duration.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool IsHungry()
-    {
-        if (m_nview == null || !m_nview.IsValid()) return false;
-        long fed = m_nview.GetZDO().GetLong(ZDOVars.s_tameLastFeeding);
-        return fed == 0L || (ZNet.instance.GetTime() - new DateTime(fed)).TotalSeconds > m_fedDuration;
-    }
-
     public void ResetFeedingTimer()
     {
-        m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, ZNet.instance.GetTime().Ticks);
-    }
-
-    // The monster AI ate an item: the animal is fed, and the taming of a wild one is sped up.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnConsumedItem(ItemDrop item)
-    {
-        if (IsHungry()) m_sootheEffect.Create(transform.position, transform.rotation);
-        ResetFeedingTimer();
+        m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, Time.time);
     }
 
     public float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
@@ -238,9 +202,6 @@ public partial class Tameable : MonoBehaviour, Interactable
 // The part of an AI the code reads and steers: follow target, patrol point, alert state, movement orders.
 public partial class BaseAI : MonoBehaviour
 {
-    public static List<BaseAI> m_instances = new List<BaseAI>();
-    public ZNetView m_nview;
-    public Character m_character;
     public Tameable m_tamable;
     public float m_viewRange = 50f;
     public float m_randomMoveRange = 4f;
@@ -258,25 +219,16 @@ public partial class BaseAI : MonoBehaviour
     public StaticTarget m_targetStatic;
     public GameObject m_followTarget;
     public bool m_aggravatable;
+
+    partial void Awoken()
+    {
+        m_tamable = GetComponent<Tameable>();
+        if (m_character != null) m_character.m_baseAI = this;
+    }
     public float m_moveSpeed;
     public Vector3 m_moveDir;
     public bool m_run;
     public Vector3 m_lookDir;
-
-    public static List<BaseAI> BaseAIInstances => m_instances;
-    public static List<BaseAI> GetAllInstances() => m_instances;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void Awake()
-    {
-        m_instances.Add(this);
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        if (m_character != null) m_character.m_baseAI = this;
-        m_tamable = GetComponent<Tameable>();
-    }
-
-    public virtual void OnDestroy() => m_instances.Remove(this);
 
     // Each frame on the owner.
     public void FixedUpdate()
@@ -376,7 +328,6 @@ public partial class BaseAI : MonoBehaviour
         return false;
     }
 
-    public bool HavePath(Vector3 target) => true;
     public bool CanUseAttack(ItemDrop.ItemData item) => item != null && Time.time - item.m_lastAttackTime > item.m_shared.m_aiAttackInterval;
 
     public void StopMoving()
@@ -412,26 +363,12 @@ public partial class MonsterAI : BaseAI
     public bool m_fleeIfNotAlerted;
     public float m_fleeIfLowHealth;
     public bool m_fleeIfHurtWhenTargetCantBeReached = true;
-    public List<ItemDrop> m_consumeItems = new List<ItemDrop>();
-    public float m_consumeRange = 2f;
-    public float m_consumeSearchRange = 5f;
-    public float m_consumeSearchInterval = 10f;
-    public float m_consumeSearchTimer;
     public ItemDrop m_consumeTarget;
     public float m_updateTargetTimer;
     public float m_timeSinceAttacking;
     public float m_timeSinceSensedTargetCreature;
     public bool m_enableHuntPlayer;
     public float m_minAttackInterval;
-    public Action<ItemDrop> m_onConsumedItem;
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Awake()
-    {
-        base.Awake();
-        Tameable tameable = GetComponent<Tameable>();
-        if (tameable != null) m_onConsumedItem = tameable.OnConsumedItem;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override bool UpdateAI(float dt)
@@ -502,25 +439,10 @@ public partial class MonsterAI : BaseAI
         {
             ItemDrop food = m_consumeTarget;
             m_consumeTarget = null;
-            if (food != null && food.RemoveOne()) m_onConsumedItem?.Invoke(food);
+            if (food != null && food.RemoveOne() && m_tamable != null) m_tamable.OnConsumedItem(food);
         }
         return true;
     }
-
-    public ItemDrop FindClosestConsumableItem(float maxRange)
-    {
-        ItemDrop best = null;
-        float bestDistance = maxRange;
-        foreach (ItemDrop drop in ItemDrop.s_instances)
-        {
-            if (drop == null || !CanConsume(drop.m_itemData)) continue;
-            float distance = Vector3.Distance(drop.transform.position, transform.position);
-            if (distance < bestDistance) { bestDistance = distance; best = drop; }
-        }
-        return best;
-    }
-
-    public bool CanConsume(ItemDrop.ItemData item) => m_consumeItems.Any(c => c != null && c.m_itemData.m_shared.m_name == item.m_shared.m_name);
 
     public override void SetFollowTarget(GameObject go) => m_followTarget = go;
 
@@ -558,41 +480,29 @@ public partial class StaticTarget : MonoBehaviour { }
 // Breeding: a tamed, fed animal with a partner near gains love points and gets pregnant; the offspring is born after the pregnancy.
 public partial class Procreation : MonoBehaviour
 {
-    public ZNetView m_nview;
-    public Character m_character;
-    public Tameable m_tameable;
     public BaseAI m_baseAI;
-    public GameObject m_offspring;
     public GameObject m_myPrefab;
     public GameObject m_offspringPrefab;
     public float m_updateInterval = 10f;
-    public float m_totalCheckRange = 10f;
-    public int m_maxCreatures = 4;
-    public float m_partnerCheckRange = 3f;
     public float m_pregnancyChance = 0.5f;
     public float m_pregnancyDuration = 10f;
     public int m_requiredLovePoints = 4;
     public int m_minOffspringLevel;
     public float m_spawnOffset = 2f;
-    public GameObject m_seperatePartner;
     public GameObject m_noPartnerOffspring;
     public EffectList m_birthEffects = new EffectList();
     public EffectList m_loveEffects = new EffectList();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Awake()
+    partial void Awoken()
     {
-        m_nview = GetComponent<ZNetView>();
-        m_character = GetComponent<Character>();
-        m_tameable = GetComponent<Tameable>();
         m_baseAI = GetComponent<BaseAI>();
         m_myPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject)) : null;
         m_offspringPrefab = m_offspring;
     }
 
-    public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_pregnant) != 0L;
+    public void Start() => InvokeRepeating(nameof(Procreate), UnityEngine.Random.Range(m_updateInterval, m_updateInterval * 1.5f), m_updateInterval);
+
     public int GetLovePoints() => m_nview.GetZDO().GetInt(ZDOVars.s_lovePoints);
-    public bool ReadyForProcreation() => m_character != null && m_character.IsTamed() && !IsPregnant() && m_tameable != null && !m_tameable.IsHungry();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void MakePregnant()
@@ -602,42 +512,20 @@ public partial class Procreation : MonoBehaviour
 
     public bool IsDue() => IsPregnant() && (ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_pregnant))).TotalSeconds > m_pregnancyDuration;
 
-    // One breeding step: a due pregnancy gives birth; else, below the limit of animals around and with a partner near,
-    // love points grow until the animal gets pregnant.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Procreate()
+    // The offspring comes behind the mother: a tamed young of at least the mother's stars, or the egg.
+    public void GiveBirth()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_character.IsTamed()) return;
-        if (IsPregnant())
+        m_nview.GetZDO().Set(ZDOVars.s_pregnant, 0L);
+        GameObject prefab = m_offspringPrefab != null ? m_offspringPrefab : m_offspring;
+        if (prefab == null) return;
+        GameObject child = Instantiate(prefab, transform.position - transform.forward * m_spawnOffset, Quaternion.identity);
+        Character baby = child.GetComponent<Character>();
+        if (baby != null)
         {
-            if (!IsDue()) return;
-            m_nview.GetZDO().Set(ZDOVars.s_pregnant, 0L);
-            GameObject child = Instantiate(m_offspringPrefab ?? m_offspring, transform.position - transform.forward * m_spawnOffset, Quaternion.identity);
-            Character baby = child.GetComponent<Character>();
-            if (baby != null)
-            {
-                baby.SetTamed(true);
-                baby.SetLevel(Mathf.Max(m_minOffspringLevel, m_character.GetLevel()));
-            }
-            m_birthEffects.Create(child.transform.position, Quaternion.identity);
-            return;
+            baby.SetTamed(true);
+            baby.SetLevel(Mathf.Max(m_minOffspringLevel, m_character.GetLevel()));
         }
-        if (!ReadyForProcreation()) return;
-        string prefab = Utils.GetPrefabName(gameObject), young = m_offspring != null ? m_offspring.name : "";
-        int around = Character.GetAllCharacters().Count(c => (Utils.GetPrefabName(c.gameObject) == prefab || Utils.GetPrefabName(c.gameObject) == young)
-            && Vector3.Distance(c.transform.position, transform.position) < m_totalCheckRange);
-        if (around >= m_maxCreatures) return;
-        bool partner = Character.GetAllCharacters().Any(c => c != m_character && Utils.GetPrefabName(c.gameObject) == prefab && c.IsTamed()
-            && Vector3.Distance(c.transform.position, transform.position) < m_partnerCheckRange);
-        if (!partner) return;
-        int love = GetLovePoints() + 1;
-        m_loveEffects.Create(transform.position, transform.rotation);
-        if (love >= m_requiredLovePoints)
-        {
-            love = 0;
-            MakePregnant();
-        }
-        m_nview.GetZDO().Set(ZDOVars.s_lovePoints, love);
+        m_birthEffects.Create(child.transform.position, Quaternion.identity);
     }
 }
 
@@ -662,6 +550,8 @@ public partial class Growup : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L) m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+        InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     }
 
     public float GetTimeSinceSpawned() => m_nview != null && m_nview.IsValid() ? (float)(ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks))).TotalSeconds : 0f;
@@ -697,6 +587,7 @@ public partial class EggGrow : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_item = GetComponent<ItemDrop>();
+        InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -723,7 +614,6 @@ public partial class EggGrow : MonoBehaviour
 // A saddle on a tame: the rider's seat, its stamina, and the mount's steering.
 public partial class Sadle : MonoBehaviour, Interactable, Hoverable
 {
-    public ZNetView m_nview;
     public Character m_character;
     public Tameable m_tambable;
     public MonsterAI m_monsterAI;
@@ -746,10 +636,9 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public enum Speed { Stop, Walk, Run, Turn, NoChange }
 
-    public void Awake()
+    partial void Awoken()
     {
         m_character = GetComponentInParent<Character>();
-        m_nview = m_character != null ? m_character.GetComponent<ZNetView>() : null;
         m_tambable = GetComponentInParent<Tameable>();
         m_monsterAI = GetComponentInParent<MonsterAI>();
         if (m_attachPoint == null) m_attachPoint = transform;
@@ -771,7 +660,6 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    public bool HaveValidUser() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_user) != 0L;
     public long GetUser() => m_nview.GetZDO().GetLong(ZDOVars.s_user);
     public bool IsLocalUser() => HaveValidUser() && GetUser() == ZDOMan.GetSessionID() && Player.m_localPlayer != null && Player.m_localPlayer.GetDoodadController() == (IDoodadController)this;
     public Character GetCharacter() => m_character;
@@ -1075,14 +963,6 @@ public partial class CharacterDrop : MonoBehaviour
 // The world's spawners: each makes a creature from its prefab.
 public partial class SpawnSystem : MonoBehaviour
 {
-    // How many creatures of the prefab are loaded within the range.
-    public static int GetNrOfInstances(GameObject prefab, Vector3 center, float maxRange, bool eventCreaturesOnly = false, bool procreationOnly = false)
-    {
-        string name = prefab.name;
-        return Character.GetAllCharacters().Count(c => Utils.GetPrefabName(c.gameObject) == name && (maxRange <= 0f || Vector3.Distance(c.transform.position, center) < maxRange)
-            && (!procreationOnly || c.GetComponent<Procreation>() == null || !c.GetComponent<Procreation>().IsPregnant()));
-    }
-
     public class SpawnData
     {
         public GameObject m_prefab;

@@ -52,6 +52,7 @@ public partial class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (m_nview == null || !m_nview.IsValid()) return;
+        BlockAttack(hit, hit.GetAttacker());
         m_nview.GetZDO().Set(ZDOVars.s_health, GetHealth() - hit.GetTotalDamage());
     }
 }
@@ -167,12 +168,20 @@ public partial class HitData
     {
         m_damage.Write(pkg);
         pkg.Write(m_attacker);
+        pkg.Write(m_point);
+        pkg.Write(m_dir);
+        pkg.Write(m_ranged);
+        pkg.Write((int)m_skill);
     }
 
     public void Deserialize(ZPackage pkg)
     {
         m_damage.Read(pkg);
         m_attacker = pkg.ReadZDOID();
+        m_point = pkg.ReadVector3();
+        m_dir = pkg.ReadVector3();
+        m_ranged = pkg.ReadBool();
+        m_skill = (Skills.SkillType)pkg.ReadInt();
     }
 }
 

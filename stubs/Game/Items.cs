@@ -78,9 +78,9 @@ public partial class ItemDrop : MonoBehaviour
 public partial class Inventory
 {
     readonly string m_name;
-    public int m_width;
+    readonly int m_width;
     public int m_height;
-    public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
+    public readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     public Action m_onChanged;
 
     public Inventory(string name, Sprite bkg, int w, int h)
@@ -103,8 +103,10 @@ public partial class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
-        for (ItemDrop.ItemData stack; left > 0 && (stack = FindFreeStackItem(item.m_shared.m_name, item.m_quality, item.m_worldLevel)) != null;)
+        foreach (ItemDrop.ItemData stack in m_inventory)
         {
+            if (left == 0) break;
+            if (!SameKind(stack, item)) continue;
             int add = Math.Min(left, stack.m_shared.m_maxStackSize - stack.m_stack);
             if (add <= 0) continue;
             stack.m_stack += add;
@@ -151,6 +153,8 @@ public partial class Inventory
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : item.m_shared.m_name);
             pkg.Write(item.m_stack);
             pkg.Write(item.m_quality);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
             item.SaveState(pkg);
             pkg.Write(item.m_customData.Count);
             foreach (var pair in item.m_customData)
@@ -171,6 +175,7 @@ public partial class Inventory
             string prefabName = pkg.ReadString();
             int stack = pkg.ReadInt();
             int quality = pkg.ReadInt();
+            var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
             var state = new ZPackage(pkg.ReadByteArray());
             var custom = new Dictionary<string, string>();
             int customCount = pkg.ReadInt();
@@ -186,12 +191,17 @@ public partial class Inventory
             item.m_dropPrefab = prefab;
             item.m_stack = stack;
             item.m_quality = quality;
+            item.m_gridPos = pos;
             item.LoadState(state);
             item.m_customData = custom;
             m_inventory.Add(item);
         }
         Changed();
     }
+
+    static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
+        a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality
+        && a.m_customData.Count == b.m_customData.Count && !a.m_customData.Except(b.m_customData).Any();
 
     void Changed() => m_onChanged?.Invoke();
 }

@@ -1,16 +1,16 @@
-// Stand-in for the game's animal prefabs and the materials around them: boar and piglet, hen, egg and chick, hides and bars, berries, and the wooden pole.
+// Stand-in for the game's animal prefabs and the materials around them: boar and piglet, the chick that hatches from the hen's egg, hides and bars, the wooden pole, and item drops lying on the item layer.
 using UnityEngine;
 
 internal static partial class VanillaPrefabs
 {
+    // Named to run after the other [More] methods: it finishes what they made.
     [More]
-    static void Animals()
+    static void Tiere()
     {
         foreach (string hide in new[] { "DeerHide", "TrollHide", "WolfPelt", "LoxPelt", "ScaleHide", "AskHide", "MooseHide" })
             Item(hide, "$item_" + hide.ToLowerInvariant(), 50, 1f);
-        foreach (string bar in new[] { "Iron", "BlackMetal", "FlametalNew", "Gold" })
+        foreach (string bar in new[] { "Iron", "BlackMetal", "FlametalNew" })
             Item(bar, "$item_" + bar.ToLowerInvariant(), 30, 1f);
-        Item("Raspberry", "$item_raspberries", 50, 0.1f);
 
         GameObject pole = Make("wood_pole", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(BoxCollider));
         pole.layer = LayerMask.NameToLayer("piece");
@@ -25,15 +25,20 @@ internal static partial class VanillaPrefabs
         piggy.GetComponent<Growup>().m_grownPrefab = boar;
         boar.GetComponent<Procreation>().m_offspring = piggy;
 
-        GameObject hen = Animal("Hen", "$enemy_hen", 5f, typeof(Tameable), typeof(Procreation));
         GameObject chick = Animal("Chicken", "$enemy_chicken", 2f, typeof(Growup));
-        chick.GetComponent<Growup>().m_grownPrefab = hen;
-        Item("ChickenEgg", "$item_chicken_egg", 20, 1f);
-        GameObject egg = s_all.Find(p => p.name == "ChickenEgg");
-        EggGrow grow = egg.AddComponent<EggGrow>();
+        chick.GetComponent<Growup>().m_grownPrefab = s_all.Find(p => p.name == "Hen");
+        EggGrow grow = s_all.Find(p => p.name == "ChickenEgg").AddComponent<EggGrow>();
         grow.m_grownPrefab = chick;
         grow.m_tamed = true;
-        hen.GetComponent<Procreation>().m_offspring = egg;
+
+        // What lies on the ground is found by the item layer and its body.
+        foreach (GameObject prefab in s_all)
+        {
+            if (prefab.GetComponent<ItemDrop>() == null || prefab.GetComponent<Collider>() != null) continue;
+            prefab.layer = LayerMask.NameToLayer("item");
+            prefab.AddComponent<Rigidbody>();
+            prefab.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+        }
     }
 
     // A creature with a monster AI, standing on the ground.

@@ -155,7 +155,7 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; }
         public bool receiveShadows { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }

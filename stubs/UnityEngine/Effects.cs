@@ -1,57 +1,26 @@
-// Stand-in for the Unity engine's drawn lines, lights, sounds, animators, integer vectors and scene lighting settings: their values are kept, nothing is drawn or played.
+// Stand-in for the Unity engine's line looks, sounds, animators, render textures, integer vectors and scene lighting settings: their values are kept, nothing is drawn or played.
 using System;
 using System.Linq;
 
 namespace UnityEngine
 {
-    // A line through points, drawn in world or local space.
-    public class LineRenderer : Renderer
+    // More of the line: its look and single points.
+    public partial class LineRenderer
     {
-        Vector3[] points = new Vector3[0];
-        public bool useWorldSpace = true;
-        public float widthMultiplier = 1f;
         public float startWidth = 1f;
         public float endWidth = 1f;
         public Color startColor = Color.white;
         public Color endColor = Color.white;
         public int numCapVertices;
         public int numCornerVertices;
-        public bool loop;
         public LineTextureMode textureMode;
         public LineAlignment alignment;
 
-        public int positionCount
-        {
-            get => points.Length;
-            set => Array.Resize(ref points, Math.Max(0, value));
-        }
-
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-        public void SetPositions(Vector3[] positions) => points = positions.Take(positions.Length).ToArray();
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int count = Math.Min(positions.Length, points.Length);
-            Array.Copy(points, positions, count);
-            return count;
-        }
+        public void SetPosition(int index, Vector3 position) => positions[index] = position;
     }
 
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
-
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-
-    public class Light : Behaviour
-    {
-        public LightType type = LightType.Point;
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
-        public LightShadows shadows;
-    }
 
     public static class RenderSettings
     {
@@ -107,11 +76,6 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public AnimationClip[] animationClips = new AnimationClip[0];
-    }
-
-    public class LODGroup : Component
-    {
-        public bool enabled = true;
     }
 
     public enum RenderTextureFormat { ARGB32, Default }
@@ -171,9 +135,4 @@ namespace UnityEngine.EventSystems
     {
         public GameObject gameObject;
     }
-}
-
-namespace TMPro
-{
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
 }

@@ -37,7 +37,7 @@ namespace GC.Server.Leash
             GcHooks.SpeciesEnemyForOrder == null ? BaseAI.IsEnemy(animal, target) : GcHooks.SpeciesEnemyForOrder(animal, target);
 
         /// <summary>
-        /// Without the hook every animal counts as tamed.
+        /// Without the hook every animal tames normally.
         /// </summary>
         internal static GcTaming Taming(Character animal) =>
             GcHooks.SpeciesTaming == null ? GcTaming.Normal : GcHooks.SpeciesTaming(animal);
