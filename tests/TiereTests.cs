@@ -17,9 +17,9 @@ namespace GC.Tests
         static Player Me => Player.m_localPlayer;
 
         // A creature of the prefab near the player, tamed or wild.
-        static Humanoid Spawn(string prefab, Vector3 at, bool tamed = true)
+        static Character Spawn(string prefab, Vector3 at, bool tamed = true)
         {
-            Humanoid animal = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Humanoid>();
+            Character animal = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
             animal.SetTamed(tamed);
             return animal;
         }
@@ -88,7 +88,7 @@ namespace GC.Tests
         [Fact]
         public void ELeashesATameAndTakesTheLeashOff()
         {
-            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
             Tameable tame = boar.GetComponent<Tameable>();
             try
             {
@@ -110,8 +110,8 @@ namespace GC.Tests
         [Fact]
         public void LeashRefusals()
         {
-            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f), tamed: false);
-            Humanoid other = Spawn("Boar", new Vector3(-2f, 0f, 0f));
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f), tamed: false);
+            Character other = Spawn("Boar", new Vector3(-2f, 0f, 0f));
             Tameable tame = boar.GetComponent<Tameable>();
             ZDO zdo = boar.m_nview.GetZDO();
             try
@@ -151,9 +151,9 @@ namespace GC.Tests
         }
 
         // A leashed boar that stands still where it is put.
-        static Humanoid Leashed(Vector3 at, string material = "DeerHide")
+        static Character Leashed(Vector3 at, string material = "DeerHide")
         {
-            Humanoid boar = Spawn("Boar", at);
+            Character boar = Spawn("Boar", at);
             boar.m_speed = boar.m_runSpeed = 0f;
             Leash(material);
             boar.GetComponent<Tameable>().Interact(Me, false, false);
@@ -163,7 +163,7 @@ namespace GC.Tests
         [Fact]
         public void LeashTickWritesLengthsWearsAndSnaps()
         {
-            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            Character boar = Leashed(new Vector3(2f, 0f, 0f));
             try
             {
                 World.Frames();
@@ -189,7 +189,7 @@ namespace GC.Tests
         [Fact]
         public void LeashComesOffWhenLost()
         {
-            Humanoid boar = null;
+            Character boar = null;
             void Lost(string key, System.Action cause)
             {
                 boar = Leashed(new Vector3(2f, 0f, 0f));
@@ -218,7 +218,7 @@ namespace GC.Tests
         [Fact]
         public void LeashedAnimalsComeThroughPortals()
         {
-            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            Character boar = Leashed(new Vector3(2f, 0f, 0f));
             try
             {
                 Assert.True(Me.TeleportTo(new Vector3(100f, 0f, 0f), Quaternion.identity, true));
@@ -272,7 +272,7 @@ namespace GC.Tests
         public void LeashTiedToAPostAndTakenBack()
         {
             LeashPost post = Pole(new Vector3(3f, 0f, 0f));
-            Humanoid boar = Leashed(new Vector3(2f, 0f, 0f));
+            Character boar = Leashed(new Vector3(2f, 0f, 0f));
             Tameable tame = boar.GetComponent<Tameable>();
             ZDO zdo = boar.m_nview.GetZDO();
             try
@@ -304,8 +304,8 @@ namespace GC.Tests
         {
             LeashPost post = Pole(new Vector3(3f, 0f, 0f));
             LeashPost other = Pole(new Vector3(-3f, 0f, 0f));
-            Humanoid lost = Leashed(new Vector3(2f, 0f, 0f));
-            Humanoid first = null, second = null;
+            Character lost = Leashed(new Vector3(2f, 0f, 0f));
+            Character first = null, second = null;
             try
             {
                 post.Interact(Me, false, false);
@@ -340,7 +340,7 @@ namespace GC.Tests
         [Fact]
         public void RopeDrawnAndStaleHolderCleared()
         {
-            Humanoid boar = Leashed(new Vector3(3f, 0f, 0f));
+            Character boar = Leashed(new Vector3(3f, 0f, 0f));
             Tameable tame = boar.GetComponent<Tameable>();
             try
             {
@@ -361,7 +361,7 @@ namespace GC.Tests
         [Fact]
         public void LeashedAnimalsTargetFollowEatAndObey()
         {
-            Humanoid boar = Leashed(new Vector3(4.8f, 0f, 0f));
+            Character boar = Leashed(new Vector3(4.8f, 0f, 0f));
             Character foe = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), new Vector3(8f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
             MonsterAI ai = (MonsterAI)boar.GetBaseAI();
             Tameable tame = boar.GetComponent<Tameable>();
@@ -378,7 +378,7 @@ namespace GC.Tests
                 World.Frames();
                 Assert.Null(ai.m_targetCreature);
                 link.GoTo = new Vector3(10f, 0f, 0f);
-                Assert.False(ai.UpdateConsumeItem(boar, 0.02f));
+                Assert.False(ai.UpdateConsumeItem((Humanoid)boar, 0.02f));
                 link.ClearCommands();
                 Links.Detach(link, null);
                 boar.m_nview.GetZDO().Set(Plugin.EscapedHash, true);
@@ -392,7 +392,7 @@ namespace GC.Tests
         [Fact]
         public void TetherPullsBackButNotOverADrop()
         {
-            Humanoid boar = Leashed(new Vector3(6f, 0f, 0f));
+            Character boar = Leashed(new Vector3(6f, 0f, 0f));
             GameObject ground = null;
             Vector3 Pull(Vector3 at)
             {
@@ -421,7 +421,7 @@ namespace GC.Tests
         [Fact]
         public void HoverLinesAndPettingLeashedTames()
         {
-            Humanoid boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
             Tameable tame = boar.GetComponent<Tameable>();
             ZDO zdo = boar.m_nview.GetZDO();
             try
@@ -469,9 +469,9 @@ namespace GC.Tests
         public void CareSkillFromFeedingPettingTamingAndKills()
         {
             Assert.Equal("8 - Animal Care", Care.Enabled.Definition.Section);
-            Humanoid boar = Spawn("Boar", new Vector3(0f, 0f, 1f));
-            Humanoid wild = Spawn("Boar", new Vector3(0f, 0f, -2f), tamed: false);
-            Humanoid held = Leashed(new Vector3(2f, 0f, 0f));
+            Character boar = Spawn("Boar", new Vector3(0f, 0f, 1f));
+            Character wild = Spawn("Boar", new Vector3(0f, 0f, -2f), tamed: false);
+            Character held = Leashed(new Vector3(2f, 0f, 0f));
             ZNetPeer peer = GameHost.ConnectPeer("Friend");
             var routed = new System.Collections.Generic.List<string>();
             peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => { pkg.ReadLong(); pkg.ReadLong(); routed.Add(pkg.ReadString()); });
@@ -482,7 +482,7 @@ namespace GC.Tests
                 food.m_dropPrefab = berries;
                 Me.GetInventory().AddItem(food);
                 Me.DropItem(Me.GetInventory(), Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab == berries), 1);
-                Assert.True(((MonsterAI)boar.GetBaseAI()).UpdateConsumeItem(boar, 11f));
+                Assert.True(((MonsterAI)boar.GetBaseAI()).UpdateConsumeItem((Humanoid)boar, 11f));
                 float fed = CareXp();
                 Assert.True(fed > 0f);
                 Me.UnequipAllItems();
@@ -514,8 +514,8 @@ namespace GC.Tests
         [Fact]
         public void CareAuraStrengthensTamesNearTheCarer()
         {
-            Humanoid boar = Spawn("Boar", new Vector3(3f, 0f, 0f));
-            Humanoid wild = Spawn("Boar", new Vector3(-3f, 0f, 0f), tamed: false);
+            Character boar = Spawn("Boar", new Vector3(3f, 0f, 0f));
+            Character wild = Spawn("Boar", new Vector3(-3f, 0f, 0f), tamed: false);
             boar.m_speed = boar.m_runSpeed = 0f;
             try
             {
@@ -538,6 +538,252 @@ namespace GC.Tests
                 Assert.Equal(1794f, wild.GetComponent<Tameable>().GetRemainingTime(), 3);
             }
             finally { CleanUp(boar, wild); }
+        }
+
+        // Two tamed, fed animals of a kind side by side, with care levels; the first was fed by the player at care 100.
+        static Procreation Pair(string prefab, Vector3 at, float mother, float father)
+        {
+            Character a = Spawn(prefab, at), b = Spawn(prefab, at + Vector3.right);
+            a.m_nview.GetZDO().Set(Care.LevelHash, mother);
+            b.m_nview.GetZDO().Set(Care.LevelHash, father);
+            a.m_nview.GetZDO().Set(Care.FeederHash, Links.Session(Me));
+            a.m_nview.GetZDO().Set(Care.FeederSkillHash, 100f);
+            a.GetComponent<Tameable>().OnConsumedItem(null);
+            b.GetComponent<Tameable>().OnConsumedItem(null);
+            Procreation procreation = a.GetComponent<Procreation>();
+            procreation.m_pregnancyDuration = 0f;
+            return procreation;
+        }
+
+        // Pregnant, then born a frame later.
+        static T Born<T>(Procreation parent) where T : Component
+        {
+            parent.Procreate();
+            Assert.True(parent.IsPregnant());
+            World.Frames();
+            var before = Object.FindObjectsOfType<T>().ToList();
+            parent.Procreate();
+            return Object.FindObjectsOfType<T>().Single(t => !before.Contains(t));
+        }
+
+        [Fact]
+        public void YoungAndEggsInheritTheCareLevel()
+        {
+            Procreation boars = Pair("Boar", new Vector3(20f, 0f, 0f), 40f, 20f);
+            Procreation hens = Pair("Hen", new Vector3(-20f, 0f, 0f), 30f, 30f);
+            var made = new System.Collections.Generic.List<Component> { boars, hens };
+            try
+            {
+                float xp = CareXp();
+                Tameable piglet = Born<Tameable>(boars);
+                made.Add(piglet);
+                Assert.InRange(Care.AnimalLevelExact(piglet), 22.5f, 65f);
+                Assert.Contains("(Lvl ", piglet.GetHoverName());
+                Assert.True(CareXp() > xp);
+                ItemDrop egg = Born<ItemDrop>(hens);
+                made.Add(egg);
+                float level = Care.EggLevel(egg.m_itemData);
+                Assert.InRange(level, 22.5f, 55f);
+                Assert.Contains("gcs_egg_level", ItemDrop.ItemData.GetTooltip(egg.m_itemData, 1, false, 0f));
+                ItemDrop.ItemData other = egg.m_itemData.Clone();
+                other.m_customData[Care.LevelKey] = "3";
+                Assert.False(other.IsSameType(egg.m_itemData));
+                EggGrow grow = egg.GetComponent<EggGrow>();
+                grow.m_growTime = 0f;
+                grow.GrowUpdate();
+                World.Frames();
+                var before = Object.FindObjectsOfType<Growup>().ToList();
+                grow.GrowUpdate();
+                Growup chick = Object.FindObjectsOfType<Growup>().Single(g => !before.Contains(g));
+                made.Add(chick);
+                Assert.Equal(level, chick.m_nview.GetZDO().GetFloat(Care.LevelHash));
+                chick.m_growTime = 0f;
+                var hensBefore = Object.FindObjectsOfType<Procreation>().ToList();
+                World.Frames();
+                chick.GrowUpdate();
+                Procreation grown = Object.FindObjectsOfType<Procreation>().Single(h => !hensBefore.Contains(h));
+                made.Add(grown);
+                Assert.Equal(level, grown.m_nview.GetZDO().GetFloat(Care.LevelHash));
+            }
+            finally
+            {
+                foreach (Procreation p in Object.FindObjectsOfType<Procreation>()) if (Vector3.Distance(p.transform.position, Vector3.zero) > 15f) made.Add(p);
+                CleanUp(made.ToArray());
+            }
+        }
+
+        [Fact]
+        public void TamesGainExperienceFromHitsAndKills()
+        {
+            Character boar = Spawn("Boar", new Vector3(0f, 0f, 30f));
+            Character foe = Spawn("Greydwarf", new Vector3(0f, 0f, 31f), tamed: false);
+            ZDO zdo = boar.m_nview.GetZDO();
+            ZNetPeer peer = GameHost.ConnectPeer("Friend");
+            var routed = new System.Collections.Generic.List<string>();
+            peer.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => { pkg.ReadLong(); pkg.ReadLong(); routed.Add(pkg.ReadString()); });
+            void Hit()
+            {
+                var hit = new HitData { m_damage = { m_slash = 1f } };
+                hit.SetAttacker(boar);
+                foe.Damage(hit);
+                boar.RaiseSkill(Skills.SkillType.Unarmed);
+            }
+            try
+            {
+                Hit();
+                Assert.Equal(1f, zdo.GetFloat(Care.LevelHash));
+                Assert.NotEqual(0L, zdo.GetLong(AnimalExperience.LevelUpHash));
+                KilledBy(boar);
+                Assert.Equal(2f, zdo.GetFloat(Care.LevelHash));
+                float max = SpeciesLink.MaxLevel(boar);
+                zdo.Set(Care.LevelHash, max);
+                KilledBy(boar);
+                Assert.Equal(max, zdo.GetFloat(Care.LevelHash));
+                Assert.Equal(0f, zdo.GetFloat(AnimalExperience.XpHash));
+                zdo.SetOwner(GameHost.LocalPeer(peer).m_uid);
+                Hit();
+                GameHost.DeliverMessages();
+                Assert.Contains("GC_AnimalXP", routed);
+            }
+            finally
+            {
+                zdo.SetOwner(ZDOMan.GetSessionID());
+                GameHost.DisconnectPeer(peer);
+                CleanUp(boar, foe);
+            }
+        }
+
+        [Fact]
+        public void CareInfoHintAndSkillText()
+        {
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            try
+            {
+                Me.GetSkills().GetSkill(Care.Skill).m_level = 40f;
+                World.Frames(110);
+                Assert.EndsWith("gcs_hover_info", tame.GetHoverText());
+                Input.Press(KeyCode.LeftAlt);
+                Assert.False(tame.Interact(Me, false, false));
+                Assert.StartsWith("gcs_info_head\ngcs_info_lines\ngcs_info_xp", Said);
+                var dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
+                dialog.Setup(Me);
+                Assert.Contains("gcs_skill_care_now", Localization.instance.Localize("$gcs_skill_care_desc"));
+                Object.Destroy(dialog.gameObject);
+            }
+            finally
+            {
+                Input.Release(KeyCode.LeftAlt);
+                CleanUp(boar);
+            }
+        }
+
+        [Fact]
+        public void CountdownsAboveAnimalsNearby()
+        {
+            Character wild = Spawn("Boar", new Vector3(5f, 0f, 0f), tamed: false);
+            Character mother = Spawn("Boar", new Vector3(-5f, 0f, 0f));
+            Character piglet = Spawn("Boar_piggy", new Vector3(0f, 0f, 5f));
+            Character far = Spawn("Boar", new Vector3(0f, 0f, 40f));
+            try
+            {
+                wild.GetComponent<Tameable>().OnConsumedItem(null);
+                wild.GetComponent<Tameable>().DecreaseRemainingTime(900f);
+                mother.GetComponent<Procreation>().MakePregnant();
+                far.m_nview.GetZDO().Set(AnimalExperience.LevelUpHash, ZNet.instance.GetTime().Ticks);
+                World.Frames(30);
+                string Shown(Character c) => Chat.instance.FindNpcText(c.gameObject)?.m_text;
+                Assert.StartsWith("gcs_tame_in", Shown(wild));
+                Assert.EndsWith("· 50%", Shown(wild));
+                Assert.Equal("gcs_birth_in", Shown(mother));
+                Assert.Equal("gcs_grown_in", Shown(piglet));
+                Assert.Null(Shown(far));
+                far.transform.position = new Vector3(0f, 0f, 10f);
+                World.Frames(30);
+                Assert.Equal("gcs_levelup", Shown(far));
+            }
+            finally { CleanUp(wild, mother, piglet, far); }
+        }
+
+        [Fact]
+        public void TierstufeSetsTheLevelOfTheAimedTame()
+        {
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            try
+            {
+                Me.m_hovering = boar.gameObject;
+                GameHost.RunCommand("gc_tierstufe 12.5");
+                Assert.Equal(12.5f, boar.m_nview.GetZDO().GetFloat(Care.LevelHash));
+                GameHost.RunCommand("gc_tierstufe 999");
+                Assert.Equal(SpeciesLink.MaxLevel(boar), boar.m_nview.GetZDO().GetFloat(Care.LevelHash));
+                Assert.Contains("hat jetzt Zucht-Stufe", Console.instance.m_output.Last());
+            }
+            finally
+            {
+                Me.m_hovering = null;
+                CleanUp(boar);
+            }
+        }
+
+        [Fact]
+        public void YoungAreLeashedFollowAndStayLeashedWhenGrown()
+        {
+            Assert.Contains("Jungtiere lassen sich anleinen und streicheln: Boar_piggy, Chicken", World.Log);
+            Character piglet = Spawn("Boar_piggy", new Vector3(2f, 0f, 0f));
+            var go = new GameObject("Fawn");
+            go.SetActive(false);
+            go.transform.position = new Vector3(-6f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Character>();
+            go.AddComponent<AnimalAI>();
+            go.AddComponent<Growup>();
+            go.AddComponent<Tameable>();
+            go.SetActive(true);
+            Character fawn = go.GetComponent<Character>();
+            fawn.SetTamed(true);
+            Character grown = null;
+            try
+            {
+                Leash();
+                fawn.GetComponent<Tameable>().Interact(Me, false, false);
+                World.Frames();
+                Assert.True(fawn.GetMoveDir().x > 0f);
+                fawn.GetComponent<Tameable>().Interact(Me, false, false);
+                piglet.GetComponent<Tameable>().Interact(Me, false, false);
+                Assert.NotNull(Links.ForAnimal(piglet));
+                Growup growup = piglet.GetComponent<Growup>();
+                growup.m_growTime = 0f;
+                growup.GrowUpdate();
+                grown = Links.Active.Single().Animal;
+                Assert.Equal("Boar(Clone)", grown.name);
+                Assert.Contains("gcls_grown", Said);
+            }
+            finally { CleanUp(piglet, fawn, grown); }
+        }
+
+        [Fact]
+        public void OldLeashNamesLoadAndUpgradesKeepTheirData()
+        {
+            GameObject deer = ObjectDB.instance.GetItemPrefab("GC_Leash_DeerHide");
+            Assert.Same(deer, ObjectDB.instance.m_itemByHash["GC_Leash_LeatherScraps".GetStableHashCode()]);
+            Assert.Same(ObjectDB.instance.GetItemPrefab("GC_Leash_TrollHide"), ZNetScene.instance.GetPrefab("GC_Leash_BjornHide"));
+            try
+            {
+                ItemDrop.ItemData leash = Leash(hold: false);
+                leash.m_customData["gc_leash_len"] = "1.5";
+                InventoryGui.instance.m_craftRecipe = ObjectDB.instance.m_recipes.Single(r => r.m_item == deer.GetComponent<ItemDrop>());
+                InventoryGui.instance.m_craftUpgradeItem = leash;
+                InventoryGui.instance.DoCrafting(Me);
+                ItemDrop.ItemData upgraded = Me.GetInventory().GetItemAt(0, 0);
+                Assert.Equal(2, upgraded.m_quality);
+                Assert.Equal("1.5", upgraded.m_customData["gc_leash_len"]);
+            }
+            finally
+            {
+                InventoryGui.instance.m_craftRecipe = null;
+                InventoryGui.instance.m_craftUpgradeItem = null;
+                CleanUp();
+            }
         }
     }
 }

@@ -546,13 +546,14 @@ public partial class Growup : MonoBehaviour
         public float m_weight;
     }
 
-    public void Start()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_baseAI = GetComponent<BaseAI>();
         if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime) == 0L) m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
-        InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     }
+
+    public void Start() => InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
 
     public float GetTimeSinceSpawned() => m_nview != null && m_nview.IsValid() ? (float)(ZNet.instance.GetTime() - new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks))).TotalSeconds : 0f;
 
@@ -583,12 +584,13 @@ public partial class EggGrow : MonoBehaviour
     public ZNetView m_nview;
     public ItemDrop m_item;
 
-    public void Start()
+    public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         m_item = GetComponent<ItemDrop>();
-        InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
     }
+
+    public void Start() => InvokeRepeating(nameof(GrowUpdate), 5f, 5f);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GrowUpdate()
