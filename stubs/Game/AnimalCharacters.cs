@@ -1,4 +1,4 @@
-// Stand-in for the game's creatures as the animal code sees them: level, health and death, movement, status effects, riding, skills, the player's hotbar and teleport.
+// Stand-in for the game's creatures as the animal code sees them: level, health and death, movement, status effects, riding, skills, the player's controls, hotbar, riding and teleport.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,7 +25,6 @@ public partial class Character
     public Collider m_collider;
     public Transform m_head;
     public HitData m_lastHit;
-    public float m_staggerDamageFactor;
     public float m_timeSinceLastAttack = 999f;
     public bool m_tamed;
     public EffectList m_deathEffects = new EffectList();
@@ -198,7 +197,6 @@ public partial class Humanoid
         return true;
     }
 
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item);
     public bool IsBlocking() => false;
@@ -247,11 +245,8 @@ public partial class Player
     public float m_maxCarryWeight = 300f;
     public float m_stealthFactorUpdateTimer;
     public float m_stealthFactorTarget;
-    public float m_timeSinceDeath;
-    public bool m_crouchToggled;
     public EffectList m_skillLevelupEffects = new EffectList();
     public readonly List<ItemDrop.ItemData> m_equipQueue = new List<ItemDrop.ItemData>();
-    public List<string> m_knownMaterial = new List<string>();
 
     public static Player GetPlayer(long playerID) => GetAllPlayers().FirstOrDefault(p => p.GetPlayerID() == playerID);
 
@@ -354,18 +349,8 @@ public partial class Player
         m_doodadController = colliderRoot != null ? colliderRoot.GetComponentInChildren<Sadle>(true) : null;
     }
 
-    public void AttachStop()
-    {
-        if (m_doodadController is Sadle sadle) sadle.ReleaseUser();
-        m_attached = false;
-        m_attachPoint = null;
-        m_doodadController = null;
-    }
-
     public override bool IsAttached() => m_attached;
     public IDoodadController GetDoodadController() => m_doodadController;
-    public bool IsRiding() => m_doodadController is Sadle;
-    public void StartDoodadControl(IDoodadController shipControl) => m_doodadController = shipControl;
 
     public bool InCutscene() => false;
     public bool InEmote() => false;
@@ -461,12 +446,6 @@ public partial class Skills
         Skill skill = GetSkill(skillType);
         if (skill == null || !skill.Raise(factor)) return;
         m_player?.Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + skillType.ToString().ToLowerInvariant() + ": " + (int)skill.m_level);
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType type in m_skillData.Keys.ToList())
-            if (type.ToString().Equals(name, StringComparison.OrdinalIgnoreCase)) m_skillData[type].m_level = Mathf.Clamp(m_skillData[type].m_level + value, 0f, 100f);
     }
 
     public List<Skill> GetSkillList() => m_skillData.Values.ToList();

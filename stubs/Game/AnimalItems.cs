@@ -1,4 +1,4 @@
-// Stand-in for the game's items as the animal code uses them: item data (durability, tooltips, equipping), drops on the ground, inventory slots, recipes, the crafting window, item stands, wearing pieces and pickables.
+// Stand-in for the game's items as the animal code uses them: item data (durability, tooltips, equipping), drops on the ground, stack search and worn items, recipes, crafting and upgrading, item stands, wearing pieces and pickables.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +8,6 @@ using UnityEngine;
 public partial class ItemDrop
 {
     public static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
-    public bool m_autoPickup = true;
 
     // Every drop in the world is listed; one made from a saved ZDO takes its item back from it.
     partial void Awoken()
@@ -25,8 +24,6 @@ public partial class ItemDrop
         m_itemData.m_quality = quality;
         Save();
     }
-
-    public bool CanPickup(bool autoPickupDelay = true) => m_nview == null || m_nview.IsValid();
 
     // The item's stack, quality and custom data live in the drop's ZDO.
     public void Save()
@@ -143,17 +140,9 @@ public partial class ItemDrop
             public float m_perfectBlockAdrenaline;
             public float m_aiAttackRange = 2f;
             public float m_aiAttackInterval = 2f;
-            public bool m_aiAttackRangeMin;
             public GameObject m_attackStatusEffect;
             public Attack m_secondaryAttack = new Attack();
             public AiTarget m_aiTargetType;
-            public float m_movementModifier;
-            public StatusEffect m_equipStatusEffect;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodRegen;
-            public float m_foodBurnTime;
-            public StatusEffect m_consumeStatusEffect;
         }
 
         public float m_durability = 100f;
@@ -161,7 +150,6 @@ public partial class ItemDrop
         public long m_crafterID;
         public string m_crafterName = "";
         public int m_worldLevel;
-        public bool m_pickedUp;
         public float m_lastAttackTime;
         public bool m_cheated;
 
@@ -231,12 +219,6 @@ public partial class ItemDrop
 // One attack of a weapon: its animation and costs.
 public partial class Attack
 {
-    public string m_attackAnimation = "";
-    public float m_attackEitr;
-    public float m_attackHealth;
-    public float m_speedFactor = 0.2f;
-    public float m_attackRange = 1.5f;
-    public float m_attackHeight = 0.6f;
     public Skills.SkillType m_skillType;
 }
 
@@ -280,7 +262,6 @@ public partial class Recipe
     public CraftingStation m_craftingStation;
     public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
-    public int m_listSortWeight = 100;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
@@ -292,7 +273,6 @@ public partial class InventoryGui
     public RectTransform m_inventoryRoot;
     public Recipe m_craftRecipe;
     public ItemDrop.ItemData m_craftUpgradeItem;
-    public int m_craftVariant;
 
     // Crafts the chosen recipe, or upgrades the chosen item one quality level: the new item replaces the old.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -330,13 +310,10 @@ public partial class UITooltip
 // A bar drawn in the UI: a value between 0 and the maximum.
 public partial class GuiBar : MonoBehaviour
 {
-    public RectTransform m_bar;
     public float m_value = 1f;
-    public float m_maxValue = 1f;
     public Color m_color = Color.white;
 
     public void SetValue(float value) => m_value = value;
-    public void SetMaxValue(float value) => m_maxValue = value;
     public void SetColor(Color color) => m_color = color;
     public void ResetColor() => m_color = Color.white;
 }

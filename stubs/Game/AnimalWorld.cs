@@ -1,4 +1,4 @@
-// Stand-in for the game's parts around the animals: effect lists, hover and use interfaces, grid positions, the enemy HUD, the camera, the skills window, biomes, ragdolls, network time and object removal, and the ZDO keys they share.
+// Stand-in for the game's parts around the animals: effects made for an object, the enemy HUD, the camera's zoom, the skills window, biomes, ragdolls' loot, network time and player list, object removal, map pins, texts above creatures, damage texts, liquids, areas, the sound mixer, and the ZDO keys they share.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,8 +28,6 @@ public partial class EnemyHud : MonoBehaviour
     public GameObject m_hudRoot;
     public GameObject m_baseHud;
     public GameObject m_baseHudBoss;
-    public GameObject m_baseHudPlayer;
-    public GameObject m_baseHudMount;
     public float m_maxShowDistance = 10f;
     public Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
 
@@ -38,12 +36,9 @@ public partial class EnemyHud : MonoBehaviour
         public Character m_character;
         public BaseAI m_ai;
         public GameObject m_gui;
-        public GameObject m_healthRoot;
         public RectTransform m_level2;
         public RectTransform m_level3;
         public UnityEngine.UI.Text m_name;
-        public GuiBar m_healthFast;
-        public float m_hoverTimer = 99999f;
     }
 
     public void Awake() => instance = this;
@@ -118,7 +113,6 @@ public partial class GameCamera : MonoBehaviour
 public partial class SkillsDialog : MonoBehaviour
 {
     public List<GameObject> m_elements = new List<GameObject>();
-    public UnityEngine.UI.Text m_totalSkillText;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(Player player)
@@ -175,7 +169,6 @@ public partial class ZNet
     // The world's clock: game time since the world began.
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(Time.timeAsDouble);
     public double GetTimeSeconds() => Time.timeAsDouble;
-    public static bool IsSinglePlayer => instance != null && instance.m_peers.Count == 0;
 }
 
 public partial class ZNetView
@@ -187,8 +180,6 @@ public partial class ZNetView
         UnityEngine.Object.Destroy(gameObject);
         if (zdo != null) ZDOMan.instance?.DestroyZDO(zdo);
     }
-
-    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
 }
 
 public static partial class ZDOVars

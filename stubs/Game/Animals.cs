@@ -134,27 +134,11 @@ public partial class Tameable : MonoBehaviour, Interactable
         if (m_saddle != null) m_saddle.gameObject.SetActive(enabled);
     }
 
-    // Takes the saddle off: a saddle item drops next to the animal.
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool DropSaddle(Vector3 userPoint)
-    {
-        if (!HaveSaddle()) return false;
-        m_nview.GetZDO().Set(ZDOVars.s_haveSaddleHash, false);
-        m_nview.InvokeRPC(ZNetView.Everybody, "SetSaddle", false);
-        SpawnSaddle((userPoint - transform.position).normalized);
-        return true;
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnSaddle(Vector3 flyDirection)
     {
         if (m_saddleItem == null) return;
         Instantiate(m_saddleItem.gameObject, transform.TransformPoint(m_dropSaddleOffset), Quaternion.identity);
-    }
-
-    public void ResetFeedingTimer()
-    {
-        m_nview.GetZDO().Set(ZDOVars.s_tameLastFeeding, Time.time);
     }
 
     public float GetRemainingTime() => m_nview.GetZDO().GetFloat(ZDOVars.s_tameTimeLeft, m_tamingTime);
@@ -166,8 +150,6 @@ public partial class Tameable : MonoBehaviour, Interactable
         float left = Mathf.Max(0f, GetRemainingTime() - time);
         m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, left);
     }
-
-    public float GetTameness() => 100f * (1f - Mathf.Clamp01(GetRemainingTime() / m_tamingTime));
 
     // Once a second on the owner: a fed wild animal near no enemy tames a little; at zero it is tamed.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -190,13 +172,6 @@ public partial class Tameable : MonoBehaviour, Interactable
     }
 
     public Player GetPlayer(ZDOID characterID) => ZNetScene.instance.FindInstance(characterID)?.GetComponent<Player>();
-
-    public static void TameAllInArea(Vector3 point, float radius)
-    {
-        foreach (Character character in Character.GetAllCharacters().ToList())
-            if (!character.IsPlayer() && Vector3.Distance(character.transform.position, point) < radius)
-                character.GetComponent<Tameable>()?.Tame();
-    }
 }
 
 // The part of an AI the code reads and steers: follow target, patrol point, alert state, movement orders.
@@ -218,14 +193,12 @@ public partial class BaseAI : MonoBehaviour
     public Character m_targetCreature;
     public StaticTarget m_targetStatic;
     public GameObject m_followTarget;
-    public bool m_aggravatable;
 
     partial void Awoken()
     {
         m_tamable = GetComponent<Tameable>();
         if (m_character != null) m_character.m_baseAI = this;
     }
-    public float m_moveSpeed;
     public Vector3 m_moveDir;
     public bool m_run;
     public Vector3 m_lookDir;
@@ -247,8 +220,6 @@ public partial class BaseAI : MonoBehaviour
     public Character GetCharacter() => m_character;
     public GameObject GetFollowTarget() => m_followTarget;
     public virtual void SetFollowTarget(GameObject go) => m_followTarget = go;
-    public Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
     public bool HaveTarget() => m_targetCreature != null || m_targetStatic != null;
     public virtual bool IsSleeping() => false;
 
@@ -260,11 +231,6 @@ public partial class BaseAI : MonoBehaviour
     }
 
     public bool IsAggravated() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_aggravated);
-
-    public void SetAggravated(bool aggro, AggravatedReason reason)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_aggravated, aggro);
-    }
 
     public void SetPatrolPoint() => SetPatrolPoint(transform.position);
 
@@ -352,8 +318,6 @@ public partial class BaseAI : MonoBehaviour
         Character.Faction fb = tameB ? Character.Faction.Players : b.GetFaction();
         return fa != fb;
     }
-
-    public enum AggravatedReason { Damage, Building, Theif }
 }
 
 // The AI of monsters and tamed animals: targets, attacks, eating.
@@ -489,7 +453,6 @@ public partial class Procreation : MonoBehaviour
     public int m_requiredLovePoints = 4;
     public int m_minOffspringLevel;
     public float m_spawnOffset = 2f;
-    public GameObject m_noPartnerOffspring;
     public EffectList m_birthEffects = new EffectList();
     public EffectList m_loveEffects = new EffectList();
 
@@ -535,16 +498,8 @@ public partial class Growup : MonoBehaviour
     public float m_growTime = 60f;
     public bool m_inheritTame = true;
     public GameObject m_grownPrefab;
-    public List<GrownEntry> m_altGrownPrefabs;
     public BaseAI m_baseAI;
     public ZNetView m_nview;
-
-    [Serializable]
-    public class GrownEntry
-    {
-        public GameObject m_prefab;
-        public float m_weight;
-    }
 
     public void Awake()
     {
@@ -579,8 +534,6 @@ public partial class EggGrow : MonoBehaviour
     public float m_growTime = 60f;
     public GameObject m_grownPrefab;
     public bool m_tamed;
-    public bool m_requireNearbyFire = true;
-    public bool m_requireUnderRoof = true;
     public ZNetView m_nview;
     public ItemDrop m_item;
 
@@ -632,7 +585,6 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable
     public float m_staminaRegenHungry = 10f;
     public EffectList m_drownEffects = new EffectList();
     public Sprite m_mountIcon;
-    public float m_maxSpeed;
     public Vector3 m_controlDir;
     public Speed m_speed;
 
@@ -662,15 +614,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
-    public long GetUser() => m_nview.GetZDO().GetLong(ZDOVars.s_user);
-    public bool IsLocalUser() => HaveValidUser() && GetUser() == ZDOMan.GetSessionID() && Player.m_localPlayer != null && Player.m_localPlayer.GetDoodadController() == (IDoodadController)this;
     public Character GetCharacter() => m_character;
-    public Tameable GetTameable() => m_tambable;
-
-    public void ReleaseUser()
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMaxStamina() => m_maxStamina;
@@ -726,7 +670,6 @@ public partial class SEMan
     public static readonly int s_statusEffectSpirit = "Spirit".GetStableHashCode();
     public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
     public static readonly int s_statusEffectTared = "Tared".GetStableHashCode();
-    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
 
     public readonly Character m_character;
     public readonly ZNetView m_nview;
@@ -739,7 +682,6 @@ public partial class SEMan
         m_nview = nview;
     }
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Any(e => e.NameHash() == nameHash);
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.FirstOrDefault(e => e.NameHash() == nameHash);
     public bool HaveStatusAttribute(StatusEffect.StatusAttribute value) => (m_statusEffectAttributes & value) != 0;
@@ -842,7 +784,6 @@ public partial class StatusEffect : ScriptableObject
         return copy;
     }
     public bool IsDone() => m_ttl > 0f && m_time > m_ttl;
-    public float GetRemaningTime() => m_ttl - m_time;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual bool CanAdd(Character character) => true;
@@ -862,7 +803,6 @@ public partial class LevelEffects : MonoBehaviour
     // The level materials made so far, by level and original.
     public static Dictionary<string, Material> m_materials = new Dictionary<string, Material>();
     public Renderer m_mainRender;
-    public GameObject m_baseEnableObject;
     public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
     public Character m_character;
 
@@ -920,7 +860,6 @@ public partial class CharacterDrop : MonoBehaviour
         public int m_amountMin = 1;
         public int m_amountMax = 1;
         public float m_chance = 1f;
-        public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
     }
 
@@ -970,7 +909,6 @@ public partial class SpawnSystem : MonoBehaviour
         public GameObject m_prefab;
         public int m_maxLevel = 1;
         public int m_minLevel = 1;
-        public float m_levelUpMinCenterDistance;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

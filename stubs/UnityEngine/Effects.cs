@@ -7,19 +7,15 @@ namespace UnityEngine
     // More of the line: its look and single points.
     public partial class LineRenderer
     {
-        public float startWidth = 1f;
-        public float endWidth = 1f;
         public Color startColor = Color.white;
         public Color endColor = Color.white;
         public int numCapVertices;
         public int numCornerVertices;
-        public LineTextureMode textureMode;
         public LineAlignment alignment;
 
         public void SetPosition(int index, Vector3 position) => positions[index] = position;
     }
 
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
 
     public static class RenderSettings
@@ -68,7 +64,6 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
     }
 
     public class AnimationClip : Object { }
@@ -97,7 +92,6 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
-        public void SetTrigger(string name) { }
         public void SetBool(string name, bool value) { }
         public void SetFloat(string name, float value) { }
     }

@@ -34,7 +34,6 @@ namespace UnityEngine
     {
         public float mass = 1f;
         public bool isKinematic;
-        public bool useGravity = true;
         public Vector3 angularVelocity;
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity;
