@@ -32,7 +32,12 @@ namespace GC.Tests
 
         static void Hold(string piece)
         {
-            if (P.GetRightItem() == null) P.EquipItem(ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.Clone());
+            if (P.GetRightItem() == null)
+            {
+                ItemDrop.ItemData cultivator = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.Clone();
+                P.GetInventory().AddItem(cultivator);
+                P.EquipItem(P.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == cultivator.m_shared.m_name));
+            }
             Table.m_selected = Table.m_pieces.Select(p => p.GetComponent<Piece>()).First(p => p.name == piece);
             World.Frames();
         }
@@ -72,7 +77,7 @@ namespace GC.Tests
         static void Cleanup()
         {
             Input.Release(KeyCode.E);
-            P.EquipItem(null);
+            P.UnequipItem(P.GetRightItem());
             Marker.Draft.Clear();
             foreach (FieldView view in FieldView.All.ToList()) ZNetScene.instance.Destroy(view.gameObject);
             foreach (Plant plant in Object.FindObjectsOfType<Plant>()) ZNetScene.instance.Destroy(plant.gameObject);
@@ -282,7 +287,7 @@ namespace GC.Tests
                 Marker.Enabled.Value = true;
                 World.Frames(2);
                 Assert.True(outline.enabled);
-                P.EquipItem(null);
+                P.UnequipItem(P.GetRightItem());
                 World.Frames();
                 Assert.False(outline.enabled);
             }

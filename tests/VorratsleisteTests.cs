@@ -19,6 +19,7 @@ namespace GC.Tests
         public VorratsleisteTests()
         {
             World.Start();
+            Me.transform.position = Vector3.zero;
             Bar.RemoveAll();
             Me.GetInventory().RemoveAll();
         }

@@ -9,15 +9,6 @@ using Object = UnityEngine.Object;
 public partial class Humanoid
 {
     public ItemDrop.ItemData GetRightItem() => m_rightItem;
-
-    // Into the right hand; a tool's piece table puts the player in build mode.
-    public void EquipItem(ItemDrop.ItemData item)
-    {
-        m_rightItem = item;
-        if (!(this is Player player)) return;
-        player.m_buildPieces = item?.m_shared.m_buildPieces;
-        player.UpdateAvailablePiecesList();
-    }
 }
 
 public partial class Player
@@ -349,21 +340,6 @@ public partial class Hud : MonoBehaviour
     public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionWindow != null && instance.m_pieceSelectionWindow.activeSelf;
     public static bool InRadial() => instance != null && instance.m_radialMenu != null && instance.m_radialMenu.activeSelf;
     public void StaminaBarEmptyFlash() => m_staminaBarFlashTime = Time.time;
-}
-
-public partial class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    public GameObject m_inventoryRoot;
-
-    public void Awake() => instance = this;
-
-    public void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
-
-    public static bool IsVisible() => instance != null && instance.m_inventoryRoot != null && instance.m_inventoryRoot.activeSelf;
 }
 
 public partial class Minimap

@@ -166,19 +166,14 @@ public partial class Inventory
     }
 }
 
-public partial class Character
-{
-    // Only a player has a screen to show a message on.
-    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
-}
-
 public partial class Humanoid
 {
     public ItemDrop.ItemData m_ammoItem;
 
     public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
 
-    // Only what the inventory holds is put on; ammo takes the ammo place.
+    // Only what the inventory holds is put on; ammo takes the ammo place, anything else the right hand, where a
+    // tool's piece table puts the player in build mode.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
@@ -188,6 +183,16 @@ public partial class Humanoid
             if (m_ammoItem != null) UnequipItem(m_ammoItem, false);
             m_ammoItem = item;
         }
+        else
+        {
+            if (m_rightItem != null) UnequipItem(m_rightItem, false);
+            m_rightItem = item;
+            if (this is Player player)
+            {
+                player.m_buildPieces = item.m_shared.m_buildPieces;
+                player.UpdateAvailablePiecesList();
+            }
+        }
         item.m_equipped = true;
         return true;
     }
@@ -196,6 +201,15 @@ public partial class Humanoid
     {
         if (item == null) return;
         if (m_ammoItem == item) m_ammoItem = null;
+        if (m_rightItem == item)
+        {
+            m_rightItem = null;
+            if (this is Player player)
+            {
+                player.m_buildPieces = null;
+                player.UpdateAvailablePiecesList();
+            }
+        }
         item.m_equipped = false;
     }
 
