@@ -59,7 +59,8 @@ namespace GC.Tests
         static List<string> Arrivals(ZNetPeer other)
         {
             var names = new List<string>();
-            other.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => { pkg.ReadLong(); pkg.ReadLong(); names.Add(pkg.ReadString()); });
+            // Only the portal names' own calls; other mods talk over the same connection.
+            other.m_rpc.Register<ZPackage>("RoutedRPC", (rpc, pkg) => { pkg.ReadLong(); pkg.ReadLong(); string name = pkg.ReadString(); if (name.StartsWith("GC_PortalNames")) names.Add(name); });
             return names;
         }
 

@@ -140,7 +140,7 @@ public partial class ItemDrop
             public float m_perfectBlockAdrenaline;
             public float m_aiAttackRange = 2f;
             public float m_aiAttackInterval = 2f;
-            public GameObject m_attackStatusEffect;
+            public StatusEffect m_attackStatusEffect;
             public Attack m_secondaryAttack = new Attack();
             public AiTarget m_aiTargetType;
         }

@@ -904,7 +904,7 @@ public partial class CharacterDrop : MonoBehaviour
 // The world's spawners: each makes a creature from its prefab.
 public partial class SpawnSystem : MonoBehaviour
 {
-    public class SpawnData
+    public partial class SpawnData
     {
         public GameObject m_prefab;
         public int m_maxLevel = 1;

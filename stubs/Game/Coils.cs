@@ -250,7 +250,7 @@ public partial class MessageHud
     public void ShowMessage(MessageType type, string text, int amount, Sprite icon, bool insertFront, bool localize) => ShowMessage(type, text, amount, icon);
 }
 
-public enum GlobalKeys { NoCraftCost, KeepEquipped = 19, DeleteItems = 20, DeleteUnequipped = 21, NoGrave = 23, KeepInventory, DeathKeepEquip, DeathDeleteUnequipped, DeathDeleteItems }
+public enum GlobalKeys { NoCraftCost, KeepEquipped = 19, DeleteItems = 20, DeleteUnequipped = 21, NoGrave = 23, KeepInventory, DeathKeepEquip, DeathDeleteUnequipped, DeathDeleteItems, PlayerEvents }
 
 public partial class ZoneSystem
 {

@@ -16,6 +16,7 @@ public partial class Character
     public void SetLevel(int level)
     {
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_level, level);
+        SetupMaxHealth();
     }
 
     public BaseAI GetBaseAI() => GetComponent<BaseAI>();

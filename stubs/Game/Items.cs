@@ -145,8 +145,10 @@ public partial class Inventory
         fromInventory.Changed();
     }
 
+    // The format's version first, as the game writes it, then the items.
     public void Save(ZPackage pkg)
     {
+        pkg.Write(106);
         pkg.Write(m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
@@ -169,6 +171,7 @@ public partial class Inventory
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
+        pkg.ReadInt();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {

@@ -108,7 +108,7 @@ public partial class ZDOMan
 
     readonly long m_sessionID;
     uint m_nextUid;
-    readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
+    public readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
     public ZDOMan(long sessionID)
     {

@@ -60,6 +60,9 @@ namespace UnityEngine
         public float maxDistance = 500f;
         public AudioRolloffMode rolloffMode;
         public bool loop;
+        public bool playOnAwake = true;
+        public float dopplerLevel = 1f;
+        public int priority = 128;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
@@ -92,7 +95,9 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
-        public void SetBool(string name, bool value) { }
+        readonly System.Collections.Generic.Dictionary<string, bool> bools = new System.Collections.Generic.Dictionary<string, bool>();
+        public void SetBool(string name, bool value) => bools[name] = value;
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
         public void SetFloat(string name, float value) { }
     }
 

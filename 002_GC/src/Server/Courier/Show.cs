@@ -214,6 +214,8 @@ namespace GC.Server.Courier
             return g;
         }
 
+        internal static GameObject Local(string name, Vector3 position) => Local(name, position, Quaternion.identity);
+
         internal static GameObject Local(string name, Vector3 position, Quaternion rotation, float scale = 1f,
                                          Transform parent = null, float lifetime = 20f)
         {

@@ -193,7 +193,7 @@ namespace GC.Server.Courier
         }
 
         /// <summary>Spielt ein Geräusch im Raum.</summary>
-        internal static void Play(string name, Vector3 position, float volume, float range,
+        internal static void Play(string name, Vector3 position, float volume = 1f, float range = 100f,
             bool global = false, Transform follow = null)
         {
             if (!Clips.TryGetValue(name, out AudioClip clip) || clip == null) return;

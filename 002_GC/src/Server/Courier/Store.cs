@@ -48,8 +48,7 @@ namespace GC.Server.Courier
         private static readonly int DeliveredPlayerHash = "gc_courier_delivered_player".GetStableHashCode();
         private static readonly int DeliveredTimeHash = "gc_courier_delivered_time".GetStableHashCode();
         /// <summary>
-        /// Delivered records are kept for this long; the unshown PurgeDelivered is run after the
-        /// first scan.
+        /// Delivered records are kept for this long; PurgeDelivered is run after the first scan.
         /// </summary>
         internal static readonly TimeSpan KeepDelivered = TimeSpan.FromDays(7);
 

@@ -773,7 +773,7 @@ internal static partial class Transport
   }
 
   /// <summary>Der Raid ist vorbei: die Fracht lässt sich wieder rufen.</summary>
-  internal static void Unlock(ZDOID cargo, bool raidOver)
+  internal static void Unlock(ZDOID cargo, bool unlimited)
   {
     var record = Store.Find(cargo);
     // Only Locked cargo is unlocked, so a repeated call does nothing.
@@ -782,7 +782,7 @@ internal static partial class Transport
     var playerId = Store.PlayerOf(record);
     var peer = PeerOfPlayer(playerId);
     SendState(peer, playerId);
-    Message(peer, raidOver ? "gccr_unlocked" : "gccr_carried");
+    Message(peer, unlimited ? "gccr_unlocked" : "gccr_carried");
     gr.Log.LogInfo($"Walküren-Transport: Raid vorbei, Karren von {Store.Describe(record)} lässt sich rufen.");
   }
 
