@@ -154,13 +154,13 @@ public partial class ItemDrop
         }
     }
 
-    // The item as an object on the ground.
+    // The item as an object on the ground (amount 0: the whole stack).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         ItemDrop drop = Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
         drop.m_itemData = item.Clone();
-        drop.m_itemData.m_stack = amount;
+        if (amount > 0) drop.m_itemData.m_stack = amount;
         return drop;
     }
 }

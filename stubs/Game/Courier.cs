@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using SoftReferenceableAssets;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 // A cart: its container, seat, rope points and load looks; in use while its container is open.
 public partial class Vagon : MonoBehaviour
@@ -472,10 +473,19 @@ public partial class ZRoutedRpc
 
 internal static partial class VanillaPrefabs
 {
-    // The valkyrie, the seagull and the greydwarfs of the guard fight; the cart with its seat and rope points.
+    // The valkyrie, the seagull and the greydwarfs of the guard fight; the cart with its rope points; the cart's fee and the
+    // whistle's crystal; a hen that fights as a monster. Named to run after the other [More] methods.
     [More]
-    static void Courier()
+    static void Walkueren()
     {
+        foreach (string item in new[] { "LoxMeat", "YmirRemains", "Thunderstone" })
+            if (s_all.Find(p => p.name == item) == null) Item(item, "$item_" + item.ToLowerInvariant(), 50, 1f);
+        GameObject hen = s_all.Find(p => p.name == "Hen");
+        if (hen.GetComponent<MonsterAI>() == null)
+        {
+            Object.DestroyImmediate(hen.GetComponent<BaseAI>());
+            hen.AddComponent<MonsterAI>();
+        }
         GameObject valkyrie = Make("Valkyrie", typeof(Valkyrie));
         var hand = new GameObject("attach");
         hand.transform.SetParent(valkyrie.transform, false);
