@@ -86,13 +86,14 @@ public partial class Character
         if (health <= 0f) OnDeath();
     }
 
-    // Dies: the drops fall, the object is gone.
+    // Dies: the death effects (a ragdoll among them) appear, the drops fall, the object is gone.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void OnDeath()
     {
         if (m_dead) return;
         m_dead = true;
-        m_deathEffects.Create(transform.position, transform.rotation, transform);
+        foreach (GameObject made in m_deathEffects.Create(transform.position, transform.rotation, transform))
+            if (made.GetComponent<Ragdoll>() != null) OnRagdollCreated(made.GetComponent<Ragdoll>());
         CharacterDrop drop = GetComponent<CharacterDrop>();
         if (drop != null) drop.OnDeath();
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.Destroy();

@@ -497,9 +497,10 @@ internal static partial class VanillaPrefabs
         gull.GetComponent<RandomFlyingBird>().m_flyingModel.transform.SetParent(gull.transform, false);
         foreach (string name in new[] { "Greydwarf_Elite", "Greydwarf_Shaman" })
         {
-            Character greydwarf = Make(name, typeof(ZNetView), typeof(Character), typeof(MonsterAI)).GetComponent<Character>();
+            Humanoid greydwarf = Make(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI)).GetComponent<Humanoid>();
             greydwarf.m_name = "$enemy_" + name.ToLowerInvariant().Replace("_", "");
             greydwarf.m_health = 60f;
+            greydwarf.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = s_all.Find(p => p.name == "Greydwarf_ragdoll") } };
         }
         GameObject cart = s_all.Find(p => p.name == "Cart");
         Vagon vagon = cart.GetComponent<Vagon>();
