@@ -14,10 +14,10 @@ namespace GC.Tests
             CleanUp();
         }
 
-        static Player Me => Player.m_localPlayer;
+        internal static Player Me => Player.m_localPlayer;
 
         // A creature of the prefab near the player, tamed or wild.
-        static Character Spawn(string prefab, Vector3 at, bool tamed = true)
+        internal static Character Spawn(string prefab, Vector3 at, bool tamed = true)
         {
             Character animal = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
             animal.SetTamed(tamed);
@@ -25,7 +25,7 @@ namespace GC.Tests
         }
 
         // A leash of the tier into the player's slot, held in hand.
-        static ItemDrop.ItemData Leash(string material = "DeerHide", int x = 0, int y = 0, bool hold = true)
+        internal static ItemDrop.ItemData Leash(string material = "DeerHide", int x = 0, int y = 0, bool hold = true)
         {
             GameObject prefab = ObjectDB.instance.GetItemPrefab("GC_Leash_" + material);
             ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
@@ -36,7 +36,7 @@ namespace GC.Tests
         }
 
         // Leashes off, animals and items gone, the player back at the start.
-        static void CleanUp(params Component[] animals)
+        internal static void CleanUp(params Component[] animals)
         {
             foreach (Link link in Links.Active.ToList()) Links.Detach(link, null);
             foreach (Component animal in animals) if (animal != null) Object.Destroy(animal.gameObject);
@@ -51,7 +51,7 @@ namespace GC.Tests
             World.Frames();
         }
 
-        static string Said => GameHost.LastMessage;
+        internal static string Said => GameHost.LastMessage;
 
         [Fact]
         public void LeashItemsWithRecipesByTier()
@@ -151,7 +151,7 @@ namespace GC.Tests
         }
 
         // A leashed boar that stands still where it is put.
-        static Character Leashed(Vector3 at, string material = "DeerHide")
+        internal static Character Leashed(Vector3 at, string material = "DeerHide")
         {
             Character boar = Spawn("Boar", at);
             boar.m_speed = boar.m_runSpeed = 0f;

@@ -318,12 +318,17 @@ public partial class Player
         m_stealthFactorUpdateTimer += dt;
     }
 
-    // The frame's input as the game hands it to the character; attack and block start or hold.
+    // The frame's input as the game hands it to the character; attack and block start or hold. A rider steers what he sits on, and attack, jump or dodge throw him off.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         if (m_doodadController != null)
         {
+            if (attack || secondaryAttack || jump || dodge)
+            {
+                AttachStop();
+                return;
+            }
             m_doodadController.ApplyControlls(movedir, m_lookDir, run, autoRun, block);
             return;
         }

@@ -326,7 +326,7 @@ public partial class HotkeyBar : MonoBehaviour
     public List<ItemDrop.ItemData> m_items = new List<ItemDrop.ItemData>();
 }
 
-// A stand that shows an item hung on it.
+// A stand that shows an item hung on it: a copy of the item's attach part, as active as the item has it.
 public partial class ItemStand : MonoBehaviour
 {
     public ZNetView m_nview;
@@ -344,8 +344,10 @@ public partial class ItemStand : MonoBehaviour
         m_visualItemDrop = null;
         GameObject prefab = ObjectDB.instance != null && itemName.Length > 0 ? ObjectDB.instance.GetItemPrefab(itemName) : null;
         if (prefab == null) return;
-        m_visualItem = new GameObject(itemName + "_visual");
-        m_visualItem.transform.SetParent(m_attachOther != null ? m_attachOther : transform, false);
+        Transform attach = prefab.transform.Find("attach");
+        Transform parent = m_attachOther != null ? m_attachOther : transform;
+        m_visualItem = attach != null ? Instantiate(attach.gameObject, parent, false) : new GameObject(itemName + "_visual");
+        m_visualItem.transform.SetParent(parent, false);
         m_visualItemDrop = prefab.GetComponent<ItemDrop>();
     }
 }

@@ -596,6 +596,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable
         m_tambable = GetComponentInParent<Tameable>();
         m_monsterAI = GetComponentInParent<MonsterAI>();
         if (m_attachPoint == null) m_attachPoint = transform;
+        if (m_nview != null) m_nview.Register<Vector3, int, float>("Controls", RPC_Controls);
     }
 
     public string GetHoverText() => Localization.instance.Localize(m_hoverText + "\n[<color=yellow><b>$KEY_Use</b></color>] $hud_ride");

@@ -24,6 +24,7 @@ public partial class Character : MonoBehaviour
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
         if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 

@@ -181,6 +181,7 @@ public static class GameHost
         if (UnifiedPopup.instance == null) Part<UnifiedPopup>("UnifiedPopup");
         if (MaterialMan.instance == null) Part<MaterialMan>("MaterialMan");
         if (InventoryGui.instance == null) Part<InventoryGui>("InventoryGui");
+        if (Hud.instance == null) Part<Hud>("Hud");
     }
 
     static T Part<T>(string name) where T : Component

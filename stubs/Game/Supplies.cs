@@ -600,6 +600,7 @@ public partial class InventoryGui : MonoBehaviour
     // container's window with its grid, scrollbar, name and take-all button. Both hidden until shown.
     void Build()
     {
+        m_inventoryRoot = (RectTransform)transform;
         Transform templates = GameHost.Panel(transform, "Templates").transform;
         GameObject slot = Part(templates, "Element", new Vector2(64f, 64f), Vector2.zero);
         InventoryElement element = slot.AddComponent<InventoryElement>();
