@@ -198,7 +198,7 @@ public partial class Humanoid
     }
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item);
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item || WearsGear(item));
     public bool IsBlocking() => false;
 
     public void UnequipAllItems()

@@ -65,6 +65,7 @@ public partial class Humanoid : Character
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_visEquipment = GetComponent<VisEquipment>();
     }
 
     public Inventory GetInventory() => m_inventory;

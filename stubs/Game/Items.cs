@@ -147,6 +147,7 @@ public partial class Inventory
 
     public void Save(ZPackage pkg)
     {
+        pkg.Write(1); // the format version, then the count
         pkg.Write(m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
@@ -169,6 +170,7 @@ public partial class Inventory
     public void Load(ZPackage pkg)
     {
         m_inventory.Clear();
+        pkg.ReadInt();
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
         {

@@ -186,7 +186,7 @@ public partial class Humanoid
             if (m_ammoItem != null) UnequipItem(m_ammoItem, false);
             m_ammoItem = item;
         }
-        else
+        else if (!EquipGear(item))
         {
             if (m_rightItem != null) UnequipItem(m_rightItem, false);
             m_rightItem = item;
@@ -213,6 +213,7 @@ public partial class Humanoid
                 player.UpdateAvailablePiecesList();
             }
         }
+        UnequipGear(item);
         item.m_equipped = false;
     }
 
@@ -445,7 +446,7 @@ public partial class InventoryGrid : MonoBehaviour
         m_inventory = inventory;
         if (m_elements.Count != inventory.GetWidth() * inventory.GetHeight())
         {
-            foreach (Transform old in m_gridRoot) Destroy(old.gameObject);
+            foreach (InventoryElement old in m_elements) Destroy(old.gameObject);
             m_elements.Clear();
             for (int y = 0; y < inventory.GetHeight(); y++)
                 for (int x = 0; x < inventory.GetWidth(); x++)
@@ -511,6 +512,7 @@ public partial class InventoryGui : MonoBehaviour
     public void Show(Container container)
     {
         m_visible = true;
+        m_animator.SetBool("visible", true);
         m_currentContainer = container;
         m_player.gameObject.SetActive(true);
         m_container.gameObject.SetActive(container != null);
@@ -520,6 +522,7 @@ public partial class InventoryGui : MonoBehaviour
     public void Hide()
     {
         m_visible = false;
+        m_animator.SetBool("visible", false);
         SetupDragItem(null, null, 1);
         m_currentContainer = null;
         m_player.gameObject.SetActive(false);
@@ -622,6 +625,7 @@ public partial class InventoryGui : MonoBehaviour
         GameObject label = Part(takeAll.transform, "Text", new Vector2(120f, 30f), Vector2.zero);
         label.AddComponent<Text>().text = "$inventory_takeall";
         label.AddComponent<Localize>();
+        BuildSideParts();
         m_player.gameObject.SetActive(false);
         m_container.gameObject.SetActive(false);
     }

@@ -92,7 +92,9 @@ namespace UnityEngine
     {
         public RuntimeAnimatorController runtimeAnimatorController;
         public float speed = 1f;
-        public void SetBool(string name, bool value) { }
+        readonly System.Collections.Generic.Dictionary<string, bool> bools = new System.Collections.Generic.Dictionary<string, bool>();
+        public void SetBool(string name, bool value) => bools[name] = value;
+        public bool GetBool(string name) => bools.TryGetValue(name, out bool value) && value;
         public void SetFloat(string name, float value) { }
     }
 

@@ -132,6 +132,7 @@ namespace GC.Shared
         {
             GameObject copy = UnityEngine.Object.Instantiate(template.gameObject, parent, false);
             copy.name = name;
+            copy.SetActive(true);
             foreach (Localize localize in copy.GetComponentsInChildren<Localize>(true)) UnityEngine.Object.DestroyImmediate(localize);
             foreach (UIGamePad pad in copy.GetComponentsInChildren<UIGamePad>(true))
             {

@@ -386,7 +386,7 @@
             else on.Stays[index] = true; // dieser Platz bleibt belegt
           }
         var free = new bool[across, rows]; // die Plätze, die der Satz will
-        var carried = new List<ItemDrop.ItemData>(), coming = new List<ItemDrop.ItemData>();
+        List<ItemDrop.ItemData> carried = new List<ItemDrop.ItemData>(), coming = new List<ItemDrop.ItemData>();
         var leftover = new List<ItemDrop.ItemData>(); // kommt irgendwo in den Sack
         foreach (var coming_item in target.GetAllItems())
         {

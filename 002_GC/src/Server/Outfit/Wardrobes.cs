@@ -1,3 +1,5 @@
+using Jotunn.Configs;
+using Jotunn.Entities;
 using Jotunn.Managers;
 using GC.Shared;
 using System;
