@@ -114,7 +114,8 @@ public partial class Inventory
         }
         while (left > 0 && GetEmptySlots() > 0)
         {
-            ItemDrop.ItemData copy = item.Clone();
+            // An item that fits whole into a free slot goes in itself, as in the game.
+            ItemDrop.ItemData copy = left == item.m_stack && left <= Math.Max(1, item.m_shared.m_maxStackSize) ? item : item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
             copy.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(copy);
