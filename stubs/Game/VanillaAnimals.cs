@@ -1,4 +1,4 @@
-// Stand-in for the game's animal prefabs and the materials around them: boar and piglet, the chick that hatches from the hen's egg, hides and bars, the wooden pole, and item drops lying on the item layer.
+// Stand-in for the game's animal prefabs and the materials around them: boar and piglet, the chick that hatches from the hen's egg, hides and bars, the wooden pole's layer and name, and item drops lying on the item layer.
 using UnityEngine;
 
 internal static partial class VanillaPrefabs
@@ -12,7 +12,7 @@ internal static partial class VanillaPrefabs
         foreach (string bar in new[] { "Iron", "BlackMetal", "FlametalNew" })
             Item(bar, "$item_" + bar.ToLowerInvariant(), 30, 1f);
 
-        GameObject pole = Make("wood_pole", typeof(ZNetView), typeof(Piece), typeof(WearNTear), typeof(BoxCollider));
+        GameObject pole = s_all.Find(p => p.name == "wood_pole");
         pole.layer = LayerMask.NameToLayer("piece");
         pole.GetComponent<Piece>().m_name = "$piece_woodpole";
         BoxCollider post = pole.GetComponent<BoxCollider>();
