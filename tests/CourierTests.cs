@@ -251,10 +251,11 @@ namespace GC.Tests
         {
             var events = new GameObject("Events").AddComponent<RandEventSystem>();
             Humanoid hen = Object.Instantiate(ZNetScene.instance.GetPrefab("GC_RaidHen"), Vector3.right, Quaternion.identity).GetComponent<Humanoid>();
-            Character boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Vector3.left, Quaternion.identity).GetComponent<Character>();
+            Humanoid boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), Vector3.left, Quaternion.identity).GetComponent<Humanoid>();
             try
             {
                 Assert.Same(ZNetScene.instance.GetPrefab("GC_RaidHen"), events.GetEvent("gc_hen_raid").m_spawn.Single().m_prefab);
+                Assert.Equal(boar.m_defaultItems, hen.m_defaultItems);
                 boar.SetTamed(true);
                 Assert.True(BaseAI.IsEnemy(hen, Me));
                 Assert.False(BaseAI.IsEnemy(hen, boar));

@@ -24,6 +24,7 @@ public partial class Character : MonoBehaviour
     public virtual void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
         if (m_nview != null) m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
     }
 
@@ -65,6 +66,7 @@ public partial class Humanoid : Character
     {
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
+        m_visEquipment = GetComponent<VisEquipment>();
     }
 
     public Inventory GetInventory() => m_inventory;

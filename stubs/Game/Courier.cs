@@ -461,11 +461,6 @@ public static partial class ZDOVars
     public static readonly int s_huntPlayer = "huntplayer".GetStableHashCode();
 }
 
-public partial class ZPackage
-{
-    public ushort ReadUShort() => m_reader.ReadUInt16();
-}
-
 public partial class ZRoutedRpc
 {
     public void Register<T, U, V, W, X, Y>(string name, Action<long, T, U, V, W, X, Y> f) => Add(name, new RpcMethod(f, typeof(T), typeof(U), typeof(V), typeof(W), typeof(X), typeof(Y)));

@@ -114,7 +114,8 @@ public partial class Inventory
         }
         while (left > 0 && GetEmptySlots() > 0)
         {
-            ItemDrop.ItemData copy = item.Clone();
+            // An item that fits whole into a free slot goes in itself, as in the game.
+            ItemDrop.ItemData copy = left == item.m_stack && left <= Math.Max(1, item.m_shared.m_maxStackSize) ? item : item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
             copy.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(copy);
@@ -145,10 +146,9 @@ public partial class Inventory
         fromInventory.Changed();
     }
 
-    // The format's version first, as the game writes it, then the items.
     public void Save(ZPackage pkg)
     {
-        pkg.Write(106);
+        pkg.Write(1); // the format version, then the count
         pkg.Write(m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
