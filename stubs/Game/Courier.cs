@@ -336,10 +336,7 @@ public partial class Humanoid
     public float m_lastCombatTimer;
 
     [Serializable]
-    public class ItemSet
-    {
-        public GameObject[] m_items = new GameObject[0];
-    }
+    public class ItemSet { }
 
     public float GetSkillLevel(Skills.SkillType skill) => this is Player player ? player.GetSkills().GetSkillLevel(skill) : 0f;
 }
@@ -468,12 +465,12 @@ public partial class ZRoutedRpc
 
 internal static partial class VanillaPrefabs
 {
-    // The valkyrie, the seagull and the greydwarfs of the guard fight; the cart with its rope points; the cart's fee and the
-    // whistle's crystal; a hen that fights as a monster. Named to run after the other [More] methods.
+    // The valkyrie, the seagull and the greydwarfs of the guard fight; the cart with its rope points; the cart's fee; a hen
+    // that fights as a monster. Named to run after the other [More] methods.
     [More]
     static void Walkueren()
     {
-        foreach (string item in new[] { "LoxMeat", "YmirRemains", "Thunderstone" })
+        foreach (string item in new[] { "LoxMeat", "YmirRemains" })
             if (s_all.Find(p => p.name == item) == null) Item(item, "$item_" + item.ToLowerInvariant(), 50, 1f);
         GameObject hen = s_all.Find(p => p.name == "Hen");
         if (hen.GetComponent<MonsterAI>() == null)

@@ -1,5 +1,3 @@
-using UnityEngine;
-
 namespace GC.Server.Courier;
 
 internal static partial class Transport
