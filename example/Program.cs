@@ -12,10 +12,11 @@ namespace GC.Example
 {
     public static class Host
     {
-        // The plug-in assemblies the Chainloader looks through: Jotunn, DeepTip, ValheimPlus, GC_Kern and GC_Server.
+        // The plug-in assemblies the Chainloader looks through: Jotunn, DeepTip, ValheimPlus, EpicLoot, GC_Kern and GC_Server.
         public static readonly Assembly[] Plugins =
         {
-            typeof(Jotunn.Main).Assembly, typeof(DeepTip.Api).Assembly, typeof(ValheimPlus.ValheimPlusPlugin).Assembly, typeof(GC.Shared.GcKern).Assembly,
+            typeof(Jotunn.Main).Assembly, typeof(DeepTip.Api).Assembly, typeof(ValheimPlus.ValheimPlusPlugin).Assembly, typeof(EpicLoot.API).Assembly,
+            typeof(GC.Shared.GcKern).Assembly,
             Assembly.Load("GC_Server"),
         };
 

@@ -20,7 +20,7 @@ namespace GC.Server.Leash
     /// </summary>
     internal static class Plugin
     {
-        internal static ManualLogSource Log = null!;
+        internal static ManualLogSource Log => ea.Log;
         internal static ConfigEntry<bool> Enabled = null!;
         internal static ConfigEntry<float> SlipDistance = null!;
         internal static ConfigEntry<float> CheckInterval = null!;
@@ -193,7 +193,6 @@ namespace GC.Server.Leash
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = ea.Log;
             LeashBar.Init(Config);
             Enabled = Gc.BindSynced(Config, "7 - Leash", "Enabled", true, "Tierleinen: Leine mit 1–8 in die Hand nehmen, E am gezähmten Tier leint an oder löst, E am Pfosten bindet an; Linksklick schickt das Tier hin, Rechtsklick lässt es angreifen (wird vom Server vorgegeben, auch im Menü GC Option).", null);
             // The allowed range keeps the slip distance between 5 and 50 m beyond the drag limit.
