@@ -68,10 +68,21 @@ namespace EpicLoot
             return result;
         }
 
-        // One effect more than the rarity's rank, each chosen by weight among those the item may take.
+        // A legendary item of the rarity's kind whose requirements the item meets, chosen by weight; else one effect more
+        // than the rarity's rank, each chosen by weight among those the item may take.
         static void MakeMagic(ItemDrop.ItemData item, ItemRarity rarity)
         {
             var magic = new MagicItem { Rarity = rarity };
+            List<LegendaryInfo> legendaries = API.Legendaries.Values.Where(l => l.Kind == rarity.ToString() && l.Requirements.CheckRequirements(item, magic, out _)).ToList();
+            if (legendaries.Count > 0)
+            {
+                LegendaryInfo legendary = legendaries[Pick(legendaries.Select(l => l.SelectionWeight).ToList())];
+                magic.LegendaryID = legendary.ID;
+                foreach (LegendaryInfo.Guaranteed effect in legendary.GuaranteedMagicEffects)
+                    magic.Effects.Add(new MagicItemEffect { EffectType = effect.Type, EffectValue = effect.Values.Roll() });
+                magic.SaveTo(item);
+                return;
+            }
             List<MagicItemEffectDefinition> open = MagicItemEffectDefinitions.AllDefinitions.Values
                 .Where(d => MagicEffectRarity.CanRoll(d) && d.ValuesPerRarity.ContainsKey(rarity) && d.CheckRequirements(item, magic)).ToList();
             for (int n = 0; n <= (int)rarity && open.Count > 0; n++)

@@ -81,9 +81,8 @@ public partial class Character
     {
         if (IsDead()) return;
         m_lastHit = hit;
-        float health = GetHealth() - hit.GetTotalDamage();
-        SetHealth(health);
-        if (health <= 0f) OnDeath();
+        SetHealth(GetHealth() - hit.GetTotalDamage());
+        if (GetHealth() <= 0f) OnDeath();
     }
 
     // Dies: the drops fall, the object is gone.

@@ -372,11 +372,12 @@ namespace GC.Server.Leash
                 {
                     if (r == null) continue;
                     // A whistle accepts the shared whistle requirement, the Valkyrie one and the
-                    // boss-bound whistle ones; a saddle only the shared whistle and saddle ones; a
+                    // boss-bound whistle ones; a saddle the shared whistle one and every one
+                    // starting with GC_IsSaddle, which includes the boss-bound saddle ones; a
                     // leash every requirement starting with GC_IsLeash, which includes boss and
                     // kin requirements.
                     bool ourReq = isWhistle ? (r == WhistleRequirement || r == ValkyrieRequirement || r.StartsWith("GC_IsWhistle_", StringComparison.Ordinal))
-                        : isSaddle ? (r == WhistleRequirement || r == SaddleRequirement)
+                        : isSaddle ? (r == WhistleRequirement || r.StartsWith(SaddleRequirement, StringComparison.Ordinal))
                         : r.StartsWith(Requirement, StringComparison.Ordinal);
                     if (ourReq) return;
                 }
@@ -653,10 +654,11 @@ namespace GC.Server.Leash
         {
             foreach (Tier tier in Plugin.Tiers)
             {
-                // Only leash tiers are searched; the first tier with the name decides, and a tier
-                // without a prefab counts as missing.
+                // Leash tiers, then whistle tiers are searched; the first tier with the name
+                // decides, and a tier without a prefab counts as missing.
                 if (tier.PrefabName == prefabName) return tier.Prefab != null;
             }
+            foreach (WhistleTier whistle in Whistles.Tiers) if (whistle.PrefabName == prefabName) return whistle.Prefab != null;
             return false;
         }
 

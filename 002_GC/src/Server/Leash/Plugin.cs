@@ -223,6 +223,8 @@ namespace GC.Server.Leash
             PrefabManager.OnVanillaPrefabsAvailable += CreateItems;
             PrefabManager.OnPrefabsRegistered += Young.AddTameable;
             PrefabManager.OnPrefabsRegistered += Ranks.LogTameable;
+            // The loot goes in once all mods' prefabs are there: whistles and the bear saddles too.
+            PrefabManager.OnPrefabsRegistered += LeashMagic.RegisterLoot;
             LeashMagic.Init(harmony);
             LeashTooltipEditor.Register();
         }
@@ -366,7 +368,6 @@ namespace GC.Server.Leash
             // items exist.
             ApplyRecipes();
             Log.LogInfo($"Tierleinen: {created} Stufen erstellt (Haltbarkeit {DurabilityStep.Value} pro Stufe).");
-            LeashMagic.RegisterLoot();
             try { Whistles.CreateItems(); } catch (Exception e) { Log.LogWarning($"Tierpfeifen nicht erstellt: {e}"); }
         }
 
