@@ -14,7 +14,11 @@ namespace GC.Tests
 {
     public class EpicLootTests
     {
-        public EpicLootTests() { World.Start(); }
+        public EpicLootTests()
+        {
+            World.Start();
+            CleanUp();
+        }
 
         static Player Me => Player.m_localPlayer;
 
@@ -33,6 +37,31 @@ namespace GC.Tests
                 + string.Join(",", effects.Select(e => "{\"EffectType\":\"" + e.Type + "\",\"EffectValue\":" + e.Value.ToString(CultureInfo.InvariantCulture) + "}")) + "]}";
             return item;
         }
+
+        // A tame boar that stands still, on a magic deer-hide leash held in hand.
+        static Character Leashed(params (string, float)[] effects)
+        {
+            Character boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(2f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            boar.SetTamed(true);
+            boar.m_speed = boar.m_runSpeed = 0f;
+            ItemDrop.ItemData leash = Magic(Item("GC_Leash_DeerHide"), effects);
+            Me.GetInventory().AddItem(leash, new Vector2i(0, 0));
+            Me.EquipItem(leash);
+            boar.GetComponent<Tameable>().Interact(Me, false, false);
+            return boar;
+        }
+
+        static void CleanUp(params Component[] things)
+        {
+            foreach (Link link in Links.Active.ToList()) Links.Detach(link, null);
+            foreach (Component thing in things) if (thing != null) Object.Destroy(thing.gameObject);
+            Me.UnequipAllItems();
+            Me.GetInventory().m_inventory.Clear();
+            Me.transform.position = Vector3.zero;
+            World.Frames();
+        }
+
+        static Character Foe(Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), at, Quaternion.identity).GetComponent<Character>();
 
         static float[][] Drops(string creature, string item) =>
             LootRoller.GetLootTable(creature).SelectMany(t => t.LeveledLoot).First(l => l.Loot.Any(d => d.Item == item)).Drops;
@@ -60,6 +89,157 @@ namespace GC.Tests
             Assert.Equal(99f, Drops("Seal", "GC_Leash_MooseHide")[0][1]);
             Assert.Equal(new[] { new[] { 0f, 199f }, new[] { 1f, 1f } }, Drops("Tier3Mob", "GC_Whistle_Iron"));
             Assert.Equal(199f, Drops("Tier9Mob", "GC_Whistle_Flametal")[0][1]);
+        }
+
+        [Fact]
+        public void LeashMagicBecomesTheAnimalsAndTheHoldersBond()
+        {
+            Tameable tame = ZNetScene.instance.GetPrefab("Boar").GetComponent<Tameable>();
+            float fed = tame.m_fedDuration;
+            Me.SetHealth(10f);
+            Character boar = Leashed(("GC_LeashAnimalFeed", 50f), ("GC_LeashFearless", 1f), ("GC_LeashYouth", 30f),
+                ("GC_LeashBondRegen", 2f), ("GC_LeashTamer", 40f), ("GC_LeashGlow", 8f));
+            tame = boar.GetComponent<Tameable>();
+            MonsterAI ai = boar.GetComponent<MonsterAI>();
+            try
+            {
+                ai.m_afraidOfFire = true;
+                boar.SetHealth(1f);
+                World.Frames(60);
+                Assert.Equal(fed * 1.5f, tame.m_fedDuration, 3);
+                Assert.False(ai.m_afraidOfFire);
+                Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+                Assert.True(Me.GetHealth() > 10f);
+                Assert.Equal(40f, Me.m_nview.GetZDO().GetFloat(Bonds.TamerHash));
+                Assert.Equal(8f, boar.m_nview.GetZDO().GetFloat(Bonds.LightHash));
+                Assert.Equal(8f, boar.GetComponentInChildren<Light>().range);
+                tame.Interact(Me, false, false);
+                World.Frames(60);
+                Assert.Equal(fed, tame.m_fedDuration);
+                Assert.True(ai.m_afraidOfFire);
+                Assert.Null(boar.GetComponentInChildren<Light>());
+            }
+            finally
+            {
+                Me.SetHealth(Me.GetMaxHealth());
+                CleanUp(boar);
+            }
+        }
+
+        [Fact]
+        public void TheHolderSeesEnemiesOnTheMapAndOutlined()
+        {
+            Character boar = Leashed(("GC_LeashBondReveal", 20f), ("GC_LeashBondWatch", 30f));
+            Character foe = Foe(new Vector3(10f, 0f, 0f)), far = Foe(new Vector3(40f, 0f, 0f));
+            Renderer look = foe.gameObject.AddComponent<MeshRenderer>();
+            look.sharedMaterials = new[] { new Material((Shader)null) };
+            try
+            {
+                World.Frames(110);
+                Assert.Single(Minimap.instance.m_pins, p => p.m_type == Minimap.PinType.RandomEvent && p.m_pos == foe.transform.position);
+                Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_pos == far.transform.position);
+                Assert.NotEqual(Color.white, look.sharedMaterials[0].GetColor(ShaderProps._Color));
+                boar.GetComponent<Tameable>().Interact(Me, false, false);
+                World.Frames(110);
+                Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_type == Minimap.PinType.RandomEvent);
+                Assert.Equal(Color.white, look.sharedMaterials[0].GetColor(ShaderProps._Color));
+            }
+            finally { CleanUp(boar, foe, far); }
+        }
+
+        [Fact]
+        public void ALethalHitFaintsARevivingTameInstead()
+        {
+            Character boar = Leashed(("GC_LeashRevive", 5f));
+            Tameable tame = boar.GetComponent<Tameable>();
+            var hit = new HitData { m_damage = { m_slash = 100f } };
+            try
+            {
+                World.Frames();
+                boar.Damage(hit);
+                Assert.Equal(1f, boar.GetHealth());
+                Assert.NotEqual(0L, boar.m_nview.GetZDO().GetLong(Bonds.FaintHash));
+                Assert.Null(Links.ForTame(tame));
+                Assert.True(boar.m_aiSkipTarget);
+                boar.Damage(hit);
+                Assert.Equal(1f, boar.GetHealth());
+                tame.Interact(Me, false, false);
+                Assert.Contains("gcls_is_fainted", GameHost.LastMessage);
+                World.Frames(300);
+                Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
+                Assert.Equal(0L, boar.m_nview.GetZDO().GetLong(Bonds.FaintHash));
+                Assert.False(boar.m_aiSkipTarget);
+                Assert.Contains("gcls_revived", GameHost.LastMessage);
+            }
+            finally { CleanUp(boar); }
+        }
+
+        [Fact]
+        public void TheBondStrengthensTheAnimalsAttacksAndDefence()
+        {
+            Character boar = Leashed(("GC_LeashAnimalDamage", 50f), ("GC_LeashFireBite", 10f), ("GC_LeashAnimalAttackSpeed", 50f),
+                ("GC_LeashAnimalHealth", 100f), ("GC_LeashAnimalResist", 50f), ("GC_LeashPoisonImmune", 1f), ("GC_LeashWhistleFireproof", 1f),
+                ("GC_LeashAnimalThorns", 25f), ("GC_LeashLifeSteal", 10f));
+            Character foe = Foe(new Vector3(4f, 0f, 0f));
+            try
+            {
+                World.Frames();
+                var attack = new HitData { m_damage = { m_slash = 40f } };
+                boar.GetSEMan().ModifyAttack(Skills.SkillType.None, ref attack);
+                Assert.Equal(60f, attack.m_damage.m_slash, 3);
+                Assert.Equal(6f, attack.m_damage.m_fire, 3);
+                Humanoid body = (Humanoid)boar;
+                body.m_rightItem = Item("GC_Leash_DeerHide");
+                body.m_rightItem.m_shared.m_aiAttackInterval = 3f;
+                body.StartAttack(foe, false);
+                Assert.Equal(-1f, body.m_rightItem.m_lastAttackTime, 3);
+                // Half of the slash and frost, the frost halved again, no fire or poison: 4 + 2.5 taken; a quarter of 38 back.
+                var bite = new HitData { m_damage = { m_slash = 8f, m_frost = 10f, m_fire = 10f, m_poison = 10f } };
+                bite.SetAttacker(foe);
+                boar.Damage(bite);
+                Assert.Equal(3.5f, boar.GetHealth(), 3);
+                Assert.Equal(30.5f, foe.GetHealth(), 3);
+                var strike = new HitData { m_damage = { m_slash = 20f } };
+                strike.SetAttacker(boar);
+                foe.Damage(strike);
+                Assert.Equal(5.5f, boar.GetHealth(), 3);
+            }
+            finally { CleanUp(boar, foe); }
+        }
+
+        [Fact]
+        public void TheHolderCarriesMoreMovesFasterAndTamesQuicker()
+        {
+            float carry = Me.GetMaxCarryWeight();
+            Character boar = Leashed(("GC_LeashBondCarry", 100f), ("GC_LeashBondSpeed", 15f), ("GC_LeashSwim", 50f),
+                ("GC_LeashBondStealth", 50f), ("GC_LeashTamer", 40f), ("GC_LeashDurability", 20f));
+            Character wild = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(-3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            try
+            {
+                World.Frames(60);
+                Assert.Equal(carry + 100f * Game.m_carryWeightRate, Me.GetMaxCarryWeight(), 3);
+                float speed = 1f, stamina = 10f, stealth = 1f;
+                Me.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+                Me.GetSEMan().ModifySwimStaminaUsage(10f, ref stamina);
+                Me.GetSEMan().ModifyStealth(1f, ref stealth);
+                Assert.Equal(1.15f, speed, 3);
+                Assert.Equal(5f, stamina, 3);
+                Assert.Equal(0.5f, stealth, 3);
+                ItemDrop.ItemData leash = Me.GetInventory().GetItemAt(0, 0);
+                Assert.Equal(Item("GC_Leash_DeerHide").GetMaxDurability() + 20f, leash.GetMaxDurability(), 3);
+                Tameable taming = wild.GetComponent<Tameable>();
+                float Taken()
+                {
+                    float before = taming.GetRemainingTime();
+                    taming.DecreaseRemainingTime(3f);
+                    return before - taming.GetRemainingTime();
+                }
+                float bonded = Taken();
+                CleanUp();
+                World.Frames(60);
+                Assert.Equal(bonded / 1.4f, Taken(), 3);
+            }
+            finally { CleanUp(boar, wild); }
         }
 
         [Fact]
