@@ -72,7 +72,7 @@ namespace GC.Tests
             Assert.IsType<EpicLoot.EpicLoot>(Chainloader.PluginInfos["randyknapp.mods.epicloot"].Instance);
             Assert.Contains("EpicLoot erkannt, 83 Leinen-Effekte, 27 einzigartige Leinen, 12 Pfeifen und 10 Sättel angelegt.", World.Log);
             ItemDrop.ItemData leash = Item("GC_Leash_DeerHide"), whistle = Item("GC_Whistle_Iron");
-            Assert.True(EpicLoot.EpicLoot.CanBeMagicItem(leash) && EpicLoot.EpicLoot.CanBeMagicItem(whistle));
+            Assert.True(EpicLoot.EpicLoot.CanBeMagicItem(leash) && EpicLoot.EpicLoot.CanBeMagicItem(whistle) && EpicLoot.EpicLoot.CanBeMagicItem(Item("SaddleLox")));
             var all = MagicItemEffectDefinitions.AllDefinitions;
             Assert.Equal(new[] { "GC_IsLeash" }, all["GC_LeashRange"].Requirements.ExternalRequirements);
             Assert.Equal(new[] { "GC_IsLeashOrWhistle" }, all["GC_LeashAnimalDamage"].Requirements.ExternalRequirements);
@@ -82,13 +82,14 @@ namespace GC.Tests
             Assert.False(all["GC_LeashRange"].CheckRequirements(whistle, null));
             Assert.True(all["GC_LeashAnimalDamage"].CheckRequirements(whistle, null));
             Assert.False(all[LeashMagic.ValkyrieUnbreakable].CheckRequirements(whistle, null));
-            // Leashes at 1 in 100 from mobs, elites, deer and seals; whistles at 1 in 200.
+            // Leashes at 1 in 100 from mobs, elites, deer and seals; whistles and saddles at 1 in 200.
             Assert.Equal(new[] { new[] { 0f, 99f }, new[] { 1f, 1f } }, Drops("Tier0Mob", "GC_Leash_DeerHide"));
             Assert.Equal(99f, Drops("Tier9EliteMob", "GC_Leash_MooseHide")[0][1]);
             Assert.Equal(99f, Drops("Deer", "GC_Leash_DeerHide")[0][1]);
             Assert.Equal(99f, Drops("Seal", "GC_Leash_MooseHide")[0][1]);
             Assert.Equal(new[] { new[] { 0f, 199f }, new[] { 1f, 1f } }, Drops("Tier3Mob", "GC_Whistle_Iron"));
-            Assert.Equal(199f, Drops("Tier9Mob", "GC_Whistle_Flametal")[0][1]);
+            Assert.Equal(199f, Drops("Tier0Mob", "GC_Whistle_FineWood")[0][1]);
+            Assert.Equal(199f, Drops("Tier5Mob", "SaddleLox")[0][1]);
         }
 
         [Fact]
@@ -351,7 +352,7 @@ namespace GC.Tests
         }
 
         [Fact]
-        public void LeashLinesGoThroughTheTooltipEditorOnce()
+        public void LeashLinesGoThroughTheTooltipEditorAndBarSlotsShowTheRarity()
         {
             ItemDrop.ItemData leash = Magic(Item("GC_Leash_DeerHide"), ("GC_LeashRange", 2f));
             string length = LeashTooltipPatch.Lines(leash, GC.Server.Leash.Plugin.Tiers[0], 1)[0];
@@ -362,8 +363,57 @@ namespace GC.Tests
                 Assert.Contains("\n$gc_me_range 2", tip);
                 ItemTooltip.Disabled = true;
                 Assert.Single(leash.GetTooltip().Split('\n'), l => l == length);
+                LeashBar.Of(Me).AddItem(leash, new Vector2i(0, 0));
+                World.Frames();
+                Transform background = GameObject.Find("GC_LeashSlot1").transform.Find("magicItem");
+                Assert.True(background.gameObject.activeSelf);
+                LeashBar.Of(Me).m_inventory.Clear();
+                LeashBar.Of(Me).AddItem(Item("GC_Leash_DeerHide"), new Vector2i(0, 0));
+                World.Frames();
+                Assert.False(background.gameObject.activeSelf);
             }
-            finally { ItemTooltip.Disabled = false; }
+            finally
+            {
+                ItemTooltip.Disabled = false;
+                LeashBar.Of(Me).m_inventory.Clear();
+            }
+        }
+
+        [Fact]
+        public void AMagicSaddleGivesItsMountMoreStaminaThatLastsLonger()
+        {
+            Character lox = Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), new Vector3(3f, 0f, 0f), Quaternion.identity).GetComponent<Character>();
+            lox.SetTamed(true);
+            Sadle sadle = lox.GetComponentInChildren<Sadle>();
+            float max = sadle.GetMaxStamina(), regen = sadle.m_staminaRegen;
+            ItemDrop.ItemData saddle = Magic(Item("SaddleLox"), ("GC_SaddleStamina", 50f), ("GC_SaddleStaminaSave", 60f), ("GC_SaddleStaminaSave", 35f), ("GC_SaddleStaminaRegen", 100f));
+            Me.GetInventory().AddItem(saddle, new Vector2i(2, 2));
+            try
+            {
+                Assert.True(lox.GetComponent<Tameable>().UseItem(Me, saddle));
+                Assert.Equal(max * 1.5f, sadle.GetMaxStamina(), 3);
+                // 95 % saved is held at 90: a tenth of the drain stays.
+                sadle.UseStamina(100f);
+                Assert.Equal(max * 1.5f - 10f, sadle.GetStamina(), 3);
+                sadle.UpdateStamina(0.25f);
+                Assert.Equal(max * 1.5f - 10f + 2f * regen * 0.25f, sadle.GetStamina(), 3);
+                Assert.Equal(regen, sadle.m_staminaRegen);
+            }
+            finally { CleanUp(lox); }
+        }
+
+        [Fact]
+        public void SaddleUniquesPassTheEffectLockOnceTheirBossIsDown()
+        {
+            var table = new LootTable { Object = "Test", Loot = { new LootDrop { Item = "SaddleLox", Rarity = new[] { 0f, 0f, 0f, 1f, 0f, 0f } } } };
+            ZoneSystem.instance.SetGlobalKey("defeated_dragon");
+            try
+            {
+                GameObject drop = LootRoller.RollLootTableInternal(table, 1, "Test", new Vector3(0f, 0f, -300f), true).Single();
+                Assert.Contains("\"LegendaryID\":\"GC_GranisSaddle\"", LeashMagic.JsonOf(drop.GetComponent<ItemDrop>().m_itemData));
+                Object.Destroy(drop);
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_dragon"); }
         }
     }
 }
