@@ -178,7 +178,7 @@ namespace GC.Tests
         [Fact]
         public void TheBondStrengthensTheAnimalsAttacksAndDefence()
         {
-            Character boar = Leashed(("GC_LeashAnimalDamage", 50f), ("GC_LeashFireBite", 10f), ("GC_LeashAnimalAttackSpeed", 50f),
+            Character boar = Leashed(("GC_LeashAnimalDamage", 50f), ("GC_LeashFireBite", 10f), ("GC_LeashStaggerPower", 50f), ("GC_LeashAnimalAttackSpeed", 50f),
                 ("GC_LeashAnimalHealth", 100f), ("GC_LeashAnimalResist", 50f), ("GC_LeashPoisonImmune", 1f), ("GC_LeashWhistleFireproof", 1f),
                 ("GC_LeashAnimalThorns", 25f), ("GC_LeashLifeSteal", 10f));
             Character foe = Foe(new Vector3(4f, 0f, 0f));
@@ -189,6 +189,7 @@ namespace GC.Tests
                 boar.GetSEMan().ModifyAttack(Skills.SkillType.None, ref attack);
                 Assert.Equal(60f, attack.m_damage.m_slash, 3);
                 Assert.Equal(6f, attack.m_damage.m_fire, 3);
+                Assert.Equal(1.5f, attack.m_staggerMultiplier, 3);
                 Humanoid body = (Humanoid)boar;
                 body.m_rightItem = Item("GC_Leash_DeerHide");
                 body.m_rightItem.m_shared.m_aiAttackInterval = 3f;
