@@ -521,7 +521,7 @@ namespace GC.Tests
             {
                 Me.GetSkills().GetSkill(Care.Skill).m_level = 50f;
                 boar.m_nview.GetZDO().Set(Care.LevelHash, 20f);
-                World.Frames(110);
+                World.Frames(160);
                 Assert.Equal(50f, Me.m_nview.GetZDO().GetFloat(Care.SkillHash));
                 float level = Care.BonusShare * (10f + 0.5f * 50f);
                 Assert.Equal(10f * (1f + 2f * level / 100f), boar.GetMaxHealth(), 3);

@@ -21,7 +21,7 @@ public partial class Tameable : MonoBehaviour
         m_character = GetComponent<Character>();
         m_nview = GetComponent<ZNetView>();
         m_monsterAI = GetComponent<MonsterAI>();
-        m_saddle = GetComponentInChildren<Sadle>();
+        if (m_saddle == null) m_saddle = GetComponentInChildren<Sadle>(true);
         Awoken();
     }
 

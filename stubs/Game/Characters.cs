@@ -53,7 +53,7 @@ public partial class Character : MonoBehaviour
     {
         if (m_nview == null || !m_nview.IsValid()) return;
         BlockAttack(hit, hit.GetAttacker());
-        m_nview.GetZDO().Set(ZDOVars.s_health, GetHealth() - hit.GetTotalDamage());
+        ApplyDamage(hit, true, true);
     }
 }
 

@@ -6,7 +6,7 @@ internal static partial class VanillaPrefabs
     [More]
     static void Creatures()
     {
-        Make("Wolf_cub", typeof(ZNetView), typeof(Character), typeof(BaseAI), typeof(Tameable));
+        Make("Wolf_cub", typeof(ZNetView), typeof(Humanoid), typeof(AnimalAI), typeof(Tameable));
         Breeder("Wolf", "Wolf_cub", 4, 10f);
         Item("ChickenEgg", "$item_chicken_egg", 20, 1f);
         Breeder("Hen", "ChickenEgg", 4, 5f);
@@ -17,7 +17,7 @@ internal static partial class VanillaPrefabs
 
     static void Breeder(string name, string offspring, int maxCreatures, float range)
     {
-        Procreation procreation = Make(name, typeof(ZNetView), typeof(Character), typeof(BaseAI), typeof(Tameable), typeof(Procreation)).GetComponent<Procreation>();
+        Procreation procreation = Make(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation)).GetComponent<Procreation>();
         procreation.m_offspring = s_all.Find(p => p.name == offspring);
         procreation.m_maxCreatures = maxCreatures;
         procreation.m_totalCheckRange = range;
