@@ -1,0 +1,91 @@
+using System.Linq;
+using GC.Server.Leash;
+using UnityEngine;
+using Xunit;
+using static GC.Tests.TiereTests;
+using Object = UnityEngine.Object;
+
+namespace GC.Tests
+{
+    public class UniqueEffectsTests
+    {
+        public UniqueEffectsTests()
+        {
+            World.Start();
+            CleanUp();
+        }
+
+        // The unique piece made by gc_einzigartig, held in hand.
+        static ItemDrop.ItemData Unique(string key)
+        {
+            GameHost.RunCommand("gc_einzigartig " + key);
+            ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Last();
+            Me.EquipItem(item);
+            return item;
+        }
+
+        // A tame of the prefab on the held unique leash.
+        static Character Leashed(string prefab, string key, Vector3 at)
+        {
+            Unique(key);
+            Character animal = Spawn(prefab, at);
+            Assert.True(animal.GetComponent<Tameable>().Interact(Me, false, false));
+            Assert.NotNull(Links.ForAnimal(animal));
+            return animal;
+        }
+
+        static HitData Hit(Character attacker, float damage)
+        {
+            var hit = new HitData { m_damage = { m_slash = damage } };
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
+        [Fact]
+        public void PackPeaceLeavesWildWolvesCalmUntilHit()
+        {
+            Character tame = Leashed("Wolf", "geri", new Vector3(2f, 0f, 0f));
+            Character wild = Spawn("Wolf", new Vector3(10f, 0f, 0f), tamed: false);
+            try
+            {
+                Assert.True(BaseAI.IsEnemy(wild, Me));
+                World.Frames(2);
+                Assert.False(BaseAI.IsEnemy(wild, Me));
+                Assert.False(BaseAI.IsEnemy(wild, tame));
+                wild.Damage(Hit(Me, 1f));
+                Assert.True(BaseAI.IsEnemy(wild, Me));
+            }
+            finally { CleanUp(tame, wild); }
+        }
+
+        [Fact]
+        public void WisdomAndReapHealHolderAndAnimalOnAKill()
+        {
+            Character tame = Leashed("Wolf", "hel", new Vector3(2f, 0f, 0f));
+            Character foe = Spawn("Boar", new Vector3(4f, 0f, 0f), tamed: false);
+            try
+            {
+                World.Frames(2);
+                Assert.Equal(10f, tame.m_nview.GetZDO().GetFloat(LeashUniqueEffects.ReapHash));
+                Me.SetHealth(10f);
+                tame.SetHealth(1f);
+                foe.Damage(Hit(tame, 1000f));
+                Assert.Equal(10f + Me.GetMaxHealth() * 0.1f, Me.GetHealth(), 2);
+                Assert.True(tame.GetHealth() >= 1f + tame.GetMaxHealth() * 0.2f);
+            }
+            finally { Me.SetHealth(Me.GetMaxHealth()); CleanUp(tame, foe); }
+            // Wisdom 100 doubles the animal's experience for the kill.
+            float killXp = Care.AnimalKillXp.Value;
+            Care.AnimalKillXp.Value = 0.2f;
+            tame = Leashed("Boar", "mimir", new Vector3(2f, 0f, 0f));
+            foe = Spawn("Boar", new Vector3(4f, 0f, 0f), tamed: false);
+            try
+            {
+                World.Frames(2);
+                foe.Damage(Hit(tame, 1000f));
+                Assert.Equal(0.4f * Care.AnimalXpFactor.Value * Game.m_skillGainRate, tame.m_nview.GetZDO().GetFloat(AnimalExperience.XpHash), 3);
+            }
+            finally { Care.AnimalKillXp.Value = killXp; CleanUp(tame, foe); }
+        }
+    }
+}
