@@ -87,5 +87,51 @@ namespace GC.Tests
             }
             finally { Care.AnimalKillXp.Value = killXp; CleanUp(tame, foe); }
         }
+
+        [Fact]
+        public void SpeciesUniquesFireWalkerForageBearGuardAndAntlers()
+        {
+            Character asksvin = Leashed("Asksvin", "nidhogg", new Vector3(2f, 0f, 0f));
+            try
+            {
+                World.Frames();
+                Assert.True(asksvin.m_tolerateFire);
+            }
+            finally { CleanUp(asksvin); }
+            Assert.False(asksvin.m_tolerateFire);
+
+            Character boar = Leashed("Boar", "saehrimnir", new Vector3(2f, 0f, 0f));
+            try
+            {
+                Links.ForAnimal(boar).ForageTime = 299.99f;
+                Me.SetMoveDir(Vector3.right);
+                World.Frames();
+                Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => new[] { "Mushroom(Clone)", "Raspberry(Clone)", "Dandelion(Clone)" }.Contains(d.name));
+            }
+            finally { Me.SetMoveDir(Vector3.zero); CleanUp(boar); }
+
+            Character bear = Leashed("Bjorn", "bjarki", new Vector3(2f, 0f, 0f));
+            Character foe = Spawn("Boar", new Vector3(5f, 0f, 0f), tamed: false);
+            try
+            {
+                var ai = (MonsterAI)foe.GetBaseAI();
+                ai.m_targetCreature = Me;
+                World.Frames();
+                Assert.Equal(bear, ai.m_targetCreature);
+            }
+            finally { CleanUp(bear, foe); }
+
+            Character moose = Leashed("Moose", "eikthyrnir", new Vector3(2f, 0f, 0f));
+            Character wild = Spawn("Lox", new Vector3(5f, 0f, 0f), tamed: false);
+            try
+            {
+                HitData[] hits = Enumerable.Range(0, 40).Select(_ => Hit(moose, 1f)).ToArray();
+                World.Frames();
+                foreach (HitData hit in hits) wild.Damage(hit);
+                Assert.Contains(hits, h => h.m_staggerMultiplier == 100f);
+                Assert.Contains(hits, h => h.m_staggerMultiplier < 100f);
+            }
+            finally { CleanUp(moose, wild); }
+        }
     }
 }

@@ -1,0 +1,15 @@
+// Stand-in for what the unique leash, whistle and saddle effects reach in the game: the asksvin, moose and bear, and the world's generator that tells the biome.
+using UnityEngine;
+
+internal static partial class VanillaPrefabs
+{
+    // Named to run after Tiere and TiereReiten.
+    [More]
+    static void Uniques()
+    {
+        WorldGenerator.instance ??= new WorldGenerator();
+        Animal("Asksvin", "$enemy_asksvin", 300f, typeof(Tameable));
+        Animal("Moose", "$enemy_moose", 400f, typeof(Tameable));
+        Animal("Bjorn", "$enemy_bjorn", 800f, typeof(Tameable));
+    }
+}
