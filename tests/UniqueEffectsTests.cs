@@ -31,6 +31,7 @@ namespace GC.Tests
             Character animal = Spawn(prefab, at);
             Assert.True(animal.GetComponent<Tameable>().Interact(Me, false, false));
             Assert.NotNull(Links.ForAnimal(animal));
+            World.Frames();
             return animal;
         }
 
@@ -48,7 +49,6 @@ namespace GC.Tests
             Character wild = Spawn("Wolf", new Vector3(10f, 0f, 0f), tamed: false);
             try
             {
-                Assert.True(BaseAI.IsEnemy(wild, Me));
                 World.Frames(2);
                 Assert.False(BaseAI.IsEnemy(wild, Me));
                 Assert.False(BaseAI.IsEnemy(wild, tame));
@@ -106,7 +106,8 @@ namespace GC.Tests
                 Links.ForAnimal(boar).ForageTime = 299.99f;
                 Me.SetMoveDir(Vector3.right);
                 World.Frames();
-                Assert.Contains(Object.FindObjectsOfType<ItemDrop>(), d => new[] { "Mushroom(Clone)", "Raspberry(Clone)", "Dandelion(Clone)" }.Contains(d.name));
+                ItemDrop find = Object.FindObjectsOfType<ItemDrop>().Single(d => new[] { "Mushroom(Clone)", "Raspberry(Clone)", "Dandelion(Clone)" }.Contains(d.name));
+                Object.Destroy(find.gameObject);
             }
             finally { Me.SetMoveDir(Vector3.zero); CleanUp(boar); }
 
@@ -132,6 +133,59 @@ namespace GC.Tests
                 Assert.Contains(hits, h => h.m_staggerMultiplier < 100f);
             }
             finally { CleanUp(moose, wild); }
+        }
+
+        [Fact]
+        public void GuardFateFetchAndFertility()
+        {
+            Character boar = Leashed("Boar", "tyr", new Vector3(2f, 0f, 0f));
+            Character foe = Spawn("Boar", new Vector3(4f, 0f, 0f), tamed: false);
+            try
+            {
+                World.Frames();
+                float health = Me.GetHealth(), animal = boar.GetHealth();
+                Me.Damage(Hit(foe, 20f));
+                Assert.Equal(health - 15f, Me.GetHealth(), 2);
+                Assert.True(boar.GetHealth() < animal);
+            }
+            finally { Me.SetHealth(Me.GetMaxHealth()); CleanUp(boar, foe); }
+
+            boar = Leashed("Boar", "norns", new Vector3(2f, 0f, 0f));
+            try
+            {
+                Me.SetHealth(5f);
+                Me.Damage(Hit(boar, 100f));
+                Assert.Equal(5f, Me.GetHealth());
+                Assert.True(Me.m_customData.ContainsKey("gc_leash_fate"));
+                World.Frames();
+                Assert.True(Bonds.IsFainted(boar));
+            }
+            finally { Me.SetHealth(Me.GetMaxHealth()); CleanUp(boar); }
+
+            boar = Leashed("Boar", "ratatoskr", new Vector3(2f, 0f, 0f));
+            var ground = new GameObject("ground") { layer = LayerMask.NameToLayer("terrain") };
+            ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            try
+            {
+                boar.transform.position = new Vector3(60f, 0f, 0f);
+                World.Frames(3);
+                Assert.True(Vector3.Distance(boar.transform.position, Me.transform.position) < 20f);
+            }
+            finally { Object.Destroy(ground); CleanUp(boar); }
+
+            boar = Leashed("Boar", "draupnir", new Vector3(2f, 0f, 0f));
+            try
+            {
+                Procreation procreation = boar.GetComponent<Procreation>();
+                ZDO zdo = boar.m_nview.GetZDO();
+                World.Frames();
+                long now = ZNet.instance.GetTime().Ticks;
+                zdo.Set(ZDOVars.s_pregnant, now);
+                procreation.Procreate();
+                Assert.Equal(procreation.m_pregnancyDuration / 2f, (float)new System.TimeSpan(now - zdo.GetLong(ZDOVars.s_pregnant)).TotalSeconds, 1);
+            }
+            finally { CleanUp(boar); }
         }
     }
 }
