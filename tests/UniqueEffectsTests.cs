@@ -187,5 +187,50 @@ namespace GC.Tests
             }
             finally { CleanUp(boar); }
         }
+
+        // The unique whistle in hand, blown at the hovered foe (the block button), its animals ready.
+        static void Blow(string key, Character foe)
+        {
+            Unique(key);
+            foreach (Link link in Links.Active) { link.View.GetZDO().Set(Control.ReadyHash, 0L); link.View.GetZDO().Set(Care.LevelHash, 20f); }
+            Me.m_hovering = foe.gameObject;
+            Engine.Tick(5.1f);
+            Me.SetControls(Vector3.zero, false, false, false, false, true, false, false, false, false, false);
+            Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+        }
+
+        [Fact]
+        public void WhistleUniquesAndBlasts()
+        {
+            Leash();
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Assert.True(boar.GetComponent<Tameable>().Interact(Me, false, false));
+            Character foe = Spawn("Lox", new Vector3(5f, 0f, 0f), tamed: false);
+            try
+            {
+                Blow("huldra", foe);
+                Assert.Contains("gcwh_attack", Said);
+                Assert.Same(boar, ((MonsterAI)foe.GetBaseAI()).m_targetCreature);
+                Blow("eir", foe);
+                Assert.True(Me.GetSEMan().HaveStatusEffect(WhistleUniqueEffects.SongHash));
+                Assert.True(boar.GetSEMan().HaveStatusEffect(WhistleUniqueEffects.SongHash));
+                Blow("ran", foe);
+                Assert.True(foe.GetSEMan().HaveStatusEffect(WhistleUniqueEffects.NetHash));
+                Blow("ginnungagap", foe);
+                Assert.True(foe.IsStaggering());
+                float health = boar.GetHealth();
+                boar.Damage(Hit(foe, 5f));
+                Assert.Equal(health, boar.GetHealth());
+                boar.m_nview.GetZDO().Set(Bonds.FaintHash, 1L);
+                boar.SetHealth(1f);
+                Blow("hermod", foe);
+                Assert.False(Bonds.IsFainted(boar));
+                Assert.True(boar.GetHealth() > 1f + boar.GetMaxHealth() * 0.2f);
+                health = foe.GetHealth();
+                Blow("surt", foe);
+                Assert.True(foe.GetHealth() <= health - 80f);
+            }
+            finally { Me.m_hovering = null; CleanUp(boar, foe); }
+        }
     }
 }

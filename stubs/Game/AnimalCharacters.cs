@@ -159,7 +159,7 @@ public partial class Character
     public bool IsSwimming() => transform.position.y < m_waterLevel - m_swimDepth;
     public bool IsFlying() => m_flying;
     public bool IsOnGround() => !IsSwimming() && !IsFlying();
-    public bool IsStaggering() => false;
+    public bool IsStaggering() => Time.time < m_staggerUntil;
     public bool IsKnockedBack() => false;
     public virtual bool InAttack() => false;
     public bool IsDodgeInvincible() => false;
@@ -169,7 +169,7 @@ public partial class Character
     public virtual bool IsAttached() => false;
     public virtual bool IsTeleporting() => false;
     public float GetTimeSinceLastAttack() => m_timeSinceLastAttack;
-    public void Stagger(Vector3 forceDirection) { }
+    public void Stagger(Vector3 forceDirection) => m_staggerUntil = Time.time + 1f;
     public void ForceJump(Vector3 vel, bool effects = true) => m_pushForce += vel;
 
     // Ridden while its saddle has a rider.

@@ -15,3 +15,9 @@ internal static partial class VanillaPrefabs
         Item("Dandelion", "$item_dandelion", 50, 0.1f);
     }
 }
+
+public partial class Character
+{
+    // Until when a stagger holds the character.
+    public float m_staggerUntil;
+}
