@@ -232,5 +232,33 @@ namespace GC.Tests
             }
             finally { Me.m_hovering = null; CleanUp(boar, foe); }
         }
+
+        [Fact]
+        public void LokisIllusionsFollowAndACopysDeathCoolsTheLeash()
+        {
+            GameHost.RunCommand("gc_einzigartig loki");
+            ItemDrop.ItemData leash = Me.GetInventory().GetAllItems().Last();
+            Me.EquipItem(leash);
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Assert.True(boar.GetComponent<Tameable>().Interact(Me, false, false));
+            try
+            {
+                World.Frames(60);
+                Character[] copies = Object.FindObjectsOfType<Character>().Where(c => c.name == "Boar(GC_Illusion)").ToArray();
+                int count = LeashMagic.Read(leash).Illusions;
+                Assert.Equal(count, copies.Length);
+                Assert.All(copies, c => Assert.Null(c.GetComponent<Procreation>()));
+                Assert.All(copies, c => Assert.Same(Me.gameObject, c.GetBaseAI().GetFollowTarget()));
+                Assert.All(copies, c => Assert.True(Illusions.IsIllusion(c.m_nview.GetZDO())));
+                copies[0].Damage(Hit(Me, 1000f));
+                World.Frames(60);
+                Assert.True(leash.m_customData.ContainsKey(Illusions.CooldownKey));
+                Assert.Equal(count - 1, Object.FindObjectsOfType<Character>().Count(c => c.name == "Boar(GC_Illusion)"));
+                Links.Detach(Links.ForAnimal(boar), null);
+                World.Frames(60);
+                Assert.DoesNotContain(Object.FindObjectsOfType<Character>(), c => c.name == "Boar(GC_Illusion)");
+            }
+            finally { CleanUp(boar); }
+        }
     }
 }
