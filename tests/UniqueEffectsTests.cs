@@ -260,5 +260,44 @@ namespace GC.Tests
             }
             finally { CleanUp(boar); }
         }
+
+        // A tame lox with the unique saddle, ridden.
+        static Sadle Ride(string key)
+        {
+            Character lox = Spawn("Lox", new Vector3(3f, 0f, 0f));
+            GameHost.RunCommand("gc_einzigartig " + key);
+            Assert.True(lox.GetComponent<Tameable>().UseItem(Me, Me.GetInventory().GetAllItems().Last()));
+            Sadle sadle = lox.GetComponentInChildren<Sadle>();
+            Assert.True(sadle.Interact(Me, false, false));
+            World.Frames(40);
+            return sadle;
+        }
+
+        [Fact]
+        public void SaddleUniquesHerdPeaceFreeRunAndJump()
+        {
+            Character wild = Spawn("Lox", new Vector3(-8f, 0f, 0f), tamed: false);
+            Sadle sadle = Ride("herdsaddle");
+            try
+            {
+                Assert.False(BaseAI.IsEnemy(wild, Me));
+                Me.AttachStop();
+                Object.Destroy(sadle.m_character.gameObject);
+                World.Frames(40);
+                Assert.True(BaseAI.IsEnemy(wild, Me));
+                Object.Destroy(wild.gameObject);
+                sadle = Ride("gullfaxi");
+                float stamina = sadle.GetStamina();
+                sadle.UseStamina(30f);
+                Assert.Equal(stamina, sadle.GetStamina());
+                Me.AttachStop();
+                Object.Destroy(sadle.m_character.gameObject);
+                sadle = Ride("grani");
+                float fall = 40f;
+                Me.GetSEMan().ModifyFallDamage(40f, ref fall);
+                Assert.Equal(0f, fall);
+            }
+            finally { Me.AttachStop(); CleanUp(wild, sadle.m_character); }
+        }
     }
 }
