@@ -24,10 +24,6 @@ internal static partial class VanillaPrefabs
             s_all.Find(p => p.name == adult).GetComponent<Humanoid>().m_defaultItems = new[] { attack };
 
         GameObject lox = Animal("Lox", "$enemy_lox", 1000f, typeof(Tameable), typeof(Procreation));
-        var seat = new GameObject("Saddle");
-        seat.transform.SetParent(lox.transform, false);
-        seat.AddComponent<Sadle>();
-        seat.SetActive(false);
         lox.GetComponent<Tameable>().m_saddleItem = s_all.Find(p => p.name == "SaddleLox").GetComponent<ItemDrop>();
         lox.GetComponent<Procreation>().m_offspring = Young("Lox_Calf", "$enemy_loxcalf", lox);
         Young("Asksvin_hatchling", "$enemy_asksvin_hatchling", Animal("Asksvin", "$enemy_asksvin", 200f, typeof(Tameable)));
@@ -46,7 +42,7 @@ internal static partial class VanillaPrefabs
         {
             GameObject go = s_all.Find(p => p.name == name);
             Humanoid body = go.GetComponent<Humanoid>();
-            if (body != null) body.m_defaultItems = new[] { attack };
+            if (body != null && (body.m_defaultItems == null || body.m_defaultItems.Length == 0)) body.m_defaultItems = new[] { attack };
             Skin(go);
         }
     }

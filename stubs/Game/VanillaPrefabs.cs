@@ -58,12 +58,17 @@ internal static partial class VanillaPrefabs
     [AttributeUsage(AttributeTargets.Method)]
     sealed class MoreAttribute : Attribute { }
 
+    // A name is made once: asked again, the prefab gets only the components it lacks.
     static GameObject Make(string name, params Type[] components)
     {
-        var go = new GameObject(name);
-        go.transform.SetParent(s_root.transform, false);
-        foreach (Type type in components) go.AddComponent(type);
-        s_all.Add(go);
+        GameObject go = s_all.Find(p => p.name == name);
+        if (go == null)
+        {
+            go = new GameObject(name);
+            go.transform.SetParent(s_root.transform, false);
+            s_all.Add(go);
+        }
+        foreach (Type type in components) if (go.GetComponent(type) == null) go.AddComponent(type);
         return go;
     }
 
