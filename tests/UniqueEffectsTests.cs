@@ -250,7 +250,8 @@ namespace GC.Tests
                 Assert.All(copies, c => Assert.Null(c.GetComponent<Procreation>()));
                 Assert.All(copies, c => Assert.Same(Me.gameObject, c.GetBaseAI().GetFollowTarget()));
                 Assert.All(copies, c => Assert.True(Illusions.IsIllusion(c.m_nview.GetZDO())));
-                copies[0].Damage(Hit(Me, 1000f));
+                // Copies keep the leash's 25 % evade: of ten blows, one lands.
+                for (int i = 0; i < 10; i++) copies[0].Damage(Hit(Me, 1000f));
                 World.Frames(60);
                 Assert.True(leash.m_customData.ContainsKey(Illusions.CooldownKey));
                 Assert.Equal(count - 1, Object.FindObjectsOfType<Character>().Count(c => c.name == "Boar(GC_Illusion)"));

@@ -46,7 +46,7 @@ internal static partial class VanillaPrefabs
     {
         GameObject go = Make(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(CapsuleCollider));
         go.layer = LayerMask.NameToLayer("character");
-        foreach (System.Type type in more) go.AddComponent(type);
+        foreach (System.Type type in more) if (go.GetComponent(type) == null) go.AddComponent(type);
         Humanoid body = go.GetComponent<Humanoid>();
         body.m_name = token;
         body.m_health = health;
