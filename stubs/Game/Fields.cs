@@ -371,7 +371,7 @@ public static partial class ZInput
 {
     static readonly Dictionary<string, KeyCode> s_buttons = new Dictionary<string, KeyCode>
     {
-        ["Attack"] = KeyCode.Mouse0, ["BuildMenu"] = KeyCode.Mouse1, ["Use"] = KeyCode.E,
+        ["Attack"] = KeyCode.Mouse0, ["BuildMenu"] = KeyCode.Mouse1, ["Use"] = KeyCode.E, ["Jump"] = KeyCode.Space,
     };
 
     public static bool GetButton(string name) => s_buttons.TryGetValue(name, out KeyCode key) && Input.GetKey(key);

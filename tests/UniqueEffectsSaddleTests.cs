@@ -1,0 +1,62 @@
+using System.Linq;
+using GC.Server.Leash;
+using UnityEngine;
+using Xunit;
+using static GC.Tests.TiereTests;
+using Object = UnityEngine.Object;
+
+namespace GC.Tests
+{
+    public class UniqueEffectsSaddleTests
+    {
+        public UniqueEffectsSaddleTests()
+        {
+            World.Start();
+            CleanUp();
+        }
+
+        // A tame of the prefab with the unique saddle, ridden.
+        static Sadle Ride(string key, string prefab = "Lox")
+        {
+            Character animal = Spawn(prefab, new Vector3(3f, 0f, 0f));
+            GameHost.RunCommand("gc_einzigartig " + key);
+            Assert.True(animal.GetComponent<Tameable>().UseItem(Me, Me.GetInventory().GetAllItems().Last()));
+            Sadle sadle = animal.GetComponentInChildren<Sadle>();
+            Assert.True(sadle.Interact(Me, false, false));
+            World.Frames(40);
+            return sadle;
+        }
+
+        static void Press(bool attack = false, bool jump = false)
+        {
+            Me.SetControls(Vector3.zero, attack, false, false, false, false, false, jump, false, false, false);
+        }
+
+        static void Off(Sadle sadle)
+        {
+            Me.AttachStop();
+            CleanUp(sadle.m_character);
+        }
+
+        [Fact]
+        public void SkyRideJumpsOnceInTheAirAndGlides()
+        {
+            Sadle sadle = Ride("allfather");
+            Character lox = sadle.m_character;
+            try
+            {
+                lox.m_flying = true;
+                Press(jump: true);
+                Assert.True(lox.m_pushForce.y > 0f);
+                lox.m_pushForce = Vector3.zero;
+                Press(jump: true);
+                Assert.Equal(Vector3.zero, lox.m_pushForce);
+                Input.Press(KeyCode.Space);
+                lox.m_body.linearVelocity = new Vector3(0f, -10f, 0f);
+                World.Frames();
+                Assert.Equal(-2f, lox.m_body.linearVelocity.y);
+            }
+            finally { Input.Release(KeyCode.Space); Off(sadle); }
+        }
+    }
+}
