@@ -58,5 +58,40 @@ namespace GC.Tests
             }
             finally { Input.Release(KeyCode.Space); Off(sadle); }
         }
+
+        [Fact]
+        public void WarMountAttacksWhereTheRiderLooksAndTramplesAtAGallop()
+        {
+            Sadle sadle = Ride("hildisvini");
+            Character lox = sadle.m_character;
+            Character west = Spawn("Boar", lox.transform.position + new Vector3(-2.5f, 0f, 0f), tamed: false);
+            Character east = null;
+            try
+            {
+                float stamina = sadle.GetStamina();
+                Me.SetLookDir(new Vector3(-1f, 0f, 0.5f));
+                Press(attack: true);
+                Assert.True(lox.transform.forward.x < -0.99f);
+                Assert.Equal(stamina, sadle.GetStamina());
+                Off(sadle);
+                sadle = Ride("svadilfari");
+                lox = sadle.m_character;
+                lox.transform.rotation = Quaternion.LookRotation(Vector3.right);
+                east = Spawn("Boar", lox.transform.position + new Vector3(1.5f, 0f, 0f), tamed: false);
+                east.SetMaxHealth(1000f);
+                east.SetHealth(1000f);
+                float health = east.GetHealth();
+                sadle.m_controlDir = Vector3.right;
+                sadle.m_speed = Sadle.Speed.Walk;
+                World.Frames(10);
+                Assert.Equal(health, east.GetHealth());
+                east.transform.position = lox.transform.position + new Vector3(1.5f, 0f, 0f);
+                sadle.m_speed = Sadle.Speed.Run;
+                World.Frames(3);
+                Assert.True(east.GetHealth() < health);
+                Assert.True(east.IsStaggering());
+            }
+            finally { CleanUp(west, east); Off(sadle); }
+        }
     }
 }
