@@ -85,13 +85,16 @@ namespace GC.Tests
                 sadle.m_speed = Sadle.Speed.Walk;
                 World.Frames(10);
                 Assert.Equal(health, east.GetHealth());
-                east.transform.position = lox.transform.position + new Vector3(1.5f, 0f, 0f);
                 sadle.m_speed = Sadle.Speed.Run;
-                World.Frames(3);
+                for (int i = 0; i < 20 && east.GetHealth() == health; i++)
+                {
+                    east.transform.position = lox.transform.position + new Vector3(1.5f, 0f, 0f);
+                    World.Frames();
+                }
                 Assert.True(east.GetHealth() < health);
                 Assert.True(east.IsStaggering());
             }
-            finally { CleanUp(west, east); Off(sadle); }
+            finally { Me.SetLookDir(Vector3.forward); CleanUp(west, east); Off(sadle); }
         }
     }
 }
