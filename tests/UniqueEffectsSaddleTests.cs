@@ -96,5 +96,32 @@ namespace GC.Tests
             }
             finally { Me.SetLookDir(Vector3.forward); CleanUp(west, east); Off(sadle); }
         }
+
+        [Fact]
+        public void FireproofDeathRideAndBerserk()
+        {
+            Sadle sadle = Ride("blodughofi");
+            try
+            {
+                float health = Me.GetHealth();
+                var hit = new HitData { m_damage = { m_fire = 20f } };
+                Me.Damage(hit);
+                Assert.Equal(health, Me.GetHealth());
+                Off(sadle);
+                sadle = Ride("deathsaddle", "Unbjorn");
+                hit = new HitData { m_damage = { m_poison = 20f } };
+                Me.Damage(hit);
+                Assert.Equal(health, Me.GetHealth());
+                Off(sadle);
+                sadle = Ride("berserksaddle", "Bjorn");
+                hit = new HitData { m_damage = { m_slash = 10f } };
+                Me.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
+                Assert.Equal(10f, hit.m_damage.m_slash);
+                Me.SetHealth(Me.GetMaxHealth() * 0.4f);
+                Me.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
+                Assert.Equal(13f, hit.m_damage.m_slash, 2);
+            }
+            finally { Me.SetHealth(Me.GetMaxHealth()); Off(sadle); }
+        }
     }
 }
