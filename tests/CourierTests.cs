@@ -81,17 +81,6 @@ namespace GC.Tests
             Me.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
         }
 
-        // A routed call as the other side sends it.
-        static void SendFrom(ZNetPeer other, string method, params object[] args)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(GameHost.LocalPeer(other).m_uid);
-            pkg.Write(ZDOMan.GetSessionID());
-            pkg.Write(method);
-            pkg.Write(RpcArgs.Pack(method, args));
-            other.m_rpc.Invoke("RoutedRPC", pkg);
-            GameHost.DeliverMessages();
-        }
 
         static int State(ZDO record) => record.GetInt("gc_courier_state");
         static string Said => GameHost.LastMessage;
@@ -408,7 +397,7 @@ namespace GC.Tests
                     cargo.Write(3);
                     cargo.Write(0f);
                     cargo.Write(empty.GetArray());
-                    SendFrom(owner, "GC_Courier_Stored", Me.GetPlayerID(), ZDOMan.GetSessionID(), cart.m_nview.GetZDO().m_uid, Vector3.one, Quaternion.identity, cargo);
+                    World.SendFrom(owner, "GC_Courier_Stored", Me.GetPlayerID(), ZDOMan.GetSessionID(), cart.m_nview.GetZDO().m_uid, Vector3.one, Quaternion.identity, cargo);
                     Assert.Equal(late < 600f ? 1 : 0, Records().Length);
                     Object.Destroy(cart.gameObject);
                 }
@@ -454,7 +443,7 @@ namespace GC.Tests
                 World.Frames(2);
                 GameHost.DeliverMessages();
                 Assert.Contains("GC_Courier_Query", asked);
-                SendFrom(server, "GC_Courier_State", (int)CargoState.Carried, 0);
+                World.SendFrom(server, "GC_Courier_State", (int)CargoState.Carried, 0);
                 Assert.Equal(CargoState.Carried, Transport.MyState);
                 var call = new ZPackage();
                 call.Write(4711L);
@@ -464,7 +453,7 @@ namespace GC.Tests
                 call.Write(0f);
                 call.Write(false);
                 call.Write(0);
-                SendFrom(server, "GC_Courier_Call", call);
+                World.SendFrom(server, "GC_Courier_Call", call);
                 Assert.NotNull(GameObject.Find("Cart(Clone)"));
                 Engine.Run(601f, 1f);
                 Assert.Null(GameObject.Find("Cart(Clone)"));

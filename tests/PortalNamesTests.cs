@@ -43,17 +43,6 @@ namespace GC.Tests
             return null;
         }
 
-        // A routed RPC sent from the other side of a loopback connection to this session.
-        static void SendFrom(ZNetPeer other, string method, params object[] args)
-        {
-            var pkg = new ZPackage();
-            pkg.Write(GameHost.LocalPeer(other).m_uid);
-            pkg.Write(ZDOMan.GetSessionID());
-            pkg.Write(method);
-            pkg.Write(RpcArgs.Pack(method, args));
-            other.m_rpc.Invoke("RoutedRPC", pkg);
-            GameHost.DeliverMessages();
-        }
 
         // The routed RPCs arriving at the other side.
         static List<string> Arrivals(ZNetPeer other)
@@ -178,7 +167,7 @@ namespace GC.Tests
                 var list = new ZPackage();
                 list.Write(1);
                 list.Write("Turm");
-                SendFrom(server, ServerNames.RpcList, list);
+                World.SendFrom(server, ServerNames.RpcList, list);
                 World.Frames();
                 Assert.NotNull(Find("gcsv_pn_title", "Turm"));
                 // Not an admin: no editing while only admins may edit.
@@ -211,20 +200,20 @@ namespace GC.Tests
             ZNetPeer client = GameHost.ConnectPeer("Gast");
             try
             {
-                SendFrom(client, ServerNames.RpcEdit, true, "Fremd");
+                World.SendFrom(client, ServerNames.RpcEdit, true, "Fremd");
                 Assert.False(File.Exists(file));
                 ZNet.instance.m_adminList.Add(GameHost.LocalPeer(client).m_socket.GetHostName());
-                SendFrom(client, ServerNames.RpcEdit, true, "Fremd");
+                World.SendFrom(client, ServerNames.RpcEdit, true, "Fremd");
                 Assert.Equal(new[] { "Fremd" }, File.ReadAllLines(file));
                 ZNet.instance.m_adminList.Clear();
                 ServerNames.EditBy.Value = GC.Server.PortalNames.Editors.Everyone;
-                SendFrom(client, ServerNames.RpcEdit, false, "Fremd");
+                World.SendFrom(client, ServerNames.RpcEdit, false, "Fremd");
                 Assert.Empty(File.ReadAllLines(file));
 
                 ZNet.World = new global::World { m_name = "Voll" };
                 string full = World.Config("GC_Server/portalnames_Voll.txt");
                 File.WriteAllLines(full, Enumerable.Range(0, 200).Select(i => "P" + i));
-                SendFrom(client, ServerNames.RpcEdit, true, "Zuviel");
+                World.SendFrom(client, ServerNames.RpcEdit, true, "Zuviel");
                 Assert.Equal(200, File.ReadAllLines(full).Length);
             }
             finally

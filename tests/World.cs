@@ -42,6 +42,18 @@ namespace GC.Tests
         // Everything logged since the start.
         public static string Log { get { lock (log) return log.ToString(); } }
 
+        // A routed RPC as the other side of a loopback connection sends it to this process.
+        public static void SendFrom(ZNetPeer other, string method, params object[] args)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(GameHost.LocalPeer(other).m_uid);
+            pkg.Write(ZDOMan.GetSessionID());
+            pkg.Write(method);
+            pkg.Write(RpcArgs.Pack(method, args));
+            other.m_rpc.Invoke("RoutedRPC", pkg);
+            GameHost.DeliverMessages();
+        }
+
         public static void Frames(int count = 1)
         {
             for (int i = 0; i < count; i++) Engine.Tick();
