@@ -217,5 +217,14 @@ namespace EpicLoot.Abilities
                     Abilities.Add(definition.Ability);
             }
         }
+
+        // The player uses one of its abilities: a custom one runs when its CanActivate allows.
+        public bool TryActivateAbility(string id)
+        {
+            if (!Abilities.Contains(id) || !API.ProxyAbilities.TryGetValue(id, out Dictionary<string, Delegate> callbacks)) return false;
+            if (callbacks.TryGetValue("CanActivate", out Delegate can) && !(bool)can.DynamicInvoke()) return false;
+            if (callbacks.TryGetValue("ActivateCustomAction", out Delegate act)) act.DynamicInvoke();
+            return true;
+        }
     }
 }
