@@ -28,6 +28,46 @@ namespace GC.Tests
             return sadle;
         }
 
+        // The unique whistle in hand, blown at the hovered foe (the block button), its animals ready.
+        static ItemDrop.ItemData Blow(string key, Character foe)
+        {
+            GameHost.RunCommand("gc_einzigartig " + key);
+            ItemDrop.ItemData whistle = Me.GetInventory().GetAllItems().Last();
+            Me.EquipItem(whistle);
+            foreach (Link link in Links.Active) { link.View.GetZDO().Set(Control.ReadyHash, 0L); link.View.GetZDO().Set(Care.LevelHash, 20f); }
+            Me.m_hovering = foe.gameObject;
+            Engine.Tick(5.1f);
+            Me.SetControls(Vector3.zero, false, false, false, false, true, false, false, false, false, false);
+            Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            return whistle;
+        }
+
+        [Fact]
+        public void FenrirsWhistleGivesEachAnimalABonusPerOtherAnimal()
+        {
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f)), wolf = Spawn("Wolf", new Vector3(-2f, 0f, 0f));
+            Leash();
+            Assert.True(boar.GetComponent<Tameable>().Interact(Me, false, false));
+            // The second leash from the bar's first place, taken up with Alt+1.
+            Me.GetSkills().GetSkill(Care.Skill).m_level = 25f;
+            GameObject prefab = ObjectDB.instance.GetItemPrefab("GC_Leash_DeerHide");
+            ItemDrop.ItemData second = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            second.m_dropPrefab = prefab;
+            LeashBar.Of(Me).AddItem(second, new Vector2i(0, 0));
+            Input.Press(KeyCode.LeftAlt);
+            Me.UseHotbarItem(1);
+            Input.Release(KeyCode.LeftAlt);
+            Assert.True(wolf.GetComponent<Tameable>().Interact(Me, false, false));
+            Character foe = Spawn("Lox", new Vector3(5f, 0f, 0f), tamed: false);
+            try
+            {
+                float damage = Bonds.Of(Blow("fenrir", foe)).Damage;
+                Assert.Equal(damage + 8f, Links.ForAnimal(boar).WhistleBond.Damage);
+                Assert.Equal(damage + 8f, Links.ForAnimal(wolf).WhistleBond.Damage);
+            }
+            finally { Me.m_hovering = null; CleanUp(boar, wolf, foe); }
+        }
+
         [Fact]
         public void SparkSaddleSprintsThroughTheEpicLootAbility()
         {
