@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using EpicLoot.Abilities;
 using GC.Server.Leash;
@@ -76,6 +77,7 @@ namespace GC.Tests
             Character asksvin = sadle.m_character;
             try
             {
+                Assert.Contains(EpicLoot.API.EffectsOf(Me), e => e.EffectType == "GC_SaddleSprint");
                 Assert.Contains("GC_SaddleSprint", controller.Abilities);
                 Assert.IsAssignableFrom<Sprite>(EpicLoot.API.Assets["GC_SaddleSprintIcon"]);
                 Assert.True(controller.TryActivateAbility("GC_SaddleSprint"));
@@ -87,6 +89,25 @@ namespace GC.Tests
                 Assert.Empty(controller.Abilities);
             }
             finally { Object.Destroy(controller); Me.AttachStop(); CleanUp(asksvin); }
+        }
+
+        static EpicLoot.LootTable Table(string item) => new EpicLoot.LootTable { Loot = { new EpicLoot.LootDrop { Item = item } } };
+
+        [Fact]
+        public void BearSaddlesDropOnlyWhileBearsAreTameableAndLeashesStayOutOfOtherLoot()
+        {
+            bool tameable = Species.Bear.Tameable.Value;
+            try
+            {
+                Species.Bear.Tameable.Value = false;
+                // The skipped roll hands back no list at all.
+                Assert.Empty(EpicLoot.LootRoller.RollLootTableInternal(Table("GC_SaddleBjorn"), 1, "Test", Vector3.zero, false) ?? new List<GameObject>());
+                Species.Bear.Tameable.Value = true;
+                Assert.Single(EpicLoot.LootRoller.RollLootTableInternal(Table("GC_SaddleBjorn"), 1, "Test", Vector3.zero, false));
+            }
+            finally { Species.Bear.Tameable.Value = tameable; }
+            Assert.True(EpicLoot.LootDenyList.IsDenied("GC_Leash_DeerHide"));
+            Assert.Single(EpicLoot.LootRoller.RollLootTableInternal(Table("GC_Leash_DeerHide"), 1, "Test", Vector3.zero, false));
         }
     }
 }
