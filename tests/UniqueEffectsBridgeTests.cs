@@ -107,6 +107,7 @@ namespace GC.Tests
             }
             finally { Species.Bear.Tameable.Value = tameable; }
             Assert.True(EpicLoot.LootDenyList.IsDenied("GC_Leash_DeerHide"));
+            Assert.True(EpicLoot.LootDenyList.IsDenied(Whistles.Tiers[0].PrefabName));
             Assert.Single(EpicLoot.LootRoller.RollLootTableInternal(Table("GC_Leash_DeerHide"), 1, "Test", Vector3.zero, false));
         }
     }
