@@ -74,7 +74,9 @@ namespace UnityEngine
                 if (call.at > Time.time) continue;
                 if (call.repeat >= 0f) invokes[i] = (call.method, call.at + Math.Max(call.repeat, 0.0001f), call.repeat);
                 else invokes.RemoveAt(i--);
-                Engine.Find(GetType(), call.method)?.Invoke(this, null);
+                // A failing call is logged and the frame goes on, as with Update.
+                try { Engine.Find(GetType(), call.method)?.Invoke(this, null); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
                 if (destroyed || !isActiveAndEnabled) return;
             }
         }
