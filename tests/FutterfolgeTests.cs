@@ -76,6 +76,8 @@ namespace GC.Tests
             ItemDrop berry = Berry(new Vector3(2003, 0, 0));
             MonsterAI high = Boar(new Vector3(2000, 0, 0), care: 2f);
             MonsterAI low = Boar(new Vector3(2001, 0, 0), care: 1f, level: 3);
+            // Their own search (every 10 s, started at random) stays out of the test's frames.
+            high.m_consumeSearchTimer = low.m_consumeSearchTimer = 0f;
             FeedOrder.WaitSeconds.Value = 1f;
             try
             {
