@@ -521,10 +521,11 @@ namespace GC.Tests
             {
                 Me.GetSkills().GetSkill(Care.Skill).m_level = 50f;
                 boar.m_nview.GetZDO().Set(Care.LevelHash, 20f);
-                World.Frames(110);
+                float level = Care.BonusShare * (10f + 0.5f * 50f), max = 10f * (1f + 2f * level / 100f);
+                // Publishing (every 2 s), then the aura (every 1 s): up to 3 s, by their clocks.
+                World.Until(() => Mathf.Abs(boar.GetMaxHealth() - max) < 0.001f, 160);
                 Assert.Equal(50f, Me.m_nview.GetZDO().GetFloat(Care.SkillHash));
-                float level = Care.BonusShare * (10f + 0.5f * 50f);
-                Assert.Equal(10f * (1f + 2f * level / 100f), boar.GetMaxHealth(), 3);
+                Assert.Equal(max, boar.GetMaxHealth(), 3);
                 var hit = new HitData { m_damage = { m_slash = 10f } };
                 boar.GetSEMan().ModifyAttack(Skills.SkillType.None, ref hit);
                 Assert.Equal(10f * (1f + level / 100f), hit.m_damage.m_slash, 3);
@@ -532,7 +533,7 @@ namespace GC.Tests
                 boar.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
                 Assert.Equal(1f + 0.5f * level / 100f, speed, 3);
                 boar.SetHealth(5f);
-                World.Frames(100);
+                World.Until(() => boar.GetHealth() > 7f, 110);
                 Assert.True(boar.GetHealth() > 7f);
                 wild.GetComponent<Tameable>().DecreaseRemainingTime(3f);
                 Assert.Equal(1794f, wild.GetComponent<Tameable>().GetRemainingTime(), 3);

@@ -47,6 +47,12 @@ namespace GC.Tests
             for (int i = 0; i < count; i++) Engine.Tick();
         }
 
+        // Frames until the condition holds, at most max: for timers that run from wherever the test began.
+        public static void Until(Func<bool> done, int max)
+        {
+            for (int i = 0; i < max && !done(); i++) Engine.Tick();
+        }
+
         sealed class Tee : TextWriter
         {
             readonly TextWriter inner;
