@@ -178,6 +178,8 @@ namespace GC.Tests
         [Fact]
         public void TheBondStrengthensTheAnimalsAttacksAndDefence()
         {
+            // The care aura (every 1 s) passes now, not in the frame below: its leash bonus stays out of the figures.
+            Engine.Tick(1f);
             Character boar = Leashed(("GC_LeashAnimalDamage", 50f), ("GC_LeashFireBite", 10f), ("GC_LeashStaggerPower", 50f), ("GC_LeashAnimalAttackSpeed", 50f),
                 ("GC_LeashAnimalHealth", 100f), ("GC_LeashAnimalResist", 50f), ("GC_LeashPoisonImmune", 1f), ("GC_LeashWhistleFireproof", 1f),
                 ("GC_LeashAnimalThorns", 25f), ("GC_LeashLifeSteal", 10f));
