@@ -17,32 +17,6 @@ namespace GC.Tests
             CleanUp();
         }
 
-        // A tame of the prefab with the unique saddle, ridden.
-        static Sadle Ride(string key, string prefab)
-        {
-            Character animal = Spawn(prefab, new Vector3(3f, 0f, 0f));
-            GameHost.RunCommand("gc_einzigartig " + key);
-            Assert.True(animal.GetComponent<Tameable>().UseItem(Me, Me.GetInventory().GetAllItems().Last()));
-            Sadle sadle = animal.GetComponentInChildren<Sadle>();
-            Assert.True(sadle.Interact(Me, false, false));
-            World.Frames(40);
-            return sadle;
-        }
-
-        // The unique whistle in hand, blown at the hovered foe (the block button), its animals ready.
-        static ItemDrop.ItemData Blow(string key, Character foe)
-        {
-            GameHost.RunCommand("gc_einzigartig " + key);
-            ItemDrop.ItemData whistle = Me.GetInventory().GetAllItems().Last();
-            Me.EquipItem(whistle);
-            foreach (Link link in Links.Active) { link.View.GetZDO().Set(Control.ReadyHash, 0L); link.View.GetZDO().Set(Care.LevelHash, 20f); }
-            Me.m_hovering = foe.gameObject;
-            Engine.Tick(5.1f);
-            Me.SetControls(Vector3.zero, false, false, false, false, true, false, false, false, false, false);
-            Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
-            return whistle;
-        }
-
         [Fact]
         public void FenrirsWhistleGivesEachAnimalABonusPerOtherAnimal()
         {
@@ -62,7 +36,7 @@ namespace GC.Tests
             Character foe = Spawn("Lox", new Vector3(5f, 0f, 0f), tamed: false);
             try
             {
-                float damage = Bonds.Of(Blow("fenrir", foe)).Damage;
+                float damage = Bonds.Of(UniqueEffectsTests.Blow("fenrir", foe)).Damage;
                 Assert.Equal(damage + 8f, Links.ForAnimal(boar).WhistleBond.Damage);
                 Assert.Equal(damage + 8f, Links.ForAnimal(wolf).WhistleBond.Damage);
             }
@@ -73,7 +47,7 @@ namespace GC.Tests
         public void SparkSaddleSprintsThroughTheEpicLootAbility()
         {
             AbilityController controller = Me.gameObject.AddComponent<AbilityController>();
-            Sadle sadle = Ride("sparksaddle", "Asksvin");
+            Sadle sadle = UniqueEffectsSaddleTests.Ride("sparksaddle", "Asksvin");
             Character asksvin = sadle.m_character;
             try
             {

@@ -16,7 +16,7 @@ namespace GC.Tests
         }
 
         // A tame of the prefab with the unique saddle, ridden.
-        static Sadle Ride(string key, string prefab = "Lox")
+        internal static Sadle Ride(string key, string prefab = "Lox")
         {
             Character animal = Spawn(prefab, new Vector3(3f, 0f, 0f));
             GameHost.RunCommand("gc_einzigartig " + key);

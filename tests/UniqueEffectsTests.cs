@@ -189,14 +189,15 @@ namespace GC.Tests
         }
 
         // The unique whistle in hand, blown at the hovered foe (the block button), its animals ready.
-        static void Blow(string key, Character foe)
+        internal static ItemDrop.ItemData Blow(string key, Character foe)
         {
-            Unique(key);
+            ItemDrop.ItemData whistle = Unique(key);
             foreach (Link link in Links.Active) { link.View.GetZDO().Set(Control.ReadyHash, 0L); link.View.GetZDO().Set(Care.LevelHash, 20f); }
             Me.m_hovering = foe.gameObject;
             Engine.Tick(5.1f);
             Me.SetControls(Vector3.zero, false, false, false, false, true, false, false, false, false, false);
             Me.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            return whistle;
         }
 
         [Fact]
@@ -262,23 +263,11 @@ namespace GC.Tests
             finally { CleanUp(boar); }
         }
 
-        // A tame lox with the unique saddle, ridden.
-        static Sadle Ride(string key)
-        {
-            Character lox = Spawn("Lox", new Vector3(3f, 0f, 0f));
-            GameHost.RunCommand("gc_einzigartig " + key);
-            Assert.True(lox.GetComponent<Tameable>().UseItem(Me, Me.GetInventory().GetAllItems().Last()));
-            Sadle sadle = lox.GetComponentInChildren<Sadle>();
-            Assert.True(sadle.Interact(Me, false, false));
-            World.Frames(40);
-            return sadle;
-        }
-
         [Fact]
         public void SaddleUniquesHerdPeaceFreeRunAndJump()
         {
             Character wild = Spawn("Lox", new Vector3(-8f, 0f, 0f), tamed: false);
-            Sadle sadle = Ride("herdsaddle");
+            Sadle sadle = UniqueEffectsSaddleTests.Ride("herdsaddle");
             try
             {
                 Assert.False(BaseAI.IsEnemy(wild, Me));
@@ -287,13 +276,13 @@ namespace GC.Tests
                 World.Frames(40);
                 Assert.True(BaseAI.IsEnemy(wild, Me));
                 Object.Destroy(wild.gameObject);
-                sadle = Ride("gullfaxi");
+                sadle = UniqueEffectsSaddleTests.Ride("gullfaxi");
                 float stamina = sadle.GetStamina();
                 sadle.UseStamina(30f);
                 Assert.Equal(stamina, sadle.GetStamina());
                 Me.AttachStop();
                 Object.Destroy(sadle.m_character.gameObject);
-                sadle = Ride("grani");
+                sadle = UniqueEffectsSaddleTests.Ride("grani");
                 float fall = 40f;
                 Me.GetSEMan().ModifyFallDamage(40f, ref fall);
                 Assert.Equal(0f, fall);
