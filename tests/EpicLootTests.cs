@@ -275,6 +275,10 @@ namespace GC.Tests
             Inventory inventory = Me.GetInventory();
             try
             {
+                World.Cheats(false);
+                GameHost.RunCommand("gc_einzigartig sleipnir");
+                Assert.Empty(inventory.GetAllItems());
+                World.Cheats(true);
                 GameHost.RunCommand("gc_einzigartig");
                 Assert.Contains(Console.instance.m_output, l => l.StartsWith("GC_SleipnirsReins (Legendary, ") && l.EndsWith(" auf GC_Leash_TrollHide"));
                 GameHost.RunCommand("gc_einzigartig sleipnir 3");

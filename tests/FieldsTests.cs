@@ -74,6 +74,9 @@ namespace GC.Tests
 
         static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 0.01f, expected + " != " + actual);
 
+        // The plants placed, without the build ghost's copy.
+        static Plant[] Planted() => Object.FindObjectsOfType<Plant>().Where(p => p.gameObject != P.m_placementGhost).ToArray();
+
         static void Cleanup()
         {
             Input.Release(KeyCode.E);
@@ -315,7 +318,7 @@ namespace GC.Tests
                 Near(first, P.m_placementGhost.transform.position);
                 P.m_noPlacementCost = true;
                 Press(KeyCode.Mouse0);
-                Assert.Equal(first.x, Object.FindObjectsOfType<Plant>().Single().transform.position.x, 2);
+                Assert.Equal(first.x, Planted().Single().transform.position.x, 2);
                 World.Frames();
                 Assert.Equal(first.x + 0.62f, P.m_placementGhost.transform.position.x, 2);
             }
@@ -397,12 +400,12 @@ namespace GC.Tests
                 seeds.m_stack = 2;
                 P.GetInventory().AddItem(seeds);
                 Engine.Run(0.3f);
-                Assert.Single(Object.FindObjectsOfType<Plant>());
+                Assert.Single(Planted());
                 Engine.Run(0.6f);
-                Assert.Equal(2, Object.FindObjectsOfType<Plant>().Length);
+                Assert.Equal(2, Planted().Length);
                 Engine.Run(1f);
                 Assert.Equal("gccf_no_seeds", GameHost.LastMessage);
-                Assert.Equal(2, Object.FindObjectsOfType<Plant>().Length);
+                Assert.Equal(2, Planted().Length);
             }
             finally { Cleanup(); }
         }

@@ -426,6 +426,8 @@ namespace GC.Tests
                 looks.GetColorChanges(out float hue, out float saturation, out float value);
                 Assert.Equal(0.25f, hue, 3);
                 Assert.Equal(0.45f, saturation, 3);
+                Material live = looks.m_mainRender.sharedMaterials[0];
+                Assert.Equal((hue, saturation, value), (live.GetFloat("_Hue"), live.GetFloat("_Saturation"), live.GetFloat("_Value")));
                 Assert.Equal(1.0525f, ZNetScene.instance.GetPrefab("Wolf").GetComponentInChildren<LevelEffects>(true).m_levelSetups[0].m_scale, 4);
                 Assert.Contains("Tierarten: 9 weitere Kreaturen zeigen jetzt auch drei bis fünf Sterne.", World.Log);
             }

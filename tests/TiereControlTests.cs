@@ -356,6 +356,10 @@ namespace GC.Tests
             {
                 gui.Show(null);
                 World.Frames();
+                InventoryElement locked = LeashBar.Grid.m_elements.Single(e => e.Position.x == 4);
+                Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0.8f), locked.m_icon.color);
+                Assert.Equal("gclb_tooltip_locked", locked.m_tooltip.m_text);
+                Assert.DoesNotContain("Leinenleiste: Raster im Inventar", World.Log);
                 void Drop(ItemDrop.ItemData item, Inventory from, InventoryGrid to, int x, int y)
                 {
                     gui.SetupDragItem(item, from, 1);
@@ -396,6 +400,8 @@ namespace GC.Tests
             Inventory Grave() => Object.FindObjectsOfType<TombStone>().Except(old).Last().m_container.GetInventory();
             try
             {
+                Alt(2);
+                Assert.True(bar.GetItemAt(1, 0).m_equipped);
                 Me.CreateTombStone();
                 World.Frames();
                 TombStone tomb = Object.FindObjectsOfType<TombStone>().Except(old).Single();
@@ -407,6 +413,7 @@ namespace GC.Tests
                 Assert.StartsWith("$gc_whistle_item", bar.GetItemAt(0, 0).m_shared.m_name);
                 Assert.False(bar.GetItemAt(1, 0).m_customData.ContainsKey("gc_lb_slot"));
                 Alt(2);
+                ZoneSystem.instance.SetGlobalKey("DeathKeepEquip");
                 ZoneSystem.instance.SetGlobalKey("DeathDeleteUnequipped");
                 Me.CreateTombStone();
                 World.Frames();
@@ -415,6 +422,7 @@ namespace GC.Tests
             }
             finally
             {
+                ZoneSystem.instance.RemoveGlobalKey("DeathKeepEquip");
                 ZoneSystem.instance.RemoveGlobalKey("DeathDeleteUnequipped");
                 CleanUp(Object.FindObjectsOfType<TombStone>().Except(old).ToArray());
             }

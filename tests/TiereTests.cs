@@ -713,6 +713,11 @@ namespace GC.Tests
             try
             {
                 Me.m_hovering = boar.gameObject;
+                World.Cheats(false);
+                GameHost.RunCommand("gc_tierstufe 12.5");
+                Assert.Equal("gc_tierstufe is a cheat: type devcommands first", Console.instance.m_output.Last());
+                Assert.Equal(0f, boar.m_nview.GetZDO().GetFloat(Care.LevelHash));
+                World.Cheats(true);
                 GameHost.RunCommand("gc_tierstufe 12.5");
                 Assert.Equal(12.5f, boar.m_nview.GetZDO().GetFloat(Care.LevelHash));
                 GameHost.RunCommand("gc_tierstufe 999");
@@ -778,6 +783,13 @@ namespace GC.Tests
                 ItemDrop.ItemData upgraded = Me.GetInventory().GetItemAt(0, 0);
                 Assert.Equal(2, upgraded.m_quality);
                 Assert.Equal("1.5", upgraded.m_customData["gc_leash_len"]);
+                // An inventory saved under the retired name loads as the current leash.
+                upgraded.m_dropPrefab = new GameObject("GC_Leash_BjornHide");
+                var saved = new ZPackage();
+                Me.GetInventory().Save(saved);
+                Object.Destroy(upgraded.m_dropPrefab);
+                Me.GetInventory().Load(new ZPackage(saved.GetArray()));
+                Assert.Equal("GC_Leash_TrollHide", Me.GetInventory().GetItemAt(0, 0).m_dropPrefab.name);
             }
             finally
             {

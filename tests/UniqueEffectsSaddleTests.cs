@@ -19,6 +19,7 @@ namespace GC.Tests
         internal static Sadle Ride(string key, string prefab = "Lox")
         {
             Character animal = Spawn(prefab, new Vector3(3f, 0f, 0f));
+            World.Cheats(true);
             GameHost.RunCommand("gc_einzigartig " + key);
             Assert.True(animal.GetComponent<Tameable>().UseItem(Me, Me.GetInventory().GetAllItems().Last()));
             Sadle sadle = animal.GetComponentInChildren<Sadle>();
@@ -114,6 +115,11 @@ namespace GC.Tests
                 Assert.Equal(health, Me.GetHealth());
                 Off(sadle);
                 sadle = Ride("berserksaddle", "Bjorn");
+                Character bear = sadle.m_character;
+                Me.SetLookDir(new Vector3(-1f, 0f, 0.5f));
+                Press(attack: true);
+                Assert.Equal(-0.894f, bear.transform.forward.x, 3);
+                Assert.Equal(bear.transform.rotation, bear.m_body.rotation);
                 hit = new HitData { m_damage = { m_slash = 10f } };
                 Me.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
                 Assert.Equal(10f, hit.m_damage.m_slash);
@@ -121,7 +127,7 @@ namespace GC.Tests
                 Me.GetSEMan().ModifyAttack(Skills.SkillType.Swords, ref hit);
                 Assert.Equal(13f, hit.m_damage.m_slash, 2);
             }
-            finally { Me.SetHealth(Me.GetMaxHealth()); Off(sadle); }
+            finally { Me.SetHealth(Me.GetMaxHealth()); Me.SetLookDir(Vector3.forward); Off(sadle); }
         }
     }
 }

@@ -18,6 +18,7 @@ namespace GC.Tests
         // The unique piece made by gc_einzigartig, held in hand.
         static ItemDrop.ItemData Unique(string key)
         {
+            World.Cheats(true);
             GameHost.RunCommand("gc_einzigartig " + key);
             ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Last();
             Me.EquipItem(item);
@@ -237,9 +238,7 @@ namespace GC.Tests
         [Fact]
         public void LokisIllusionsFollowAndACopysDeathCoolsTheLeash()
         {
-            GameHost.RunCommand("gc_einzigartig loki");
-            ItemDrop.ItemData leash = Me.GetInventory().GetAllItems().Last();
-            Me.EquipItem(leash);
+            ItemDrop.ItemData leash = Unique("loki");
             Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
             Assert.True(boar.GetComponent<Tameable>().Interact(Me, false, false));
             try

@@ -54,6 +54,12 @@ namespace GC.Tests
             GameHost.DeliverMessages();
         }
 
+        // The console's cheat commands on or off, as devcommands switches them.
+        public static void Cheats(bool on)
+        {
+            if (Terminal.m_cheat != on) GameHost.RunCommand("devcommands");
+        }
+
         public static void Frames(int count = 1)
         {
             for (int i = 0; i < count; i++) Engine.Tick();

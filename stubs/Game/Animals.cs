@@ -832,6 +832,20 @@ public partial class LevelEffects : MonoBehaviour
         LevelSetup setup = m_levelSetups[level - 2];
         transform.localScale = new Vector3(setup.m_scale, setup.m_scale, setup.m_scale);
         if (setup.m_enableObject != null) setup.m_enableObject.SetActive(true);
+        // The level's colour: a copy of the main material, one per level and original, on the renderer.
+        if (m_mainRender == null || m_mainRender.sharedMaterials.Length == 0) return;
+        Material[] materials = (Material[])m_mainRender.sharedMaterials.Clone();
+        string key = level + "_" + materials[0].name;
+        if (!m_materials.TryGetValue(key, out Material material))
+        {
+            material = new Material(materials[0]);
+            material.SetFloat("_Hue", setup.m_hue);
+            material.SetFloat("_Saturation", setup.m_saturation);
+            material.SetFloat("_Value", setup.m_value);
+            m_materials[key] = material;
+        }
+        materials[0] = material;
+        m_mainRender.sharedMaterials = materials;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

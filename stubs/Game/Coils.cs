@@ -212,37 +212,22 @@ public partial class Player
 
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
 
-    public void SetupPlacementGhost(Piece piece)
+    // The ghost of the selected piece is a copy of it, made when the selection changes.
+    public void SetupPlacementGhost()
     {
         if (m_placementGhost != null) Destroy(m_placementGhost);
-        m_buildPiece = piece;
+        m_placementGhost = null;
+        m_buildPiece = GetSelectedPiece();
+        if (m_buildPiece == null) return;
         ZNetView.m_forceDisableInit = true;
-        try { m_placementGhost = Instantiate(piece.gameObject); }
+        try { m_placementGhost = Instantiate(m_buildPiece.gameObject); }
         finally { ZNetView.m_forceDisableInit = false; }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacementGhost(bool flashGuardStone)
-    {
-        if (InPlaceMode()) { UpdateToolGhost(); return; }
-        m_placementStatus = PlacementStatus.Valid;
-        SetPlacementGhostValid(m_placementGhost != null);
-    }
+    public void UpdatePlacementGhost(bool flashGuardStone) => UpdateToolGhost();
 
     public void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
-
-    // Places the ghost set up by hand; named apart from the game's PlacePiece(piece, pos, rot, doAttack), which patches find by name.
-    public bool PlaceBuildPiece()
-    {
-        if (m_placementStatus != PlacementStatus.Valid || !m_placementGhostValid)
-        {
-            Message(MessageHud.MessageType.Center, m_placementStatus == PlacementStatus.ExtensionMissingStation ? "$msg_extensionmissingstation" : "$msg_invalidplacement");
-            return false;
-        }
-        Transform at = m_placementGhost.transform;
-        Instantiate(m_buildPiece.gameObject, at.position, at.rotation).GetComponent<Piece>().SetCreator(GetPlayerID());
-        return true;
-    }
 }
 
 public partial class MessageHud

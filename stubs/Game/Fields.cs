@@ -70,13 +70,8 @@ public partial class Player
     public void UpdateToolGhost()
     {
         Piece selected = GetSelectedPiece();
-        if (m_placementGhost != null && (selected == null || m_placementGhost.name != selected.name))
-        {
-            Object.Destroy(m_placementGhost);
-            m_placementGhost = null;
-        }
+        if (m_placementGhost == null || selected != m_buildPiece) SetupPlacementGhost();
         if (selected == null) return;
-        if (m_placementGhost == null) m_placementGhost = new GameObject(selected.name);
         if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface, false))
         {
             m_placementGhost.SetActive(false);
@@ -119,7 +114,7 @@ public partial class Player
         UpdatePlacementGhost(true);
         if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid)
         {
-            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
+            Message(MessageHud.MessageType.Center, m_placementStatus == PlacementStatus.ExtensionMissingStation ? "$msg_extensionmissingstation" : "$msg_invalidplacement");
             return false;
         }
         if (!m_noPlacementCost && !HaveRequirements(piece, RequirementMode.CanBuild))

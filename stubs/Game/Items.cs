@@ -32,7 +32,8 @@ public partial class ObjectDB : MonoBehaviour
     }
 
     public GameObject GetItemPrefab(string name) => GetItemPrefab(name.GetStableHashCode());
-    public GameObject GetItemPrefab(int hash) => m_items.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
+    public GameObject GetItemPrefab(int hash) =>
+        m_itemByHash.TryGetValue(hash, out GameObject item) ? item : m_items.FirstOrDefault(p => p != null && p.name.GetStableHashCode() == hash);
 }
 
 public partial class Recipe : ScriptableObject

@@ -1,4 +1,5 @@
 // Stand-in for the game's creatures the species code works on (bears, lox, asksvin, moose, neck, deer, hare, seal, their young, the lox saddle), their foods, hides and metals, and the creatures' attacks.
+using System.Linq;
 using UnityEngine;
 
 internal static partial class VanillaPrefabs
@@ -28,8 +29,12 @@ internal static partial class VanillaPrefabs
         lox.GetComponent<Procreation>().m_offspring = Young("Lox_Calf", "$enemy_loxcalf", lox);
         Young("Asksvin_hatchling", "$enemy_asksvin_hatchling", Animal("Asksvin", "$enemy_asksvin", 200f, typeof(Tameable)));
         Young("Moose_calf", "$enemy_moosecalf", Animal("Moose", "$enemy_moose", 300f, typeof(Tameable)));
-        Bone(Animal("Bjorn", "$enemy_bjorn", 400f, typeof(CharacterDrop)));
-        Bone(Animal("Unbjorn", "$enemy_unbjorn", 800f, typeof(CharacterDrop)));
+        Bone(Animal("Bjorn", "$enemy_bjorn", 400f, typeof(CharacterDrop), typeof(Rigidbody)));
+        Bone(Animal("Unbjorn", "$enemy_unbjorn", 800f, typeof(CharacterDrop), typeof(Rigidbody)));
+        // The bears' bite, slam and swipe.
+        foreach (string bear in new[] { "Bjorn", "Unbjorn" })
+            s_all.Find(p => p.name == bear).GetComponent<Humanoid>().m_defaultItems =
+                new[] { "_bite", "_slam", "_swipe_combo" }.Select(kind => Attack(bear.ToLowerInvariant() + kind)).ToArray();
         MonsterAI neck = Animal("Neck", "$enemy_neck", 10f).GetComponent<MonsterAI>();
         neck.m_fleeIfNotAlerted = neck.m_afraidOfFire = true;
         foreach (string shy in new[] { "Deer", "Hare", "Seal" })

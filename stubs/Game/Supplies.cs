@@ -290,11 +290,13 @@ public partial class Player
         m_inventory.Load(pkg);
     }
 
-    // On death the grave takes the inventory; with nothing in it no grave is made.
+    // On death the grave takes the inventory, worn items unequipped first unless DeathKeepEquip is set; with nothing in it
+    // no grave is made.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CreateTombStone()
     {
         if (m_inventory.NrOfItems() == 0) return;
+        if (!ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathKeepEquip)) UnequipAllItems();
         GameObject prefab = ZNetScene.instance.GetPrefab("Player_tombstone");
         TombStone tomb = Object.Instantiate(prefab, transform.position, transform.rotation).GetComponent<TombStone>();
         tomb.m_container.GetInventory().MoveInventoryToGrave(m_inventory);
@@ -611,6 +613,7 @@ public partial class InventoryGui : MonoBehaviour
         element.m_button.image = slot.AddComponent<Image>();
         element.m_tooltip = slot.AddComponent<UITooltip>();
         element.m_tooltip.m_tooltipPrefab = Part(templates, "Tooltip", new Vector2(200f, 80f), Vector2.zero);
+        element.m_icon = Part(slot.transform, "icon", new Vector2(56f, 56f), Vector2.zero).AddComponent<Image>();
         element.m_amount = Part(slot.transform, "amount", new Vector2(60f, 20f), new Vector2(0f, -20f)).AddComponent<TMPro.TextMeshProUGUI>();
         Part(slot.transform, "binding", new Vector2(20f, 20f), new Vector2(-22f, 22f)).AddComponent<TMPro.TextMeshProUGUI>();
         m_player = (RectTransform)Part(transform, "Player", new Vector2(600f, 340f), new Vector2(0f, 200f)).transform;

@@ -49,6 +49,8 @@ public partial class Terminal : MonoBehaviour
 
     // The commands of every console, by name.
     public static Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
+    // Cheat commands run only while devcommands has switched this on.
+    public static bool m_cheat;
 
     static Terminal()
     {
@@ -56,6 +58,17 @@ public partial class Terminal : MonoBehaviour
         {
             foreach (ConsoleCommand command in commands.Values.OrderBy(c => c.Command))
                 args.Context.AddString(command.Command + " - " + command.Description);
+        });
+        // Only the host switches the cheat commands on and off.
+        new ConsoleCommand("devcommands", "Switches the cheat commands on or off", args =>
+        {
+            if (ZNet.instance != null && !ZNet.instance.IsServer())
+            {
+                args.Context.AddString("devcommands: only the host may");
+                return;
+            }
+            m_cheat = !m_cheat;
+            args.Context.AddString("Dev commands: " + (m_cheat ? "on" : "off"));
         });
     }
 
@@ -99,6 +112,11 @@ public partial class Terminal : MonoBehaviour
         {
             if (!silentFail) AddString("Unknown command: " + args[0]);
             return false;
+        }
+        if (command.IsCheat && !m_cheat && !skipAllowedCheck)
+        {
+            AddString(command.Command + " is a cheat: type devcommands first");
+            return true;
         }
         try
         {
