@@ -93,8 +93,8 @@ namespace GC.Tests
             try
             {
                 Ui.Open();
-                foreach (string row in new[] { "courier", "courier_meat", "courier_ymir", "courier_raid", "courier_easter" })
-                    Assert.NotNull(Ui.Row("gcsv_t_" + row + "_name"));
+                foreach (string row in new[] { "Valkyrie transport", "Lox meat fee", "Ymir flesh fee", "Raid after pickup", "Easter egg" })
+                    Assert.NotNull(Ui.Row(row));
                 Assert.True(recipe.m_enabled);
                 Transport.Enabled.Value = false;
                 Assert.False(recipe.m_enabled);
@@ -138,7 +138,7 @@ namespace GC.Tests
                 Engine.Run(20f, 0.1f);
                 Assert.Null(GameObject.Find("Valkyrie(Clone)"));
                 Assert.Equal((int)CargoState.Carried, State(Records().Single()));
-                Assert.Equal("gccr_carried", Said);
+                Assert.Equal("The valkyrie has your cart. Whistle to call it to you.", Said);
             }
             finally { Transport.RaidAfter.Value = true; }
         }
@@ -176,14 +176,14 @@ namespace GC.Tests
             Me.OnSpawned();
             Assert.Equal(CargoState.Carried, Transport.MyState);
             Assert.True(GcHooks.IsCourierOn());
-            Assert.Equal("gccr_tip_carried", GcHooks.CourierTooltip());
+            Assert.Equal("Your cart is in the air. Whistle to call it.", GcHooks.CourierTooltip());
             Hud hud = Hud.instance != null ? null : new GameObject("Hud").AddComponent<Hud>();
             try
             {
                 ItemDrop.ItemData whistle = Hold();
-                Assert.Equal((MessageHud.MessageType.TopLeft, "gccr_tip_carried"), GameHost.Messages.Last());
+                Assert.Equal((MessageHud.MessageType.TopLeft, "Your cart is in the air. Whistle to call it."), GameHost.Messages.Last());
                 string tip = ItemDrop.ItemData.GetTooltip(whistle, 1, false, 0f);
-                Assert.Contains("gc_whistle_valkyrie_desc", tip);
+                Assert.Contains("Blow it next to a cart holding 20 raw lox meat and 1 Ymir flesh", tip);
                 Assert.DoesNotContain("$gc_whistle_valkyrie_desc", tip);
             }
             finally { if (hud != null) Object.Destroy(hud.gameObject); }
@@ -206,7 +206,7 @@ namespace GC.Tests
                 Assert.Equal("gc_music_battle", events.GetMusicOverride());
                 Engine.Run(8f, 0.1f);
                 Assert.Equal((int)CargoState.Carried, State(record));
-                Assert.Equal("gccr_unlocked", Said);
+                Assert.Equal("The raid is over. Whistle to call your cart.", Said);
             }
             finally
             {
@@ -230,7 +230,7 @@ namespace GC.Tests
                 Assert.Equal((int)CargoState.Locked, State(record));
                 Engine.Run(600f, 1f);
                 Assert.Equal((int)CargoState.Carried, State(record));
-                Assert.Equal("gccr_carried", Said);
+                Assert.Equal("The valkyrie has your cart. Whistle to call it to you.", Said);
             }
             finally { Object.Destroy(events.gameObject); }
         }
@@ -300,7 +300,7 @@ namespace GC.Tests
                 }
                 Assert.Contains(ZDOMan.instance.m_objectsByID.Values, z => z.GetFloat(Guards.RagdollScaleHash) == 2.6f);
                 Engine.Run(10f, 0.1f);
-                Assert.Contains(GameHost.Messages, m => m.Text == "gccr_egg_7");
+                Assert.Contains(GameHost.Messages, m => m.Text == "The guards have fallen. Here comes... a gull.");
                 Assert.NotNull(GameObject.Find("Seagal(Clone)"));
             }
             finally
@@ -412,20 +412,20 @@ namespace GC.Tests
             try
             {
                 Blow();
-                Assert.Contains(GameHost.Messages, m => m.Text == "gccr_need_cargo");
+                Assert.Contains(GameHost.Messages, m => m.Text == "The cart must hold 20 raw lox meat and 1 Ymir flesh.");
                 cart.m_container.GetInventory().AddItem(ZNetScene.instance.GetPrefab("LoxMeat"), 20);
                 cart.m_container.GetInventory().AddItem(ZNetScene.instance.GetPrefab("YmirRemains"), 1);
                 cart.m_nview.GetZDO().Set(ZDOVars.s_inUse, 1);
                 Blow();
-                Assert.Contains(GameHost.Messages, m => m.Text == "gccr_cart_busy");
+                Assert.Contains(GameHost.Messages, m => m.Text == "Someone is using this cart.");
                 cart.m_nview.GetZDO().Set(ZDOVars.s_inUse, 0);
                 cart.m_container.m_privacy = Container.PrivacySetting.Private;
                 Blow();
-                Assert.Contains(GameHost.Messages, m => m.Text == "gccr_no_access");
+                Assert.Contains(GameHost.Messages, m => m.Text == "You have no access to this cart.");
                 Carried();
                 Me.transform.position = Vector3.up * 5000f;
                 Blow();
-                Assert.Contains(GameHost.Messages, m => m.Text == "gccr_interior");
+                Assert.Contains(GameHost.Messages, m => m.Text == "The valkyrie cannot reach you indoors. Step outside and whistle again.");
                 Assert.Empty(Records().Where(r => State(r) == (int)CargoState.Delivered));
             }
             finally { Object.Destroy(cart.gameObject); }

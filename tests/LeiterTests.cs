@@ -60,11 +60,11 @@ namespace GC.Tests
             try
             {
                 me.transform.position = at + Vector3.back;
-                Assert.Contains("gcld_up", low.GetComponent<LadderClimb>().GetHoverText());
+                Assert.Contains("Climb up", low.GetComponent<LadderClimb>().GetHoverText());
                 me.Interact(low, false, false);
                 Assert.Equal(at + Vector3.up * 2.2f, me.transform.position);
                 Assert.Equal(2.2f, me.m_maxAirAltitude, 3);
-                Assert.DoesNotContain("gcld_up", high.GetComponent<LadderClimb>().GetHoverText());
+                Assert.DoesNotContain("Climb up", high.GetComponent<LadderClimb>().GetHoverText());
 
                 me.Interact(high, false, true);
                 Assert.Equal(at + new Vector3(0f, 0.05f, Plugin.ExitDistance.Value), me.transform.position);

@@ -72,7 +72,7 @@ namespace GC.Tests
                 Assert.Equal("bow_projectile(Clone)", back.name);
                 Assert.Equal(40f, back.m_damage.m_pierce);
                 Assert.True(back.m_vel.z > 0f);
-                Assert.Equal("gcd_deflected", GameHost.LastMessage);
+                Assert.Equal("Deflected!", GameHost.LastMessage);
             }
             finally
             {
