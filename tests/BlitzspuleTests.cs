@@ -83,10 +83,10 @@ namespace GC.Tests
                 player.UpdatePlacementGhost(false);
                 return player.PlaceBuildPiece() ? null : GameHost.LastMessage;
             }
-            Assert.Equal("gcbs_need_incinerator", Place(1, 120));
-            Assert.Equal("gcbs_need_previous", Place(2, 102));
+            Assert.Equal("Needs an incinerator within 5 m.", Place(1, 120));
+            Assert.Equal("Build Lightning coil I at this incinerator first.", Place(2, 102));
             Assert.Null(Place(1, 101));
-            Assert.Equal("gcbs_already", Place(1, 102));
+            Assert.Equal("Lightning coil I already stands at this incinerator.", Place(1, 102));
             Assert.Null(Place(2, 102));
         }
 
@@ -118,7 +118,7 @@ namespace GC.Tests
             {
                 var skills = Traverse.Create(typeof(Recycling)).Field("SkillByPeer").GetValue<Dictionary<long, float>>();
                 BurnResin(incinerator, () => Assert.Equal(40f, skills[ZDOMan.GetSessionID()]));
-                Assert.Equal((MessageHud.MessageType.TopLeft, "gcbs_result"), GameHost.Messages.Last());
+                Assert.Equal((MessageHud.MessageType.TopLeft, "Lightning coils returned (55%): Wood ×27, Stone ×11"), GameHost.Messages.Last());
             }
             finally { Player.m_localPlayer.m_skills.m_levels.Clear(); }
         }

@@ -118,7 +118,7 @@ namespace GC.Tests
             try
             {
                 FieldView view = Square(-10f, 10f, 6f);
-                Assert.Equal("gccf_closed", GameHost.LastMessage);
+                Assert.Equal("Field created (36 m²).", GameHost.LastMessage);
                 Assert.Empty(Marker.Draft);
                 ZDO zdo = view.View.GetZDO();
                 Assert.Equal("GC_Field".GetStableHashCode(), zdo.GetPrefab());
@@ -137,30 +137,30 @@ namespace GC.Tests
             {
                 Square(0f, 0f, 6f);
                 Click(2f, 2f);
-                Assert.Equal("gccf_inside_other", GameHost.LastMessage);
+                Assert.Equal("This point lies inside another field.", GameHost.LastMessage);
                 Click(10f, 2f);
                 Click(4f, 2f);
-                Assert.Equal("gccf_overlap", GameHost.LastMessage);
+                Assert.Equal("Fields must not overlap.", GameHost.LastMessage);
                 Rules.MaxEdge.Value = 5f;
                 Click(10f, 9f);
-                Assert.Equal("gccf_too_long", GameHost.LastMessage);
+                Assert.Equal("An edge can be at most 5 m long.", GameHost.LastMessage);
                 Rules.MaxEdge.Value = 50f;
                 Click(10f, 9f);
                 Click(10.1f, 9.1f);
                 Assert.Equal(2, Marker.Draft.Count);
                 Click(14f, 9f);
                 Click(8f, 5f);
-                Assert.Equal("gccf_crossing", GameHost.LastMessage);
+                Assert.Equal("The edges of a field must not cross.", GameHost.LastMessage);
                 Rules.MaxPoints.Value = 3;
                 Click(14f, 4f);
-                Assert.Equal("gccf_too_many", GameHost.LastMessage);
+                Assert.Equal("A field can have at most 3 corners.", GameHost.LastMessage);
                 Marker.Draft.Clear();
                 Click(8f, -3f); Click(12f, -3f); Click(8.2f, -3f);
-                Assert.Equal("gccf_need_three", GameHost.LastMessage);
+                Assert.Equal("A field needs at least three corners.", GameHost.LastMessage);
                 Rules.MaxPoints.Value = 32;
                 Marker.Draft.Clear();
                 Click(-1f, -1f); Click(7f, -1f); Click(7f, 7f); Click(-1f, 7f); Click(-1f, -1f);
-                Assert.Equal("gccf_overlap", GameHost.LastMessage);
+                Assert.Equal("Fields must not overlap.", GameHost.LastMessage);
                 Assert.Single(FieldView.All);
             }
             finally
@@ -207,7 +207,7 @@ namespace GC.Tests
                 World.Frames();
                 Assert.False(UnifiedPopup.IsVisible());
                 Assert.DoesNotContain(view, FieldView.All);
-                Assert.Equal("gccf_removed", GameHost.LastMessage);
+                Assert.Equal("Field removed.", GameHost.LastMessage);
             }
             finally { Cleanup(); }
         }
@@ -224,10 +224,10 @@ namespace GC.Tests
                 Rules.RemoveBy.Value = GC.Server.Fields.Removers.CreatorOrAdmin;
                 P.SetPlayerID(77L, "Other");
                 Press(KeyCode.Mouse1);
-                Assert.Equal("gccf_denied_creator", GameHost.LastMessage);
+                Assert.Equal("Only the field's creator or an admin may remove it.", GameHost.LastMessage);
                 Rules.RemoveBy.Value = GC.Server.Fields.Removers.AdminOnly;
                 Press(KeyCode.Mouse1);
-                Assert.Equal("gccf_denied_admin", GameHost.LastMessage);
+                Assert.Equal("Only an admin may remove this field.", GameHost.LastMessage);
                 Assert.False(UnifiedPopup.IsVisible());
                 Rules.RemoveBy.Value = GC.Server.Fields.Removers.CreatorGuildLeadersOrAdmin;
                 P.SetPlayerID(GameHost.LocalPlayerID, GameHost.PlayerName);
@@ -255,7 +255,7 @@ namespace GC.Tests
                 Click(20f, -20f); Click(24f, -20f);
                 Press(KeyCode.Escape);
                 Assert.Empty(Marker.Draft);
-                Assert.Equal("gccf_cancel", GameHost.LastMessage);
+                Assert.Equal("Field marking discarded.", GameHost.LastMessage);
                 Assert.False(Menu.IsVisible());
             }
             finally { Cleanup(); }
@@ -391,7 +391,7 @@ namespace GC.Tests
                 Stand(23f, -27f); Aim(23f, -27f);
                 Input.Press(KeyCode.E);
                 World.Frames(2);
-                Assert.Equal("gccf_no_slot", GameHost.LastMessage);
+                Assert.Equal("No free spot to plant here.", GameHost.LastMessage);
                 Object.Instantiate(ZNetScene.instance.GetPrefab("cultivate_v2"), new Vector3(23f, H, -27f), Quaternion.identity);
                 ItemDrop.ItemData seeds = ObjectDB.instance.GetItemPrefab("CarrotSeeds").GetComponent<ItemDrop>().m_itemData.Clone();
                 seeds.m_stack = 2;
@@ -401,7 +401,7 @@ namespace GC.Tests
                 Engine.Run(0.6f);
                 Assert.Equal(2, Object.FindObjectsOfType<Plant>().Length);
                 Engine.Run(1f);
-                Assert.Equal("gccf_no_seeds", GameHost.LastMessage);
+                Assert.Equal("You lack the requirements to plant this.", GameHost.LastMessage);
                 Assert.Equal(2, Object.FindObjectsOfType<Plant>().Length);
             }
             finally { Cleanup(); }
@@ -416,7 +416,7 @@ namespace GC.Tests
                 Hold("sapling_carrot");
                 Engine.Tick(121f);
                 Hold(Marker.MarkerName);
-                Assert.Equal("gccf_hint_marker", GameHost.LastMessage);
+                Assert.Equal("Click to set corners, click the first corner again to close the field. Right click undoes a corner or removes a field, Escape discards.", GameHost.LastMessage);
                 int count = GameHost.Messages.Count;
                 Hold("sapling_carrot");
                 Hold(Marker.MarkerName);
@@ -424,7 +424,7 @@ namespace GC.Tests
                 Engine.Tick(61f);
                 Stand(-28f, 2f);
                 Hold("sapling_carrot");
-                Assert.Equal("gccf_hint_plant", GameHost.LastMessage);
+                Assert.Equal("Near a field, plants snap to its rows. Hold Use to plant one spot after another.", GameHost.LastMessage);
             }
             finally { Cleanup(); }
         }

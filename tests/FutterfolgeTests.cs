@@ -83,12 +83,12 @@ namespace GC.Tests
             {
                 Assert.Null(Find(low, berry));
                 Assert.Same(berry, Find(high, berry));
-                Assert.Contains("gcff_hover_waiting", low.m_tamable.GetHoverText());
+                Assert.Contains("Waiting for higher-ranked animals", low.m_tamable.GetHoverText());
                 // Having eaten, it waits no longer.
                 low.m_tamable.m_fedDuration = 0f;
                 low.m_tamable.OnConsumedItem(berry);
                 World.Frames(1);
-                Assert.DoesNotContain("gcff_hover_waiting", low.m_tamable.GetHoverText());
+                Assert.DoesNotContain("Waiting for higher-ranked animals", low.m_tamable.GetHoverText());
                 Assert.Null(Find(low, berry));
                 World.Frames(60);
                 Assert.Same(berry, Find(low, berry));
@@ -135,7 +135,7 @@ namespace GC.Tests
                 procreation.Procreate();
                 Assert.Equal(5f, mother.m_nview.GetZDO().GetFloat("gc_ff_mate_level", -1f));
                 Assert.Equal(5f, GcHooks.GetMateLevel(procreation));
-                Assert.Contains("gcff_hover_mate", mother.m_tamable.GetHoverText());
+                Assert.Contains("Partner level for the young: 5", mother.m_tamable.GetHoverText());
             }
             finally { if (added) Chainloader.PluginInfos.Remove("sollavex.gc.tiere"); }
         }
@@ -145,9 +145,9 @@ namespace GC.Tests
         {
             Boar(new Vector3(4000, 0, 0), care: 4f);
             MonsterAI low = Boar(new Vector3(4001, 0, 0));
-            Assert.Contains("gcff_hover_rank", low.m_tamable.GetHoverText());
+            Assert.Contains("Feeding order: 2 of 2", low.m_tamable.GetHoverText());
             FeedOrder.ShowRank.Value = false;
-            try { Assert.DoesNotContain("gcff_hover_rank", Boar(new Vector3(4000, 0, 1)).m_tamable.GetHoverText()); }
+            try { Assert.DoesNotContain("Feeding order:", Boar(new Vector3(4000, 0, 1)).m_tamable.GetHoverText()); }
             finally { FeedOrder.ShowRank.Value = true; }
         }
     }

@@ -78,10 +78,10 @@ namespace GC.Tests
             try
             {
                 TextInput.instance.m_inputField.text = " Hafen ";
-                Find("gcpn_own", "gcpn_add").onClick.Invoke();
+                Find("My names", "Add current name").onClick.Invoke();
                 Assert.Contains("Hafen", File.ReadAllLines(file));
                 World.Frames();
-                Find("gcpn_own", "Hafen", remove: true).onClick.Invoke();
+                Find("My names", "Hafen", remove: true).onClick.Invoke();
                 Assert.DoesNotContain("Hafen", File.ReadAllLines(file));
             }
             finally { Close(); }
@@ -96,7 +96,7 @@ namespace GC.Tests
             {
                 Open(portal);
                 Assert.True(Window.activeSelf);
-                Find("gcpn_own", "Nord").onClick.Invoke();
+                Find("My names", "Nord").onClick.Invoke();
                 Assert.Equal("Nord", portal.GetText());
                 Assert.False(TextInput.IsVisible());
                 World.Frames();
@@ -105,7 +105,7 @@ namespace GC.Tests
                 OwnNames.ClickRenames.Value = false;
                 TeleportWorld other = Portal();
                 Open(other);
-                Find("gcpn_own", "Nord").onClick.Invoke();
+                Find("My names", "Nord").onClick.Invoke();
                 Assert.Equal("Nord", TextInput.instance.m_inputField.text);
                 Assert.Equal("", other.GetText());
                 Close();
@@ -136,12 +136,12 @@ namespace GC.Tests
             {
                 Open(Portal());
                 TextInput.instance.m_inputField.text = "Markt";
-                Find("gcsv_pn_title", "gcpn_add").onClick.Invoke();
+                Find("Server names", "Add current name").onClick.Invoke();
                 Assert.Equal(new[] { "Markt" }, File.ReadAllLines(World.Config("GC_Server/portalnames_Insel.txt")));
                 GameHost.DeliverMessages();
                 Assert.Contains(ServerNames.RpcList, arrived);
                 World.Frames();
-                Assert.NotNull(Find("gcsv_pn_title", "Markt"));
+                Assert.NotNull(Find("Server names", "Markt"));
             }
             finally
             {
@@ -169,13 +169,13 @@ namespace GC.Tests
                 list.Write("Turm");
                 World.SendFrom(server, ServerNames.RpcList, list);
                 World.Frames();
-                Assert.NotNull(Find("gcsv_pn_title", "Turm"));
+                Assert.NotNull(Find("Server names", "Turm"));
                 // Not an admin: no editing while only admins may edit.
-                Assert.Null(Find("gcsv_pn_title", "gcpn_add"));
+                Assert.Null(Find("Server names", "Add current name"));
                 ServerNames.EditBy.Value = GC.Server.PortalNames.Editors.Everyone;
                 World.Frames();
                 TextInput.instance.m_inputField.text = "Neu";
-                Find("gcsv_pn_title", "gcpn_add").onClick.Invoke();
+                Find("Server names", "Add current name").onClick.Invoke();
                 GameHost.DeliverMessages();
                 Assert.Equal(ServerNames.RpcEdit, arrived.Last());
             }
