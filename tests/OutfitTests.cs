@@ -108,11 +108,11 @@ namespace GC.Tests
         public void UsingTheWardrobeOpensItsPanelAndDoorsUntilThePlayerLeaves()
         {
             Wardrobe wardrobe = Open();
-            Assert.Contains("gcof_use", wardrobe.GetHoverText());
+            Assert.Contains("] Open", wardrobe.GetHoverText());
             Assert.Same(wardrobe, WardrobeWindow.Open);
             Assert.True(InventoryGui.IsVisible());
             Assert.Same(Outfit, Box.GetInventory());
-            Assert.Equal("gcof_title", Gui.m_containerName.text);
+            Assert.Equal("Outfit", Gui.m_containerName.text);
             World.Frames(30);
             Assert.Equal(-100f, wardrobe.LeftDoor.localRotation.eulerAngles.y - 360f, 1);
 
@@ -181,11 +181,11 @@ namespace GC.Tests
             Gui.OnRightClickItem(Box, look, ChestCell);
             Assert.Equal(0, Me.m_visEquipment.m_currentChestItemHash);
             Assert.Equal("2", Me.m_customData["gc_outfit_hide"]);
-            Assert.Equal("gcof_hide_on", Said);
+            Assert.Equal("Chest is now hidden.", Said);
             Box.m_gridRoot.Find("GC_OutfitTables").GetComponentsInChildren<Button>()[Outfits.Chest].onClick.Invoke();
             Assert.Equal(Hash("ArmorBronzeChest"), Me.m_visEquipment.m_currentChestItemHash);
             Assert.False(Me.m_customData.ContainsKey("gc_outfit_hide"));
-            Assert.Equal("gcof_hide_off", Said);
+            Assert.Equal("Chest is shown again.", Said);
         }
 
         [Fact]
@@ -194,7 +194,7 @@ namespace GC.Tests
             ItemDrop.ItemData sword = Give("SwordBronze", 0, 0);
             Open();
             Drag(Gui.m_playerGrid, sword, Box, ChestCell);
-            Assert.Equal("gcof_not_fit", Said);
+            Assert.Equal("This doesn't fit the Chest slot.", Said);
             Assert.Contains(sword, Me.GetInventory().GetAllItems());
             Gui.SetupDragItem(null, null, 1);
             int said = GameHost.Messages.Count;
@@ -229,7 +229,7 @@ namespace GC.Tests
             Open();
             Tab(1);
             Buttons("GC_WardrobeSet")[1].onClick.Invoke();
-            Assert.Equal("gcof_set_worn_now", Said);
+            Assert.Equal("Now wearing Set 2. What you wore before is in Main set.", Said);
             Assert.Equal(1, Sets.Worn);
             Inventory first = Sets.Of(Me)[0];
             Assert.Same(chest, first.GetItemAt(Sets.Chest, 0));
@@ -315,7 +315,7 @@ namespace GC.Tests
             Open();
             Tab(1);
             Buttons("GC_WardrobeSet")[1].onClick.Invoke();
-            Assert.Equal("gcof_set_no_room", Said);
+            Assert.Equal("Not enough room to put on Set 2; free 1 more inventory slot(s).", Said);
             Assert.Same(chest, Sets.Of(Me)[1].GetItemAt(Sets.Chest, 0));
 
             Buttons("GC_WardrobeSet")[0].onClick.Invoke();
@@ -330,7 +330,7 @@ namespace GC.Tests
             Click(Box, new Vector2i(Sets.Chest, 0), InventoryGrid.Modifier.Move);
             Assert.Equal(0, Sets.Of(Me)[1].NrOfItems());
             Drag(Gui.m_playerGrid, Me.GetInventory().GetItemAt(0, 1), Box, new Vector2i(Sets.Chest, 0));
-            Assert.Equal("gcof_sets_off", Said);
+            Assert.Equal("Gear sets are switched off; sets can only be emptied.", Said);
         }
 
         [Fact]

@@ -110,15 +110,15 @@ namespace GC.Tests
             ItemDrop.ItemData wood = Put(Me.GetInventory(), "Wood", 10, 0);
             Gui.OnSelectedItem(Gui.m_playerGrid, wood, wood.m_gridPos, InventoryGrid.Modifier.Select);
             Select(null, new Vector2i(1, 0));
-            Assert.Equal("gcvl_only", GameHost.LastMessage);
+            Assert.Equal("Only food, potions, mead and ammo go in the supply bar.", GameHost.LastMessage);
             Gui.SetupDragItem(null, null, 1);
             ItemDrop.ItemData berries = Put(Me.GetInventory(), "Raspberry", 4, 1);
             Gui.OnSelectedItem(Gui.m_playerGrid, berries, berries.m_gridPos, InventoryGrid.Modifier.Select);
             Select(null, new Vector2i(0, 1));
-            Assert.Equal("gcvl_locked", GameHost.LastMessage);
+            Assert.Equal("This slot is locked; items can only be taken out.", GameHost.LastMessage);
             SupplyBar.Enabled.Value = false;
             Select(null, new Vector2i(0, 0));
-            Assert.Equal("gcvl_off", GameHost.LastMessage);
+            Assert.Equal("The supply bar is switched off; items can only be taken out.", GameHost.LastMessage);
             SupplyBar.Enabled.Value = true;
             Select(null, new Vector2i(0, 0));
             Assert.Same(berries, Bar.GetItemAt(0, 0));
@@ -200,12 +200,12 @@ namespace GC.Tests
             Assert.True(chest.m_nview.IsOwner());
             Assert.Equal(10, berries.m_stack);
             Assert.Equal(1, Count(chest.GetInventory(), "Raspberry"));
-            Assert.Equal("gcvl_filled", GameHost.LastMessage);
+            Assert.Equal("Took 9 item(s) from 1 chest(s).", GameHost.LastMessage);
             Click("GC_SupplyStore");
             World.Frames(2);
             Assert.Equal(0, Bar.NrOfItems());
             Assert.Equal(11, Count(chest.GetInventory(), "Raspberry"));
-            Assert.Equal("gcvl_stored", GameHost.LastMessage);
+            Assert.Equal("Stored 10 item(s) in 1 chest(s).", GameHost.LastMessage);
         }
         [Fact]
         public void DeathRulesKeepOrDeleteTheBarAndAnEmptyBackpackStillGetsAGrave()
@@ -246,7 +246,7 @@ namespace GC.Tests
             Assert.Equal(10, Bar.GetItemAt(0, 0).m_stack);
             Assert.Equal(3, Bar.GetItemAt(1, 0).m_stack);
             Assert.Equal(1, Count(open.GetInventory(), "Raspberry"));
-            Assert.Equal("gcvl_filled gcvl_refused", GameHost.LastMessage);
+            Assert.Equal("Took 3 item(s) from 1 chest(s). 1 chest(s) were in use or didn't answer.", GameHost.LastMessage);
         }
 
         [Fact]
