@@ -89,7 +89,7 @@ namespace GC.Tests
                 Assert.True(menu.IsOpen);
                 Assert.True(Game.IsPaused());
                 Assert.False(global::Menu.IsVisible());
-                Ui.Click("gco_close");
+                Ui.Click("Close");
                 Assert.False(menu.IsOpen);
                 Assert.True(global::Menu.IsVisible());
                 global::Menu.instance.Hide();
@@ -144,29 +144,29 @@ namespace GC.Tests
             Ui.Open();
             try
             {
-                Assert.True(Ui.Find<Text>("gck_stufe2_title").gameObject.activeInHierarchy);
+                Assert.True(Ui.Find<Text>("Stage 2: Vanilla").gameObject.activeInHierarchy);
                 Assert.True(Ui.Find<Text>("Probe settings").gameObject.activeInHierarchy);
-                Assert.True(Ui.Shown(Ui.Row("gcsv_t_menukey_name")));
-                Assert.Equal("gco_scope_player", Ui.Scope(Ui.Row("t_s_on_name")));
+                Assert.True(Ui.Shown(Ui.Row("Menu key")));
+                Assert.Equal("Only for you", Ui.Scope(Ui.Row("t_s_on_name")));
                 Assert.False(Ui.Shown(Ui.Row("t_s_amount_name")));
-                Ui.Click("gco_off", Ui.Row("t_s_on_name"));
+                Ui.Click("Off", Ui.Row("t_s_on_name"));
                 Assert.True(Ui.Shown(Ui.Row("t_s_amount_name")));
-                Assert.Equal("gco_scope_mainmenu", Ui.Scope(Ui.Row("t_s_locked_name")));
+                Assert.Equal("Main menu only", Ui.Scope(Ui.Row("t_s_locked_name")));
                 Assert.False(Ui.Row("t_s_locked_name").GetComponentInChildren<InputField>().interactable);
                 Assert.False(Ui.Shown(Ui.Row("t_s_rule_name")));
 
                 Ui.Find<Toggle>("ShowServer").isOn = true;
                 Assert.True(Ui.Shown(Ui.Row("t_s_rule_name")));
                 // The probe's mod is not loaded, so the server cannot carry it.
-                Assert.Equal("gco_scope_server_missing", Ui.Scope(Ui.Row("t_s_rule_name")));
+                Assert.Equal("Server lacks this mod", Ui.Scope(Ui.Row("t_s_rule_name")));
                 Ui.Find<Toggle>("ShowServer").isOn = false;
 
                 InputField search = Ui.Find<InputField>("Search");
                 search.text = "test.menu";
                 World.Frames(2);
-                Assert.True(Ui.Shown(Ui.Row("gcsv_t_menukey_name")));
+                Assert.True(Ui.Shown(Ui.Row("Menu key")));
                 World.Frames(10);
-                Assert.False(Ui.Shown(Ui.Row("gcsv_t_menukey_name")));
+                Assert.False(Ui.Shown(Ui.Row("Menu key")));
                 Assert.True(Ui.Shown(Ui.Row("t_s_on_name")));
                 search.text = "Amount";
                 World.Frames(12);
@@ -174,7 +174,7 @@ namespace GC.Tests
                 Assert.False(Ui.Shown(Ui.Row("t_s_locked_name")));
                 search.text = "t_s_rule";
                 World.Frames(12);
-                Assert.Equal("gco_no_hits_server", Ui.Find<Text>("gco_no_hits_server").text);
+                Assert.Equal("No settings match “t_s_rule”. Server rules that match: 1. Turn on “Show server rules” to see them.", Ui.Find<Text>("No settings match “t_s_rule”. Server rules that match: 1. Turn on “Show server rules” to see them.").text);
             }
             finally { Ui.Close(); }
         }
@@ -199,7 +199,7 @@ namespace GC.Tests
             {
                 Ui.Row("t_e_flag_name").GetComponentInChildren<Button>().onClick.Invoke();
                 Assert.True(flag.Value);
-                Assert.Equal("gco_on", Ui.Value(Ui.Row("t_e_flag_name")));
+                Assert.Equal("On", Ui.Value(Ui.Row("t_e_flag_name")));
                 Ui.Row("t_e_day_name").GetComponentInChildren<Button>().onClick.Invoke();
                 Assert.Equal(DayOfWeek.Monday, day.Value);
                 Ui.Click("S", Ui.Row("t_e_size_name"));
@@ -207,8 +207,8 @@ namespace GC.Tests
                 Assert.Equal("L", size.Value);
 
                 Transform row = Ui.Row("t_e_shortcut_name");
-                Ui.Click("gco_key_none", row);
-                Assert.Equal("gco_press_key", Ui.Value(row));
+                Ui.Click("None", row);
+                Assert.Equal("Press a key…", Ui.Value(row));
                 World.Frames();
                 Input.Press(KeyCode.LeftControl);
                 Ui.Press(KeyCode.K);
@@ -223,7 +223,7 @@ namespace GC.Tests
                 World.Frames();
                 Ui.Press(KeyCode.Mouse1);
                 Assert.Equal(KeyboardShortcut.Empty, shortcut.Value);
-                Ui.Click("gco_key_none", Ui.Row("t_e_key_name"));
+                Ui.Click("None", Ui.Row("t_e_key_name"));
                 World.Frames();
                 Ui.Press(KeyCode.F5);
                 Assert.Equal(KeyCode.F5, key.Value);
@@ -267,16 +267,16 @@ namespace GC.Tests
             try
             {
                 Ui.Find<Toggle>("ShowServer").isOn = true;
-                Transform row = Ui.Row("gcsv_t_stufe_name");
-                Assert.Equal("gco_scope_server", Ui.Scope(row));
+                Transform row = Ui.Row("Stage limit for player mods");
+                Assert.Equal("Server rule", Ui.Scope(row));
                 Ui.Click("+", row);
                 Assert.Equal(1, GcKern.StufeSetting.Value);
                 Assert.Contains("sollavex.gc.kern [1 - Server] SpielerStufe = 1", World.Log);
                 Assert.Contains("SpielerStufe = 1", File.ReadAllText(World.Config("sollavex.gc.kern.cfg")));
                 GameHost.Reconnect(false);
                 World.Frames(30);
-                Assert.Equal("gco_scope_server_locked", Ui.Scope(Ui.Row("gcsv_t_stufe_name")));
-                Ui.Click("+", Ui.Row("gcsv_t_stufe_name"));
+                Assert.Equal("Set by the server", Ui.Scope(Ui.Row("Stage limit for player mods")));
+                Ui.Click("+", Ui.Row("Stage limit for player mods"));
                 Assert.Equal(1, GcKern.StufeSetting.Value);
             }
             finally
@@ -294,8 +294,8 @@ namespace GC.Tests
             Ui.Open();
             try
             {
-                Assert.True(Ui.Find<Text>("gco_other_mods").gameObject.activeInHierarchy);
-                Assert.DoesNotContain(Ui.Window.GetComponentsInChildren<Text>(true), t => t.text.Contains("Valheim Plus") || t.text.StartsWith("+ GC_Kern"));
+                Assert.True(Ui.Find<Text>("Other mods").gameObject.activeInHierarchy);
+                Assert.DoesNotContain(Ui.Window.GetComponentsInChildren<Text>(true), t => t.text.StartsWith("+ Valheim Plus") || t.text.StartsWith("+ GC_Kern"));
                 // The block stays open as the player left it.
                 Text header = Ui.Window.GetComponentsInChildren<Text>(true).First(t => t.text.EndsWith(" OtherMod  2.1.0"));
                 if (header.text.StartsWith("+")) header.GetComponentInParent<Button>().onClick.Invoke();
@@ -304,18 +304,18 @@ namespace GC.Tests
                 Assert.True(Ui.Shown(speed));
                 Assert.Contains("How fast", speed.GetComponentsInChildren<Text>()[1].text);
                 Assert.True(speed.GetSiblingIndex() < Ui.Row("Mode").GetSiblingIndex());
-                Assert.Contains("gco_advanced", Ui.Row("Mode").GetComponentsInChildren<Text>()[1].text);
+                Assert.Contains("(Advanced)", Ui.Row("Mode").GetComponentsInChildren<Text>()[1].text);
                 Assert.DoesNotContain(Ui.Window.GetComponentsInChildren<Text>(true), t => t.text == "Hidden");
                 Assert.True(Ui.Find<Text>("Misc").gameObject.activeInHierarchy);
-                Assert.Equal("gco_scope_readonly", Ui.Scope(Ui.Row("Fixed")));
+                Assert.Equal("Read-only", Ui.Scope(Ui.Row("Fixed")));
                 Assert.False(Ui.Row("Fixed").GetComponentInChildren<InputField>().interactable);
-                Ui.Click("gco_off", Ui.Row("Plain"));
+                Ui.Click("Off", Ui.Row("Plain"));
                 Assert.False(Ui.Reset(Ui.Row("Plain")).gameObject.activeSelf);
-                Assert.True(Ui.Find<Text>("gco_for_you").gameObject.activeInHierarchy);
+                Assert.True(Ui.Find<Text>("For you").gameObject.activeInHierarchy);
                 Assert.False(Ui.Shown(Ui.Row("Limit")));
                 Ui.Find<Toggle>("ShowServer").isOn = true;
-                Assert.True(Ui.Find<Text>("gco_server_rules").gameObject.activeInHierarchy);
-                Assert.Equal("gco_scope_server", Ui.Scope(Ui.Row("Limit")));
+                Assert.True(Ui.Find<Text>("Server rules").gameObject.activeInHierarchy);
+                Assert.Equal("Server rule", Ui.Scope(Ui.Row("Limit")));
                 Ui.Type(Ui.Row("Mode").GetComponentInChildren<InputField>(), "slow");
                 Assert.Contains("Mode = slow", File.ReadAllText(World.Config("test.switch.base.cfg")));
             }
@@ -336,10 +336,10 @@ namespace GC.Tests
             Ui.Open();
             try
             {
-                Assert.True(Ui.Find<Text>("gck_vplus_title").gameObject.activeInHierarchy);
+                Assert.True(Ui.Find<Text>("Valheim Plus").gameObject.activeInHierarchy);
                 Assert.True(Ui.Find<Text>("Map").gameObject.activeInHierarchy);
                 Assert.DoesNotContain(Ui.Window.GetComponentsInChildren<Text>(true), t => t.text == "baseMaximumWeight");
-                Ui.Click("gco_off", Ui.Row("Changes to the player. Turn on to use the values below."));
+                Ui.Click("Off", Ui.Row("Changes to the player. Turn on to use the values below."));
                 World.Frames(30);
                 Transform weight = Ui.Row("baseMaximumWeight");
                 Assert.True(Ui.Shown(weight));
@@ -347,7 +347,7 @@ namespace GC.Tests
                 Assert.Equal(350f, vplus["Player", "baseMaximumWeight"].BoxedValue);
                 ValheimPlus.Configurations.ConfigurationManagerWatcher.ReadyForEdit = false;
                 World.Frames(30);
-                Assert.Equal("gco_scope_mainmenu", Ui.Scope(weight));
+                Assert.Equal("Main menu only", Ui.Scope(weight));
                 Ui.Type(weight.GetComponentInChildren<InputField>(), "400");
                 Assert.Equal(350f, vplus["Player", "baseMaximumWeight"].BoxedValue);
                 ValheimPlus.Configurations.ConfigurationManagerWatcher.ReadyForEdit = true;
@@ -356,7 +356,7 @@ namespace GC.Tests
 
                 GameHost.Reconnect(true);
                 Ui.Open();
-                Assert.Equal("gco_scope_mainmenu", Ui.Scope(Ui.Row("exploreRadius")));
+                Assert.Equal("Main menu only", Ui.Scope(Ui.Row("exploreRadius")));
                 Ui.Type(Ui.Row("exploreRadius").GetComponentInChildren<InputField>(), "150");
                 Assert.Equal(100, vplus["Map", "exploreRadius"].BoxedValue);
                 Ui.Menu.Hide();

@@ -112,7 +112,34 @@ namespace GC.Tests
             {
                 JoinAndReceive(pkg);
                 GameHost.RunCommand("modcheck");
-                Assert.Equal("gcm_header_ok", Window.GetComponentsInChildren<Text>()[0].text);
+                Assert.Equal("Your mods match the server", Window.GetComponentsInChildren<Text>()[0].text);
+                Click(1);
+            }
+            finally { GameHost.Reconnect(true); }
+        }
+
+        [Fact]
+        public void ReportNamesTheCountsAndAGcModInAnotherVersionOnTheServer()
+        {
+            // The server runs the same mods as this client, GC_Kern in an older version.
+            List<ModInfo> mods = Plugin.LocalMods();
+            var pkg = new ZPackage();
+            pkg.Write(mods.Count);
+            foreach (ModInfo mod in mods)
+            {
+                pkg.Write(mod.Guid); pkg.Write(mod.Name); pkg.Write(mod.Guid == GcKern.Guid ? "1.2.0" : mod.Version); pkg.Write(mod.Package);
+            }
+            pkg.Write(1); pkg.Write(true); pkg.Write(0);
+            try
+            {
+                JoinAndReceive(pkg);
+                GameHost.RunCommand("modcheck");
+                Text[] texts = Window.GetComponentsInChildren<Text>();
+                Assert.Equal("Your mods do not match the server", texts[0].text);
+                Assert.Contains("<b>Missing on your side: 0</b>", texts[1].text);
+                Assert.Contains("<b>Other version: 1</b>", texts[1].text);
+                Assert.Contains("  • GC_Kern: server 1.2.0, yours 1.3.0", texts[1].text);
+                Assert.Contains("<b>Only on your side: 0</b>", texts[1].text);
                 Click(1);
             }
             finally { GameHost.Reconnect(true); }
@@ -167,7 +194,7 @@ namespace GC.Tests
                 Engine.Tick(20f);
                 ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
                 Engine.Tick(3f);
-                Assert.Equal("gcbp_stronger", GameHost.LastMessage);
+                Assert.Equal("Foes grow stronger by 10 %, now 10 % in total.", GameHost.LastMessage);
                 foe.Damage(Hit(11f, Player.m_localPlayer));
                 Assert.Equal(30f, foe.GetHealth(), 3);
                 pet.Damage(Hit(10f, foe));

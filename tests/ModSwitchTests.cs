@@ -86,32 +86,32 @@ namespace GC.Tests
             try
             {
                 Ui.Click("Tab_Mods");
-                Assert.Equal("gco_mod_protected", Status("GC_Kern"));
-                Assert.Equal("gco_mod_protected", Status("DeepTip"));
+                Assert.Equal("Always on, the core needs it", Status("GC_Kern"));
+                Assert.Equal("Always on, the core needs it", Status("DeepTip"));
                 Assert.False(Switch("GC_Kern").interactable);
-                Assert.Equal("gco_mod_running", Status("OtherMod"));
+                Assert.Equal("Running", Status("OtherMod"));
                 // Left out at this start by the preloader, as the list of the last start asked.
-                Assert.Equal("gco_mod_off", Status("SwitchedOff"));
+                Assert.Equal("Off", Status("SwitchedOff"));
                 Assert.False(Switch("SwitchedOff").isOn);
-                Assert.Equal("gco_mod_failed", Status("BrokenMod"));
-                Assert.Equal("gco_hint_mods", Ui.Hint);
+                Assert.Equal("Failed to load: Could not load [BrokenMod 1.0.0] (test.switch.broken) because its hard dependencies are missing or failed: test.missing", Status("BrokenMod"));
+                Assert.Equal("Mods you switch on or off change at the next game start.", Ui.Hint);
 
                 Switch("OtherMod").isOn = false;
-                Assert.Equal("gco_mod_off_after", Status("OtherAddon"));
+                Assert.Equal("Off after the next start", Status("OtherAddon"));
                 Assert.False(Switch("OtherAddon").isOn);
                 Assert.Equal(new[] { "test.switch.addon", "test.switch.base", "test.switch.off" }, Listed());
-                Assert.Equal("gco_restart_needed", Ui.Hint);
+                Assert.Equal("Restart the game to apply your mod changes.", Ui.Hint);
                 Switch("OtherAddon").isOn = true;
-                Assert.Equal("gco_mod_running", Status("OtherMod"));
+                Assert.Equal("Running", Status("OtherMod"));
                 Assert.Equal(new[] { "test.switch.off" }, Listed());
-                Assert.Equal("gco_hint_mods", Ui.Hint);
+                Assert.Equal("Mods you switch on or off change at the next game start.", Ui.Hint);
 
-                Ui.Click("gco_mods_all_on");
+                Ui.Click("Turn all on");
                 Assert.Empty(Listed());
-                Assert.Equal("gco_mod_on_after", Status("SwitchedOff"));
-                Assert.Equal("gco_restart_needed", Ui.Hint);
+                Assert.Equal("On after the next start", Status("SwitchedOff"));
+                Assert.Equal("Restart the game to apply your mod changes.", Ui.Hint);
 
-                Ui.Click("gco_mod_settings", Mod("OtherMod"));
+                Ui.Click("Settings", Mod("OtherMod"));
                 Assert.Equal("OtherMod", Ui.Find<InputField>("Search").text);
                 Assert.True(Ui.Shown(Ui.Row("Run speed")));
             }
@@ -167,30 +167,30 @@ namespace GC.Tests
             {
                 Ui.Click("Tab_Profiles");
                 // Taken over once from the older mod menu; its list was not, as this folder had one already.
-                Assert.Contains("gco_profile_missing", Profile("Alt").GetComponentsInChildren<Text>(true)[1].text);
+                Assert.Contains("Not installed: 1", Profile("Alt").GetComponentsInChildren<Text>(true)[1].text);
                 Assert.DoesNotContain("ausgeschaltete Mods aus Mod Menu", World.Log);
                 InputField name = Ui.Find<Transform>("ProfilesTools").GetComponentInChildren<InputField>(true);
                 name.text = "Set A";
-                Ui.Click("gco_profile_save");
+                Ui.Click("Save profile");
                 Assert.Equal(new[] { "test.switch.off" }, File.ReadAllLines(Path.Combine(folder, "Set A.txt")).Skip(1));
-                Ui.Click("gco_profile_save");
-                Assert.Equal("gco_profile_sure", Ui.Find<Button>("gco_profile_sure").GetComponentInChildren<Text>().text);
-                Ui.Click("gco_profile_sure");
-                Assert.Equal("gco_profile_saved", Ui.Find<Text>("gco_profile_saved").text);
+                Ui.Click("Save profile");
+                Assert.Equal("Sure?", Ui.Find<Button>("Sure?").GetComponentInChildren<Text>().text);
+                Ui.Click("Sure?");
+                Assert.Equal("Profile Set A saved.", Ui.Find<Text>("Profile Set A saved.").text);
 
                 name.text = "Pasted";
                 GUIUtility.systemCopyBuffer = "# list\ntest.switch.base\nnot.installed.mod\n";
-                Ui.Click("gco_profile_paste");
-                Ui.Click("gco_profile_load", Profile("Pasted"));
-                Assert.Equal("gco_profile_loaded_missing", Ui.Find<Text>("gco_profile_loaded_missing").text);
+                Ui.Click("Paste from clipboard");
+                Ui.Click("Load", Profile("Pasted"));
+                Assert.Equal("Profile Pasted loaded. Missing mods: 1.", Ui.Find<Text>("Profile Pasted loaded. Missing mods: 1.").text);
                 Assert.Equal(new[] { "test.switch.addon", "test.switch.base" }, Listed());
 
-                Ui.Click("gco_profile_overwrite", Profile("Set A"));
-                Ui.Click("gco_profile_sure", Profile("Set A"));
-                Ui.Click("gco_profile_copy", Profile("Set A"));
+                Ui.Click("Overwrite", Profile("Set A"));
+                Ui.Click("Sure?", Profile("Set A"));
+                Ui.Click("Copy", Profile("Set A"));
                 Assert.EndsWith("test.switch.addon\ntest.switch.base\n", GUIUtility.systemCopyBuffer);
-                Ui.Click("gco_profile_delete", Profile("Pasted"));
-                Ui.Click("gco_profile_sure", Profile("Pasted"));
+                Ui.Click("Delete", Profile("Pasted"));
+                Ui.Click("Sure?", Profile("Pasted"));
                 Assert.False(File.Exists(Path.Combine(folder, "Pasted.txt")));
                 Assert.Single(Directory.GetFiles(Path.Combine(folder, "geloescht"), "Pasted-*.txt"));
             }
