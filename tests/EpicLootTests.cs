@@ -165,12 +165,12 @@ namespace GC.Tests
                 boar.Damage(hit);
                 Assert.Equal(1f, boar.GetHealth());
                 tame.Interact(Me, false, false);
-                Assert.Contains("gcls_is_fainted", GameHost.LastMessage);
+                Assert.Contains("$enemy_boar has fainted.", GameHost.LastMessage);
                 World.Frames(300);
                 Assert.Equal(boar.GetMaxHealth(), boar.GetHealth());
                 Assert.Equal(0L, boar.m_nview.GetZDO().GetLong(Bonds.FaintHash));
                 Assert.False(boar.m_aiSkipTarget);
-                Assert.Contains("gcls_revived", GameHost.LastMessage);
+                Assert.Contains("$enemy_boar is back on its feet.", GameHost.LastMessage);
             }
             finally { CleanUp(boar); }
         }

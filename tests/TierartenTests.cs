@@ -72,10 +72,11 @@ namespace GC.Tests
             Ui.Open();
             try
             {
+                var shown = new System.Collections.Generic.Dictionary<string, string> { ["Bjorn"] = "Bear", ["Unbjorn"] = "Unbjørn", ["Other"] = "Other animals" };
                 foreach (Species.Kind kind in Species.All)
-                    Ui.Row("gcsv_t_species_max_" + kind.Key.ToLowerInvariant() + "_name");
-                foreach (string key in new[] { "tame_bjorn", "tame_seal", "star5", "young_damage", "unbjorn_death" })
-                    Ui.Row("gcsv_t_species_" + key + "_name");
+                    Ui.Row((shown.TryGetValue(kind.Key, out string name) ? name : kind.Key) + " max level");
+                foreach (string row in new[] { "Tameable bears", "Tameable seals", "Five-star chance", "Young animal damage", "Rotten meat death" })
+                    Ui.Row(row);
             }
             finally { Ui.Close(); }
         }
@@ -199,11 +200,11 @@ namespace GC.Tests
                 procreation.Procreate();
                 piglet = Object.FindObjectsOfType<Character>().Single(c => !before.Contains(c));
                 Assert.Equal(2, piglet.GetLevel());
-                Assert.Contains(GameHost.Messages, m => m.Text.Contains("gcs_star_born1"));
+                Assert.Contains(GameHost.Messages, m => m.Text.Contains("was born with a star!"));
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "GC_SpeciesTell", "gcs_star_egg3", "Ei");
-                Assert.Contains("gcs_star_egg3", Said);
+                Assert.Contains("A Ei with three stars was laid!", Said);
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZDOMan.GetSessionID(), "GC_SpeciesTell", "gcls_other", "Ei");
-                Assert.Contains("gcs_star_egg3", Said);
+                Assert.Contains("A Ei with three stars was laid!", Said);
             }
             finally
             {
@@ -268,7 +269,7 @@ namespace GC.Tests
                 Assert.Equal("Brumm", unbjorn.GetHoverName());
                 Assert.NotNull(Links.ForAnimal(unbjorn));
                 Assert.Contains(ItemDrop.s_instances, d => d != null && Utils.GetPrefabName(d.gameObject) == "GC_SaddleBjorn");
-                Assert.Contains("gcs_unbjorn", Said);
+                Assert.Contains("Brumm ate rotten meat and turned into an Unbjørn!", Said);
 
                 Species.TransformDeath.Value = 100f;
                 other.m_nview.GetZDO().Set(Species.TransformHash, 1L);
@@ -276,7 +277,7 @@ namespace GC.Tests
                 World.Frames();
                 Assert.True(other == null);
                 Assert.Single(Object.FindObjectsOfType<Character>(), c => c.m_name == Species.UnbjornName);
-                Assert.Contains("gcs_unbjorn_died", Said);
+                Assert.Contains("did not survive the rotten meat.", Said);
             }
             finally
             {
@@ -390,7 +391,7 @@ namespace GC.Tests
             try
             {
                 Assert.True(tame.UseItem(Me, Item("GC_SaddleBjorn")));
-                Assert.Contains("$gc_ride", tame.GetHoverText());
+                Assert.Contains("[<color=yellow><b>$KEY_Use</b></color>] Ride", tame.GetHoverText());
                 Assert.True(tame.Interact(Me, false, false));
                 Assert.True(Me.IsAttached());
                 Assert.Equal(tame.m_saddle, Me.GetDoodadController());
@@ -417,7 +418,7 @@ namespace GC.Tests
                 Transform row = hud.m_huds[four].m_gui.transform.Find("GC_Stars4");
                 Assert.True(row.gameObject.activeSelf);
                 Assert.Equal(4, row.childCount);
-                Assert.Contains("gcs_boss_stars", hud.m_huds[seven].m_name.text);
+                Assert.Contains("$enemy_lox ★7", hud.m_huds[seven].m_name.text);
 
                 LevelEffects looks = seven.GetComponentInChildren<LevelEffects>();
                 looks.SetupLevelVisualization(8);

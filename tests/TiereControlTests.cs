@@ -94,23 +94,23 @@ namespace GC.Tests
             try
             {
                 Controls(attack: true);
-                Assert.Contains("gcls_cmd_level", Said);
+                Assert.Contains("$enemy_boar obeys commands only from level 10.", Said);
                 zdo.Set(Care.LevelHash, 20f);
                 Controls(attack: true);
-                Assert.Contains("gcls_cmd_go_short", Said);
+                Assert.Contains("$enemy_boar (Lvl 20) goes as far as the leash reaches (4 m).", Said);
                 Assert.True(Vector3.Distance(new Vector3(4f, 0f, 0f), link.GoTo.Value) < 0.01f);
                 Assert.True(Me.GetTimeSinceLastAttack() > 1f);
                 Me.m_hovering = foe.gameObject;
                 Controls(block: true);
-                Assert.Contains("gcls_cmd_wait", Said);
+                Assert.Contains("$enemy_boar (Lvl 20) is not ready yet. Wait 54 s.", Said);
                 Assert.Equal(54f, (float)(new System.DateTime(zdo.GetLong(Control.ReadyHash)) - ZNet.instance.GetTime()).TotalSeconds, 1);
                 zdo.Set(Control.ReadyHash, 0L);
                 foe.transform.position = new Vector3(30f, 0f, 0f);
                 Controls(block: true);
-                Assert.Contains("gcls_cmd_too_far", Said);
+                Assert.Contains("The target is too far from $enemy_boar (Lvl 20) (over 20 m).", Said);
                 foe.transform.position = new Vector3(4f, 0f, 3f);
                 Controls(block: true);
-                Assert.Contains("gcls_cmd_attack", Said);
+                Assert.Contains("$enemy_boar (Lvl 20) attacks $enemy_greydwarf!", Said);
                 Assert.Same(foe, link.AttackTarget);
                 Engine.Tick(31f);
                 Assert.Null(link.AttackTarget);
@@ -138,7 +138,7 @@ namespace GC.Tests
                 Input.Press(KeyCode.LeftShift);
                 Wheel(-1f);
                 Assert.Equal("1.5", Me.GetRightItem().m_customData["gc_leash_len"]);
-                Assert.Contains("gcls_len_set", Said);
+                Assert.Contains("Leash length 1.5 m (pulls from ", Said);
                 Assert.Equal(distance, cam.m_distance);
                 Wheel(1f);
                 Assert.False(Me.GetRightItem().m_customData.ContainsKey("gc_leash_len"));
@@ -163,7 +163,7 @@ namespace GC.Tests
             var stand = new GameObject("stand").AddComponent<ItemStand>();
             try
             {
-                Assert.Contains("gcls_hand_hint_idle", Said);
+                Assert.Contains("Leash in hand. Use it on a tame animal to lead it.", Said);
                 int said = GameHost.Messages.Count;
                 Me.UnequipAllItems();
                 Me.EquipItem(leash);
@@ -174,7 +174,7 @@ namespace GC.Tests
                 Assert.Equal(Plugin.Tiers[0].Color.r / Plugin.Tiers[0].Color.b, pixel.r / pixel.b, 3);
                 leash.m_customData["gc_leash_len"] = "1.5";
                 string tip = leash.GetTooltip();
-                foreach (string line in new[] { "gcls_tooltip_length", "gcls_tooltip_len_set", "gcls_tooltip_bonus" }) Assert.Contains(line, tip);
+                foreach (string line in new[] { "Length: free up to 2 m, pulls from 5 m", "Set length: 1.5 m", "Leashed animal: +10 % health and damage" }) Assert.Contains(line, tip);
                 Assert.DoesNotContain("$item_backstab", tip);
                 Assert.Contains("$item_backstab", ObjectDB.instance.GetItemPrefab("lox_bite").GetComponent<ItemDrop>().m_itemData.GetTooltip());
             }
@@ -202,11 +202,11 @@ namespace GC.Tests
                 Engine.Tick(5.1f);
                 float before = Speed();
                 Controls(attack: true);
-                Assert.Contains("gcwh_go", Said);
+                Assert.Contains("Obeyed: 2 of 2. On their way!", Said);
                 Assert.True(Vector3.Distance(links[0].GoTo.Value, links[1].GoTo.Value) > 1f);
                 Assert.Equal(47.1f, Control.Remaining(links[0]), 1);
                 Controls(attack: true);
-                Assert.Contains("gcwh_cooldown", Said);
+                Assert.Contains("The whistle is ready in 5 s.", Said);
                 World.Frames();
                 Assert.Equal(before * 1.03125f, Speed(), 4);
                 Object.Destroy(ground);
@@ -219,7 +219,7 @@ namespace GC.Tests
                 Me.m_hovering = foe.gameObject;
                 Engine.Tick(5.1f);
                 Controls(block: true);
-                Assert.Contains("gcwh_attack", Said);
+                Assert.Contains("Obeyed: 2 of 2. Attacking $enemy_greydwarf!", Said);
                 Assert.All(links, link => Assert.Same(foe, link.AttackTarget));
             }
             finally
@@ -302,7 +302,7 @@ namespace GC.Tests
             try
             {
                 Alt(2);
-                Assert.Contains("gclb_locked", Said);
+                Assert.Contains("Leash slot 2 unlocks at Animal Care 25.", Said);
                 Me.GetSkills().GetSkill(Care.Skill).m_level = 25f;
                 Alt(2);
                 Assert.Same(leash, Me.GetRightItem());
@@ -310,7 +310,7 @@ namespace GC.Tests
                 Assert.Null(Me.GetRightItem());
                 Care.Enabled.Value = false;
                 Alt(5);
-                Assert.Contains("gclb_empty", Said);
+                Assert.Contains("Leash slot 5 is empty.", Said);
                 Care.Enabled.Value = true;
                 var saved = new ZPackage();
                 Me.Save(saved);
@@ -321,7 +321,7 @@ namespace GC.Tests
                 Transform slot = GameObject.Find("GC_LeashSlot2").transform;
                 Assert.Equal("Alt+2", slot.Find("binding").GetComponent<TMPro.TMP_Text>().text);
                 Assert.Same(leash.GetIcon(), slot.Find("icon").GetComponent<UnityEngine.UI.Image>().sprite);
-                Assert.Equal("gclb_from", GameObject.Find("GC_LeashSlot3").transform.Find("amount").GetComponent<TMPro.TMP_Text>().text);
+                Assert.Equal("Lvl 50", GameObject.Find("GC_LeashSlot3").transform.Find("amount").GetComponent<TMPro.TMP_Text>().text);
                 InventoryGui.instance.Show(null);
                 World.Frames();
                 PanelDrag drag = LeashBar.Grid.GetComponent<PanelDrag>();
@@ -362,9 +362,9 @@ namespace GC.Tests
                     gui.OnSelectedItem(to, null, new Vector2i(x, y), InventoryGrid.Modifier.Select);
                 }
                 Drop(wood, main, LeashBar.Grid, 1, 0);
-                Assert.Contains("gclb_only_leash", Said);
+                Assert.Contains("Only leashes and whistles fit here.", Said);
                 Drop(linked, bar, gui.m_playerGrid, 3, 0);
-                Assert.Contains("gclb_hotbar_one", Said);
+                Assert.Contains("Only one leash with an animal fits in the hotbar.", Said);
                 Assert.Same(linked, bar.GetItemAt(0, 0));
                 gui.UpdateContainer(Me);
                 Assert.Same(linked, gui.m_dragItem);

@@ -94,13 +94,13 @@ namespace GC.Tests
             {
                 Leash();
                 Assert.True(tame.Interact(Me, false, false));
-                Assert.Contains("gcls_attached", Said);
+                Assert.Contains("$enemy_boar is on the leash (leash load 1).", Said);
                 ZDO zdo = boar.m_nview.GetZDO();
                 Assert.Equal(Links.Session(Me), zdo.GetLong(Plugin.HolderHash));
                 Assert.Equal(2, zdo.GetInt(Plugin.TierHash));
                 Assert.Equal(Me.gameObject, boar.GetBaseAI().GetFollowTarget());
                 Assert.True(tame.Interact(Me, false, false));
-                Assert.Contains("gcls_detached", Said);
+                Assert.Contains("$enemy_boar is off the leash.", Said);
                 Assert.Equal(0L, zdo.GetLong(Plugin.HolderHash));
                 Assert.Null(Links.ForTame(tame));
             }
@@ -123,29 +123,29 @@ namespace GC.Tests
                     Assert.Contains(key, Said);
                     Assert.Null(Links.ForTame(tame));
                 }
-                Refused("gcls_not_tamed");
+                Refused("Only tame animals can be leashed.");
                 boar.SetTamed(true);
                 zdo.Set(Plugin.HolderHash, 4242L);
                 Me.transform.position = Vector3.zero;
                 Player stranger = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), new Vector3(5f, 0f, 0f), Quaternion.identity).GetComponent<Player>();
                 stranger.m_nview.GetZDO().m_uid = new ZDOID(4242L, 1u);
-                Refused("gcls_other_holder");
+                Refused("$enemy_boar is on someone else's leash.");
                 Object.Destroy(stranger.gameObject);
                 zdo.Set(Plugin.HolderHash, 0L);
                 zdo.Set(Bonds.FaintHash, 1L);
-                Refused("gcls_is_fainted");
+                Refused("$enemy_boar has fainted.");
                 zdo.Set(Bonds.FaintHash, 0L);
                 leash.m_durability = 0f;
-                Refused("gcls_broken");
+                Refused("This leash is broken. Repair it first.");
                 leash.m_durability = 10f;
                 leash.m_gridPos = new Vector2i(0, 1);
-                Refused("gcls_leash_hotbar");
+                Refused("Put the leash in your hotbar or leash bar first.");
                 leash.m_gridPos = new Vector2i(1, 0);
                 Me.UnequipAllItems();
                 Leash("TrollHide", 0, 0);
                 other.GetComponent<Tameable>().Interact(Me, false, false);
                 Me.EquipItem(leash);
-                Refused("gclb_hotbar_one_attach");
+                Refused("Only one hotbar leash can hold an animal, and $enemy_boar is already on one.");
             }
             finally { CleanUp(boar, other); }
         }
@@ -178,7 +178,7 @@ namespace GC.Tests
                 Assert.Equal(0.6f, leash.m_durability, 3);
                 World.Frames(50);
                 Assert.Equal(0f, leash.m_durability);
-                Assert.Contains("gcls_snapped", Said);
+                Assert.Contains("The leash snapped! $enemy_boar is free.", Said);
                 Assert.True(zdo.GetBool(Plugin.EscapedHash));
                 Assert.Null(boar.GetBaseAI().GetFollowTarget());
                 Assert.Empty(Links.Active);
@@ -201,10 +201,10 @@ namespace GC.Tests
             }
             try
             {
-                Lost("gcls_too_far", () => boar.transform.position = new Vector3(30f, 0f, 0f));
-                Lost("gcls_taken", () => boar.m_nview.GetZDO().Set(Plugin.HolderHash, 77L));
-                Lost("gcls_not_hotbar", () => Me.GetRightItem().m_gridPos = new Vector2i(2, 2));
-                Lost("gcls_detached", () => Plugin.Enabled.Value = false);
+                Lost("$enemy_boar got too far away and the leash slipped from your hand.", () => boar.transform.position = new Vector3(30f, 0f, 0f));
+                Lost("$enemy_boar is now on someone else's leash.", () => boar.m_nview.GetZDO().Set(Plugin.HolderHash, 77L));
+                Lost("The leash left your hotbar. $enemy_boar is free.", () => Me.GetRightItem().m_gridPos = new Vector2i(2, 2));
+                Lost("$enemy_boar is off the leash.", () => Plugin.Enabled.Value = false);
                 Plugin.Enabled.Value = true;
                 Lost(null, () => boar.ApplyDamage(new HitData { m_damage = { m_blunt = 1000f } }, false, false));
             }
@@ -279,7 +279,7 @@ namespace GC.Tests
             {
                 Assert.NotNull(post);
                 Assert.True(post.Interact(Me, false, false));
-                Assert.Contains("gcls_tied", Said);
+                Assert.Contains("Tied up: $enemy_boar", Said);
                 Assert.Equal(1, zdo.GetInt(Plugin.TiedHash));
                 Assert.Equal(0L, zdo.GetLong(Plugin.HolderHash));
                 Assert.Empty(Me.GetInventory().GetAllItems());
@@ -290,7 +290,7 @@ namespace GC.Tests
                 Assert.Equal(25f, knot.Health);
                 Assert.True(post.Interact(Me, false, false));
                 World.Frames();
-                Assert.Contains("gcls_untied", Said);
+                Assert.Contains("$enemy_boar is untied and back on your leash.", Said);
                 Assert.Equal(0, zdo.GetInt(Plugin.TiedHash));
                 Assert.Equal(25f, Me.GetInventory().GetItemAt(0, 0).m_durability);
                 Assert.NotNull(Links.ForTame(tame));
@@ -311,7 +311,7 @@ namespace GC.Tests
                 post.Interact(Me, false, false);
                 Object.Destroy(post.gameObject);
                 World.Frames(400);
-                Assert.Contains("gcls_post_gone", Said);
+                Assert.Contains("The post is gone. The leash dropped and $enemy_boar is free.", Said);
                 Assert.Equal(0, lost.m_nview.GetZDO().GetInt(Plugin.TiedHash));
                 Assert.Contains(ItemDrop.s_instances, d => d != null && d.m_itemData.m_dropPrefab.name == "GC_Leash_DeerHide");
                 first = Leashed(new Vector3(-2f, 0f, 0f));
@@ -323,7 +323,7 @@ namespace GC.Tests
                 Assert.True(other.Interact(Me, false, false));
                 Assert.True(LeashMenu.IsOpen);
                 GameObject menu = GameObject.Find("GC_LeashMenu");
-                menu.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "gcls_menu_take_all").onClick.Invoke();
+                menu.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<UnityEngine.UI.Text>().text == "Take all").onClick.Invoke();
                 World.Frames(2);
                 Assert.Empty(Posts.KnotsAt(other));
                 Assert.Equal(2, LeashBar.Of(Me).NrOfItems());
@@ -383,7 +383,7 @@ namespace GC.Tests
                 Links.Detach(link, null);
                 boar.m_nview.GetZDO().Set(Plugin.EscapedHash, true);
                 tame.Command(Me);
-                Assert.Contains("gcls_escaped", Said);
+                Assert.Contains("$enemy_boar broke free and will not obey until leashed again.", Said);
                 Assert.Null(ai.GetFollowTarget());
             }
             finally { CleanUp(boar, foe); }
@@ -431,16 +431,16 @@ namespace GC.Tests
                 Leash(hold: false);
                 string hover = tame.GetHoverText();
                 Assert.StartsWith("$enemy_boar (Lvl 12)\n", hover);
-                Assert.Contains("gcls_hover_escaped", hover);
-                Assert.Contains("gcls_hover_take_leash", hover);
-                Assert.Contains("gcls_hover_rank", hover);
+                Assert.Contains("Broke free", hover);
+                Assert.Contains("Press Alt+1 to take a leash in hand", hover);
+                Assert.Contains("Leash load: 1", hover);
                 Me.EquipItem(Me.GetInventory().GetItemAt(0, 0));
-                Assert.Contains("gcls_hover_attach", tame.GetHoverText());
+                Assert.Contains("[<color=yellow><b>$KEY_Use</b></color>] Leash", tame.GetHoverText());
                 tame.Interact(Me, false, false);
                 hover = tame.GetHoverText();
-                Assert.Contains("gcls_hover_leashed", hover);
-                Assert.Contains("gcls_hover_release", hover);
-                Assert.Contains("gcls_hover_cmd_", hover);
+                Assert.Contains("On Stand-in's leash", hover);
+                Assert.Contains("[<color=yellow><b>$KEY_Use</b></color>] Take off the leash", hover);
+                Assert.Contains("Ready for a command (then 57 s pause)", hover);
                 Me.UnequipAllItems();
                 World.Frames(51);
                 Assert.True(tame.Interact(Me, false, false));
@@ -585,7 +585,7 @@ namespace GC.Tests
                 made.Add(egg);
                 float level = Care.EggLevel(egg.m_itemData);
                 Assert.InRange(level, 22.5f, 55f);
-                Assert.Contains("gcs_egg_level", ItemDrop.ItemData.GetTooltip(egg.m_itemData, 1, false, 0f));
+                Assert.Contains("Level " + Mathf.FloorToInt(level), ItemDrop.ItemData.GetTooltip(egg.m_itemData, 1, false, 0f));
                 ItemDrop.ItemData other = egg.m_itemData.Clone();
                 other.m_customData[Care.LevelKey] = "3";
                 Assert.False(other.IsSameType(egg.m_itemData));
@@ -663,13 +663,13 @@ namespace GC.Tests
             {
                 Me.GetSkills().GetSkill(Care.Skill).m_level = 40f;
                 World.Frames(110);
-                Assert.EndsWith("gcs_hover_info", tame.GetHoverText());
+                Assert.EndsWith("[<color=yellow><b>Alt + $KEY_Use</b></color>] Care info", tame.GetHoverText());
                 Input.Press(KeyCode.LeftAlt);
                 Assert.False(tame.Interact(Me, false, false));
-                Assert.StartsWith("gcs_info_head\ngcs_info_lines\ngcs_info_xp", Said);
+                Assert.StartsWith("$enemy_boar · cared for by Stand-in (Animal Care 40)\nHealth: +0 % own, +17 % care\nDamage: +0 % own, +8 % care\nSpeed: +0 % own, +4 % care\nHealing: 0 HP/s own, 2 HP/s care\nExperience: 0 / 1", Said);
                 var dialog = new GameObject("SkillsDialog").AddComponent<SkillsDialog>();
                 dialog.Setup(Me);
-                Assert.Contains("gcs_skill_care_now", Localization.instance.Localize("$gcs_skill_care_desc"));
+                Assert.Contains("Now: +17 % health, +8 % damage, +4 % speed", Localization.instance.Localize("$gcs_skill_care_desc"));
                 Object.Destroy(dialog.gameObject);
             }
             finally
@@ -694,14 +694,14 @@ namespace GC.Tests
                 far.m_nview.GetZDO().Set(AnimalExperience.LevelUpHash, ZNet.instance.GetTime().Ticks);
                 World.Frames(30);
                 string Shown(Character c) => Chat.instance.FindNpcText(c.gameObject)?.m_text;
-                Assert.StartsWith("gcs_tame_in", Shown(wild));
+                Assert.StartsWith("Tame in ", Shown(wild));
                 Assert.EndsWith("· 50%", Shown(wild));
-                Assert.Equal("gcs_birth_in", Shown(mother));
-                Assert.Equal("gcs_grown_in", Shown(piglet));
+                Assert.StartsWith("Birth in ", Shown(mother));
+                Assert.StartsWith("Grown in ", Shown(piglet));
                 Assert.Null(Shown(far));
                 far.transform.position = new Vector3(0f, 0f, 10f);
                 World.Frames(30);
-                Assert.Equal("gcs_levelup", Shown(far));
+                Assert.Equal("Level 0!", Shown(far));
             }
             finally { CleanUp(wild, mother, piglet, far); }
         }
@@ -757,7 +757,7 @@ namespace GC.Tests
                 growup.GrowUpdate();
                 grown = Links.Active.Single().Animal;
                 Assert.Equal("Boar(Clone)", grown.name);
-                Assert.Contains("gcls_grown", Said);
+                Assert.Contains("$enemy_boar has grown up and stays on your leash.", Said);
             }
             finally { CleanUp(piglet, fawn, grown); }
         }

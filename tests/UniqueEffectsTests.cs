@@ -210,7 +210,7 @@ namespace GC.Tests
             try
             {
                 Blow("huldra", foe);
-                Assert.Contains("gcwh_attack", Said);
+                Assert.Contains("Obeyed: 1 of 1. Attacking $enemy_lox!", Said);
                 Assert.Same(boar, ((MonsterAI)foe.GetBaseAI()).m_targetCreature);
                 Blow("eir", foe);
                 Assert.True(Me.GetSEMan().HaveStatusEffect(WhistleUniqueEffects.SongHash));
