@@ -358,7 +358,7 @@ namespace GC.Tests
                 World.Frames();
                 InventoryElement locked = LeashBar.Grid.m_elements.Single(e => e.Position.x == 4);
                 Assert.Equal(new Color(0.5f, 0.5f, 0.5f, 0.8f), locked.m_icon.color);
-                Assert.Equal("gclb_tooltip_locked", locked.m_tooltip.m_text);
+                Assert.Equal("Unlocks at Animal Care level 90.", locked.m_tooltip.m_text);
                 Assert.DoesNotContain("Leinenleiste: Raster im Inventar", World.Log);
                 void Drop(ItemDrop.ItemData item, Inventory from, InventoryGrid to, int x, int y)
                 {
