@@ -74,44 +74,19 @@ namespace GC.Tests
         [Fact]
         public void ACoilNeedsItsPredecessorsAtAnIncinerator()
         {
-            Player player = Player.m_localPlayer;
             Incinerator(new Vector3(100, 0, 0), 0);
-            var ground = new GameObject("ground");
-            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 1f, 20f);
-            ground.transform.position = new Vector3(110f, -0.5f, 0f);
-            Transform cam = (GameCamera.instance ?? new GameObject("Camera").AddComponent<GameCamera>()).transform;
-            ItemDrop.ItemData hammer = Prefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
-            player.GetInventory().AddItem(hammer);
-            player.EquipItem(hammer);
-            player.m_noPlacementCost = true;
             // The coil chosen on the hammer, placed with the place press where the camera looks; the message if refused.
             string Place(int tier, float x)
             {
-                player.m_buildPieces.m_selected = Prefab(Coils.PrefabNames[tier - 1]).GetComponent<Piece>();
-                player.transform.position = new Vector3(x, 0f, -3f);
-                cam.position = new Vector3(x, 4f, -3f);
-                cam.forward = new Vector3(x, 0f, 0f) - cam.position;
                 int coils = Coil.All.Count(c => c.Valid);
-                Input.Press(KeyCode.Mouse0);
-                World.Frames();
-                Input.Release(KeyCode.Mouse0);
+                World.Build(Coils.PrefabNames[tier - 1], new Vector3(x, 0f, 0f));
                 return Coil.All.Count(c => c.Valid) > coils ? null : GameHost.LastMessage;
             }
-            try
-            {
-                Assert.Equal("Needs an incinerator within 5 m.", Place(1, 120));
-                Assert.Equal("Build Lightning coil I at this incinerator first.", Place(2, 102));
-                Assert.Null(Place(1, 101));
-                Assert.Equal("Lightning coil I already stands at this incinerator.", Place(1, 102));
-                Assert.Null(Place(2, 102));
-            }
-            finally
-            {
-                player.m_noPlacementCost = false;
-                player.UnequipItem(hammer);
-                player.GetInventory().RemoveItem(hammer);
-                Object.Destroy(ground);
-            }
+            Assert.Equal("Needs an incinerator within 5 m.", Place(1, 120));
+            Assert.Equal("Build Lightning coil I at this incinerator first.", Place(2, 102));
+            Assert.Null(Place(1, 101));
+            Assert.Equal("Lightning coil I already stands at this incinerator.", Place(1, 102));
+            Assert.Null(Place(2, 102));
         }
 
         [Fact]

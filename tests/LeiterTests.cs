@@ -26,6 +26,9 @@ namespace GC.Tests
             Assert.Equal(("Wood", 2), (piece.m_resources.Single().m_resItem.name, piece.m_resources.Single().m_amount));
             Assert.NotNull(ZNetScene.instance.GetPrefab("GC_Ladder"));
             Assert.DoesNotContain(Hammer.m_pieces, p => p.name == "GC_Ladder");
+            GameObject built = World.Build("GC_Ladder_1m", new Vector3(300f, 0f, 300f));
+            Assert.NotNull(built.GetComponent<LadderClimb>());
+            Object.Destroy(built);
 
             Player.m_localPlayer.m_buildPieces = Hammer;
             try

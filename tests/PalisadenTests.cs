@@ -26,6 +26,9 @@ namespace GC.Tests
             Assert.Equal(("RoundLog", 12), (piece.m_resources.Single().m_resItem.name, piece.m_resources.Single().m_amount));
             Assert.Equal("piece_workbench", piece.m_craftingStation.name);
             Assert.Equal(18, built[3].GetComponent<Piece>().m_resources.Single().m_amount);
+            GameObject placed = World.Build("GC_StakeWall_Large", new Vector3(310f, 0f, 300f));
+            Assert.Equal(new Vector3(2f, 2f, 2f), placed.transform.localScale);
+            Object.Destroy(placed);
             try
             {
                 BigPalisades.Enabled.Value = false;

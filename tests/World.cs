@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using GC.Example;
 using UnityEngine;
@@ -63,6 +64,44 @@ namespace GC.Tests
         public static void Frames(int count = 1)
         {
             for (int i = 0; i < count; i++) Engine.Tick();
+        }
+
+        // The piece chosen on a held hammer and placed by the place press where the camera looks, on ground there. The ghost
+        // stays at that point over the frames before the press. What was placed there, or null (the refusal is the last message).
+        public static GameObject Build(string piece, Vector3 at)
+        {
+            Player me = Player.m_localPlayer;
+            var ground = new GameObject("ground");
+            ground.AddComponent<BoxCollider>().size = new Vector3(10f, 1f, 10f);
+            ground.transform.position = at + Vector3.down * 0.5f;
+            Transform cam = (GameCamera.instance ?? new GameObject("Camera").AddComponent<GameCamera>()).transform;
+            ItemDrop.ItemData hammer = ZNetScene.instance.GetPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            me.GetInventory().AddItem(hammer);
+            me.EquipItem(hammer);
+            me.m_noPlacementCost = true;
+            var before = UnityEngine.Object.FindObjectsOfType<Piece>().ToList();
+            try
+            {
+                me.m_buildPieces.m_selected = ZNetScene.instance.GetPrefab(piece).GetComponent<Piece>();
+                me.transform.position = at + new Vector3(0f, 0f, -3f);
+                cam.position = at + new Vector3(0f, 4f, -3f);
+                cam.forward = at - cam.position;
+                Frames(5);
+                Assert.True(Vector3.Distance(at, me.m_placementGhost.transform.position) < 0.01f);
+                Input.Press(KeyCode.Mouse0);
+                Frames();
+                Input.Release(KeyCode.Mouse0);
+                GameObject placed = UnityEngine.Object.FindObjectsOfType<Piece>().Except(before).FirstOrDefault(p => p.gameObject != me.m_placementGhost)?.gameObject;
+                Assert.True(placed == null || Vector3.Distance(at, placed.transform.position) < 0.01f);
+                return placed;
+            }
+            finally
+            {
+                me.m_noPlacementCost = false;
+                me.UnequipItem(hammer);
+                me.GetInventory().RemoveItem(hammer);
+                UnityEngine.Object.Destroy(ground);
+            }
         }
 
         // Frames until the condition holds, at most max: for timers that run from wherever the test began.

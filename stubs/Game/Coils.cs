@@ -212,7 +212,7 @@ public partial class Player
 
     public float GetSkillLevel(Skills.SkillType skill) => m_skills.GetSkillLevel(skill);
 
-    // The ghost of the selected piece is a copy of it, made when the selection changes.
+    // The ghost of the selected piece is a copy of it, made when the selection changes, on a layer the placement ray leaves out.
     public void SetupPlacementGhost()
     {
         if (m_placementGhost != null) Destroy(m_placementGhost);
@@ -222,6 +222,7 @@ public partial class Player
         ZNetView.m_forceDisableInit = true;
         try { m_placementGhost = Instantiate(m_buildPiece.gameObject); }
         finally { ZNetView.m_forceDisableInit = false; }
+        foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = LayerMask.NameToLayer("ghost");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
