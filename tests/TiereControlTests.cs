@@ -396,28 +396,35 @@ namespace GC.Tests
             bar.AddItem(Item("GC_Leash_DeerHide"), new Vector2i(1, 0));
             bar.AddItem(Item("GC_Whistle_Iron"), new Vector2i(0, 0));
             main.AddItem(Item("Wood"), new Vector2i(4, 2));
+            main.AddItem(Item("HelmetLeather"), new Vector2i(0, 1));
+            main.AddItem(Item("ArmorLeatherChest"), new Vector2i(1, 1));
+            void Wear() { foreach (ItemDrop.ItemData gear in main.GetAllItems().Where(i => i.m_shared.m_itemType >= ItemDrop.ItemData.ItemType.Helmet).ToList()) Me.EquipItem(gear); }
             var old = Object.FindObjectsOfType<TombStone>().ToList();
             Inventory Grave() => Object.FindObjectsOfType<TombStone>().Except(old).Last().m_container.GetInventory();
             try
             {
+                Wear();
                 Alt(2);
                 Assert.True(bar.GetItemAt(1, 0).m_equipped);
                 Me.CreateTombStone();
                 World.Frames();
                 TombStone tomb = Object.FindObjectsOfType<TombStone>().Except(old).Single();
-                Assert.Equal(3, Grave().NrOfItems());
+                Assert.Equal(5, Grave().NrOfItems());
                 Assert.Equal(0, bar.NrOfItems());
+                Assert.True(Me.m_helmetItem == null && Me.m_chestItem == null && Me.GetRightItem() == null);
                 Assert.Contains(Grave().GetAllItems(), i => i.m_customData.TryGetValue("gc_lb_slot", out string x) && x == "1");
                 Assert.True(tomb.Interact(Me, false, false));
                 Assert.StartsWith("$gc_leash_item", bar.GetItemAt(1, 0).m_shared.m_name);
                 Assert.StartsWith("$gc_whistle_item", bar.GetItemAt(0, 0).m_shared.m_name);
                 Assert.False(bar.GetItemAt(1, 0).m_customData.ContainsKey("gc_lb_slot"));
+                Wear();
                 Alt(2);
                 ZoneSystem.instance.SetGlobalKey("DeathKeepEquip");
                 ZoneSystem.instance.SetGlobalKey("DeathDeleteUnequipped");
                 Me.CreateTombStone();
                 World.Frames();
                 Assert.Equal(1, bar.NrOfItems());
+                Assert.True(Me.m_helmetItem != null && Me.m_chestItem != null);
                 Assert.DoesNotContain(Grave().GetAllItems(), i => i.m_customData.ContainsKey("gc_lb_slot"));
             }
             finally

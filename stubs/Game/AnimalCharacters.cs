@@ -201,10 +201,11 @@ public partial class Humanoid
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item || WearsGear(item));
     public bool IsBlocking() => false;
 
+    // Every worn item comes off: hands, armour and ammo.
     public void UnequipAllItems()
     {
-        UnequipItem(m_rightItem, false);
-        UnequipItem(m_leftItem, false);
+        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
+            UnequipItem(item, false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
