@@ -173,6 +173,24 @@ namespace GC.Tests
         }
 
         [Fact]
+        public void EmptySlotsShowTheSilhouetteOfAFittingPiece()
+        {
+            Image Ghost(Vector2i pos) => Box.m_elements.Single(e => e.Position.x == pos.x && e.Position.y == pos.y).transform.Find("GC_Ghost")?.GetComponent<Image>();
+            Open();
+            for (int slot = 0; slot < Outfits.Slots; slot++) Assert.True(Ghost(Outfits.Pos(slot)).enabled);
+            Assert.Same(ObjectDB.instance.GetItemPrefab("StaffFireball").GetComponent<ItemDrop>().m_itemData.GetIcon(), Ghost(Outfits.Pos(Outfits.Staff)).sprite);
+            ItemDrop.ItemData look = Give("ArmorBronzeChest", 1, 2);
+            Drag(Gui.m_playerGrid, look, Box, ChestCell);
+            World.Frames();
+            Assert.False(Ghost(ChestCell).enabled);
+            Drag(Box, look, Gui.m_playerGrid, new Vector2i(4, 3));
+            World.Frames();
+            Assert.True(Ghost(ChestCell).enabled);
+            Tab(1);
+            for (int x = 0; x < Sets.GearSlots; x++) Assert.True(x == Sets.Trinket || Ghost(new Vector2i(x, 0)).enabled);
+        }
+
+        [Fact]
         public void HidingASlotDrawsItEmpty()
         {
             Me.EquipItem(Give("ArmorLeatherChest", 0, 2));

@@ -160,6 +160,23 @@ internal static partial class VanillaPrefabs
         Gear("ArmorBronzeChest", "$item_chest_bronze", ItemDrop.ItemData.ItemType.Chest);
         Gear("ShieldWood", "$item_shield_wood", ItemDrop.ItemData.ItemType.Shield);
         Gear("SwordBronze", "$item_sword_bronze", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        // The rest of the pieces whose icons the wardrobe shows in empty slots: their kind and skill decide the slot.
+        Gear("ArmorLeatherLegs", "$item_armorleatherlegs", ItemDrop.ItemData.ItemType.Legs);
+        Gear("CapeDeerHide", "$item_capedeerhide", ItemDrop.ItemData.ItemType.Shoulder);
+        Gear("BeltStrength", "$item_beltstrength", ItemDrop.ItemData.ItemType.Utility);
+        var one = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+        var two = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
+        foreach ((string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill) in new[]
+        {
+            ("AxeBronze", one, Skills.SkillType.Axes), ("Club", one, Skills.SkillType.Clubs), ("KnifeFlint", one, Skills.SkillType.Knives),
+            ("SpearFlint", one, Skills.SkillType.Spears), ("AtgeirBronze", two, Skills.SkillType.Polearms), ("THSwordKrom", two, Skills.SkillType.Swords),
+            ("Battleaxe", two, Skills.SkillType.Axes), ("SledgeStagbreaker", two, Skills.SkillType.Clubs),
+            ("CrossbowArbalest", two, Skills.SkillType.Crossbows), ("StaffFireball", two, Skills.SkillType.ElementalMagic),
+        })
+        {
+            Gear(name, "$item_" + name.ToLowerInvariant(), type);
+            Shared(name).m_skillType = skill;
+        }
     }
 
     static void Gear(string name, string token, ItemDrop.ItemData.ItemType type)

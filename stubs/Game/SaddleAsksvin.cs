@@ -8,7 +8,6 @@ internal static partial class VanillaPrefabs
     static void UniquesSaddle()
     {
         Item("SaddleAsksvin", "$item_saddle_asksvin", 1, 20f);
-        s_all.Find(p => p.name == "SaddleAsksvin").GetComponent<ItemDrop>().m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
         GameObject asksvin = s_all.Find(p => p.name == "Asksvin");
         asksvin.GetComponent<Tameable>().m_saddleItem = s_all.Find(p => p.name == "SaddleAsksvin").GetComponent<ItemDrop>();
         new GameObject("saddle").transform.SetParent(asksvin.transform, false);

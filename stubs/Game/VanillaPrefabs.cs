@@ -88,11 +88,13 @@ internal static partial class VanillaPrefabs
         container.m_height = height;
     }
 
+    // An item with a blank icon.
     static void Item(string name, string token, int maxStack, float weight)
     {
         GameObject go = Make(name, typeof(ZNetView), typeof(ItemDrop));
         ItemDrop.ItemData data = go.GetComponent<ItemDrop>().m_itemData;
         data.m_dropPrefab = go;
+        data.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), Vector2.zero) };
         data.m_shared.m_name = token;
         data.m_shared.m_maxStackSize = maxStack;
         data.m_shared.m_weight = weight;
