@@ -88,7 +88,7 @@ namespace GC.Tests
         [Fact]
         public void ELeashesATameAndTakesTheLeashOff()
         {
-            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f));
+            Character boar = Spawn("Boar", new Vector3(2f, 0f, 0f)), wolf = Spawn("Wolf", new Vector3(-2f, 0f, 0f)), hen = Spawn("Hen", new Vector3(0f, 0f, 2f));
             Tameable tame = boar.GetComponent<Tameable>();
             try
             {
@@ -103,8 +103,14 @@ namespace GC.Tests
                 Assert.Contains("$enemy_boar is off the leash.", Said);
                 Assert.Equal(0L, zdo.GetLong(Plugin.HolderHash));
                 Assert.Null(Links.ForTame(tame));
+                foreach ((Character other, string name) in new[] { (wolf, "$enemy_wolf"), (hen, "$enemy_hen") })
+                {
+                    Assert.True(other.GetComponent<Tameable>().Interact(Me, false, false));
+                    Assert.StartsWith(name + " is on the leash", Said);
+                    Assert.True(other.GetComponent<Tameable>().Interact(Me, false, false));
+                }
             }
-            finally { CleanUp(boar); }
+            finally { CleanUp(boar, wolf, hen); }
         }
 
         [Fact]

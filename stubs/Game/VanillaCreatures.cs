@@ -18,6 +18,7 @@ internal static partial class VanillaPrefabs
     static void Breeder(string name, string offspring, int maxCreatures, float range)
     {
         Procreation procreation = Make(name, typeof(ZNetView), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation)).GetComponent<Procreation>();
+        procreation.GetComponent<Humanoid>().m_name = "$enemy_" + name.ToLowerInvariant();
         procreation.m_offspring = s_all.Find(p => p.name == offspring);
         procreation.m_maxCreatures = maxCreatures;
         procreation.m_totalCheckRange = range;
