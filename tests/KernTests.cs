@@ -104,6 +104,14 @@ namespace GC.Tests
         }
 
         [Fact]
+        public void OwnTextFilesWinOverTheShippedTextsAndAModsOwnFileOverTheServers()
+        {
+            Assert.Equal("Walk up to the cart.", GcLoc.Get("gccr_too_far"));
+            Assert.Equal("This cart is on its way.", GcLoc.Get("gccr_cart_taken"));
+            Assert.Equal("This cart cannot be sent right now.", GcLoc.Get("gccr_no_cart"));
+        }
+
+        [Fact]
         public void DeepTipGetsValuesAndMenuRowsCarryTheirKeys()
         {
             Assert.True(Api.Register("test", "{\"gc.kern.stufe\": \"Stufe {gc_kern_stufe}\", \"gc.kern.menukey\": \"Taste\"}", "en"));

@@ -31,6 +31,8 @@ namespace GC.Tests
                 File.WriteAllText(Config("sollavex.gc_server.cfg"), "[13 - Boss Progression]\nPercentPerBoss = 7\nUnknown = 1\n");
                 File.WriteAllText(Config("GC_Kern.English.yml"), "gck_test_greeting: \"Hello $1\"\ngck_test_english: only English\n");
                 File.WriteAllText(Config("GC_Kern.German.yml"), "# eigene Texte\ngck_test_greeting: Hallo $1\n");
+                File.WriteAllText(Config("GC_Server.English.yml"), "gccr_too_far: Walk up to the cart.\ngccr_cart_taken: Taken.\n");
+                File.WriteAllText(Config("GC_WalkuerenTransport.English.yml"), "gccr_cart_taken: This cart is on its way.\n");
                 ModSwitchTests.LayDown();
                 // The glossary of an installed mod, there before any menu is built.
                 DeepTip.Api.Register("test", "{\"gc.kern.menukey\": \"Taste\"}", "en");

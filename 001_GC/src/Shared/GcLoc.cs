@@ -17,6 +17,8 @@ namespace GC.Shared {
   public static class GcLoc {
     private static readonly Dictionary<string, Dictionary<string, string>> Texts = new(StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<Assembly> loadedAssemblies = new();
+    // Mod names whose user files were read, in the order of their first read.
+    private static readonly List<string> externalNames = new();
 
     private static ManualLogSource log;
 
@@ -58,7 +60,11 @@ namespace GC.Shared {
         Merge(language, Parse(reader.ReadToEnd()));
       }
 
-      // User files load after the embedded ones so their keys win in Merge.
+      // User files load after the embedded ones so their keys win in Merge, those read before this merge as well.
+      foreach (var name in externalNames.ToList()) {
+        LoadExternal(name);
+      }
+
       LoadExternal(modName);
     }
 
@@ -67,6 +73,10 @@ namespace GC.Shared {
     private static void LoadExternal(string modName) {
       if (modName.Length == 0) {
         return;
+      }
+
+      if (!externalNames.Contains(modName)) {
+        externalNames.Add(modName);
       }
 
       try {
