@@ -371,6 +371,21 @@ namespace GC.Tests
             Assert.Equal(2, Sets.Worn);
             Assert.Equal("Satz 3", Sets.Name(3));
             Assert.False(Me.m_customData.ContainsKey("gc_sets_kaputt"));
+
+            // Without the animal mod the old leash row has no room: the leash goes into the own bag
+            // once, and the next load (nothing changed in between) doesn't add it again.
+            Me.m_customData["gc_sets"] = Convert.ToBase64String(saved.GetArray());
+            Sets.Forget(Me);
+            var tiere = GC.Server.ModTiere.Plugin.Module;
+            GC.Server.ModTiere.Plugin.Module = null;
+            try
+            {
+                Assert.Null(Sets.Of(Me)[1].GetItemAt(2, Sets.LeashRow));
+                Sets.Forget(Me);
+                Sets.Of(Me);
+            }
+            finally { GC.Server.ModTiere.Plugin.Module = tiere; }
+            Assert.Equal(leash.m_shared.m_name, Assert.Single(Me.GetInventory().GetAllItems()).m_shared.m_name);
         }
     }
 }

@@ -41,6 +41,7 @@
       private static Inventory[] stored = null;
       private static int worn = 0; // welcher Satz am Charakter steckt, 0..3
       private static string[] names = new string[Count];
+      private static bool upgraded = false; // der letzte Load hat einen älteren Stand umgelegt
       // Die Leinenzeile gibt es nur, wenn die Leine da ist.
       internal static int Height
       {
@@ -83,6 +84,7 @@
         {
           owner = player;
           stored = Load(player);
+          if (upgraded) Save(player);
         }
         return stored;
       }
@@ -109,6 +111,7 @@
         // keeps values from the previously loaded character.
         names = new string[Count]; // bleiben sie liegen, erbt eine andere Figur den Namen
         worn = 0;
+        upgraded = false;
         string raw;
         if (player.m_customData.TryGetValue(DataKey, out raw) && raw.Length > 0)
         {
@@ -129,6 +132,7 @@
               {
                 // ein älterer Stand: die Leinenzeile lag weiter oben
                 int oldLeash = version == 1 ? 5 : 3;
+                upgraded = true;
                 var old = new Inventory("GC_SetOld", null, Width, oldLeash + 1);
                 old.Load(new ZPackage(blob.GetArray()));
                 // CountIn reads the item count from the package header, so the difference to what
