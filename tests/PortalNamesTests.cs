@@ -215,6 +215,15 @@ namespace GC.Tests
                 File.WriteAllLines(full, Enumerable.Range(0, 200).Select(i => "P" + i));
                 World.SendFrom(client, ServerNames.RpcEdit, true, "Zuviel");
                 Assert.Equal(200, File.ReadAllLines(full).Length);
+
+                // A list that could not be read once is read again before an edit, not overwritten.
+                ZNet.World = new global::World { m_name = "Gesperrt" };
+                string locked = World.Config("GC_Server/portalnames_Gesperrt.txt");
+                File.WriteAllLines(locked, new[] { "Alt" });
+                using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    World.SendFrom(client, ServerNames.RpcRequest);
+                World.SendFrom(client, ServerNames.RpcEdit, true, "Neu");
+                Assert.Equal(new[] { "Alt", "Neu" }, File.ReadAllLines(locked));
             }
             finally
             {

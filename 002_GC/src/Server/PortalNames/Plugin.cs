@@ -163,6 +163,7 @@ internal static class Plugin
 		catch (Exception e)
 		{
 			Log.LogWarning("Portalnamen konnten nicht gelesen werden (" + file + "): " + e.Message);
+			loadedFile = null;
 		}
 	}
 
@@ -171,6 +172,8 @@ internal static class Plugin
 		try
 		{
 			string file = FileName();
+			if (loadedFile != file)
+				return;
 			Directory.CreateDirectory(Path.GetDirectoryName(file)!);
 			File.WriteAllLines(file, Stored, Encoding.UTF8);
 		}
