@@ -24,6 +24,7 @@ internal static class Plugin
 	private static string FilePath => Path.Combine(Paths.ConfigPath, "sollavex.gc_client.portalnames.txt");
 	private static readonly List<string> Own = new();
 	private static int ownVersion;
+	private static bool ownUnread; //! nicht lesbar: die Datei nicht mit der leeren Liste überschreiben
 
 	internal static void Init(ConfigFile Config, Harmony harmony)
 	{
@@ -53,6 +54,7 @@ internal static class Plugin
 		catch (Exception e)
 		{
 			Log.LogWarning("Portalnamen-Liste konnte nicht gelesen werden: " + e.Message);
+			ownUnread = true;
 		}
 	}
 
@@ -60,7 +62,8 @@ internal static class Plugin
 	{
 		try
 		{
-			File.WriteAllLines(FilePath, Own, Encoding.UTF8);
+			if (!ownUnread)
+				File.WriteAllLines(FilePath, Own, Encoding.UTF8);
 		}
 		catch (Exception e)
 		{
