@@ -20,8 +20,8 @@ public class Plugin : BaseUnityPlugin
 		Module = GcKern.Register(this, Logger, GcMod.Info);
 		GC.Client.ClientPlugin.Log = Logger;
 		GC.Client.ClientPlugin.Module = Module;
-		GC.Server.cr.Log = Logger;
-		GC.Server.cr.Module = Module;
+		GC.Server.PortalNamesAnchor.Log = Logger;
+		GC.Server.PortalNamesAnchor.Module = Module;
 		Harmony harmony = new(GcMod.Guid);
 		GC.Client.PortalNames.Plugin.Init(Config, harmony);
 		GC.Server.PortalNames.Plugin.Init(Config, harmony);

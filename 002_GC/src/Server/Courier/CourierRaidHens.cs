@@ -35,7 +35,7 @@ namespace GC.Server.Courier
                 var hen  = PrefabManager.Instance.CreateClonedPrefab(Prefab, "Hen");
                 if (hen == null || boar == null)
                 {
-                    gr.Log.LogWarning("Kampfhühner: Henne oder Wildschwein fehlt, der Hühner-Raid entfällt.");
+                    CourierAnchor.Log.LogWarning("Kampfhühner: Henne oder Wildschwein fehlt, der Hühner-Raid entfällt.");
                     return;
                 }
 
@@ -60,7 +60,7 @@ namespace GC.Server.Courier
                 // never registers the raid.
                 if (humanoid == null || henAi == null || wild == null || boarAi == null)
                 {
-                    gr.Log.LogWarning("Kampfhühner: Henne lässt sich nicht kampffähig machen, der Hühner-Raid entfällt.");
+                    CourierAnchor.Log.LogWarning("Kampfhühner: Henne lässt sich nicht kampffähig machen, der Hühner-Raid entfällt.");
                     UnityEngine.Object.DestroyImmediate(hen);
                     return;
                 }
@@ -103,11 +103,11 @@ namespace GC.Server.Courier
                 // false: the prefab is not fixed up for mocks.
                 PrefabManager.Instance.AddPrefab(new CustomPrefab(hen, false));
                 prefab = hen;
-                gr.Log.LogInfo($"Kampfhühner: {Prefab} angelegt (Leben {humanoid.m_health:0}, Angriff des Wildschweins).");
+                CourierAnchor.Log.LogInfo($"Kampfhühner: {Prefab} angelegt (Leben {humanoid.m_health:0}, Angriff des Wildschweins).");
             }
             catch (Exception error)
             {
-                gr.Log.LogWarning("Kampfhühner: nicht angelegt: " + error);
+                CourierAnchor.Log.LogWarning("Kampfhühner: nicht angelegt: " + error);
             }
         }
 
@@ -270,7 +270,7 @@ namespace GC.Server.Courier
         private static void Postfix(RandEventSystem __instance)
         {
             try { RaidHens.AddEvent(__instance); }
-            catch (Exception error) { gr.Log.LogWarning("Kampfhühner: Raid nicht eingetragen: " + error.Message); }
+            catch (Exception error) { CourierAnchor.Log.LogWarning("Kampfhühner: Raid nicht eingetragen: " + error.Message); }
         }
     }
 
@@ -299,7 +299,7 @@ namespace GC.Server.Courier
         {
             if (!RaidHens.Is(__instance)) return true;
             try { __result = RaidHens.Peck(__instance, target); }
-            catch (Exception error) { __result = false; gr.Log.LogWarning("Kampfhühner: Angriff: " + error.Message); }
+            catch (Exception error) { __result = false; CourierAnchor.Log.LogWarning("Kampfhühner: Angriff: " + error.Message); }
             // Returning false replaces the original StartAttack; __result carries whether Peck
             // hit.
             return false;

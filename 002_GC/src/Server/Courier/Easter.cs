@@ -516,7 +516,7 @@ namespace GC.Server.Courier
             {
                 var prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(Prefabs[i]) : null;
                 // A missing prefab is skipped, so fewer than three guards can come back.
-                if (prefab == null) { gr.Log.LogWarning($"Walküren-Transport: Wächter {Prefabs[i]} fehlt."); continue; }
+                if (prefab == null) { CourierAnchor.Log.LogWarning($"Walküren-Transport: Wächter {Prefabs[i]} fehlt."); continue; }
 
                 var spot = spots[i];
                 var look = center - spot;
@@ -547,7 +547,7 @@ namespace GC.Server.Courier
                 }
                 result.Add(view.GetZDO().m_uid);
             }
-            gr.Log.LogInfo($"Walküren-Transport: {result.Count} Wächter erschienen.");
+            CourierAnchor.Log.LogInfo($"Walküren-Transport: {result.Count} Wächter erschienen.");
             return result;
         }
 
@@ -574,7 +574,7 @@ namespace GC.Server.Courier
             // On later loads the stored mark makes Awake set the size and boss flags again, since
             // these are not kept in the ZDO.
             try { if (Guards.Is(__instance)) Guards.Apply(__instance); }
-            catch (Exception e) { gr.Log.LogWarning($"Walküren-Transport: Wächter nicht eingerichtet: {e.Message}"); }
+            catch (Exception e) { CourierAnchor.Log.LogWarning($"Walküren-Transport: Wächter nicht eingerichtet: {e.Message}"); }
         }
     }
 

@@ -66,7 +66,7 @@ namespace GC.Server.Courier
             if (now - pending.Since > PendingMaxAge)
             {
                 Queue.RemoveAt(0);
-                gr.Log.LogInfo("Walküren-Transport: Raid nach dem Abholen entfällt, es lief zu lange ein anderer.");
+                CourierAnchor.Log.LogInfo("Walküren-Transport: Raid nach dem Abholen entfällt, es lief zu lange ein anderer.");
                 Transport.Unlock(pending.Cargo, unlimited: false);
                 return;
             }
@@ -78,7 +78,7 @@ namespace GC.Server.Courier
             Queue.RemoveAt(0);
             var started = false;
             try { started = Start(events, pending); }
-            catch (Exception e) { gr.Log.LogWarning("Walküren-Transport: Raid nicht gestartet: " + e); }
+            catch (Exception e) { CourierAnchor.Log.LogWarning("Walküren-Transport: Raid nicht gestartet: " + e); }
             if (!started) Transport.Unlock(pending.Cargo, unlimited: false);
         }
 
@@ -86,13 +86,13 @@ namespace GC.Server.Courier
         {
             if (!AnyPlayerNear(raid.Position))
             {
-                gr.Log.LogInfo("Walküren-Transport: Raid nach dem Abholen entfällt, niemand ist mehr am Karren.");
+                CourierAnchor.Log.LogInfo("Walküren-Transport: Raid nach dem Abholen entfällt, niemand ist mehr am Karren.");
                 return false;
             }
             // An event rate of zero or less means the world setting has raids switched off.
             if (Game.m_eventRate <= 0f)
             {
-                gr.Log.LogInfo("Walküren-Transport: kein Raid, die Welt-Einstellung schaltet Raids aus.");
+                CourierAnchor.Log.LogInfo("Walküren-Transport: kein Raid, die Welt-Einstellung schaltet Raids aus.");
                 return false;
             }
 
@@ -101,7 +101,7 @@ namespace GC.Server.Courier
                 : Choose(events, raid.Position);
             if (biome == null)
             {
-                gr.Log.LogInfo("Walküren-Transport: kein Raid möglich ("
+                CourierAnchor.Log.LogInfo("Walküren-Transport: kein Raid möglich ("
                     + (raid.Easter ? "Kampfhühner fehlen" : "Weltstand, Einstellungen") + ").");
                 return false;
             }
@@ -115,7 +115,7 @@ namespace GC.Server.Courier
 
             Transport.AnnounceRaid(raid.Position, biome.m_name);
             Active.Add(new Running { Name = biome.m_name, Position = raid.Position, Cargo = raid.Cargo });
-            gr.Log.LogInfo($"Walküren-Transport: Raid „{biome.m_name}“ bei {raid.Position:F0}, der Karren lässt sich danach rufen.");
+            CourierAnchor.Log.LogInfo($"Walküren-Transport: Raid „{biome.m_name}“ bei {raid.Position:F0}, der Karren lässt sich danach rufen.");
             return true;
         }
 

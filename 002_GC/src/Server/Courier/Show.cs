@@ -175,7 +175,7 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                gr.Log.LogWarning("Walküren-Transport: eigene Wetter nicht angelegt: " + e.Message);
+                CourierAnchor.Log.LogWarning("Walküren-Transport: eigene Wetter nicht angelegt: " + e.Message);
             }
         }
         private static void Add(EnvMan man, EnvSetup setup)
@@ -210,7 +210,7 @@ namespace GC.Server.Courier
         {
             GameObject g = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (g == null && Missing.Add(name))
-                gr.Log.LogInfo("Walküren-Transport: Effekt „" + name + "“ gibt es nicht, er entfällt.");
+                CourierAnchor.Log.LogInfo("Walküren-Transport: Effekt „" + name + "“ gibt es nicht, er entfällt.");
             return g;
         }
 
@@ -311,7 +311,7 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                gr.Log.LogWarning("Walküren-Transport: " + prefab.name + ": " + e.Message);
+                CourierAnchor.Log.LogWarning("Walküren-Transport: " + prefab.name + ": " + e.Message);
             }
             // Joints go first because they reference Rigidbodies that are removed further down.
             foreach (Joint joint in copy.GetComponentsInChildren<Joint>(true))
@@ -525,7 +525,7 @@ namespace GC.Server.Courier
                 strikePrefab = incinerator != null && incinerator.m_lightingAOEs != null
                     ? incinerator.m_lightingAOEs
                     : Prefab("lightningAOE");
-                gr.Log.LogInfo(strikePrefab == null
+                CourierAnchor.Log.LogInfo(strikePrefab == null
                     ? "Walküren-Transport: Vernichter-Blitz nicht gefunden."
                     : "Walküren-Transport: Vernichter-Blitz „" + strikePrefab.name + "“ ("
                       + (strikePrefab.GetComponent<ZNetView>() != null ? "Netzobjekt" : "örtlich") + ").");
@@ -898,7 +898,7 @@ namespace GC.Server.Courier
                 }
                 catch (Exception e)
                 {
-                    gr.Log.LogWarning("Walküren-Transport: Aufprall-Schaden nicht verteilt: " + e.Message);
+                    CourierAnchor.Log.LogWarning("Walküren-Transport: Aufprall-Schaden nicht verteilt: " + e.Message);
                 }
             }
         }
@@ -968,7 +968,7 @@ namespace GC.Server.Courier
                 character.Damage(hit);
                 hits++;
             }
-            gr.Log.LogInfo(
+            CourierAnchor.Log.LogInfo(
                 $"Walküren-Transport: Aufprall {weight:0} Stumpfschaden im Umkreis von {area.radius:0.#} m, {hits} getroffen.");
         }
 
@@ -1013,7 +1013,7 @@ namespace GC.Server.Courier
             }
             catch (Exception ex)
             {
-                gr.Log.LogError($"Walküren-Transport: Fracht nicht lesbar, sie bleibt in der Luft: {ex}");
+                CourierAnchor.Log.LogError($"Walküren-Transport: Fracht nicht lesbar, sie bleibt in der Luft: {ex}");
                 return false;
             }
             count = 0;
@@ -1035,19 +1035,19 @@ namespace GC.Server.Courier
                     }
                     catch (Exception e)
                     {
-                        gr.Log.LogError("Walküren-Transport: " + item.m_shared?.m_name
+                        CourierAnchor.Log.LogError("Walküren-Transport: " + item.m_shared?.m_name
                                         + " nicht abgeworfen: " + e.Message);
                     }
                 }
             }
             catch (Exception e)
             {
-                gr.Log.LogError("Walküren-Transport: Abwerfen nach " + count
+                CourierAnchor.Log.LogError("Walküren-Transport: Abwerfen nach " + count
                                 + " Stapeln abgebrochen, der Rest fehlt (Datensatz beim Server): " + e);
             }
             if (count < total)
-                gr.Log.LogWarning($"Walküren-Transport: {total - count} von {total} Stapeln kennt dieses Spiel nicht (Mod fehlt?), sie fehlen.");
-            gr.Log.LogInfo($"Walküren-Transport: {count} Stapel abgeworfen.");
+                CourierAnchor.Log.LogWarning($"Walküren-Transport: {total - count} von {total} Stapeln kennt dieses Spiel nicht (Mod fehlt?), sie fehlen.");
+            CourierAnchor.Log.LogInfo($"Walküren-Transport: {count} Stapel abgeworfen.");
             // Returns true even after partial loss; false only when the cargo cannot be read,
             // which leaves the record with the server.
             return true;
@@ -1103,10 +1103,10 @@ namespace GC.Server.Courier
             }
             catch (Exception e)
             {
-                gr.Log.LogWarning("Walküren-Transport: Walküre nicht geladen: " + e.Message);
+                CourierAnchor.Log.LogWarning("Walküren-Transport: Walküre nicht geladen: " + e.Message);
             }
             if (valkyriePrefab == null)
-                gr.Log.LogWarning("Walküren-Transport: Walküre nicht gefunden, der Karren steigt allein auf.");
+                CourierAnchor.Log.LogWarning("Walküren-Transport: Walküre nicht gefunden, der Karren steigt allein auf.");
             return valkyriePrefab;
         }
 

@@ -77,7 +77,7 @@ namespace GC.Server.Courier
             try { Directory.CreateDirectory(folder); }
             catch (Exception e)
             {
-                gr.Log.LogWarning($"Walküren-Transport: Ordner für Geräusche nicht angelegt: {e.Message}");
+                CourierAnchor.Log.LogWarning($"Walküren-Transport: Ordner für Geräusche nicht angelegt: {e.Message}");
                 loading = false;
                 yield break;
             }
@@ -106,7 +106,7 @@ namespace GC.Server.Courier
                 }
                 catch (Exception e)
                 {
-                    gr.Log.LogWarning($"Walküren-Transport: {file} nicht entpackt: {e.Message}");
+                    CourierAnchor.Log.LogWarning($"Walküren-Transport: {file} nicht entpackt: {e.Message}");
                     // A failed name is not tried again during this session, even when Load runs
                     // again.
                     Failed.Add(name);
@@ -127,7 +127,7 @@ namespace GC.Server.Courier
                     yield return request.SendWebRequest();
                     if (request.result != UnityWebRequest.Result.Success)
                     {
-                        gr.Log.LogWarning($"Walküren-Transport: {file} nicht gelesen: {request.error}");
+                        CourierAnchor.Log.LogWarning($"Walküren-Transport: {file} nicht gelesen: {request.error}");
                         Failed.Add(name);
                         continue;
                     }
@@ -142,7 +142,7 @@ namespace GC.Server.Courier
             // report false for tracks that are still loading.
             loading = false;
             RegisterMusic();
-            gr.Log.LogInfo($"Walküren-Transport: {Clips.Count} Geräusche und Musikstücke bereit ({fresh} neu geladen).");
+            CourierAnchor.Log.LogInfo($"Walküren-Transport: {Clips.Count} Geräusche und Musikstücke bereit ({fresh} neu geladen).");
         }
 
         /// <summary>Trägt die Walküren-Lieder in den Musik-Manager ein.</summary>

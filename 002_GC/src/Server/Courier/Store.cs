@@ -21,7 +21,7 @@ namespace GC.Server.Courier
             var core = PrefabManager.Instance.CreateEmptyPrefab(Prefab, true);
             if (core == null)
             {
-                gr.Log.LogError("Walküren-Transport: Welt-Objekt GC_CourierCargo konnte nicht angelegt werden.");
+                CourierAnchor.Log.LogError("Walküren-Transport: Welt-Objekt GC_CourierCargo konnte nicht angelegt werden.");
                 return;
             }
             // The cargo only carries data, so collider, renderer and mesh are removed from the
@@ -84,7 +84,7 @@ namespace GC.Server.Courier
                     else if (state == (int)CargoState.Delivered) delivered++;
                 }
                 if (All.Count > 0)
-                    gr.Log.LogInfo($"Walküren-Transport: {All.Count - delivered} Fracht(en) in der Luft gefunden, {delivered} abgelieferte aufbewahrt.");
+                    CourierAnchor.Log.LogInfo($"Walküren-Transport: {All.Count - delivered} Fracht(en) in der Luft gefunden, {delivered} abgelieferte aufbewahrt.");
                 PurgeDelivered();
             }
             All.RemoveAll(z => z == null || !z.IsValid());

@@ -12,7 +12,7 @@ internal static partial class Transport
     if (zdo != null)
     {
       Store.MarkDelivered(zdo);
-      gr.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(zdo)} abgeliefert.");
+      CourierAnchor.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(zdo)} abgeliefert.");
     }
     SendState(sender, playerId);
   }

@@ -124,7 +124,7 @@ internal static partial class Transport
     try { action(); }
     catch (Exception error)
     {
-      if (Reported.Add(part)) gr.Log.LogWarning($"Walküren-Transport ({part}): {error}");
+      if (Reported.Add(part)) CourierAnchor.Log.LogWarning($"Walküren-Transport ({part}): {error}");
     }
   }
 
@@ -586,7 +586,7 @@ internal static partial class Transport
     // Only the peer that started this delivery can cancel it.
     if (!IsServer || !Delivering.TryGetValue(playerId, out var lend) || lend.Peer != sender) return;
     Delivering.Remove(playerId);
-    gr.Log.LogWarning($"Walküren-Transport: Abwerfen bei Spieler {playerId} gescheitert, die Fracht bleibt in der Luft.");
+    CourierAnchor.Log.LogWarning($"Walküren-Transport: Abwerfen bei Spieler {playerId} gescheitert, die Fracht bleibt in der Luft.");
     SendState(sender, playerId);
     Message(sender, "gccr_drop_failed");
   }
@@ -605,11 +605,11 @@ internal static partial class Transport
                                    && reservation.Peer == whistler && reservation.Cart == cart);
       if (late == null || Store.StateOf(playerId) != CargoState.None)
       {
-        gr.Log.LogWarning($"Walküren-Transport: Fracht für {playerId} von {sender} abgelehnt ({(late == null ? "ohne passende Anfrage" : "der Spieler hat schon Fracht")}), Karren bei {position:F0}. Zum Retten (Base64 für new ZPackage(…): Breite, Höhe, Füllung, Inventar): {cargo.GetBase64()}");
+        CourierAnchor.Log.LogWarning($"Walküren-Transport: Fracht für {playerId} von {sender} abgelehnt ({(late == null ? "ohne passende Anfrage" : "der Spieler hat schon Fracht")}), Karren bei {position:F0}. Zum Retten (Base64 für new ZPackage(…): Breite, Höhe, Füllung, Inventar): {cargo.GetBase64()}");
         return;
       }
       Late.Remove(late);
-      gr.Log.LogInfo($"Walküren-Transport: späte Fracht für {playerId} von {sender} angenommen.");
+      CourierAnchor.Log.LogInfo($"Walküren-Transport: späte Fracht für {playerId} von {sender} angenommen.");
     }
     // These reads mirror the write order in Claim: int, int, float, byte array.
     var width = cargo.ReadInt();
@@ -633,7 +633,7 @@ internal static partial class Transport
       // this Add plus one running pickup gives 1 + 1 = 2.
       ahead = Queue.Count - 1 + (current != null ? 1 : 0);
     }
-    gr.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} bei {position:F0} abgeschickt{(straight ? " (Easteregg)" : "")}, {ahead} vor ihm in der Reihe.");
+    CourierAnchor.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} bei {position:F0} abgeschickt{(straight ? " (Easteregg)" : "")}, {ahead} vor ihm in der Reihe.");
 
     var package = new ZPackage();
     package.Write(playerId);
@@ -669,7 +669,7 @@ internal static partial class Transport
     }
 
     Delivering[id] = new Lend { Peer = sender, Cargo = record.m_uid };
-    gr.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} fällt bei {target:F0}.");
+    CourierAnchor.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} fällt bei {target:F0}.");
     var package = new ZPackage();
     package.Write(id);
     package.Write(sender);
@@ -783,7 +783,7 @@ internal static partial class Transport
     var peer = PeerOfPlayer(playerId);
     SendState(peer, playerId);
     Message(peer, unlimited ? "gccr_unlocked" : "gccr_carried");
-    gr.Log.LogInfo($"Walküren-Transport: Raid vorbei, Karren von {Store.Describe(record)} lässt sich rufen.");
+    CourierAnchor.Log.LogInfo($"Walküren-Transport: Raid vorbei, Karren von {Store.Describe(record)} lässt sich rufen.");
   }
 
   private static void TickFights(double now)
@@ -796,7 +796,7 @@ internal static partial class Transport
         // ohne Meldung kommt die Möwe nach Ablauf trotzdem
         if (now > fight.CallTime + 44 + 45)
         {
-          gr.Log.LogInfo("Walküren-Transport: keine Wächter gemeldet (Spieler fort?), die Möwe kommt so.");
+          CourierAnchor.Log.LogInfo("Walküren-Transport: keine Wächter gemeldet (Spieler fort?), die Möwe kommt so.");
           Finale(fight);
         }
         continue;
@@ -804,7 +804,7 @@ internal static partial class Transport
       // Absicherung gegen verlorene Meldungen: 20 Spielminuten nach der Meldung kommt die Möwe so
       if (now > fight.ReportedAt + FightSeconds)
       {
-        gr.Log.LogInfo($"Walküren-Transport: Wächter-Kampf für Spieler {fight.PlayerId} nach {20:0} Minuten beendet, die Möwe kommt so.");
+        CourierAnchor.Log.LogInfo($"Walküren-Transport: Wächter-Kampf für Spieler {fight.PlayerId} nach {20:0} Minuten beendet, die Möwe kommt so.");
         Finale(fight);
         continue;
       }
@@ -820,7 +820,7 @@ internal static partial class Transport
       }
       if (!alive)
       {
-        gr.Log.LogInfo("Walküren-Transport: alle Wächter gefallen.");
+        CourierAnchor.Log.LogInfo("Walküren-Transport: alle Wächter gefallen.");
         Finale(fight);
       }
     }
@@ -849,7 +849,7 @@ internal static partial class Transport
     fight.Reported = true;
     fight.ReportedAt = Now;
     fight.NextCheck = Now + 3;
-    gr.Log.LogInfo($"Walküren-Transport: {count} Wächter für Spieler {playerId} gemeldet.");
+    CourierAnchor.Log.LogInfo($"Walküren-Transport: {count} Wächter für Spieler {playerId} gemeldet.");
     // A report of zero guards ends the fight at once.
     if (count == 0) Finale(fight);
   }

@@ -20,7 +20,7 @@ namespace GC.Server.Leash
     /// </summary>
     internal static class Plugin
     {
-        internal static ManualLogSource Log => ea.Log;
+        internal static ManualLogSource Log => LeashAnchor.Log;
         internal static ConfigEntry<bool> Enabled = null!;
         internal static ConfigEntry<float> SlipDistance = null!;
         internal static ConfigEntry<float> CheckInterval = null!;

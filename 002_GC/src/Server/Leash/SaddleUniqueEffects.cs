@@ -112,7 +112,7 @@ internal static class SaddleUniqueEffects
 
 	/** Je Bild vom Kern: Absteigen erkennen, Fallschaden-Schonfrist ablaufen lassen,
 	 *  Herden-Flag und Schutz setzen, Funkenflug über die eigene Taste. */
-	internal static void Tick() => ea.Module?.Guard("Sondersättel", TickAction);
+	internal static void Tick() => LeashAnchor.Module?.Guard("Sondersättel", TickAction);
 
 	private static readonly Action TickAction = TickLocal;
 	private static bool wasRiding;

@@ -25,9 +25,9 @@ namespace GC.Server.ModTiere
             // Register with the core module first; the later steps need Module, and Module.Guard
             // in Update relies on this having run.
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            // ea gets the plugin's logger and module before any patch is applied.
-            ea.Log = Logger;
-            ea.Module = Module;
+            // LeashAnchor gets the plugin's logger and module before any patch is applied.
+            LeashAnchor.Log = Logger;
+            LeashAnchor.Module = Module;
             Harmony harmony = new Harmony(GcMod.Guid);
             // Care and Saddles bind their config entries before patching and before the menu below
             // reads Care.Enabled and the other Care settings.

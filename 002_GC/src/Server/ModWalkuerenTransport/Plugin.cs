@@ -24,8 +24,8 @@ namespace GC.Server.ModWalkuerenTransport
             Module = GcKern.Register(this, Logger, GcMod.Info);
             // Set before Transport.Init so shared code can log and query the module while it
             // starts.
-            gr.Log = Logger;
-            gr.Module = Module;
+            CourierAnchor.Log = Logger;
+            CourierAnchor.Module = Module;
             Harmony harmony = new Harmony("sollavex.gc.walkuerentransport");
             Transport.Init(Config);
             Module.TakeOverOldSettings();

@@ -22,7 +22,7 @@ internal static class Plugin
 	internal static ConfigEntry<bool> Enabled = null!;
 	internal static ConfigEntry<Editors> EditBy = null!;
 
-	internal static bool On => Enabled.Value && cr.OnServer;
+	internal static bool On => Enabled.Value && PortalNamesAnchor.OnServer;
 
 	private static readonly List<string> Stored = new();
 	private static List<string> received = new();
@@ -32,7 +32,7 @@ internal static class Plugin
 
 	internal static void Init(ConfigFile Config, Harmony harmony)
 	{
-		Log = cr.Log;
+		Log = PortalNamesAnchor.Log;
 		Enabled = Gc.BindSynced(Config, "6 - Portal Names", "Enabled", true, "Gemeinsame Server-Liste der Portalnamen für den Portal-Dialog von GC_Client (wird vom Server vorgegeben).");
 		EditBy = Gc.BindSynced(Config, "6 - Portal Names", "EditBy", Editors.Admins, "Wer die Server-Liste bearbeiten darf: Admins oder Everyone (alle Spieler).");
 		GcPortalNames.Register("server", 10, () => GcLoc.Get("gcsv_pn_title"), () => On && haveList,

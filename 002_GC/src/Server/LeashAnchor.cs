@@ -4,13 +4,12 @@ using GC.Shared;
 namespace GC.Server
 {
     /// <summary>
-    /// Der gemeinsame Anker einer GC-Gruppe: Log und Modul für den
-    /// gemeinsam genutzten Code.
+    /// Der Anker der Tiere: Log und Modul für den gemeinsam genutzten Code der Leinen.
     /// </summary>
-    internal static class gr
+    internal static class LeashAnchor
     {
         /// <summary>
-        /// Both fields are set by a plugin's Awake; until then they are null.
+        /// Both fields are set by the Tiere plugin's Awake; until then they are null.
         /// </summary>
         internal static ManualLogSource Log;
         internal static GcModule Module;

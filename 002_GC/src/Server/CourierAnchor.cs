@@ -4,12 +4,13 @@ using GC.Shared;
 namespace GC.Server
 {
     /// <summary>
-    /// Der Anker der Tiere: Log und Modul für den gemeinsam genutzten Code der Leinen.
+    /// Der gemeinsame Anker einer GC-Gruppe: Log und Modul für den
+    /// gemeinsam genutzten Code.
     /// </summary>
-    internal static class ea
+    internal static class CourierAnchor
     {
         /// <summary>
-        /// Both fields are set by the Tiere plugin's Awake; until then they are null.
+        /// Both fields are set by a plugin's Awake; until then they are null.
         /// </summary>
         internal static ManualLogSource Log;
         internal static GcModule Module;

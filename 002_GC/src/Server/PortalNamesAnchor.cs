@@ -4,7 +4,7 @@ using GC.Shared;
 
 namespace GC.Server;
 
-internal static class cr
+internal static class PortalNamesAnchor
 {
 	internal static ManualLogSource Log = null!;
 	internal static GcModule Module = null!;
