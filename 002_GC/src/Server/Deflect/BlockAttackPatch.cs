@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace GC.Server.Deflect;
 
-//! Das Finale nach einer Schilddeckung (IV): Eine perfekte Parade (der erste
+//! Das Finale nach einer Schilddeckung: Eine perfekte Parade (der erste
 //! Treffer nach dem Wechsel in die Deckung) gegen ein Geschoss schlägt dieses
 //! zurück. Ob die Parade gegriffen hat, zeigt der blockbare Schaden: Bleibt er
 //! unverändert, geschieht nichts. Das getroffene Geschoss steht im gemeinsamen
@@ -44,7 +44,7 @@ internal static class BlockAttackPatch
 		if (__state.Blockable > 0f && hit.GetTotalBlockableDamage() >= __state.Blockable - 0.01f)
 			return;
 
-		//! Projektil und Geschwindigkeit wie im Wurf (IV) (VI)
+		//! Projektil und Geschwindigkeit wie im Wurf
 		GameObject? bolt = null;
 		float speed = Plugin.FallbackSpeed.Value;
 		Projectile? current = ProjectileOnHitPatch.Current;

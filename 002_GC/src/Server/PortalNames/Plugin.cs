@@ -13,7 +13,7 @@ namespace GC.Server.PortalNames;
 
 internal static class Plugin
 {
-	//! Routed-RPC-Namen (VIII)
+	//! Routed-RPC-Namen
 	internal const string RpcRequest = "GC_PortalNames_Request";
 	internal const string RpcEdit = "GC_PortalNames_Edit";
 	internal const string RpcList = "GC_PortalNames_List";
@@ -55,7 +55,7 @@ internal static class Plugin
 			ZRoutedRpc.instance.InvokeRoutedRPC(RpcEdit, add, GcPortalNames.Clean(name));
 	}
 
-	//! Client gegen die Liste eines frischen Servers tauschen (III, II)
+	//! Client gegen die Liste eines frischen Servers tauschen
 	internal static void ResetClient()
 	{
 		received = new List<string>();
@@ -76,7 +76,7 @@ internal static class Plugin
 		version++;
 	}
 
-	//! Server: Änderungen entgegennehmen, prüfen, speichern, verteilen (VII)
+	//! Server: Änderungen entgegennehmen, prüfen, speichern, verteilen
 
 	internal static void OnRequest(long sender)
 	{
@@ -120,7 +120,7 @@ internal static class Plugin
 		SendList(0); //! an alle
 	}
 
-	//! Wer darf: Admins oder alle (EditBy, II); die Sitzung des Servers zählt auch auf einem Listen-Server
+	//! Wer darf: Admins oder alle (EditBy); die Sitzung des Servers zählt auch auf einem Listen-Server
 	private static bool MayEdit(long sender)
 	{
 		if (EditBy.Value == Editors.Everyone || (sender == ZNet.GetUID() && !ZNet.instance.IsDedicated()))
@@ -138,7 +138,7 @@ internal static class Plugin
 		ZRoutedRpc.instance.InvokeRoutedRPC(target, RpcList, pkg);
 	}
 
-	//! Je Welt (VIII): config/GC_Server/portalnames_<Welt>.txt, eine Zeile je Name, UTF-8
+	//! Je Welt: config/GC_Server/portalnames_<Welt>.txt, eine Zeile je Name, UTF-8
 
 	private static string FileName()
 	{
@@ -184,7 +184,7 @@ internal static class Plugin
 	}
 }
 
-//! Bei jedem Spielstart: Client-Liste zurücksetzen und die RPCs anmelden (III)
+//! Bei jedem Spielstart: Client-Liste zurücksetzen und die RPCs anmelden
 [HarmonyPatch(typeof(Game), "Start")]
 internal static class GameStartPatch
 {
