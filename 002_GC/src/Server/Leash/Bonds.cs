@@ -125,46 +125,46 @@ internal static class Bonds
 		Player localPlayer = Player.m_localPlayer;
 		Animals.Clear();
 		Holder.ClearHolder();
-		foreach (Link item in Links.Active)
+		foreach (Link link in Links.Active)
 		{
-			if ((UnityEngine.Object)item.Holder != (UnityEngine.Object)localPlayer || item.Animal == null || item.Traveling)
+			if (link.Holder != localPlayer || link.Animal == null || link.Traveling)
 			{
 				continue;
 			}
-			BondStats bondStats = Current(item);
-			if (bondStats.AnimalAny)
+			BondStats bond = Current(link);
+			if (bond.AnimalAny)
 			{
-				Animals[item.Animal] = bondStats;
+				Animals[link.Animal] = bond;
 			}
-			Character animal = item.Animal;
-			Holder.HolderCarry += bondStats.HolderCarry + LeashUniqueEffects.Carry(animal, bondStats);
-			Holder.HolderSpeed += bondStats.HolderSpeed;
-			Holder.HolderRegen += bondStats.HolderRegen;
-			Holder.HolderHunt += bondStats.HolderHunt;
+			Character animal = link.Animal;
+			Holder.HolderCarry += bond.HolderCarry + LeashUniqueEffects.Carry(animal, bond);
+			Holder.HolderSpeed += bond.HolderSpeed;
+			Holder.HolderRegen += bond.HolderRegen;
+			Holder.HolderHunt += bond.HolderHunt;
 			// Additive stats stack across several leashes; reveal, watch, stealth and swim take
 			// the largest single value instead.
-			Holder.HolderReveal = Mathf.Max(Holder.HolderReveal, bondStats.HolderReveal);
-			Holder.HolderWatch = Mathf.Max(Holder.HolderWatch, bondStats.HolderWatch);
-			Holder.HolderStealth = Mathf.Max(Holder.HolderStealth, bondStats.HolderStealth);
-			Holder.HolderSwim = Mathf.Max(Holder.HolderSwim, bondStats.Swim);
-			ApplyFeed(item.Tame, bondStats.Feed);
-			ApplyLight(item.View, bondStats.Light);
+			Holder.HolderReveal = Mathf.Max(Holder.HolderReveal, bond.HolderReveal);
+			Holder.HolderWatch = Mathf.Max(Holder.HolderWatch, bond.HolderWatch);
+			Holder.HolderStealth = Mathf.Max(Holder.HolderStealth, bond.HolderStealth);
+			Holder.HolderSwim = Mathf.Max(Holder.HolderSwim, bond.Swim);
+			ApplyFeed(link.Tame, bond.Feed);
+			ApplyLight(link.View, bond.Light);
 		}
-		Character character = Saddles.RiddenMount(localPlayer);
-		if ((UnityEngine.Object)character != (UnityEngine.Object)null)
+		Character mount = Saddles.RiddenMount(localPlayer);
+		if (mount != null)
 		{
-			BondStats bondStats2 = Saddles.Bond(character);
-			if (bondStats2.AnimalAny)
+			BondStats saddleBond = Saddles.Bond(mount);
+			if (saddleBond.AnimalAny)
 			{
 				// A ridden mount that is also leashed merges both bonds rather than letting the
 				// saddle overwrite the leash.
-				Animals[character] = (Animals.TryGetValue(character, out var value) ? value.With(bondStats2) : bondStats2);
+				Animals[mount] = Animals.TryGetValue(mount, out var leashBond) ? leashBond.With(saddleBond) : saddleBond;
 			}
 		}
 		Illusions.AddBonds(Animals);
-		foreach (KeyValuePair<Character, BondStats> animal2 in Animals)
+		foreach (KeyValuePair<Character, BondStats> pair in Animals)
 		{
-			if (animal2.Value.Fearless && !(animal2.Key == null) && animal2.Key.m_baseAI is MonsterAI ai)
+			if (pair.Value.Fearless && pair.Key != null && pair.Key.m_baseAI is MonsterAI ai)
 			{
 				ApplyFearless(ai);
 			}
@@ -177,7 +177,7 @@ internal static class Bonds
 		if (Time.time >= nextHotbarScan)
 		{
 			nextHotbarScan = Time.time + 1f;
-			Tamer = ((localPlayer != null) ? HotbarTamer(localPlayer) : 0f);
+			Tamer = localPlayer != null ? HotbarTamer(localPlayer) : 0f;
 			PublishTamer(localPlayer);
 		}
 	}
@@ -197,37 +197,37 @@ internal static class Bonds
 
 	private static float HotbarTamer(Player player)
 	{
-		float num = 0f;
+		float tamer = 0f;
 		Inventory inventory = player.GetInventory();
 		for (int i = 0; i < Math.Min(8, inventory.GetWidth()); i++)
 		{
-			ItemDrop.ItemData itemAt = inventory.GetItemAt(i, 0);
-			if (itemAt != null && Plugin.IsLeash(itemAt, out Tier _))
+			ItemDrop.ItemData slotItem = inventory.GetItemAt(i, 0);
+			if (slotItem != null && Plugin.IsLeash(slotItem, out Tier _))
 			{
-				num = Mathf.Max(num, Of(itemAt).Tamer);
+				tamer = Mathf.Max(tamer, Of(slotItem).Tamer);
 			}
 		}
 		foreach (ItemDrop.ItemData item in LeashBar.OpenItems(player))
 		{
 			if (Plugin.IsLeash(item, out Tier _))
 			{
-				num = Mathf.Max(num, Of(item).Tamer);
+				tamer = Mathf.Max(tamer, Of(item).Tamer);
 			}
 		}
-		return num;
+		return tamer;
 	}
 
 	private static void PublishTamer(Player local)
 	{
-		ZNetView zNetView = (((UnityEngine.Object)local != (UnityEngine.Object)null) ? local.m_nview : null);
-		if ((UnityEngine.Object)zNetView == (UnityEngine.Object)null || !zNetView.IsValid() || !zNetView.IsOwner())
+		ZNetView view = local != null ? local.m_nview : null;
+		if (view == null || !view.IsValid() || !view.IsOwner())
 		{
 			return;
 		}
-		ZDO zDO = zNetView.GetZDO();
-		if (Mathf.Abs(zDO.GetFloat(TamerHash, 0f) - Tamer) > 0.01f)
+		ZDO zdo = view.GetZDO();
+		if (Mathf.Abs(zdo.GetFloat(TamerHash, 0f) - Tamer) > 0.01f)
 		{
-			zDO.Set(TamerHash, Tamer);
+			zdo.Set(TamerHash, Tamer);
 		}
 	}
 
@@ -242,37 +242,37 @@ internal static class Bonds
 		{
 			return;
 		}
-		float num = Mathf.Min(healTimer, 2f);
+		float seconds = Mathf.Min(healTimer, 2f);
 		healTimer = 0f;
-		foreach (KeyValuePair<Character, BondStats> animal in Animals)
+		foreach (KeyValuePair<Character, BondStats> pair in Animals)
 		{
-			Character key = animal.Key;
-			BondStats value = animal.Value;
-			if (key == null || (value.Regen <= 0f && value.Youth <= 0f) || key.IsDead())
+			Character animal = pair.Key;
+			BondStats bond = pair.Value;
+			if (animal == null || (bond.Regen <= 0f && bond.Youth <= 0f) || animal.IsDead())
 			{
 				continue;
 			}
-			float maxHealth = key.GetMaxHealth();
-			float health = key.GetHealth();
+			float maxHealth = animal.GetMaxHealth();
+			float health = animal.GetHealth();
 			if (!(health >= maxHealth))
 			{
-				BaseAI mBaseAI = key.m_baseAI;
+				BaseAI ai = animal.m_baseAI;
 				// Youth fully heals an animal that has gone unhurt for at least Youth seconds;
 				// otherwise Regen heals a percentage of max health. For example, Regen 10 on 500
 				// max health over 1 second heals 500*10/100/10 = 5.
-				if (value.Youth > 0f && (UnityEngine.Object)mBaseAI != (UnityEngine.Object)null && mBaseAI.m_timeSinceHurt >= value.Youth)
+				if (bond.Youth > 0f && ai != null && ai.m_timeSinceHurt >= bond.Youth)
 				{
-					key.Heal(maxHealth - health, showText: true);
+					animal.Heal(maxHealth - health, showText: true);
 				}
-				else if (value.Regen > 0f)
+				else if (bond.Regen > 0f)
 				{
-					key.Heal(maxHealth * value.Regen / 100f / 10f * num, showText: false);
+					animal.Heal(maxHealth * bond.Regen / 100f / 10f * seconds, showText: false);
 				}
 			}
 		}
-		if ((UnityEngine.Object)local != (UnityEngine.Object)null && Holder.HolderRegen > 0f && !local.IsDead() && local.GetHealth() < local.GetMaxHealth())
+		if (local != null && Holder.HolderRegen > 0f && !local.IsDead() && local.GetHealth() < local.GetMaxHealth())
 		{
-			local.Heal(Holder.HolderRegen * num, showText: false);
+			local.Heal(Holder.HolderRegen * seconds, showText: false);
 		}
 	}
 
@@ -282,7 +282,7 @@ internal static class Bonds
 	/// </summary>
 	private static void ApplyFeed(Tameable tame, float feed)
 	{
-		if (!(tame == null) && !(feed <= 0f))
+		if (tame != null && !(feed <= 0f))
 		{
 			if (!OriginalFed.ContainsKey(tame))
 			{
@@ -305,16 +305,16 @@ internal static class Bonds
 			return;
 		}
 		DeadTames.Clear();
-		foreach (KeyValuePair<Tameable, float> item in OriginalFed)
+		foreach (KeyValuePair<Tameable, float> pair in OriginalFed)
 		{
-			if (item.Key == null || !FedThisFrame.Contains(item.Key))
+			if (pair.Key == null || !FedThisFrame.Contains(pair.Key))
 			{
-				DeadTames.Add(item.Key);
+				DeadTames.Add(pair.Key);
 			}
 		}
 		foreach (Tameable deadTame in DeadTames)
 		{
-			if ((UnityEngine.Object)deadTame != (UnityEngine.Object)null)
+			if (deadTame != null)
 			{
 				deadTame.m_fedDuration = OriginalFed[deadTame];
 			}
@@ -354,21 +354,21 @@ internal static class Bonds
 			return;
 		}
 		DeadMonsters.Clear();
-		foreach (KeyValuePair<MonsterAI, Fear> item in OriginalFear)
+		foreach (KeyValuePair<MonsterAI, Fear> pair in OriginalFear)
 		{
-			if (item.Key == null || !BraveThisFrame.Contains(item.Key))
+			if (pair.Key == null || !BraveThisFrame.Contains(pair.Key))
 			{
-				DeadMonsters.Add(item.Key);
+				DeadMonsters.Add(pair.Key);
 			}
 		}
 		foreach (MonsterAI deadMonster in DeadMonsters)
 		{
-			if ((UnityEngine.Object)deadMonster != (UnityEngine.Object)null && OriginalFear.TryGetValue(deadMonster, out var value))
+			if (deadMonster != null && OriginalFear.TryGetValue(deadMonster, out var fear))
 			{
-				deadMonster.m_fleeIfLowHealth = value.LowHealth;
-				deadMonster.m_fleeIfHurtWhenTargetCantBeReached = value.Unreachable;
-				deadMonster.m_fleeIfNotAlerted = value.NotAlerted;
-				deadMonster.m_afraidOfFire = value.Fire;
+				deadMonster.m_fleeIfLowHealth = fear.LowHealth;
+				deadMonster.m_fleeIfHurtWhenTargetCantBeReached = fear.Unreachable;
+				deadMonster.m_fleeIfNotAlerted = fear.NotAlerted;
+				deadMonster.m_afraidOfFire = fear.Fire;
 			}
 			OriginalFear.Remove(deadMonster);
 		}
@@ -381,14 +381,14 @@ internal static class Bonds
 	/// </summary>
 	private static void ApplyLight(ZNetView view, float radius)
 	{
-		if ((UnityEngine.Object)view == (UnityEngine.Object)null || !view.IsValid() || !view.IsOwner())
+		if (view == null || !view.IsValid() || !view.IsOwner())
 		{
 			return;
 		}
-		ZDO zDO = view.GetZDO();
-		if (Mathf.Abs(zDO.GetFloat(LightHash, 0f) - radius) > 0.01f)
+		ZDO zdo = view.GetZDO();
+		if (Mathf.Abs(zdo.GetFloat(LightHash, 0f) - radius) > 0.01f)
 		{
-			zDO.Set(LightHash, radius);
+			zdo.Set(LightHash, radius);
 		}
 	}
 
@@ -398,39 +398,39 @@ internal static class Bonds
 	/// </summary>
 	private static void UpdateLight(Tameable tame, ZDO zdo)
 	{
-		float num = zdo.GetFloat(LightHash);
-		if (num > 0f && (UnityEngine.Object)Links.HolderOf(zdo) == (UnityEngine.Object)null)
+		float radius = zdo.GetFloat(LightHash);
+		if (radius > 0f && Links.HolderOf(zdo) == null)
 		{
-			num = 0f;
+			radius = 0f;
 		}
-		Lights.TryGetValue(tame, out var value);
-		if (num <= 0f)
+		Lights.TryGetValue(tame, out var light);
+		if (radius <= 0f)
 		{
-			if ((UnityEngine.Object)value != (UnityEngine.Object)null)
+			if (light != null)
 			{
-				UnityEngine.Object.Destroy(value.gameObject);
+				UnityEngine.Object.Destroy(light.gameObject);
 			}
 			Lights.Remove(tame);
 			return;
 		}
-		if ((UnityEngine.Object)value == (UnityEngine.Object)null)
+		if (light == null)
 		{
-			GameObject gameObject = new GameObject("GC_LeashLight");
-			gameObject.transform.SetParent(tame.transform, worldPositionStays: false);
-			gameObject.transform.localPosition = Vector3.up * 1.2f;
-			value = gameObject.AddComponent<Light>();
-			value.type = LightType.Point;
-			value.color = new Color(1f, 0.82f, 0.45f);
-			value.intensity = 1.4f;
-			value.shadows = LightShadows.None;
-			Lights[tame] = value;
+			GameObject lightObject = new GameObject("GC_LeashLight");
+			lightObject.transform.SetParent(tame.transform, worldPositionStays: false);
+			lightObject.transform.localPosition = Vector3.up * 1.2f;
+			light = lightObject.AddComponent<Light>();
+			light.type = LightType.Point;
+			light.color = new Color(1f, 0.82f, 0.45f);
+			light.intensity = 1.4f;
+			light.shadows = LightShadows.None;
+			Lights[tame] = light;
 		}
-		value.range = num;
+		light.range = radius;
 	}
 
 	internal static void ClearLight(ZNetView view)
 	{
-		if (!((UnityEngine.Object)view == (UnityEngine.Object)null) && view.IsValid() && view.IsOwner() && view.GetZDO().GetFloat(LightHash, 0f) > 0f)
+		if (view != null && view.IsValid() && view.IsOwner() && view.GetZDO().GetFloat(LightHash, 0f) > 0f)
 		{
 			view.GetZDO().Set(LightHash, 0f);
 		}
@@ -447,51 +447,51 @@ internal static class Bonds
 			return;
 		}
 		nextReveal = Time.time + 2f;
-		Minimap instance = Minimap.instance;
-		if ((UnityEngine.Object)instance == (UnityEngine.Object)null)
+		Minimap minimap = Minimap.instance;
+		if (minimap == null)
 		{
 			return;
 		}
 		ResolvePins();
 		foreach (object revealPin in RevealPins)
 		{
-			removePin?.Invoke(instance, new object[1] { revealPin });
+			removePin?.Invoke(minimap, new object[1] { revealPin });
 		}
 		RevealPins.Clear();
-		if ((UnityEngine.Object)local == (UnityEngine.Object)null || radius <= 0f || addPin == null)
+		if (local == null || radius <= 0f || addPin == null)
 		{
 			return;
 		}
-		bool[] mVisibleIconTypes = instance.m_visibleIconTypes;
+		bool[] visibleIconTypes = minimap.m_visibleIconTypes;
 		// Enemy pins are skipped when the map has this icon type turned off.
-		int num = 11;
-		if (mVisibleIconTypes != null && num < mVisibleIconTypes.Length && !mVisibleIconTypes[num])
+		int pinType = 11;
+		if (visibleIconTypes != null && pinType < visibleIconTypes.Length && !visibleIconTypes[pinType])
 		{
 			return;
 		}
 		Nearby.Clear();
 		Character.GetCharactersInRange(local.transform.position, radius, Nearby);
 		ParameterInfo[] parameters = addPin.GetParameters();
-		foreach (Character item in Nearby)
+		foreach (Character character in Nearby)
 		{
-			if (!(item == null) && !item.IsPlayer() && !item.IsTamed() && !item.IsDead() && BaseAI.IsEnemy(local, item))
+			if (character != null && !character.IsPlayer() && !character.IsTamed() && !character.IsDead() && BaseAI.IsEnemy(local, character))
 			{
-				object[] array = new object[parameters.Length];
-				array[0] = item.transform.position;
-				array[1] = Minimap.PinType.RandomEvent;
-				array[2] = "";
-				array[3] = false;
-				array[4] = false;
+				object[] args = new object[parameters.Length];
+				args[0] = character.transform.position;
+				args[1] = Minimap.PinType.RandomEvent;
+				args[2] = "";
+				args[3] = false;
+				args[4] = false;
 				// Trailing AddPin parameters get their declared default or a zero value, so the
 				// call works whatever the parameter count beyond five.
 				for (int i = 5; i < parameters.Length; i++)
 				{
-					array[i] = ((!parameters[i].HasDefaultValue) ? (parameters[i].ParameterType.IsValueType ? Activator.CreateInstance(parameters[i].ParameterType) : null) : (parameters[i].DefaultValue ?? (parameters[i].ParameterType.IsValueType ? Activator.CreateInstance(parameters[i].ParameterType) : null)));
+					args[i] = ((!parameters[i].HasDefaultValue) ? (parameters[i].ParameterType.IsValueType ? Activator.CreateInstance(parameters[i].ParameterType) : null) : (parameters[i].DefaultValue ?? (parameters[i].ParameterType.IsValueType ? Activator.CreateInstance(parameters[i].ParameterType) : null)));
 				}
-				object obj = addPin.Invoke(instance, array);
-				if (obj != null)
+				object pin = addPin.Invoke(minimap, args);
+				if (pin != null)
 				{
-					RevealPins.Add(obj);
+					RevealPins.Add(pin);
 				}
 			}
 		}
@@ -509,16 +509,16 @@ internal static class Bonds
 		}
 		pinsResolved = true;
 		MethodInfo[] methods = typeof(Minimap).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-		foreach (MethodInfo methodInfo in methods)
+		foreach (MethodInfo method in methods)
 		{
-			ParameterInfo[] parameters = methodInfo.GetParameters();
-			if (methodInfo.Name == "AddPin" && parameters.Length >= 5 && parameters[0].ParameterType == typeof(Vector3) && parameters[1].ParameterType == typeof(Minimap.PinType))
+			ParameterInfo[] parameters = method.GetParameters();
+			if (method.Name == "AddPin" && parameters.Length >= 5 && parameters[0].ParameterType == typeof(Vector3) && parameters[1].ParameterType == typeof(Minimap.PinType))
 			{
-				addPin = methodInfo;
+				addPin = method;
 			}
-			else if (methodInfo.Name == "RemovePin" && parameters.Length == 1 && parameters[0].ParameterType == typeof(Minimap.PinData))
+			else if (method.Name == "RemovePin" && parameters.Length == 1 && parameters[0].ParameterType == typeof(Minimap.PinData))
 			{
-				removePin = methodInfo;
+				removePin = method;
 			}
 		}
 	}
@@ -535,24 +535,24 @@ internal static class Bonds
 		}
 		nextWatch = Time.time + 0.5f;
 		WatchedNow.Clear();
-		if ((UnityEngine.Object)local != (UnityEngine.Object)null && radius > 0f)
+		if (local != null && radius > 0f)
 		{
 			Nearby.Clear();
 			Character.GetCharactersInRange(local.transform.position, radius, Nearby);
-			foreach (Character item in Nearby)
+			foreach (Character character in Nearby)
 			{
-				if (!(item == null) && !item.IsPlayer() && !item.IsTamed() && !item.IsDead() && BaseAI.IsEnemy(local, item))
+				if (character != null && !character.IsPlayer() && !character.IsTamed() && !character.IsDead() && BaseAI.IsEnemy(local, character))
 				{
-					WatchedNow.Add(item);
-					Gc.Highlight(Visual(item), WatchColor);
+					WatchedNow.Add(character);
+					Gc.Highlight(Visual(character), WatchColor);
 				}
 			}
 		}
-		foreach (Character item2 in Watched)
+		foreach (Character character in Watched)
 		{
-			if (!(item2 == null) && !WatchedNow.Contains(item2))
+			if (character != null && !WatchedNow.Contains(character))
 			{
-				Gc.ResetHighlight(Visual(item2));
+				Gc.ResetHighlight(Visual(character));
 			}
 		}
 		Watched.Clear();
@@ -561,7 +561,7 @@ internal static class Bonds
 
 	internal static GameObject Visual(Character character)
 	{
-		if (!(character.m_visual != null))
+		if (character.m_visual == null)
 		{
 			return character.gameObject;
 		}
@@ -571,13 +571,13 @@ internal static class Bonds
 	internal static bool TryGet(Character character, out BondStats bond)
 	{
 		bond = BondStats.None;
-		return Animals.Count > 0 && !(character == null) && Animals.TryGetValue(character, out bond);
+		return Animals.Count > 0 && character != null && Animals.TryGetValue(character, out bond);
 	}
 
 	internal static bool IsFainted(Character character)
 	{
-		ZNetView zNetView = (((UnityEngine.Object)character != (UnityEngine.Object)null) ? character.m_nview : null);
-		return (UnityEngine.Object)zNetView != (UnityEngine.Object)null && zNetView.IsValid() && zNetView.GetZDO().GetLong(FaintHash, 0L) != 0;
+		ZNetView view = character != null ? character.m_nview : null;
+		return view != null && view.IsValid() && view.GetZDO().GetLong(FaintHash, 0L) != 0;
 	}
 
 	/// <summary>
@@ -587,8 +587,8 @@ internal static class Bonds
 	/// </summary>
 	internal static void PreventDeath(Character animal, ref float health)
 	{
-		ZNetView mNview = animal.m_nview;
-		if (!((UnityEngine.Object)mNview == (UnityEngine.Object)null) && mNview.IsValid() && mNview.IsOwner() && !((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null) && animal.IsTamed())
+		ZNetView view = animal.m_nview;
+		if (view != null && view.IsValid() && view.IsOwner() && ZNet.instance != null && animal.IsTamed())
 		{
 			if (IsFainted(animal))
 			{
@@ -599,7 +599,7 @@ internal static class Bonds
 				health = 1f;
 				// The faint deadline is stored as server-time ticks, so every peer compares it
 				// against the same clock; zero means not fainted.
-				mNview.GetZDO().Set(FaintHash, ZNet.instance.GetTime().AddSeconds(bond.Revive).Ticks);
+				view.GetZDO().Set(FaintHash, ZNet.instance.GetTime().AddSeconds(bond.Revive).Ticks);
 				EnterFaint(animal);
 				Link link = Links.ForAnimal(animal);
 				if (link != null)
@@ -616,16 +616,16 @@ internal static class Bonds
 	/// </summary>
 	internal static bool FaintFor(Character animal, float seconds)
 	{
-		ZNetView zNetView = (((UnityEngine.Object)animal != (UnityEngine.Object)null) ? animal.m_nview : null);
-		if ((UnityEngine.Object)animal == (UnityEngine.Object)null || (UnityEngine.Object)zNetView == (UnityEngine.Object)null || !zNetView.IsValid() || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null || animal.IsDead() || IsFainted(animal))
+		ZNetView view = animal != null ? animal.m_nview : null;
+		if (animal == null || view == null || !view.IsValid() || ZNet.instance == null || animal.IsDead() || IsFainted(animal))
 		{
 			return false;
 		}
-		if (!zNetView.IsOwner())
+		if (!view.IsOwner())
 		{
-			zNetView.ClaimOwnership();
+			view.ClaimOwnership();
 		}
-		zNetView.GetZDO().Set(FaintHash, ZNet.instance.GetTime().AddSeconds(seconds).Ticks);
+		view.GetZDO().Set(FaintHash, ZNet.instance.GetTime().AddSeconds(seconds).Ticks);
 		EnterFaint(animal);
 		Link link = Links.ForAnimal(animal);
 		if (link != null)
@@ -637,18 +637,18 @@ internal static class Bonds
 
 	internal static bool Wake(Character animal)
 	{
-		ZNetView zNetView = (((UnityEngine.Object)animal != (UnityEngine.Object)null) ? animal.m_nview : null);
-		if ((UnityEngine.Object)animal == (UnityEngine.Object)null || (UnityEngine.Object)zNetView == (UnityEngine.Object)null || !zNetView.IsValid() || !IsFainted(animal))
+		ZNetView view = animal != null ? animal.m_nview : null;
+		if (animal == null || view == null || !view.IsValid() || !IsFainted(animal))
 		{
 			return false;
 		}
-		if (!zNetView.IsOwner())
+		if (!view.IsOwner())
 		{
-			zNetView.ClaimOwnership();
+			view.ClaimOwnership();
 		}
 		// Setting the deadline to 1 tick keeps the animal marked fainted until the owner's next
 		// hold pass, which sees the deadline as already past and runs the normal revive.
-		zNetView.GetZDO().Set(FaintHash, 1L);
+		view.GetZDO().Set(FaintHash, 1L);
 		return true;
 	}
 
@@ -663,22 +663,22 @@ internal static class Bonds
 			return;
 		}
 		nextScan = Time.time + 0.25f;
-		foreach (Tameable item in Rope.All)
+		foreach (Tameable tame in Rope.All)
 		{
-			if (!(item == null) && !(item.m_nview == null) && item.m_nview.IsValid())
+			if (tame != null && tame.m_nview != null && tame.m_nview.IsValid())
 			{
-				ZDO zDO = item.m_nview.GetZDO();
-				UpdateLight(item, zDO);
-				Character character = item.m_character;
-				if (!(character == null))
+				ZDO zdo = tame.m_nview.GetZDO();
+				UpdateLight(tame, zdo);
+				Character animal = tame.m_character;
+				if (animal != null)
 				{
-					if (zDO.GetLong(FaintHash, 0L) == 0L)
+					if (zdo.GetLong(FaintHash, 0L) == 0L)
 					{
-						LeaveFaint(character);
+						LeaveFaint(animal);
 						continue;
 					}
-					Posts.ClaimFromServer(item.m_nview);
-					EnterFaint(character);
+					Posts.ClaimFromServer(tame.m_nview);
+					EnterFaint(animal);
 				}
 			}
 		}
@@ -691,44 +691,44 @@ internal static class Bonds
 	/// </summary>
 	private static void HoldFainted()
 	{
-		if (Fainted.Count == 0 || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null)
+		if (Fainted.Count == 0 || ZNet.instance == null)
 		{
 			return;
 		}
-		long ticks = ZNet.instance.GetTime().Ticks;
+		long now = ZNet.instance.GetTime().Ticks;
 		Waking.Clear();
-		foreach (Character item in Fainted)
+		foreach (Character animal in Fainted)
 		{
-			if (item == null || item.m_nview == null || !item.m_nview.IsValid() || !item.m_nview.IsOwner())
+			if (animal == null || animal.m_nview == null || !animal.m_nview.IsValid() || !animal.m_nview.IsOwner())
 			{
 				continue;
 			}
-			BaseAI mBaseAI = item.m_baseAI;
-			if (mBaseAI != null && mBaseAI.enabled)
+			BaseAI ai = animal.m_baseAI;
+			if (ai != null && ai.enabled)
 			{
-				PausedAi[mBaseAI] = true;
-				mBaseAI.enabled = false;
+				PausedAi[ai] = true;
+				ai.enabled = false;
 			}
-			item.SetMoveDir(Vector3.zero);
-			item.SetRun(run: false);
-			ClearLingering(item);
-			long @long = item.m_nview.GetZDO().GetLong(FaintHash, 0L);
-			if (@long != 0L && ticks >= @long)
+			animal.SetMoveDir(Vector3.zero);
+			animal.SetRun(run: false);
+			ClearLingering(animal);
+			long deadline = animal.m_nview.GetZDO().GetLong(FaintHash, 0L);
+			if (deadline != 0L && now >= deadline)
 			{
-				Waking.Add(item);
+				Waking.Add(animal);
 			}
 		}
-		foreach (Character item2 in Waking)
+		foreach (Character animal in Waking)
 		{
 			// Clearing the flag to 0 is what other peers see on their next scan to leave the
 			// faint.
-			item2.SetHealth(item2.GetMaxHealth());
-			item2.m_nview.GetZDO().Set(FaintHash, 0L);
-			LeaveFaint(item2);
+			animal.SetHealth(animal.GetMaxHealth());
+			animal.m_nview.GetZDO().Set(FaintHash, 0L);
+			LeaveFaint(animal);
 			Player localPlayer = Player.m_localPlayer;
-			if ((UnityEngine.Object)localPlayer != (UnityEngine.Object)null && Vector3.Distance(localPlayer.transform.position, item2.transform.position) < 40f)
+			if (localPlayer != null && Vector3.Distance(localPlayer.transform.position, animal.transform.position) < 40f)
 			{
-				Gc.TopLeft(GcLoc.Get("gcls_revived", item2.GetHoverName()));
+				Gc.TopLeft(GcLoc.Get("gcls_revived", animal.GetHoverName()));
 			}
 		}
 		AnyFainted = Fainted.Count > 0;
@@ -736,12 +736,12 @@ internal static class Bonds
 
 	private static void ClearLingering(Character animal)
 	{
-		SEMan sEMan = animal.GetSEMan();
-		if (sEMan != null)
+		SEMan seman = animal.GetSEMan();
+		if (seman != null)
 		{
-			sEMan.RemoveStatusEffect(SEMan.s_statusEffectBurning, true);
-			sEMan.RemoveStatusEffect(SEMan.s_statusEffectPoison, true);
-			sEMan.RemoveStatusEffect(SEMan.s_statusEffectSpirit, true);
+			seman.RemoveStatusEffect(SEMan.s_statusEffectBurning, true);
+			seman.RemoveStatusEffect(SEMan.s_statusEffectPoison, true);
+			seman.RemoveStatusEffect(SEMan.s_statusEffectSpirit, true);
 		}
 	}
 
@@ -770,15 +770,15 @@ internal static class Bonds
 			return;
 		}
 		SetHidden(animal, hide: false);
-		if (OriginalSkip.TryGetValue(animal, out var value))
+		if (OriginalSkip.TryGetValue(animal, out var skipTarget))
 		{
-			animal.m_aiSkipTarget = value;
+			animal.m_aiSkipTarget = skipTarget;
 			OriginalSkip.Remove(animal);
 		}
-		BaseAI mBaseAI = animal.m_baseAI;
-		if (!(mBaseAI == null) && PausedAi.Remove(mBaseAI))
+		BaseAI ai = animal.m_baseAI;
+		if (ai != null && PausedAi.Remove(ai))
 		{
-			mBaseAI.enabled = true;
+			ai.enabled = true;
 		}
 	}
 
@@ -790,28 +790,28 @@ internal static class Bonds
 	{
 		if (hide)
 		{
-			if (!Hidden.ContainsKey(animal) && !(animal.m_visual == null))
+			if (!Hidden.ContainsKey(animal) && animal.m_visual != null)
 			{
-				List<Renderer> list = new List<Renderer>();
-				Renderer[] componentsInChildren = animal.m_visual.GetComponentsInChildren<Renderer>();
-				foreach (Renderer renderer in componentsInChildren)
+				List<Renderer> disabled = new List<Renderer>();
+				Renderer[] renderers = animal.m_visual.GetComponentsInChildren<Renderer>();
+				foreach (Renderer renderer in renderers)
 				{
 					if (renderer.enabled)
 					{
 						renderer.enabled = false;
-						list.Add(renderer);
+						disabled.Add(renderer);
 					}
 				}
-				Hidden[animal] = list;
+				Hidden[animal] = disabled;
 			}
 		}
-		else if (Hidden.TryGetValue(animal, out var value))
+		else if (Hidden.TryGetValue(animal, out var disabled))
 		{
-			foreach (Renderer item in value)
+			foreach (Renderer renderer in disabled)
 			{
-				if (item != null)
+				if (renderer != null)
 				{
-					item.enabled = true;
+					renderer.enabled = true;
 				}
 			}
 			Hidden.Remove(animal);
@@ -827,11 +827,11 @@ internal static class Bonds
 		if (Lights.Count > 0)
 		{
 			DeadTames.Clear();
-			foreach (Tameable key in Lights.Keys)
+			foreach (Tameable tame in Lights.Keys)
 			{
-				if (key == null)
+				if (tame == null)
 				{
-					DeadTames.Add(key);
+					DeadTames.Add(tame);
 				}
 			}
 			foreach (Tameable deadTame in DeadTames)
@@ -842,32 +842,32 @@ internal static class Bonds
 		if (Hidden.Count > 0 || Fainted.Count > 0 || OriginalSkip.Count > 0 || Watched.Count > 0)
 		{
 			DeadCharacters.Clear();
-			foreach (Character key2 in Hidden.Keys)
+			foreach (Character character in Hidden.Keys)
 			{
-				if (key2 == null)
+				if (character == null)
 				{
-					DeadCharacters.Add(key2);
+					DeadCharacters.Add(character);
 				}
 			}
-			foreach (Character item in Fainted)
+			foreach (Character character in Fainted)
 			{
-				if (item == null)
+				if (character == null)
 				{
-					DeadCharacters.Add(item);
+					DeadCharacters.Add(character);
 				}
 			}
-			foreach (Character key3 in OriginalSkip.Keys)
+			foreach (Character character in OriginalSkip.Keys)
 			{
-				if (key3 == null)
+				if (character == null)
 				{
-					DeadCharacters.Add(key3);
+					DeadCharacters.Add(character);
 				}
 			}
-			foreach (Character item2 in Watched)
+			foreach (Character character in Watched)
 			{
-				if (item2 == null)
+				if (character == null)
 				{
-					DeadCharacters.Add(item2);
+					DeadCharacters.Add(character);
 				}
 			}
 			foreach (Character deadCharacter in DeadCharacters)
@@ -883,11 +883,11 @@ internal static class Bonds
 			return;
 		}
 		DeadAis.Clear();
-		foreach (BaseAI key4 in PausedAi.Keys)
+		foreach (BaseAI ai in PausedAi.Keys)
 		{
-			if (key4 == null)
+			if (ai == null)
 			{
-				DeadAis.Add(key4);
+				DeadAis.Add(ai);
 			}
 		}
 		foreach (BaseAI deadAi in DeadAis)
