@@ -464,7 +464,7 @@ internal static class Bonds
 		}
 		bool[] visibleIconTypes = minimap.m_visibleIconTypes;
 		// Enemy pins are skipped when the map has this icon type turned off.
-		int pinType = 11;
+		int pinType = (int)Minimap.PinType.RandomEvent;
 		if (visibleIconTypes != null && pinType < visibleIconTypes.Length && !visibleIconTypes[pinType])
 		{
 			return;
