@@ -438,9 +438,9 @@ internal static class ReportWindow
 		{
 			return;
 		}
-		window = GcUi.CreateWindow("GC_ModCheck_Window", 900f, 620f, out header, out RectTransform body2);
+		window = GcUi.CreateWindow("GC_ModCheck_Window", 900f, 620f, out header, out RectTransform windowBody);
 
-		RectTransform scroll = GcUi.CreateScroll(body2, 820f, 440f);
+		RectTransform scroll = GcUi.CreateScroll(windowBody, 820f, 440f);
 		body = GUIManager.Instance.CreateText("", scroll,
 			new Vector2(0f, 1f), new Vector2(1f, 1f), Vector2.zero,
 			GUIManager.Instance.AveriaSerifBold, 18, Color.white,
