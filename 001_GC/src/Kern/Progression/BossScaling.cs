@@ -173,15 +173,15 @@ namespace GC.Kern.Progression
             int bosses = CountBosses();
             // No announcement is made during the first 15 seconds after spawning. After that,
             // announced keeps the value true.
-            bool startup = announced || now - spawnedAt > 15f;
+            bool pastStartup = announced || now - spawnedAt > 15f;
             // Only an increase is announced. A drop in keys just lowers count.
-            if (bosses > count && startup && OnGcServer)
+            if (bosses > count && pastStartup && OnGcServer)
             {
                 float pro = Percent();
                 if (pro > 0f)
                     MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, GcLoc.Get("gcbp_stronger", Mathf.RoundToInt(pro * (bosses - count)).ToString(), Mathf.RoundToInt(pro * bosses).ToString()));
             }
-            announced = startup;
+            announced = pastStartup;
             count = bosses;
         }
 
