@@ -232,7 +232,7 @@ namespace GC.Kern
                 changed.Add(mod);
                 IEnumerable<Mod> next = off
                     ? Catalog.Where(other => other.HardDeps.Contains(mod.Guid, StringComparer.OrdinalIgnoreCase)) // mit aus: was ohne ihn nicht läuft
-                    : mod.HardDeps.Select(Find).Where(other => other != null).Cast<Mod>();             // mit an: was er braucht
+                    : mod.HardDeps.Select(Find).Where(other => other != null);             // mit an: was er braucht
                 foreach (var other in next) queue.Enqueue(other);
             }
             // On failure Save has already reloaded Wanted from disk, so the in-memory changes are
