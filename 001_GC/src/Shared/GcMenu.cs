@@ -638,7 +638,7 @@ namespace GC.Shared
                     }
 
                     string groupTitle = TextOf(group, "title");
-                    var groupBlock = new Block { Header = Header(content, groupTitle, 22, new Color(1f, 0.75f, 0.4f), false, 34f) };
+                    var groupBlock = new Block { Header = Header(content, groupTitle, 22, SubHeaderColor, false, 34f) };
                     block.Children.Add(groupBlock);
                     string groupOwner = Str(group, "guid");
                     Func<bool> groupAllowed = group.TryGetValue("allowed", out object groupSwitch)
@@ -712,7 +712,7 @@ namespace GC.Shared
             settingsTools = ToolRow(inner, "SettingsTools");
             RectTransform tools = (RectTransform)settingsTools.transform;
             GameObject input = GUIManager.Instance.CreateInputField(tools, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                Vector2.zero, InputField.ContentType.Standard, ui("search"), 18, SearchWidth, 34f);
+                Vector2.zero, InputField.ContentType.Standard, ui("search"), 18, SearchWidth, ToolButtonHeight);
             input.name = "Search";
             RectTransform inputRect = (RectTransform)input.transform;
             inputRect.pivot = new Vector2(0f, 1f);
