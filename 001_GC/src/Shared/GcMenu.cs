@@ -101,7 +101,7 @@ namespace GC.Shared
 
         private const string VPlusGuid = "org.bepinex.plugins.valheim_plus";
         private const float MaxWindowWidth = 1800f;
-        private const float WindowMargin = 40f;
+        private const float RowHeight = 40f;
         private const float WideWidth = 1400f;
         private const float TopBarHeight = 92f;
         private const float SearchWidth = 420f;
@@ -878,7 +878,7 @@ namespace GC.Shared
             scopeHost.transform.SetParent(row.transform, false);
             LayoutElement scopeLayout = scopeHost.GetComponent<LayoutElement>();
             scopeLayout.minWidth = scopeLayout.preferredWidth = wide ? 180f : 160f;
-            scopeLayout.minHeight = scopeLayout.preferredHeight = WindowMargin;
+            scopeLayout.minHeight = scopeLayout.preferredHeight = RowHeight;
             Text scope = GcUi.CreateLabel(scopeHost.transform, "", Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero,
                 14, TextAnchor.MiddleRight, MutedColor);
             scope.raycastTarget = false;
@@ -888,13 +888,13 @@ namespace GC.Shared
             control.transform.SetParent(row.transform, false);
             LayoutElement controlLayout = control.GetComponent<LayoutElement>();
             controlLayout.minWidth = controlLayout.preferredWidth = controlWidth;
-            controlLayout.minHeight = controlLayout.preferredHeight = WindowMargin;
+            controlLayout.minHeight = controlLayout.preferredHeight = RowHeight;
 
             var resetCell = new GameObject("Reset", typeof(RectTransform), typeof(LayoutElement));
             resetCell.transform.SetParent(row.transform, false);
             LayoutElement resetLayout = resetCell.GetComponent<LayoutElement>();
             resetLayout.minWidth = resetLayout.preferredWidth = resetButtonWidth;
-            resetLayout.minHeight = resetLayout.preferredHeight = WindowMargin;
+            resetLayout.minHeight = resetLayout.preferredHeight = RowHeight;
 
             var editing = new Row
             {
@@ -2222,7 +2222,7 @@ namespace GC.Shared
             var header = new GameObject("Mod", typeof(RectTransform), typeof(LayoutElement), typeof(Image), typeof(Button));
             header.transform.SetParent(content, false);
             LayoutElement layout = header.GetComponent<LayoutElement>();
-            layout.minHeight = layout.preferredHeight = WindowMargin;
+            layout.minHeight = layout.preferredHeight = RowHeight;
             Image background = header.GetComponent<Image>();
             background.color = new Color(0f, 0f, 0f, 0.3f);
             Button button = header.GetComponent<Button>();
@@ -2635,7 +2635,7 @@ namespace GC.Shared
             row.GetComponent<LayoutElement>().minHeight = 58f;
             var editing = new ModRow { Mod = mod, Root = row };
 
-            GameObject switchCell = FixedCell(row.transform, "Switch", WindowMargin);
+            GameObject switchCell = FixedCell(row.transform, "Switch", RowHeight);
             GameObject toggleObject = GUIManager.Instance.CreateToggle(switchCell.transform, 30f, 30f);
             toggleObject.transform.SetParent(switchCell.transform, false);
             toggleObject.transform.localScale = Vector3.one;
@@ -2674,7 +2674,7 @@ namespace GC.Shared
             cell.transform.SetParent(parent, false);
             LayoutElement limit = cell.GetComponent<LayoutElement>();
             limit.minWidth = limit.preferredWidth = width;
-            limit.minHeight = limit.preferredHeight = WindowMargin;
+            limit.minHeight = limit.preferredHeight = RowHeight;
             return cell;
         }
 
