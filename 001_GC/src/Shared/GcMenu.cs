@@ -3082,7 +3082,7 @@ namespace GC.Shared
                 // While the menu is open, the hotkey closes it unless a value field has focus. In
                 // a search field it only closes for keys that type no character, such as F-keys or
                 // Ctrl or Alt combinations.
-                if (capturing == null && (!(field != null) || (own && !Writes(key))))
+                if (capturing == null && (field == null || (own && !Writes(key))))
                 {
                     Hide();
                 }
