@@ -244,7 +244,7 @@ internal static class CarePetPatch
         var local = Player.m_localPlayer;
         // Only a plain successful interact counts. Hold, alt and interacting while holding a
         // leashed animal do not count.
-        if (!__result || hold || alt || local == null || user != (Humanoid)local || !__instance.IsTamed() || Control.Held(local) is not null)
+        if (!__result || hold || alt || local == null || user != local || !__instance.IsTamed() || Control.Held(local) is not null)
         {
             return;
         }

@@ -49,7 +49,7 @@ internal static class LeashBarKeyPatch
     {
         // Only hotbar keys 1 to 5 with the info key held are taken over, and only for the local
         // player. Every other case runs the normal hotbar.
-        if (!Plugin.On || (Object)__instance != (Object)Player.m_localPlayer || index < 1 || index > 5 || !Care.InfoKeyHeld())
+        if (!Plugin.On || __instance != Player.m_localPlayer || index < 1 || index > 5 || !Care.InfoKeyHeld())
             return true;
 
         // Keys are counted from 1, bar slots from 0.
@@ -68,7 +68,7 @@ internal static class LeashBarSavePatch
     /// </summary>
     private static void Prefix(Player __instance)
     {
-        if ((Object)__instance != (Object)Player.m_localPlayer) return;
+        if (__instance != Player.m_localPlayer) return;
         Inventory bar = LeashBar.Of(__instance);
         if (bar != null) LeashBar.Save(__instance, bar);
     }
@@ -91,7 +91,7 @@ internal static class LeashBarGravePatch
     private static void Prefix(Player __instance)
     {
         // Only the local player's bar is prepared. Graves of other players are left as they are.
-        if ((Object)__instance == (Object)Player.m_localPlayer) LeashBar.BeforeGrave(__instance);
+        if (__instance == Player.m_localPlayer) LeashBar.BeforeGrave(__instance);
     }
 }
 
@@ -142,7 +142,7 @@ internal static class LeashBarGravePickupPatch
     private static void Prefix(GameObject go)
     {
         // Picked-up objects without an ItemDrop are ignored.
-        if ((Object)go != null && go.TryGetComponent(out ItemDrop item)) LeashBar.ForgetSlot(item.m_itemData);
+        if (go != null && go.TryGetComponent(out ItemDrop item)) LeashBar.ForgetSlot(item.m_itemData);
     }
 }
 
@@ -154,9 +154,9 @@ internal static class LeashBarSelectPatch
     private static bool Prefix(InventoryGui __instance, InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         // Without a grid or an inventory, the game handles the click itself.
-        if ((Object)grid == null || grid.GetInventory() == null) return true;
+        if (grid == null || grid.GetInventory() == null) return true;
 
-        if ((Object)__instance.m_dragGo != (Object)null)
+        if (__instance.m_dragGo != null)
         {
             // With a drag under way but no item or source inventory, there is nothing to check, so
             // the game decides.
@@ -221,7 +221,7 @@ internal static class LeashBarRepairPatch
         Player player = Player.m_localPlayer;
         // Only the local player's own inventory gets the bar items added, so containers and other
         // players' inventories are not affected.
-        if ((Object)player == null || __instance != player.GetInventory()) return;
+        if (player == null || __instance != player.GetInventory()) return;
         Inventory bar = LeashBar.Of(player);
         if (bar == null) return;
 

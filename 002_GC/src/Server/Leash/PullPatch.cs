@@ -30,7 +30,7 @@ namespace GC.Server.Leash
 				// Without a valid network view the tie length falls back to the first tier's
 				// maximum.
 				float max = __instance.m_nview != null && __instance.m_nview.IsValid()
-					? Posts.TiedLengths(__instance.m_nview.GetZDO()).Item2 : (float)Plugin.Tiers[0].MaxLength;
+					? Posts.TiedLengths(__instance.m_nview.GetZDO()).Item2 : Plugin.Tiers[0].MaxLength;
 				Pull(__instance, ref velocity, anchor, Vector3.zero,
 					Plugin.FreeUntil(max), Plugin.DragFrom(max), 1f);
 				return;
@@ -43,7 +43,7 @@ namespace GC.Server.Leash
 			if (link == null || link.Traveling || link.Holder == null || link.View == null || !link.View.IsValid() || !link.View.IsOwner())
 				return;
 
-			Vector3 heldVelocity = ((Character)link.Holder).GetVelocity();
+			Vector3 heldVelocity = link.Holder.GetVelocity();
 			// When holder and animal stand on the same moving body, its motion is taken out so
 			// only the holder's own walking drags the animal.
 			Rigidbody ground = link.Holder.IsOnGround() ? link.Holder.m_lastGroundBody : null;
