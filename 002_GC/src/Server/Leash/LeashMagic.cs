@@ -478,10 +478,9 @@ namespace GC.Server.Leash
             int whistles = 0;
             foreach ((string id, string kind, string key, string boss, (string, float, float)[] list) in WhistleUniques)
             {
-                int count = list.Length;
                 // Whistle uniques pass the full list length as guaranteed count, so every listed
                 // effect is always given; leash uniques pass -1.
-                whistles += Call("AddLegendaryItem", kind, UniqueJson(id, key, WhistleBossRequirement(boss), list, count)) == null ? 0 : 1;
+                whistles += Call("AddLegendaryItem", kind, UniqueJson(id, key, WhistleBossRequirement(boss), list, list.Length)) == null ? 0 : 1;
             }
 
             RegisterUniques(ref effects, ref uniques, ref whistles, out int saddles);

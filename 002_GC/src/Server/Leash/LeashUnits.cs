@@ -540,12 +540,11 @@ namespace GC.Server.Leash
             System.Collections.Generic.List<string> lines = new System.Collections.Generic.List<string>();
             lines.Add(GcLoc.Get("gcls_tooltip_length",
                 Plugin.MinLength(tier, quality).ToString("0.#"), Plugin.MaxLength(tier, quality).ToString("0.#")));
-            System.Collections.Generic.List<string> catalog = lines;
             float set = Plugin.SetLength(tier, item, quality);
             if (set < Plugin.MinLength(tier, quality) - 0.01f)
-                catalog.Add(GcLoc.Get("gcls_tooltip_len_set", set.ToString("0.#")));
-            catalog.Add(GcLoc.Get("gcls_tooltip_bonus", Mathf.RoundToInt(Plugin.LeashBonus(tier, quality) * 100f)));
-            return catalog;
+                lines.Add(GcLoc.Get("gcls_tooltip_len_set", set.ToString("0.#")));
+            lines.Add(GcLoc.Get("gcls_tooltip_bonus", Mathf.RoundToInt(Plugin.LeashBonus(tier, quality) * 100f)));
+            return lines;
         }
     }
 

@@ -335,8 +335,7 @@ namespace GC.Server.Leash
                 if (tier.Bar.Length > 0) { requirements.Add(new RequirementConfig(tier.Bar, tier.BarAmount, 1, true)); }
                 var config = new ItemConfig { Name = itemName, Description = "$gc_leash_desc", CraftingStation = CraftingStations.Workbench, RepairStation = CraftingStations.Workbench, MinStationLevel = tier.Station, Weight = 0.5f, Icons = new[] { LeashIcon.Create(tier.Color) }, Requirements = requirements.ToArray() };
                 config.StackSize = 1;
-                var itemConfig = config;
-                var item = new CustomItem(tier.PrefabName, tier.Material, itemConfig);
+                var item = new CustomItem(tier.PrefabName, tier.Material, config);
                 ItemDrop.ItemData.SharedData shared = item.ItemDrop.m_itemData.m_shared;
                 // The name is set again on the shared data after the prefab is cloned from the
                 // material, so the clone's name is overwritten.

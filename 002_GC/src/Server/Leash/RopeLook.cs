@@ -120,9 +120,8 @@ internal static class RopeLook
             {
                 return null;
             }
-            Material gray = new(standard) { name = "GC_Leash_Metal", color = new Color(0.62f, 0.62f, 0.66f) };
             // The fallback is stored in metal, so later calls reuse it without searching again.
-            metal = gray;
+            metal = new(standard) { name = "GC_Leash_Metal", color = new Color(0.62f, 0.62f, 0.66f) };
         }
         return metal;
     }
