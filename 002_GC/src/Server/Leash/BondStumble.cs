@@ -41,7 +41,7 @@ internal static class BondSpeedPatch
 			}
 			if (Links.Dragging)
 			{
-				speed *= 0.5f;
+				speed *= Links.DragSpeedFactor;
 			}
 		}
 	}

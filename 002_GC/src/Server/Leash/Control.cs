@@ -417,7 +417,7 @@ namespace GC.Server.Leash
             var max = MinLength(tier, quality);
             // Each notch is 0.5 m, clamped to the range 1 m to the maximum length for this tier
             // and quality.
-            var value = Mathf.Clamp(SetLength(tier, link.Item, quality) + (wheel > 0f ? 0.5f : -0.5f), 1f, max);
+            var value = Mathf.Clamp(SetLength(tier, link.Item, quality) + (wheel > 0f ? LengthStep : -LengthStep), ShortestLength, max);
             // At the top of the range the custom value is removed rather than stored, so the
             // default (maximum) length holds. Values are saved with invariant culture so they
             // parse the same in every locale.

@@ -94,7 +94,7 @@ namespace GC.Server.Leash
                     return entry.Key.SlackUntil;
                 }
             }
-            return 2f;
+            return Plugin.IllusionFollowLength;
         }
 
         // ---- Erscheinen: was ein Abbild von einem echten Wesen unterscheidet ----

@@ -49,7 +49,7 @@ internal static class LeashBarKeyPatch
     {
         // Only hotbar keys 1 to 5 with the info key held are taken over, and only for the local
         // player. Every other case runs the normal hotbar.
-        if (!Plugin.On || __instance != Player.m_localPlayer || index < 1 || index > 5 || !Care.InfoKeyHeld())
+        if (!Plugin.On || __instance != Player.m_localPlayer || index < 1 || index > LeashBar.Slots || !Care.InfoKeyHeld())
             return true;
 
         // Keys are counted from 1, bar slots from 0.

@@ -126,8 +126,8 @@ internal static class Behaviour
         // It is a ledge when no ground is hit within 4 m below the animal and no liquid surface
         // lies at or above that depth either.
         bool ledge = !(Physics.Raycast(ahead, Vector3.down, out RaycastHit hit, 8f, groundMask, QueryTriggerInteraction.Ignore)
-            && hit.point.y >= position.y - 4f)
-            && Floating.GetLiquidLevel(ahead, 1f, LiquidType.All) < position.y - 4f;
+            && hit.point.y >= position.y - SafeDrop)
+            && Floating.GetLiquidLevel(ahead, 1f, LiquidType.All) < position.y - SafeDrop;
         Ledges[animal] = new LedgeCheck { Ledge = ledge, Direction = direction, Until = Time.time + 0.1f };
         return ledge;
     }

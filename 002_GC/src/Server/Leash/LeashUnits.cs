@@ -515,8 +515,8 @@ namespace GC.Server.Leash
         {
             // The required station level for leash recipes is capped at 5. Lower requirements are
             // left unchanged.
-            if (__result > 5 && __instance.m_item != null && Plugin.IsLeash(__instance.m_item.m_itemData, out _))
-                __result = 5;
+            if (__result > Plugin.MaxWorkbenchLevel && __instance.m_item != null && Plugin.IsLeash(__instance.m_item.m_itemData, out _))
+                __result = Plugin.MaxWorkbenchLevel;
         }
     }
 

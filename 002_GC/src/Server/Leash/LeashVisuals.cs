@@ -26,8 +26,8 @@ internal static class WhistleTooltipPatch
         if (item == null || !Whistles.IsWhistle(item, out WhistleTier t)) { return; }
         // Reduction is a fraction, shown as a percent: 0.35 becomes 35.
         __result += "\n" + GcLoc.Get("gcwh_tooltip_pause", Rounded(t.Reduction * 100f));
-        __result += "\n" + GcLoc.Get("gcwh_tooltip_buff", Rounded(t.Speed), Rounded(5f));
-        __result += "\n" + GcLoc.Get("gcwh_tooltip_cooldown", Rounded(5f));
+        __result += "\n" + GcLoc.Get("gcwh_tooltip_buff", Rounded(t.Speed), Rounded(Whistles.BuffSeconds));
+        __result += "\n" + GcLoc.Get("gcwh_tooltip_cooldown", Rounded(Whistles.BuffSeconds));
         if (t.Valkyrie)
         {
             // The normal bonus is negated so the line can show it as a positive amount.
@@ -39,7 +39,7 @@ internal static class WhistleTooltipPatch
         // The magic line appears only when the whistle carries an animal bond.
         if (Bonds.Of(item).AnimalAny)
         {
-            __result += "\n" + GcLoc.Get("gcwh_tooltip_magic", Rounded(5f));
+            __result += "\n" + GcLoc.Get("gcwh_tooltip_magic", Rounded(Whistles.BuffSeconds));
         }
     }
 

@@ -17,7 +17,7 @@ internal static class Ranks
     /// Rounds to the nearest Step and never goes below 0.5. Example: 1.7 becomes 1.5 and 1.8
     /// becomes 2.
     /// </summary>
-    private static float Round(float load) => Mathf.Max(0.5f, Mathf.Floor((load / Step) + 0.5f) * Step);
+    private static float Round(float load) => Mathf.Max(Min, Mathf.Floor((load / Step) + 0.5f) * Step);
 
     private static readonly Dictionary<string, float> Vanilla = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase)
     {

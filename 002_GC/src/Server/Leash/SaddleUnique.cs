@@ -64,7 +64,7 @@ namespace GC.Server.Leash
     {
         private static void Postfix(SEMan __instance, ref float speed)
         {
-            if (SaddleUniqueEffects.Sprinting(__instance.m_character)) speed *= 2f;
+            if (SaddleUniqueEffects.Sprinting(__instance.m_character)) speed *= SaddleUniqueEffects.SprintFactor;
         }
     }
 

@@ -596,7 +596,7 @@ namespace GC.Server.Leash
         {
             int motherStars = motherLevel - 1;
             int mateStars = mateLevel - 1;
-            for (int stars = 5; stars >= 3; stars--)
+            for (int stars = MaxStars; stars >= 3; stars--)
             {
                 // Checks five stars first, then four, then three, and the first roll that hits
                 // wins. Each chance is Keep × share of mother × share of mate × boost. With the

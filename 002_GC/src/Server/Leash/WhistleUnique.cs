@@ -79,12 +79,12 @@ namespace GC.Server.Leash
                 var song = ScriptableObject.CreateInstance<GcWhistleSongEffect>();
                 song.name = SongName;
                 song.m_name = "$gc_leg_eir";
-                song.m_ttl = 5f;
+                song.m_ttl = SongSeconds;
 
                 var net = ScriptableObject.CreateInstance<GcWhistleNetEffect>();
                 net.name = NetName;
                 net.m_name = "$gc_leg_ran";
-                net.m_ttl = 3f;
+                net.m_ttl = NetSeconds;
 
                 bool songOk = ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(song, false));
                 bool netOk = ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(net, false));
