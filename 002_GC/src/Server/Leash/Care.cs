@@ -305,7 +305,7 @@ namespace GC.Server.Leash
             // The caretaker's share counts half toward damage, as in Tick. The three shown pairs
             // are health (×2), damage (×1) and speed (×0.5).
             float ownDamage = BonusShare * own;
-            float careDamage = 0.5f * BonusShare * care;
+            float careDamage = SkillShare * BonusShare * care;
             float max = animal.GetMaxHealth();
             string lines = GcLoc.Get("gcs_info_lines",
                 Mathf.RoundToInt(2f * ownDamage), Mathf.RoundToInt(2f * careDamage),
@@ -404,7 +404,7 @@ namespace GC.Server.Leash
                 }
                 // The caretaker's share counts half. Example: own 20 and care 40 give 0.41666666 ×
                 // (20 + 20) ≈ 16.7.
-                float level = BonusShare * (own + 0.5f * care);
+                float level = BonusShare * (own + SkillShare * care);
                 // Apply runs even at level zero, so a removed bonus still shrinks max health back
                 // to its base.
                 Apply(animal, zdo, leash, level, own + care, dt);

@@ -167,7 +167,7 @@ namespace GC.Server.Leash
             // Worked example: animal level 20 and care skill 40 give (20 + 20) * 0.5 = 30, so the
             // pause is 70% of CommandCooldown. Half of the sum counts, and the result is clamped,
             // so level plus half the skill at 200 or more yields no pause at all.
-            var level = (Care.AnimalLevelExact(link.Tame) + 0.5f * care) * 0.5f;
+            var level = (Care.AnimalLevelExact(link.Tame) + Care.SkillShare * care) * 0.5f;
             return CommandCooldown.Value * Mathf.Clamp01(1f - level / 100f);
         }
 
