@@ -182,13 +182,13 @@ internal static class Countdown
     // Frisch aufgestiegenes Tier: Stufe anzeigen und den Aufstieg einmal je Stempel feiern.
     private static string LevelUp(Player local, Character animal)
     {
-        var zdo = animal.m_nview;
-        if (zdo == null || !zdo.IsValid())
+        var view = animal.m_nview;
+        if (view == null || !view.IsValid())
         {
             return null;
         }
-        var z = zdo.GetZDO();
-        var stamp = z.GetLong(AnimalExperience.LevelUpHash);
+        var zdo = view.GetZDO();
+        var stamp = zdo.GetLong(AnimalExperience.LevelUpHash);
         if (stamp == 0)
         {
             return null;
@@ -201,7 +201,7 @@ internal static class Countdown
         {
             return null;
         }
-        if (!Celebrated.TryGetValue(z.m_uid, out var seen) || seen != stamp)
+        if (!Celebrated.TryGetValue(zdo.m_uid, out var seen) || seen != stamp)
         {
             // The map is cleared once it passes 500 entries, which keeps it bounded. A cleared
             // animal can be celebrated again only while its stamp is still within the window.
@@ -209,10 +209,10 @@ internal static class Countdown
             {
                 Celebrated.Clear();
             }
-            Celebrated[z.m_uid] = stamp;
+            Celebrated[zdo.m_uid] = stamp;
             PlayLevelUp(local, animal);
         }
-        return GcLoc.Get("gcs_levelup", Mathf.FloorToInt(z.GetFloat(Care.LevelHash)));
+        return GcLoc.Get("gcs_levelup", Mathf.FloorToInt(zdo.GetFloat(Care.LevelHash)));
     }
 
     private static void PlayLevelUp(Player local, Character animal)
@@ -237,17 +237,17 @@ internal static class Countdown
     // Wachstum bis erwachsen oder Trächtigkeit bis zur Geburt bzw. zum Ei.
     private static string Breeding(Character animal)
     {
-        var zdo = animal.m_nview;
-        if (zdo == null || !zdo.IsValid() || Illusions.IsIllusion(animal))
+        var view = animal.m_nview;
+        if (view == null || !view.IsValid() || Illusions.IsIllusion(animal))
         {
             return null;
         }
-        var z = zdo.GetZDO();
+        var zdo = view.GetZDO();
         var now = ZNet.instance.GetTime();
         var growup = animal.GetComponent<Growup>();
         if (growup != null)
         {
-            var start = z.GetLong(ZDOVars.s_spawnTime);
+            var start = zdo.GetLong(ZDOVars.s_spawnTime);
             if (start == 0)
             {
                 return null;
@@ -255,16 +255,16 @@ internal static class Countdown
             // The result can go negative once grown. Clock shows that as 00:00:00.
             return GcLoc.Get("gcs_grown_in", Clock(growup.m_growTime - (float)(now - new System.DateTime(start)).TotalSeconds));
         }
-        var tame = animal.GetComponent<Procreation>();
-        var pregnant = tame != null ? z.GetLong(ZDOVars.s_pregnant) : 0;
-        if (tame == null || pregnant == 0)
+        var procreation = animal.GetComponent<Procreation>();
+        var pregnant = procreation != null ? zdo.GetLong(ZDOVars.s_pregnant) : 0;
+        if (procreation == null || pregnant == 0)
         {
             return null;
         }
-        var left = tame.m_pregnancyDuration - (float)(now - new System.DateTime(pregnant)).TotalSeconds;
+        var left = procreation.m_pregnancyDuration - (float)(now - new System.DateTime(pregnant)).TotalSeconds;
         // If the offspring prefab is an ItemDrop, the pregnancy ends in an egg rather than a
         // birth.
-        return GcLoc.Get(tame.m_offspring != null && tame.m_offspring.GetComponent<ItemDrop>() != null ? "gcs_egg_in" : "gcs_birth_in", Clock(left));
+        return GcLoc.Get(procreation.m_offspring != null && procreation.m_offspring.GetComponent<ItemDrop>() != null ? "gcs_egg_in" : "gcs_birth_in", Clock(left));
     }
 
     // Brüten bis zum Schlüpfen; nur einzelne Eier.
