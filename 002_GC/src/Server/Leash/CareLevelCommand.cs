@@ -331,9 +331,9 @@ internal static class CareGrowupPatch
 {
     private static void Prefix(Growup __instance)
     {
-        var zdo = __instance.m_nview;
+        var view = __instance.m_nview;
         // Birth is reset on every update. On non-owners it is null, so nothing is inherited there.
-        Care.Birth = zdo != null && zdo.IsValid() && zdo.IsOwner() ? new Care.Spawning { Source = __instance, Level = zdo.GetZDO().GetFloat(Care.LevelHash) } : null;
+        Care.Birth = view != null && view.IsValid() && view.IsOwner() ? new Care.Spawning { Source = __instance, Level = view.GetZDO().GetFloat(Care.LevelHash) } : null;
     }
 
     // Beim Heranwachsen das erwachsene Tier an die Stelle des Jungtiers verdrahten.
@@ -357,9 +357,9 @@ internal static class CareEggPatch
 {
     private static void Prefix(EggGrow __instance)
     {
-        var rate = Care.EggLevel(__instance.m_item != null ? __instance.m_item.m_itemData : null);
+        var level = Care.EggLevel(__instance.m_item != null ? __instance.m_item.m_itemData : null);
         // Eggs of level 0 set no Birth, so the hatchling inherits nothing.
-        Care.Birth = rate > 0 ? new Care.Spawning { Source = __instance, Level = rate } : null;
+        Care.Birth = level > 0 ? new Care.Spawning { Source = __instance, Level = level } : null;
     }
 
     private static void Finalizer() => Care.Birth = null;
