@@ -755,12 +755,12 @@ namespace GC.Server.Leash
             return result;
         }
 
-        private static void WritePets(Player player, Dictionary<string, double> list)
+        private static void WritePets(Player player, Dictionary<string, double> pets)
         {
             if (player.m_customData == null) { return; }
 
             var builder = new StringBuilder();
-            foreach (KeyValuePair<string, double> pair in list)
+            foreach (KeyValuePair<string, double> pair in pets)
             {
                 builder.Append(builder.Length > 0 ? ";" : "")
                     .Append(pair.Key).Append('=')
