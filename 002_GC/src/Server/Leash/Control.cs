@@ -106,9 +106,9 @@ namespace GC.Server.Leash
                 var t = i / (float)(Per - 1);
                 var azimuth = Mathf.Lerp(0.25f, Mathf.PI - 0.25f, t);
                 var turn = t * Mathf.PI * 2f * 3.5f;
-                var in_ = new Vector3(Mathf.Sin(azimuth) * Mathf.Cos(turn), Mathf.Cos(azimuth), Mathf.Sin(azimuth) * Mathf.Sin(turn));
-                points[i] = in_ * 0.055f;
-                points[Per + i] = new Vector3(in_.y, -in_.x, in_.z) * 0.0506f;
+                var direction = new Vector3(Mathf.Sin(azimuth) * Mathf.Cos(turn), Mathf.Cos(azimuth), Mathf.Sin(azimuth) * Mathf.Sin(turn));
+                points[i] = direction * 0.055f;
+                points[Per + i] = new Vector3(direction.y, -direction.x, direction.z) * 0.0506f;
             }
             line.positionCount = points.Length;
             line.SetPositions(points);
@@ -245,8 +245,8 @@ namespace GC.Server.Leash
             var offset = new Vector3(point.x - holder.x, 0f, point.z - holder.z);
             // The distance is measured flat on XZ only, so height difference never shortens the
             // order.
-            var short_ = offset.magnitude > reach;
-            if (short_)
+            var shortened = offset.magnitude > reach;
+            if (shortened)
             {
                 point = holder + offset.normalized * reach;
                 // The shortened point is dropped to the ground below it; the holder's height is
@@ -267,7 +267,7 @@ namespace GC.Server.Leash
             link.GoTo = point;
             link.GoToSince = Time.time;
             Obeyed(player, link, pauseFactor);
-            message = short_ ? GcLoc.Get("gcls_cmd_go_short", name, reach.ToString("0.#")) : GcLoc.Get("gcls_cmd_go", name);
+            message = shortened ? GcLoc.Get("gcls_cmd_go_short", name, reach.ToString("0.#")) : GcLoc.Get("gcls_cmd_go", name);
             return true;
         }
 
