@@ -42,8 +42,8 @@ namespace GC.Server.Leash
 			if (string.IsNullOrEmpty(__result) || __instance.m_nview == null || !__instance.m_nview.IsValid())
 				return;
 
-			Character illusion = __instance.m_character;
-			if (illusion != null && Illusions.IsIllusion(illusion))
+			Character animal = __instance.m_character;
+			if (animal != null && Illusions.IsIllusion(animal))
 			{
 				__result = __instance.GetHoverName() + "\n" + GcLoc.Get("gcls_illusion_hover");
 				return;
@@ -105,9 +105,9 @@ namespace GC.Server.Leash
 			}
 
 			// The rank only shows when some leash line was shown.
-			if (shown && illusion != null)
+			if (shown && animal != null)
 				__result += "\n" + GcLoc.Get("gcls_hover_rank",
-					Ranks.Text(Ranks.Of(illusion)));
+					Ranks.Text(Ranks.Of(animal)));
 		}
 	}
 }
