@@ -180,7 +180,7 @@ namespace GC.Server.Leash
             int free = 0;
             var inventory = Of(player);
             if (inventory != null)
-                for (int x = Unlocked(player), i = 0; i < x; i++) if (inventory.GetItemAt(i, 0) == null) free++;
+                for (int unlocked = Unlocked(player), i = 0; i < unlocked; i++) if (inventory.GetItemAt(i, 0) == null) free++;
             if (HotbarLink(player, null) == null && Posts.FreeHotbarSlots(player.GetInventory()) > 0) free++;
             return free;
         }
@@ -189,7 +189,7 @@ namespace GC.Server.Leash
         {
             var inventory = Of(player);
             if (inventory != null)
-                for (int x = Unlocked(player), i = 0; i < x; i++)
+                for (int unlocked = Unlocked(player), i = 0; i < unlocked; i++)
                     if (inventory.GetItemAt(i, 0) == null && inventory.AddItem(item, new Vector2i(i, 0))) return true;
             // Only one linked leash may be in the hotbar, so no fallback is used once one is
             // there.
