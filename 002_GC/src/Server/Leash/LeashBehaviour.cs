@@ -176,12 +176,12 @@ internal static class LeashTargetPatch
     private static void Postfix(MonsterAI __instance, State __state, ref bool canHearTarget, ref bool canSeeTarget)
     {
         // Ein ohnmächtiges, gezähmtes Tier wird nicht weiter angegriffen.
-        Character hugetarget = __instance.m_targetCreature;
+        Character target = __instance.m_targetCreature;
         // This fainted check applies to every MonsterAI, leashed or not.
-        if (hugetarget != null && Bonds.AnyFainted && hugetarget.IsTamed() && Bonds.IsFainted(hugetarget))
+        if (target != null && Bonds.AnyFainted && target.IsTamed() && Bonds.IsFainted(target))
         {
             Drop(__instance, ref canHearTarget, ref canSeeTarget);
-            hugetarget = null;
+            target = null;
         }
 
         if (!__state.Leashed) return;
@@ -209,19 +209,19 @@ internal static class LeashTargetPatch
             if (!__instance.IsAlerted()) __instance.SetAlerted(true);
             return;
         }
-        if (hugetarget == null) return;
+        if (target == null) return;
 
         // Solange das Tier zu seinem Fahrpunkt unterwegs ist, verfolgt es kein Ziel.
         if (link != null && link.GoTo.HasValue && !link.GoToReached) { Drop(__instance, ref canHearTarget, ref canSeeTarget); return; }
 
         // Zu weit vom Tier oder außerhalb der Kampfreichweite des Halters: Ziel aufgeben.
-        if (Vector3.Distance(animal.transform.position, hugetarget.transform.position) > Plugin.ChaseDistance.Value
-            || (link != null && Vector3.Distance(holder.transform.position, hugetarget.transform.position) > Control.FightReach(link)))
+        if (Vector3.Distance(animal.transform.position, target.transform.position) > Plugin.ChaseDistance.Value
+            || (link != null && Vector3.Distance(holder.transform.position, target.transform.position) > Control.FightReach(link)))
         { Drop(__instance, ref canHearTarget, ref canSeeTarget); return; }
 
         // Während der Halter sich bewegt, entscheidet der Gehorsam, ob das Tier angreift.
         if (Bonds.TryGet(animal, out BondStats bond) && bond.Obedience > 0f && Behaviour.Moving(holder)
-            && !Behaviour.MayAttack(animal, hugetarget, bond.Obedience)) Drop(__instance, ref canHearTarget, ref canSeeTarget);
+            && !Behaviour.MayAttack(animal, target, bond.Obedience)) Drop(__instance, ref canHearTarget, ref canSeeTarget);
     }
 
     private static void Finalizer(MonsterAI __instance, State __state)
