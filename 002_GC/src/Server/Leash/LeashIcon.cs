@@ -133,13 +133,13 @@ namespace GC.Server.Leash
 					// The edge fades over one pixel: full inside the radius, none past radius plus
 					// 1.
 					float coverage = Mathf.Clamp01(radius + 1f - distance);
-					float across2 = Mathf.Clamp01(distance / radius);
+					float offCentre = Mathf.Clamp01(distance / radius);
 					// A round profile: 1 at the centre, 0 at the rim.
-					float tube = Mathf.Sqrt(Mathf.Max(0f, 1f - across2 * across2));
+					float tube = Mathf.Sqrt(Mathf.Max(0f, 1f - offCentre * offCentre));
 					// The wave varies shading between 0.76 and 1.
 					float wear = 0.88f + 0.12f * Mathf.Sin(along * 0.9f + distance * 0.6f);
 					float shade = (0.45f + 0.55f * tube) * wear;
-					if (across2 > 0.82f)
+					if (offCentre > 0.82f)
 						shade *= 0.6f; //darker rim
 					int index = y * Size + x;
 					// Later curves blend over earlier ones by coverage, so draw order decides
