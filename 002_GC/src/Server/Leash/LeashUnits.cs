@@ -241,9 +241,9 @@ namespace GC.Server.Leash
             {
                 Material circle = Rope.MaterialFor(LeashTier);
                 if (circle == null) return;
-                GameObject obj = new GameObject("GC_LeashCoil");
-                obj.transform.SetParent(transform, false);
-                coil = obj.AddComponent<LineRenderer>();
+                GameObject coilObject = new GameObject("GC_LeashCoil");
+                coilObject.transform.SetParent(transform, false);
+                coil = coilObject.AddComponent<LineRenderer>();
                 coil.useWorldSpace = true;
                 coil.sharedMaterial = circle;
                 coil.widthMultiplier = 0.035f;
@@ -279,11 +279,11 @@ namespace GC.Server.Leash
             float radius = View != null && View.IsValid() ? View.GetZDO().GetFloat(Posts.RadiusHash, 0.12f) + 0.02f : 0.14f;
             Mesh ring = Ring(radius);
             if (ring == null) return false;
-            GameObject obj = new GameObject("GC_LeashCoil");
-            obj.transform.SetParent(transform, false);
-            obj.transform.SetPositionAndRotation(transform.position, Quaternion.identity);
-            obj.AddComponent<MeshFilter>().sharedMesh = ring;
-            coilMesh = obj.AddComponent<MeshRenderer>();
+            GameObject coilObject = new GameObject("GC_LeashCoil");
+            coilObject.transform.SetParent(transform, false);
+            coilObject.transform.SetPositionAndRotation(transform.position, Quaternion.identity);
+            coilObject.AddComponent<MeshFilter>().sharedMesh = ring;
+            coilMesh = coilObject.AddComponent<MeshRenderer>();
             coilMesh.sharedMaterial = strand;
             return true;
         }
