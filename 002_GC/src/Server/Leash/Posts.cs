@@ -285,13 +285,13 @@ internal static class Posts
         }
 
         // With nothing in hand, every leash of this player is tied here.
-        List<Link> held2 = Control.Held(player) is null
+        List<Link> links = Control.Held(player) is null
             ? Links.Active.Where(l => l.Holder == player && !l.Traveling).ToList()
             : new List<Link>();
-        if (held2.Count > 0)
+        if (links.Count > 0)
         {
             List<string> tied = new List<string>();
-            foreach (Link link in held2)
+            foreach (Link link in links)
             {
                 string animal = link.Tame ? link.Tame.GetHoverName() : "";
                 if (Tie(link, post))
