@@ -14,12 +14,12 @@ namespace GC.Server.Leash
 		{
 			foreach (KeyValuePair<string, string> pair in Plugin.RetiredPrefabs)
 			{
-				int oldName = pair.Key.GetStableHashCode();
+				int oldHash = pair.Key.GetStableHashCode();
 				// An old name already registered is left alone, and a missing replacement adds
 				// nothing.
-				if (!__instance.m_itemByHash.ContainsKey(oldName)
+				if (!__instance.m_itemByHash.ContainsKey(oldHash)
 					&& __instance.m_itemByHash.TryGetValue(pair.Value.GetStableHashCode(), out GameObject item))
-					__instance.m_itemByHash[oldName] = item;
+					__instance.m_itemByHash[oldHash] = item;
 			}
 		}
 	}
