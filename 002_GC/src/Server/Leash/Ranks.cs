@@ -153,8 +153,8 @@ internal static class Ranks
         // "Wolf". Only the tables are consulted here, not providers.
         for (int cut = name.LastIndexOf('_'); cut > 0; cut = name.LastIndexOf('_', cut - 1))
         {
-            string suffix = name.Substring(0, cut);
-            if (Match(ConfigRules, suffix, out load) || Match(ApiRules, suffix, out load) || Vanilla.TryGetValue(suffix, out load))
+            string prefix = name.Substring(0, cut);
+            if (Match(ConfigRules, prefix, out load) || Match(ApiRules, prefix, out load) || Vanilla.TryGetValue(prefix, out load))
             {
                 return load;
             }
