@@ -99,9 +99,9 @@ internal static class RideCombat
         int key = animal.GetInstanceID() * 3 + kind;
         if (Ready.TryGetValue(key, out float cooldown) && now < cooldown) { return; }
         // A mount-attack effect makes the attack free and halves the pause.
-        bool mounted = SaddleUniqueEffects.LocalRide.MountAttack;
+        bool mountAttack = SaddleUniqueEffects.LocalRide.MountAttack;
         // With the mount-attack effect the stamina cost is zero.
-        float stamina = mounted ? 0f : kind == Heavy ? HeavyStamina.Value : LightStamina.Value;
+        float stamina = mountAttack ? 0f : kind == Heavy ? HeavyStamina.Value : LightStamina.Value;
         if (stamina > 0f && sadle.GetStamina() < stamina)
         {
             // A tired mount is held off for the short pause so the message does not repeat every
@@ -122,7 +122,7 @@ internal static class RideCombat
         // Pause is the longer of 0.8 s and the weapon's interval, halved by the effect: 2 s
         // becomes 1 s.
         Ready[key] = now + Mathf.Max(MinPause, weapon.m_shared.m_aiAttackInterval)
-            * (mounted ? 0.5f : 1f);
+            * (mountAttack ? 0.5f : 1f);
         if (stamina > 0f) { sadle.UseStamina(stamina); }
         SaddleUniqueEffects.HoldFacing(animal, target);
         Cleanup(now);
@@ -187,9 +187,9 @@ internal static class RideCombat
     {
         if (!Enabled.Value || Player.m_localPlayer == null) { return true; }
         // Turning on the spot needs A or D alone, without forward input or run.
-        bool onto = !run && Mathf.Abs(moveDir.z) <= 0.5f && Mathf.Abs(moveDir.x) >= 0.5f;
+        bool turnInput = !run && Mathf.Abs(moveDir.z) <= 0.5f && Mathf.Abs(moveDir.x) >= 0.5f;
         // Not turning and not starting a turn leaves the game's own steering.
-        if (!onto && !turning) { return true; }
+        if (!turnInput && !turning) { return true; }
         Character animal = sadle.GetCharacter();
         ZNetView view = sadle.m_nview;
         Vector3 heading = animal != null ? animal.transform.forward : Vector3.zero;
@@ -199,7 +199,7 @@ internal static class RideCombat
         heading.Normalize();
         bool gallop = sadle.m_speed == Sadle.Speed.Walk || sadle.m_speed == Sadle.Speed.Run;
         float skill = Player.m_localPlayer.GetSkills().GetSkillFactor(Skills.SkillType.Ride);
-        if (!onto)
+        if (!turnInput)
         {
             // Sends the current heading once so the mount stops turning.
             turning = false; // back to centre: the mouse may direct again
