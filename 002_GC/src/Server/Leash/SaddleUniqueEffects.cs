@@ -65,11 +65,11 @@ internal static class SaddleUniqueEffects
 		ride = BondStats.None;
 		var player = Player.m_localPlayer;
 		if (!LeashMagic.Available || player == null) return;
-		if (player.m_doodadController is not Sadle value || !value.IsValid()) return;
-		var character = value.GetCharacter();
+		if (player.m_doodadController is not Sadle sadle || !sadle.IsValid()) return;
+		var character = sadle.GetCharacter();
 		if (character == null) return;
 		mount = character;
-		saddle = value;
+		saddle = sadle;
 		ride = Saddles.Bond(character);
 	}
 
@@ -734,9 +734,9 @@ internal static class SaddleUniqueEffects
 		// The timer is zero only on the frame the game recomputes the stealth target, so the
 		// factor applies once per update and not on every frame.
 		if (player != Player.m_localPlayer || player.m_stealthFactorUpdateTimer != 0f) return;
-		var endress = LocalRide.MountDeathRide;
+		var deathRide = LocalRide.MountDeathRide;
 		// Example: a value of 30 multiplies the stealth target by 0.7; 100 or more sets it to 0.
-		if (endress > 0f) player.m_stealthFactorTarget *= Mathf.Clamp01(1f - endress / 100f);
+		if (deathRide > 0f) player.m_stealthFactorTarget *= Mathf.Clamp01(1f - deathRide / 100f);
 	}
 
 	/** Vom Trefferhaken: der Feuerschutz lässt Lava- und Glutschaden ganz ausfallen,
