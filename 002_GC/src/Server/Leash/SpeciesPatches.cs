@@ -203,7 +203,7 @@ namespace GC.Server.Leash
     {
         internal static void Shrink(Character character, Ragdoll ragdoll)
         {
-            if (ragdoll == null || !Species.YoungScale.TryGetValue(character.m_name, out float young))
+            if (ragdoll == null || !Species.YoungScale.TryGetValue(character.m_name, out float scale))
                 return;
 
             var transform = ragdoll.transform;
@@ -211,7 +211,7 @@ namespace GC.Server.Leash
             // character. This covers a ragdoll spawned at adult size, while one already scaled to
             // the body is left alone.
             if (transform.localScale.x > character.transform.localScale.x * 1.1f)
-                transform.localScale *= young;
+                transform.localScale *= scale;
 
             var rootView = ragdoll.GetComponent<ZNetView>();
             if (rootView != null && rootView.IsValid())
