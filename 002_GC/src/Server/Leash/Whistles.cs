@@ -183,10 +183,10 @@ namespace GC.Server.Leash
                 return;
 
             Material display = MaterialFor(tier, material);
-            MeshFilter filter2 = prefab.AddComponent<MeshFilter>();
-            filter2.sharedMesh = mesh;
-            MeshRenderer renderer2 = prefab.AddComponent<MeshRenderer>();
-            renderer2.sharedMaterial = display;
+            MeshFilter itemFilter = prefab.AddComponent<MeshFilter>();
+            itemFilter.sharedMesh = mesh;
+            MeshRenderer itemRenderer = prefab.AddComponent<MeshRenderer>();
+            itemRenderer.sharedMaterial = display;
             Transform model = AddModel(attach.transform, mesh, display, new Vector3(0f, -0.045f, 0f), Quaternion.Euler(-90f, 0f, 0f));
 
             // Die Valkyrie-Pfeife trägt den Kristall ihrer Zutat, am Gegenstand wie am Modell in der Hand.
@@ -224,8 +224,8 @@ namespace GC.Server.Leash
             // The scaled mesh centre is rotated and subtracted so the crystal's middle sits on the
             // fixed spot, not its pivot.
             go.transform.localPosition = new Vector3(0f, -0.011f, 0.131f) - go.transform.localRotation * (bounds.center * scale);
-            MeshFilter filter2 = go.AddComponent<MeshFilter>();
-            filter2.sharedMesh = mesh;
+            MeshFilter gemFilter = go.AddComponent<MeshFilter>();
+            gemFilter.sharedMesh = mesh;
             MeshRenderer renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterials = source.GetComponent<MeshRenderer>().sharedMaterials;
         }
