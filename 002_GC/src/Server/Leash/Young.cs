@@ -61,11 +61,11 @@ internal static class Young
         if (from == null || !from.IsValid() || to == null || !to.IsValid()) { return; }
         ZDO data = from.GetZDO();
         ZDO target = to.GetZDO();
-        string tame = data.GetString(ZDOVars.s_tamedName, "");
+        string name = data.GetString(ZDOVars.s_tamedName, "");
         // The author is copied only along with a name, never on its own.
-        if (tame.Length > 0)
+        if (name.Length > 0)
         {
-            target.Set(ZDOVars.s_tamedName, tame);
+            target.Set(ZDOVars.s_tamedName, name);
             string who = data.GetString(ZDOVars.s_tamedNameAuthor, "");
             if (who.Length > 0) { target.Set(ZDOVars.s_tamedNameAuthor, who); }
         }
@@ -99,16 +99,16 @@ internal static class Young
         // With no active links there is nothing to hand over, so the lookup is skipped.
         if (young == null || Links.Active.Count == 0) { return; }
         Link link = Links.ForAnimal(young);
-        Tameable now = adult.GetComponent<Tameable>();
-        if (link == null || link.Holder == null || now == null) { return; }
+        Tameable tame = adult.GetComponent<Tameable>();
+        if (link == null || link.Holder == null || tame == null) { return; }
         // The old link is dropped before the new attach, so one leash is never held by two
         // animals.
         Links.Forget(link);
         // The message shows only to the local holder and only when the attach succeeded.
-        if (Links.Attach(link.Holder, now, link.Item, link.Tier, link.PrevFollow, link.PrevPatrol) != null
+        if (Links.Attach(link.Holder, tame, link.Item, link.Tier, link.PrevFollow, link.PrevPatrol) != null
             && link.Holder == Player.m_localPlayer)
         {
-            Gc.TopLeft(GcLoc.Get(message, now.GetHoverName()));
+            Gc.TopLeft(GcLoc.Get(message, tame.GetHoverName()));
         }
     }
 }
