@@ -80,8 +80,8 @@ internal sealed class RopeMesh
             frameNormals[i] = carried.sqrMagnitude > 1e-12f ? carried.normalized : frameNormals[i - 1];
         }
 
-        float serpent = RopeModel.TileLength;
-        float exact = length / serpent;
+        float tileLength = RopeModel.TileLength;
+        float exact = length / tileLength;
         int bends = Mathf.Clamp(Mathf.RoundToInt(exact), 1, MaxTiles);
         // Hysteresis: the tile count is kept while the exact count stays within 0.75 of it, so
         // small changes in length only stretch the tiles and do not rebuild the triangles.
@@ -90,7 +90,7 @@ internal sealed class RopeMesh
             bends = tiles;
         }
         // Die Stauchung streckt die Glieder, bis sie die Länge genau decken.
-        float squeeze = length / (bends * serpent);
+        float squeeze = length / (bends * tileLength);
         Topology(bends, tile);
 
         // Ein Rahmen je Ring, an seiner Stelle längs der Kurve.
@@ -111,7 +111,7 @@ internal sealed class RopeMesh
             {
                 // Capped at the total length so float error never carries a ring past the last
                 // point.
-                float along = Mathf.Min(length, (bend * serpent + ring[r]) * squeeze);
+                float along = Mathf.Min(length, (bend * tileLength + ring[r]) * squeeze);
                 // The segment only moves forward because along grows with bend and ring. This
                 // relies on RingZ being sorted.
                 while (segment < count - 2 && lengths[segment + 1] < along)
@@ -132,7 +132,7 @@ internal sealed class RopeMesh
         }
 
         Vector3[] shape = tile.Positions;
-        Vector3[] shaped = tile.Normals;
+        Vector3[] shapeNormals = tile.Normals;
         int[] ofRing = RopeModel.RingOf;
         int per = shape.Length;
         for (int bend = 0; bend < bends; bend++)
@@ -143,7 +143,7 @@ internal sealed class RopeMesh
             {
                 int k = below + ofRing[v];
                 Vector3 p = shape[v];
-                Vector3 n = shaped[v];
+                Vector3 n = shapeNormals[v];
                 // The tile's x and y map onto the normal and binormal. Its z is already used up in
                 // the ring position.
                 vertices[first + v] = ringC[k] + p.x * ringN[k] + p.y * ringB[k];
