@@ -165,19 +165,19 @@ internal static class RopeLook
         }
         // Was das Prefab an Gestalt mitbringt, geht.
         List<GameObject> loose = new();
-        foreach (Renderer marks in prefab.GetComponentsInChildren<Renderer>(true))
+        foreach (Renderer oldRenderer in prefab.GetComponentsInChildren<Renderer>(true))
         {
             // A renderer on the root is removed alone, because destroying the root object would
             // destroy the prefab.
-            if (marks.gameObject == prefab)
+            if (oldRenderer.gameObject == prefab)
             {
-                Object.DestroyImmediate(marks);
+                Object.DestroyImmediate(oldRenderer);
             }
-            else if (!loose.Contains(marks.gameObject))
+            else if (!loose.Contains(oldRenderer.gameObject))
             {
                 // Child objects are collected first and destroyed after the loop, so the array
                 // being walked is not changed during iteration.
-                loose.Add(marks.gameObject);
+                loose.Add(oldRenderer.gameObject);
             }
         }
         foreach (GameObject extra in loose)
@@ -187,9 +187,9 @@ internal static class RopeLook
                 Object.DestroyImmediate(extra);
             }
         }
-        foreach (MeshFilter shapes in prefab.GetComponentsInChildren<MeshFilter>(true))
+        foreach (MeshFilter oldFilter in prefab.GetComponentsInChildren<MeshFilter>(true))
         {
-            Object.DestroyImmediate(shapes);
+            Object.DestroyImmediate(oldFilter);
         }
         foreach (LODGroup lods in prefab.GetComponentsInChildren<LODGroup>(true))
         {
