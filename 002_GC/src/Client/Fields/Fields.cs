@@ -514,15 +514,15 @@ namespace GC.Client.Fields
             // The object only carries the data; Field.Write puts the outline into its ZDO, and
             // every client reads it from there.
             GameObject go = UnityEngine.Object.Instantiate(prefab, spot, Quaternion.identity);
-            ZNetView view2 = go.GetComponent<ZNetView>();
+            ZNetView netView = go.GetComponent<ZNetView>();
             // Without a valid network view the points could not be saved, so the empty object is
             // destroyed.
-            if (view2 == null || !view2.IsValid())
+            if (netView == null || !netView.IsValid())
             {
                 UnityEngine.Object.Destroy(go);
                 return;
             }
-            Field.Write(view2.GetZDO(), points, player.GetPlayerID(), player.GetPlayerName(),
+            Field.Write(netView.GetZDO(), points, player.GetPlayerID(), player.GetPlayerName(),
                 GcGuildInfo.OwnGuildId());
             // The draft is cleared only after writing, so a failed close keeps the corners for
             // another try.
