@@ -323,9 +323,9 @@ namespace GC.Client.Fields {
 
             // Row indices can be negative when the box starts before the first row; both ends are
             // rounded outward, and Contains and EdgeDistance drop the extra points.
-            int big = Mathf.FloorToInt((lo - first) / rowDepth);
+            int firstRow = Mathf.FloorToInt((lo - first) / rowDepth);
             int last = Mathf.CeilToInt((hi - first) / rowDepth);
-            for (int iA = big; iA <= last; iA++) {
+            for (int iA = firstRow; iA <= last; iA++) {
                 float y = first + iA * rowDepth;
                 // Every other row is offset by half a step, so the plants of a row do not stand behind
                 // those of the next one like squares in a grid.
@@ -429,8 +429,8 @@ namespace GC.Client.Fields {
                 // A refused point is skipped for a while; protected zones for longer than the rest.
                 if (!lastValid) {
                     // Protected zones block a point for 30 s, any other refusal for 3 s.
-                    bool fixed_ = status == Player.PlacementStatus.PrivateZone || status == Player.PlacementStatus.NoBuildZone;
-                    Failed[Key(target)] = Time.time + (fixed_ ? 30f : 3f);
+                    bool protectedZone = status == Player.PlacementStatus.PrivateZone || status == Player.PlacementStatus.NoBuildZone;
+                    Failed[Key(target)] = Time.time + (protectedZone ? 30f : 3f);
                 }
             } else if (blocking || (placing && Time.time < autoClickUntil)) {
                 player.m_placementStatus = Player.PlacementStatus.MoreSpace;
