@@ -221,12 +221,11 @@ namespace GC.Client.Fields {
 
         private static bool PairOk(Vector3 point, Spec spec) {
             foreach (Neighbour neighbour in Neighbours) {
-                Neighbour b = neighbour;
                 // Each side's grow radius must clear the other's body, and the larger of the two
                 // requirements wins. Example: a plant with radius 0.5 and body 0.2 beside a
                 // pickable with radius 1.0 and body 0.3 needs max(0.8, 1.2) + 0.05 = 1.25.
-                float need = Mathf.Max(spec.Radius + b.Body, b.Radius + spec.Body) + Margin;
-                float dx = b.Position.x - point.x, dz = b.Position.z - point.z;
+                float need = Mathf.Max(spec.Radius + neighbour.Body, neighbour.Radius + spec.Body) + Margin;
+                float dx = neighbour.Position.x - point.x, dz = neighbour.Position.z - point.z;
                 if (dx * dx + dz * dz < need * need) return false;
             }
             return true;
