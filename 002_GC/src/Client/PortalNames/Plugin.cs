@@ -74,13 +74,13 @@ internal static class Plugin
 
 	private static void AddOwn(string name)
 	{
-		string c = GcPortalNames.Clean(name);
-		if (Own.Contains(c))
+		string cleaned = GcPortalNames.Clean(name);
+		if (Own.Contains(cleaned))
 			return;
-		Own.Add(c);
-		List<string> n = GcPortalNames.Normalize(Own);
+		Own.Add(cleaned);
+		List<string> normalized = GcPortalNames.Normalize(Own);
 		Own.Clear();
-		Own.AddRange(n);
+		Own.AddRange(normalized);
 		SaveOwn();
 	}
 
