@@ -37,7 +37,7 @@ public class Plugin : BaseUnityPlugin
 
 	private void Update()
 	{
-		//! Headless: kein Fenster (2B)
+		//! Headless: kein Fenster
 		if (Gc.IsHeadless)
 			return;
 		Module.Guard("Portalnamen", GC.Client.PortalNames.Plugin.Update);
