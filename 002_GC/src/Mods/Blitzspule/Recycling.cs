@@ -231,8 +231,8 @@ namespace GC.Mods.Blitzspule
                     continue;
                 }
 
-                var sheet = incinerator.m_lightingAOEs;
-                if (sheet != null && Utils.GetPrefabName(root.gameObject) == Utils.GetPrefabName(sheet))
+                var lightningPrefab = incinerator.m_lightingAOEs;
+                if (lightningPrefab != null && Utils.GetPrefabName(root.gameObject) == Utils.GetPrefabName(lightningPrefab))
                 {
                     return incinerator;
                 }
@@ -283,8 +283,8 @@ namespace GC.Mods.Blitzspule
             run.Materials = new Dictionary<GameObject, float>();
             run.Epic = new Dictionary<GameObject, float>();
 
-            var world = ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
-            if (!world)
+            var craftCosts = ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoCraftCost);
+            if (!craftCosts)
             {
                 Coils.Log.LogInfo("Blitzspulen: Weltschlüssel NoCraftCost gesetzt, keine Rückgabe von Rezept-Materialien.");
             }
@@ -302,7 +302,7 @@ namespace GC.Mods.Blitzspule
             // mehrere gleichartige Gegenstände denselben Bruchteil.
             foreach (var item in inventory.GetAllItems())
             {
-                if (world)
+                if (craftCosts)
                 {
                     AddRecipe(item, percent, run.Materials);
                 }
