@@ -361,7 +361,7 @@ namespace GC.Mods.Blitzspule
                 package.Write(bolts.Count);
                 foreach (var coil in bolts)
                 {
-                    package.Write(coil.transform.position + Vector3.up * 3.55f);
+                    package.Write(coil.transform.position + Vector3.up * Coils.CrownHeight);
                 }
 
                 view.InvokeRPC(ZNetView.Everybody, RpcBolts, package);
@@ -589,7 +589,7 @@ namespace GC.Mods.Blitzspule
             // The count is clamped to MaxBolts; each position further than range + 3.55 + 1 from
             // the incinerator is skipped.
             var count = Mathf.Clamp(package.ReadInt(), 0, MaxBolts);
-            var limit = Coils.Range.Value + 3.55f + 1f;
+            var limit = Coils.Range.Value + Coils.CrownHeight + 1f;
             for (var i = 0; i < count; i++)
             {
                 var position = package.ReadVector3();
