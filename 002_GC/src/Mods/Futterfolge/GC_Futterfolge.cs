@@ -125,7 +125,7 @@ namespace GC.Mods.Futterfolge
                 if (drop == null || !seen.Add(drop)) continue;
                 if (drop.m_nview == null || !drop.m_nview.IsValid()) continue;
                 if (!ai.CanConsume(drop.m_itemData)) continue;
-                var at = ((Component)drop).transform.position;
+                var at = drop.transform.position;
                 if (!reach.Covers(at)) continue;
                 // Left counts the units in a stack, at least 1, so several rivals can share one
                 // stack.
@@ -206,7 +206,7 @@ namespace GC.Mods.Futterfolge
                 if (zdo.GetPrefab() != prefab) continue;
                 if ((animal.transform.position - center).sqrMagnitude > limit) continue;
                 if (name == null) name = self.gameObject.name;
-                if (((Component)other).gameObject.name != name) continue;
+                if (other.gameObject.name != name) continue;
                 if (!WouldEat(animal, other, zdo)) continue;
                 rivals.Add(Make(animal, other));
             }
@@ -434,7 +434,7 @@ namespace GC.Mods.Futterfolge
             if (self == null) return null;
             // Scene objects carry the "(Clone)" suffix, so it is added to the prefab name to match
             // them.
-            var wanted = (procreation.m_seperatePartner != null ? procreation.m_seperatePartner.name : Utils.GetPrefabName(((Component)procreation).gameObject)) + "(Clone)";
+            var wanted = (procreation.m_seperatePartner != null ? procreation.m_seperatePartner.name : Utils.GetPrefabName(procreation.gameObject)) + "(Clone)";
             // The search looks at least 3 units around the animal, even if the partner range is
             // smaller.
             var range = Mathf.Max(procreation.m_partnerCheckRange, 3f);
@@ -448,10 +448,10 @@ namespace GC.Mods.Futterfolge
                 var other = baseAi != null ? baseAi.m_character : null;
                 if (other == null || other == self || other.IsDead() || !other.IsTamed()) continue;
                 var distance = Vector3.Distance(other.transform.position, center);
-                if (distance > range || ((Component)baseAi).gameObject.name != wanted) continue;
+                if (distance > range || baseAi.gameObject.name != wanted) continue;
                 // At the moment of mating only partners that are ready count; at birth any partner
                 // is taken.
-                if (readyOnly) { var p = ((Component)baseAi).GetComponent<Procreation>(); if (p != null && !p.ReadyForProcreation()) continue; }
+                if (readyOnly) { var p = baseAi.GetComponent<Procreation>(); if (p != null && !p.ReadyForProcreation()) continue; }
                 var level = LevelOf(other);
                 var stars = other.GetLevel();
                 // Highest level wins, then more stars, then the nearest animal.
