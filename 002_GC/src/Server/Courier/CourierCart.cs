@@ -21,7 +21,7 @@ namespace GC.Server.Courier
             // scaled, so it is not enlarged twice.
             if (ragdollTransform.localScale.x < live * 0.9f)
             {
-                ragdollTransform.localScale *= 2.6f;
+                ragdollTransform.localScale *= Guards.Scale;
             }
 
             // Die Größe der Leiche im ZDO ablegen.
