@@ -46,7 +46,7 @@ namespace GC.Server.Courier
             var runner = Show.Runner();
             runner.StartCoroutine(Quake(center));
             // Stays null when there is no cart, so the stop near the end has to check for it.
-            var float_ = transform != null ? runner.StartCoroutine(Levitate(transform, cartPos, cartRot, start)) : null;
+            var levitation = transform != null ? runner.StartCoroutine(Levitate(transform, cartPos, cartRot, start)) : null;
 
             var camera   = GameCamera.instance;
             // The starting field of view is saved so it can be restored after the flicker phase
@@ -202,7 +202,7 @@ namespace GC.Server.Courier
             runner.StartCoroutine(Show.Hush(2.6f));
             // Levitate has to stop before Settle starts, or both would move the cart in the same
             // frame.
-            if (float_ != null) runner.StopCoroutine(float_);
+            if (levitation != null) runner.StopCoroutine(levitation);
             if (transform != null) runner.StartCoroutine(Settle(transform, cartPos, cartRot));
 
             yield return Until(start, 42f);
@@ -306,8 +306,8 @@ namespace GC.Server.Courier
                 var up = t < 3.5f ? 0f : Mathf.Min(2.2f, (t - 3.5f) * 0.45f)
                     + (t > 35f ? Mathf.Min(2f, (t - 35f) * 0.8f) : 0f);
                 // Spin speed in degrees per second: none before 8 s, 25 until 35 s, then 160.
-                var faster = t < 8f ? 0f : t < 35f ? 25f : 160f;
-                spin += faster * Time.deltaTime;
+                var spinSpeed = t < 8f ? 0f : t < 35f ? 25f : 160f;
+                spin += spinSpeed * Time.deltaTime;
                 var jitter = t < 3.5f ? UnityEngine.Random.insideUnitSphere * 0.02f : UnityEngine.Random.insideUnitSphere * 0.05f;
                 // Bobbing and tilting grow with the height, clamped at 1 m, so they fade in as the
                 // cart lifts.
