@@ -96,46 +96,46 @@ namespace GC.Server.Courier
                 return false;
             }
 
-            var biome = raid.Easter
+            var randomEvent = raid.Easter
                 ? events.GetEvent(RaidHens.EventName)
                 : Choose(events, raid.Position);
-            if (biome == null)
+            if (randomEvent == null)
             {
                 CourierAnchor.Log.LogInfo("Walküren-Transport: kein Raid möglich ("
                     + (raid.Easter ? "Kampfhühner fehlen" : "Weltstand, Einstellungen") + ").");
                 return false;
             }
 
-            events.SetRandomEvent(biome, raid.Position);
+            events.SetRandomEvent(randomEvent, raid.Position);
             // Der Raid soll nicht pausieren, wenn die Spieler sich entfernen.
             var running = events.GetCurrentRandomEvent();
             // Read back after SetRandomEvent because the running event object is the one to
             // change, not the template.
             if (running != null) running.m_pauseIfNoPlayerInArea = false;
 
-            Transport.AnnounceRaid(raid.Position, biome.m_name);
-            Active.Add(new Running { Name = biome.m_name, Position = raid.Position, Cargo = raid.Cargo });
-            CourierAnchor.Log.LogInfo($"Walküren-Transport: Raid „{biome.m_name}“ bei {raid.Position:F0}, der Karren lässt sich danach rufen.");
+            Transport.AnnounceRaid(raid.Position, randomEvent.m_name);
+            Active.Add(new Running { Name = randomEvent.m_name, Position = raid.Position, Cargo = raid.Cargo });
+            CourierAnchor.Log.LogInfo($"Walküren-Transport: Raid „{randomEvent.m_name}“ bei {raid.Position:F0}, der Karren lässt sich danach rufen.");
             return true;
         }
 
         private static RandomEvent Choose(RandEventSystem events, Vector3 position)
         {
             RandEventSystem.RefreshPlayerEventData();
-            var player   = RandEventSystem.s_playerEventDatas;
+            var players  = RandEventSystem.s_playerEventDatas;
             // When the player-events global key is set, events are based on each player, so a
             // nearby player must be able to have the event.
-            var favourite = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.PlayerEvents);
+            var perPlayer = ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.PlayerEvents);
             var eligible = new List<RandomEvent>();
             foreach (var ev in events.m_events)
             {
                 // The hen raid is excluded here; it is only chosen for easter deliveries.
                 if (ev == null || !ev.m_enabled || ev.m_devDisabled || !ev.m_random
                     || ev.m_name == RaidHens.EventName
-                    || !events.HaveGlobalKeys(ev, player)) continue;
+                    || !events.HaveGlobalKeys(ev, players)) continue;
                 if (!events.InValidBiome(ev, position)) continue;
                 // Bei Ereignissen je Spieler muss ein Spieler in der Nähe das Ereignis haben können.
-                if (favourite && !System.Linq.Enumerable.Any(player, p => Utils.DistanceXZ(p.position, position) < 150f
+                if (perPlayer && !System.Linq.Enumerable.Any(players, p => Utils.DistanceXZ(p.position, position) < 150f
                         && p.possibleEvents != null && p.possibleEvents.Contains(ev.m_name))) continue;
                 eligible.Add(ev);
             }
