@@ -717,8 +717,8 @@ namespace GC.Server.Courier
                 Vector3 ahead = Bezier(start, control, hover, Mathf.Min(1f, eased + 0.02f));
                 // Terrain clearance fades from 14 m to 0 over the last 25–39 m of horizontal
                 // distance, so the carrier can drop onto the cart.
-                float wait = Mathf.Clamp(Utils.DistanceXZ(next, hover) - 25f, 0f, 14f);
-                carrier.Fly(next, ahead - next, Time.deltaTime, wait);
+                float clearance = Mathf.Clamp(Utils.DistanceXZ(next, hover) - 25f, 0f, 14f);
+                carrier.Fly(next, ahead - next, Time.deltaTime, clearance);
                 yield return null;
             }
             if (carrier.Root == null) yield break;
@@ -752,15 +752,15 @@ namespace GC.Server.Courier
 
             Vector3 from = carrier.Root != null ? carrier.Root.transform.position : hover;
             Vector3 end = position - away * 380f + Vector3.up * 230f;
-            Vector3 control2 = from + facing * 70f + Vector3.up * 25f;
+            Vector3 departControl = from + facing * 70f + Vector3.up * 25f;
             t = 0f;
             float pitch = 0f;
             while (t < DepartSeconds && carrier.Root != null && cart.Root != null)
             {
                 t += Time.deltaTime;
                 float p = Mathf.Pow(Mathf.Clamp01(t / DepartSeconds), 1.6f);
-                Vector3 next = Bezier(from, control2, end, p);
-                Vector3 ahead = Bezier(from, control2, end, Mathf.Min(1f, p + 0.02f));
+                Vector3 next = Bezier(from, departControl, end, p);
+                Vector3 ahead = Bezier(from, departControl, end, Mathf.Min(1f, p + 0.02f));
                 carrier.Fly(next, ahead - next, Time.deltaTime,
                     ApproachSeconds * Mathf.Clamp01(t / GrabSeconds));
                 pitch = Mathf.MoveTowards(pitch, 50f, 40f * Time.deltaTime);
