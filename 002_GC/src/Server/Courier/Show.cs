@@ -47,7 +47,7 @@ namespace GC.Server.Courier
         internal static readonly Dictionary<long, float> FinaleAt = new Dictionary<long, float>();
 
         internal static float CallSeconds(bool easter) =>
-            easter ? 44f : NormalCallSeconds;
+            easter ? Easter.CallSeconds : NormalCallSeconds;
         internal static float PickupSeconds(bool easter) => 26.5f;
 
         internal static void Reset()
@@ -803,7 +803,7 @@ namespace GC.Server.Courier
                 : goal * new Vector3(0f, 0.8f, 1.6f);
             // Hangs the cart about six metres below the hand, matching RopeLength, and adjusts for
             // where the attach point sits on the cart.
-            Vector3 target = hand + Vector3.down * 6f - offset;
+            Vector3 target = hand + Vector3.down * RopeLength - offset;
             cart.Root.transform.position = blend < 1f ? Vector3.Lerp(cart.Root.transform.position, target, blend) : target;
         }
 
