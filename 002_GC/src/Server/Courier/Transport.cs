@@ -619,11 +619,11 @@ internal static partial class Transport
 
     PlayerIdOf(whistler, out var pfeifer);
     var record = Store.Put(playerId, pfeifer, width, height, fill, slots, position);
-    var straight = EasterEgg.Value;
+    var easter = EasterEgg.Value;
     var ahead = 0;
     // With the easter egg on, the pickup is not queued yet. It enters the queue only through
     // Finale, after the guard fight.
-    if (straight) Fights.Add(new Fight { PlayerId = playerId, Whistler = whistler, Cargo = record.m_uid, Position = position, Rotation = rotation, Fill = fill, CallTime = Now });
+    if (easter) Fights.Add(new Fight { PlayerId = playerId, Whistler = whistler, Cargo = record.m_uid, Position = position, Rotation = rotation, Fill = fill, CallTime = Now });
     else
     {
       // A NotBefore of 5.5 seconds after the call gives the call show time to play before the
@@ -633,7 +633,7 @@ internal static partial class Transport
       // this Add plus one running pickup gives 1 + 1 = 2.
       ahead = Queue.Count - 1 + (current != null ? 1 : 0);
     }
-    CourierAnchor.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} bei {position:F0} abgeschickt{(straight ? " (Easteregg)" : "")}, {ahead} vor ihm in der Reihe.");
+    CourierAnchor.Log.LogInfo($"Walküren-Transport: Karren von {Store.Describe(record)} bei {position:F0} abgeschickt{(easter ? " (Easteregg)" : "")}, {ahead} vor ihm in der Reihe.");
 
     var package = new ZPackage();
     package.Write(playerId);
@@ -641,7 +641,7 @@ internal static partial class Transport
     package.Write(position);
     package.Write(rotation);
     package.Write(fill);
-    package.Write(straight);
+    package.Write(easter);
     package.Write(ahead);
     // The field order must match what Show.OnCall reads. It goes to everybody, so every client can
     // play the call.
