@@ -628,7 +628,7 @@ internal static partial class Transport
     {
       // A NotBefore of 5.5 seconds after the call gives the call show time to play before the
       // rider can arrive.
-      Queue.Add(new Pickup { PlayerId = playerId, Cargo = record.m_uid, Position = position, Rotation = rotation, Fill = fill, Easter = false, CallTime = Now, NotBefore = Now + 5.5d });
+      Queue.Add(new Pickup { PlayerId = playerId, Cargo = record.m_uid, Position = position, Rotation = rotation, Fill = fill, Easter = false, CallTime = Now, NotBefore = Now + Show.NormalCallSeconds });
       // This counts the pickups ahead of this one. For example, two entries in the queue after
       // this Add plus one running pickup gives 1 + 1 = 2.
       ahead = Queue.Count - 1 + (current != null ? 1 : 0);
@@ -834,7 +834,7 @@ internal static partial class Transport
     package.Write(fight.PlayerId);
     package.Write(fight.Position);
     ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, Transport.RpcFinale, package);
-    Queue.Add(new Pickup { PlayerId = fight.PlayerId, Cargo = fight.Cargo, Position = fight.Position, Rotation = fight.Rotation, Fill = fight.Fill, Easter = true, CallTime = fight.CallTime, NotBefore = Now + 4.5d });
+    Queue.Add(new Pickup { PlayerId = fight.PlayerId, Cargo = fight.Cargo, Position = fight.Position, Rotation = fight.Rotation, Fill = fight.Fill, Easter = true, CallTime = fight.CallTime, NotBefore = Now + Show.FinaleSeconds });
     SendState(PeerOfPlayer(fight.PlayerId), fight.PlayerId);
   }
 
