@@ -101,29 +101,29 @@ namespace GC.Server.Fields
       // available again later.
       Jotunn.Managers.PrefabManager.OnVanillaPrefabsAvailable -= CreatePrefab;
 
-      UnityEngine.GameObject Ground = Jotunn.Managers.PrefabManager.Instance
+      UnityEngine.GameObject FieldPrefab = Jotunn.Managers.PrefabManager.Instance
         .CreateEmptyPrefab( "GC_Field", true );
       // If the empty prefab can't be created, nothing is registered and the field world object
       // stays missing.
-      if ( Ground == null )
+      if ( FieldPrefab == null )
       {
         Log.LogError( "Felder: Welt-Objekt GC_Field konnte nicht angelegt werden." );
         return;
       }
       // Strip colliders, renderers and mesh filters so the field object is invisible and never
       // blocks movement or raycasts.
-      foreach ( UnityEngine.Component C in Ground
+      foreach ( UnityEngine.Component C in FieldPrefab
         .GetComponents<UnityEngine.Component>() )
         if ( C is UnityEngine.Collider || C is UnityEngine.Renderer
           || C is UnityEngine.MeshFilter )
           UnityEngine.Object.DestroyImmediate( C );
-      ZNetView ZView = Ground.GetComponent<ZNetView>();
+      ZNetView ZView = FieldPrefab.GetComponent<ZNetView>();
       // Persistent so saved fields survive a world reload.
       ZView.m_persistent = true;
       // Distant so fields stay loaded beyond the normal object range.
       ZView.m_distant    = true;
       Jotunn.Managers.PrefabManager.Instance.AddPrefab(
-        new Jotunn.Entities.CustomPrefab( Ground, false ) );
+        new Jotunn.Entities.CustomPrefab( FieldPrefab, false ) );
 
       Log.LogInfo( "Felder: Welt-Objekt GC_Field angelegt." );
     }
