@@ -44,7 +44,7 @@ namespace GC.Server.ModTierarten
             // Der Kern kennt nur seine Bruecken, gefuellt wird sie hier: die
             // Stufe der Tierart, das Sterne-Limit, die Gegnerwahl, das
             // Zaehmen und die Nahrung.
-            GcHooks.SpeciesMaxLevel = prefab => (float)Leash.Species.MaxLevel(prefab);
+            GcHooks.SpeciesMaxLevel = prefab => Leash.Species.MaxLevel(prefab);
             GcHooks.SpeciesEffectCap = () => Leash.Species.EffectCap.Value;
             GcHooks.SpeciesEnemyForOrder = Leash.Species.EnemyForOrder;
             // Unbjorn is never tameable. An optional kind that is switched off is also impossible,
@@ -114,8 +114,7 @@ namespace GC.Server.ModTierarten
             {
                 foreach (KeyValuePair<string, string> line in GcLoc.AllLanguages(text))
                 {
-                    string word = text;
-                    localization.AddTranslation(line.Key, word, line.Value);
+                    localization.AddTranslation(line.Key, text, line.Value);
                 }
             }
         }
