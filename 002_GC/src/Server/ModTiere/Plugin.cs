@@ -43,38 +43,38 @@ namespace GC.Server.ModTiere
             Module.IsOn = () => LeashPlugin.On || Care.Enabled.Value;
             // Menu keys are prefixed before lookup. For example, "leash" is looked up as
             // "gcsv_leash" and "care_feed_cd" as "gcsv_care_feed_cd".
-            var li = Module.MenuGroup(key => GcLoc.Get("gcsv_" + key));
+            var menu = Module.MenuGroup(key => GcLoc.Get("gcsv_" + key));
             // Each Main entry is followed by its Sub entries, so keep new settings next to the
             // switch they belong to.
-            li.Main("leash", LeashPlugin.Enabled);
-            li.Sub("leash_slip", LeashPlugin.SlipDistance, 1, " m");
-            li.Sub("leash_interval", LeashPlugin.CheckInterval, 0.25, " s");
-            li.Sub("leash_durability", LeashPlugin.DurabilityStep, 5);
-            li.Sub("leash_portal", LeashPlugin.PortalTravel);
-            li.Sub("leash_chase", LeashPlugin.ChaseDistance, 1, " m");
-            li.Sub("leash_cmd_level", LeashPlugin.CommandMinLevel, 1);
-            li.Sub("leash_cmd_cooldown", LeashPlugin.CommandCooldown, 5, " s");
-            li.Sub("leash_loki", LeashPlugin.IllusionCooldown, 10, " s");
-            li.Sub("leash_whistles", LeashPlugin.WhistlesEnabled);
-            li.Main("care", Care.Enabled);
-            li.Sub("care_radius", Care.Radius, 5, " m");
-            li.Sub("care_feed", Care.FeedXp, 0.5);
-            li.Sub("care_feed_cd", Care.FeedCooldown, 10, " s");
-            li.Sub("care_pet", Care.PetXp, 0.5);
-            li.Sub("care_pet_cd", Care.PetCooldown, 60, " s");
-            li.Sub("care_tame", Care.TameXp, 2.5);
-            li.Sub("care_breed", Care.BreedXp, 2.5);
-            li.Sub("care_kill", Care.KillXp, 1);
-            li.Sub("care_delay", Care.FollowDelay, 0.5, " s");
-            li.Sub("care_delay_level", Care.FollowDelayLevel, 5);
-            li.Sub("care_xp", Care.AnimalXp);
-            li.Sub("care_xp_factor", Care.AnimalXpFactor, 0.1, " ×");
-            li.Sub("care_xp_kill", Care.AnimalKillXp, 1);
-            li.Main("ride", RideCombat.Enabled);
-            li.Sub("ride_stamina", RideCombat.LightStamina, 1);
-            li.Sub("ride_stamina_heavy", RideCombat.HeavyStamina, 1);
-            li.Sub("ride_bear_speed", RideCombat.AgileSpeed, 5, " %");
-            li.Sub("ride_bear_turn", RideCombat.AgileTurn, 0.5, " ×");
+            menu.Main("leash", LeashPlugin.Enabled);
+            menu.Sub("leash_slip", LeashPlugin.SlipDistance, 1, " m");
+            menu.Sub("leash_interval", LeashPlugin.CheckInterval, 0.25, " s");
+            menu.Sub("leash_durability", LeashPlugin.DurabilityStep, 5);
+            menu.Sub("leash_portal", LeashPlugin.PortalTravel);
+            menu.Sub("leash_chase", LeashPlugin.ChaseDistance, 1, " m");
+            menu.Sub("leash_cmd_level", LeashPlugin.CommandMinLevel, 1);
+            menu.Sub("leash_cmd_cooldown", LeashPlugin.CommandCooldown, 5, " s");
+            menu.Sub("leash_loki", LeashPlugin.IllusionCooldown, 10, " s");
+            menu.Sub("leash_whistles", LeashPlugin.WhistlesEnabled);
+            menu.Main("care", Care.Enabled);
+            menu.Sub("care_radius", Care.Radius, 5, " m");
+            menu.Sub("care_feed", Care.FeedXp, 0.5);
+            menu.Sub("care_feed_cd", Care.FeedCooldown, 10, " s");
+            menu.Sub("care_pet", Care.PetXp, 0.5);
+            menu.Sub("care_pet_cd", Care.PetCooldown, 60, " s");
+            menu.Sub("care_tame", Care.TameXp, 2.5);
+            menu.Sub("care_breed", Care.BreedXp, 2.5);
+            menu.Sub("care_kill", Care.KillXp, 1);
+            menu.Sub("care_delay", Care.FollowDelay, 0.5, " s");
+            menu.Sub("care_delay_level", Care.FollowDelayLevel, 5);
+            menu.Sub("care_xp", Care.AnimalXp);
+            menu.Sub("care_xp_factor", Care.AnimalXpFactor, 0.1, " ×");
+            menu.Sub("care_xp_kill", Care.AnimalKillXp, 1);
+            menu.Main("ride", RideCombat.Enabled);
+            menu.Sub("ride_stamina", RideCombat.LightStamina, 1);
+            menu.Sub("ride_stamina_heavy", RideCombat.HeavyStamina, 1);
+            menu.Sub("ride_bear_speed", RideCombat.AgileSpeed, 5, " %");
+            menu.Sub("ride_bear_turn", RideCombat.AgileTurn, 0.5, " ×");
         }
 
         void Update()
