@@ -202,9 +202,9 @@
       {
         try
         {
-          var wrong = new ZPackage(items.GetArray());
-          wrong.ReadInt(); // Version
-          return wrong.ReadUShort();
+          var peek = new ZPackage(items.GetArray());
+          peek.ReadInt(); // Version
+          return peek.ReadUShort();
         }
         catch (Exception) { return 0; }
       }
@@ -217,17 +217,17 @@
         foreach (var stack in stored) nothing &= stack.NrOfItems() == 0;
         foreach (var name in names) nothing &= string.IsNullOrEmpty(name);
         if (nothing) { player.m_customData.Remove(DataKey); return; } // nichts zu merken: der Eintrag geht weg
-        var wrote = new ZPackage();
-        wrote.Write(Version); // Version
-        wrote.Write(worn);
+        var writer = new ZPackage();
+        writer.Write(Version); // Version
+        writer.Write(worn);
         for (int i = 0; i < Count; i++)
         {
-          wrote.Write(names[i] ?? "");
+          writer.Write(names[i] ?? "");
           var blob = new ZPackage();
           stored[i].Save(blob);
-          wrote.Write(blob);
+          writer.Write(blob);
         }
-        player.m_customData[DataKey] = Convert.ToBase64String(wrote.GetArray());
+        player.m_customData[DataKey] = Convert.ToBase64String(writer.GetArray());
       }
       // Vergisst den geladenen Stand
       internal static void Forget(Player player)
@@ -361,7 +361,7 @@
         var own_carry = new List<ItemDrop.ItemData>();  // bleibt in der Schnellleiste
         var own_gear = new List<ValueTuple<ItemDrop.ItemData, int>>(); // angelegt, kommt in die Ausrüstungszeile
         var used = new bool[Width];
-        int lost = 0;
+        int freed = 0;
         foreach (var housed in own.GetAllItems())
         {
           var pos = housed.m_gridPos;
@@ -377,7 +377,7 @@
             own_gear.Add(new ValueTuple<ItemDrop.ItemData, int>(housed, slot));
             // An equipped item outside the hotbar frees its inventory cell when moved, which
             // counts as extra room.
-            if (pos.y >= rows || pos.x >= across) lost++; // sein Platz im Sack wird frei
+            if (pos.y >= rows || pos.x >= across) freed++; // sein Platz im Sack wird frei
           }
           else if (pos.y < rows && pos.x < across) { own_carry.Add(housed); }
         }
@@ -407,7 +407,7 @@
           else leftover.Add(coming_item);
         }
         // Platz zählen, bevor umgesteckt wird – ein Fehlschlag rückt nichts weg
-        int room = lost;
+        int room = freed;
         for (int inrow = rows; inrow < own.GetHeight(); inrow++)
           for (int x = 0; x < own.GetWidth(); x++)
             if (own.GetItemAt(x, inrow) == null) room++;
@@ -425,20 +425,20 @@
             if (!free[x, inrow] && !busy[x, inrow]) room++;
         if (need > room) return GcLoc.Get("gcof_set_no_room", Name(k), (need - room).ToString());
         // Erst weg, was am Charakter saß
-        foreach (var leftover_item in own_worn)
+        foreach (var worn_item in own_worn)
         {
-          bool was = player.IsItemEquiped(leftover_item);
-          var raus = new Vector2i(leftover_item.m_gridPos.x, leftover_item.m_gridPos.y + 1);
-          TakeOff(player, leftover_item);
-          own.RemoveItem(leftover_item);
+          bool was = player.IsItemEquiped(worn_item);
+          var raus = new Vector2i(worn_item.m_gridPos.x, worn_item.m_gridPos.y + 1);
+          TakeOff(player, worn_item);
+          own.RemoveItem(worn_item);
           // The equipped flag is restored after TakeOff so the set remembers which items were
           // worn.
-          leftover_item.m_equipped = was;
-          Put(from, leftover_item, raus, own);
+          worn_item.m_equipped = was;
+          Put(from, worn_item, raus, own);
         }
-        foreach (var ring in own_gear)
+        foreach (var entry in own_gear)
         {
-          var wear = ring.Item1; int slot = ring.Item2;
+          var wear = entry.Item1; int slot = entry.Item2;
           TakeOff(player, wear); own.RemoveItem(wear);
           wear.m_equipped = true;
           Put(from, wear, new Vector2i(slot, 0), own);
@@ -507,7 +507,7 @@
         }
         // Equipping happens last, after all moves, so no item is equipped while it is still inside
         // a set.
-        foreach (var carried_item in worn_now) player.EquipItem(carried_item, false);
+        foreach (var item in worn_now) player.EquipItem(item, false);
         int was_worn = worn;
         // The worn index changes only after all moves, and Save then records it together with the
         // new contents.
