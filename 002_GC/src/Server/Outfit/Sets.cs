@@ -181,7 +181,7 @@
           // falls back to the first free cell of the first supply row, and anything else goes to
           // the player's own inventory.
           Vector2i? free = row < set.GetHeight() && set.GetItemAt(pos.x, row) == null
-              ? new Vector2i(pos.x, row) : IsSupplyRow(row) ? (Vector2i?)FreeInRow(set, SupplyRow - 0) : null;
+              ? new Vector2i(pos.x, row) : IsSupplyRow(row) ? FreeInRow(set, SupplyRow) : null;
           if (free.HasValue) { item.m_gridPos = free.Value; set.m_inventory.Add(item); continue; }
           // Items sent to the player's inventory are not marked equipped, since they are not worn
           // there.
