@@ -52,7 +52,7 @@
       // Die Zeilen der Vorräte
       internal static bool IsSupplyRow(int y) { return y >= SupplyRow && y < SupplyRow + SupplyRows; }
       // der Platz in der Vorratsleiste
-      internal static int SupplyIndex(Vector2i pos) { return (pos.y - SupplyRow) * 8 + pos.x; }
+      internal static int SupplyIndex(Vector2i pos) { return (pos.y - SupplyRow) * Width + pos.x; }
       internal static int Kind(int y)
       {
         // Returns 0 for gear, 1 for hotbar, 2 for any supply row and 3 for everything else, which
@@ -254,12 +254,12 @@
         if (item == null || item.m_shared == null) return -1;
         switch (item.m_shared.m_itemType)
         {
-          case ItemDrop.ItemData.ItemType.Helmet: return 0;
-          case ItemDrop.ItemData.ItemType.Chest: return 1;
-          case ItemDrop.ItemData.ItemType.Legs: return 2;
-          case ItemDrop.ItemData.ItemType.Shoulder: return 3;
-          case ItemDrop.ItemData.ItemType.Utility: return 4;
-          case ItemDrop.ItemData.ItemType.Trinket: return 5;
+          case ItemDrop.ItemData.ItemType.Helmet: return Sets.Helmet;
+          case ItemDrop.ItemData.ItemType.Chest: return Sets.Chest;
+          case ItemDrop.ItemData.ItemType.Legs: return Sets.Legs;
+          case ItemDrop.ItemData.ItemType.Shoulder: return Sets.Cape;
+          case ItemDrop.ItemData.ItemType.Utility: return Sets.Belt;
+          case ItemDrop.ItemData.ItemType.Trinket: return Sets.Trinket;
           case ItemDrop.ItemData.ItemType.Ammo:
           case ItemDrop.ItemData.ItemType.AmmoNonEquipable: return -1;
         }
@@ -352,7 +352,7 @@
         if (from.NrOfItems() > 0) return GcLoc.Get("gcof_set_worn_full", Name(worn)); // erst leeren
         // Die Seitenleisten: Vorräte und Leinenleiste.
         var sides = new[]
-        { new SideBar(2, SupplyRows, SupplyLink.Slots, SupplyLink.Bar(player), IsSupply),
+        { new SideBar(SupplyRow, SupplyRows, SupplyLink.Slots, SupplyLink.Bar(player), IsSupply),
             new SideBar(LeashRow, 1, LeashLink.Slots, LeashLink.Bar(player), LeashLink.Fits) };
         // rows is at most 1: only the first row of the player's inventory counts as hotbar, and at
         // most 8 columns of it.
@@ -441,7 +441,7 @@
           var wear = entry.Item1; int slot = entry.Item2;
           TakeOff(player, wear); own.RemoveItem(wear);
           wear.m_equipped = true;
-          Put(from, wear, new Vector2i(slot, 0), own);
+          Put(from, wear, new Vector2i(slot, GearRow), own);
         }
         foreach (var on in sides) foreach (var leave in on.Leave)
           {
@@ -569,7 +569,7 @@
         {
           // Slots is capped at rows times 8, so a bar reporting more slots than the set rows can
           // hold never indexes past Stays.
-          Row = row; Rows = rows; Slots = Math.Min(slots, rows * 8); Bar = bar; Fits = fits;
+          Row = row; Rows = rows; Slots = Math.Min(slots, rows * Width); Bar = bar; Fits = fits;
           Stays = new bool[Slots];
         }
         internal bool Holds(int setRow) { return setRow >= Row && setRow < Row + Rows; }
@@ -579,7 +579,7 @@
           // those items.
           return pos.y < 0 || pos.y >= Rows || pos.x < 0 || pos.x >= 8 ? -1 : pos.y * 8 + pos.x;
         }
-        internal int SetIndex(Vector2i pos) { return (pos.y - Row) * 8 + pos.x; }
+        internal int SetIndex(Vector2i pos) { return (pos.y - Row) * Width + pos.x; }
       }
     }
   }
