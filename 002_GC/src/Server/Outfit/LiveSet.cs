@@ -17,9 +17,9 @@ internal static class LiveSet
     internal static Inventory Of(Player player)
     {
         // Eight columns per row; the row count follows the current set height.
-        var count = 8 * Sets.Height;
+        var count = Sets.Width * Sets.Height;
         if (mirror == null || mirror.GetHeight() != Sets.Height) {
-            mirror = new Inventory("GC_SetLive", null, 8, Sets.Height);
+            mirror = new Inventory("GC_SetLive", null, Sets.Width, Sets.Height);
             shown = new ItemDrop.ItemData[count];
             stamps = new int[count];
             // A stamp that no item produces forces a full rebuild after the mirror is recreated.
@@ -28,7 +28,7 @@ internal static class LiveSet
 
         var changed = false;
         for (var i = 0; i < count; i++) {
-            var item = RealAt(player, i % 8, i / 8);
+            var item = RealAt(player, i % Sets.Width, i / Sets.Width);
             var stamp = item == null ? 0 : Stamp(item);
             // A change is seen both when the item object differs and when its stamp differs.
             changed |= shown[i] != item || stamps[i] != stamp;
@@ -44,7 +44,7 @@ internal static class LiveSet
                 // The mirror holds clones at their mirror positions; the real items keep their own
                 // places.
                 var copy = item.Clone();
-                copy.m_gridPos = new Vector2i(i % 8, i / 8);
+                copy.m_gridPos = new Vector2i(i % Sets.Width, i / Sets.Width);
                 mirror.m_inventory.Add(copy);
             }
             // The mirror's change event only fires when something differed.
@@ -63,27 +63,27 @@ internal static class LiveSet
         if (Sets.IsSupplyRow(y)) {
             // Supply rows map to the supply bar two rows higher, e.g. mirror row 3 is bar row 1.
             var supply = Sets.SupplyIndex(new Vector2i(x, y)) < SupplyLink.Slots ? SupplyLink.Bar(player) : null;
-            return supply?.GetItemAt(x, y - 2);
+            return supply?.GetItemAt(x, y - Sets.SupplyRow);
         }
 
         switch (y) {
-            case 0:
+            case Sets.GearRow:
                 return x switch {
-                    0 => player.m_helmetItem,
-                    1 => player.m_chestItem,
-                    2 => player.m_legItem,
-                    3 => player.m_shoulderItem,
-                    4 => player.m_utilityItem,
-                    5 => player.m_trinketItem,
-                    6 => player.m_rightItem,
-                    7 => player.m_leftItem,
+                    Sets.Helmet => player.m_helmetItem,
+                    Sets.Chest => player.m_chestItem,
+                    Sets.Legs => player.m_legItem,
+                    Sets.Cape => player.m_shoulderItem,
+                    Sets.Belt => player.m_utilityItem,
+                    Sets.Trinket => player.m_trinketItem,
+                    Sets.RightHand => player.m_rightItem,
+                    Sets.LeftHand => player.m_leftItem,
                     _ => null
                 };
-            case 1:
+            case Sets.HotbarRow:
                 var inventory = player.GetInventory();
                 // Row 1 mirrors the first inventory row, the hotbar.
                 return x < inventory.GetWidth() ? inventory.GetItemAt(x, 0) : null;
-            case 10:
+            case Sets.LeashRow:
                 var leash = x < LeashLink.Slots ? LeashLink.Bar(player) : null;
                 return leash?.GetItemAt(x, 0);
             default:
@@ -93,10 +93,10 @@ internal static class LiveSet
 
     private static (InventoryGrid grid, Vector2i pos)? Target(InventoryGui gui, Vector2i pos)
     {
-        if (pos.y == 1) return (gui.m_playerGrid, new Vector2i(pos.x, 0));
+        if (pos.y == Sets.HotbarRow) return (gui.m_playerGrid, new Vector2i(pos.x, 0));
         if (Sets.IsSupplyRow(pos.y) && Sets.SupplyIndex(pos) < SupplyLink.Slots && SupplyLink.BarGrid is { } supply)
-            return (supply, new Vector2i(pos.x, pos.y - 2));
-        if (pos.y == 10 && pos.x < LeashLink.Slots && LeashLink.BarGrid is { } leash)
+            return (supply, new Vector2i(pos.x, pos.y - Sets.SupplyRow));
+        if (pos.y == Sets.LeashRow && pos.x < LeashLink.Slots && LeashLink.BarGrid is { } leash)
             return (leash, new Vector2i(pos.x, 0));
         return null;
     }
@@ -118,7 +118,7 @@ internal static class LiveSet
         if (gui.m_dragGo != null) {
             if (gui.m_dragItem == null || gui.m_dragInventory == null) return;
             // Row 0 has no grid behind it, so a drop there equips instead.
-            if (pos.y == 0) PutOn(gui, player, pos.x);
+            if (pos.y == Sets.GearRow) PutOn(gui, player, pos.x);
             else if (Target(gui, pos) is { } target && target.grid is { } grid)
                 gui.OnSelectedItem(grid, grid.GetInventory().GetItemAt(target.pos.x, target.pos.y), target.pos, mod);
             return;
@@ -153,10 +153,10 @@ internal static class LiveSet
     {
         var item = gui.m_dragItem;
         var gear = Sets.GearSlot(item, null);
-        var hand = slot >= 6;
+        var hand = slot >= Sets.RightHand;
         // Slots 6 and 7 take any hand item with gear index 6 or more; other slots need the exact
         // gear index.
-        if (gear < 0 || (hand ? gear < 6 : gear != slot)) {
+        if (gear < 0 || (hand ? gear < Sets.RightHand : gear != slot)) {
             player.Message(MessageHud.MessageType.Center, GcLoc.Get("gcof_set_not_fit", Sets.SlotName(slot)));
             return;
         }
