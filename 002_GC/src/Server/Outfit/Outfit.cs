@@ -79,7 +79,7 @@ namespace GC.Server.Outfit
             Inventory inventory = new Inventory("GC_Outfit", null, Width, Height);
             // Bitmask with one bit per grid slot; all 18 slots fit in an int. A missing or
             // unparsable value means nothing is blanked.
-            hidden = player.m_customData.TryGetValue(HideKey, out string shown) && int.TryParse(shown, out int bits) ? bits : 0;
+            hidden = player.m_customData.TryGetValue(HideKey, out string mask) && int.TryParse(mask, out int bits) ? bits : 0;
 
             if (player.m_customData.TryGetValue(DataKey, out string data) && data.Length > 0)
             {
