@@ -365,20 +365,20 @@ internal static class WardrobeWindow
         if (tabBar == null) BuildTabs(gui, grid, anchor);
 
         // Centres the content horizontally inside the grid.
-        var top = ((RectTransform)grid.transform).rect.width / 2f - contentWidth / 2f;
-        LayoutTabs(top, contentWidth);
+        var left = ((RectTransform)grid.transform).rect.width / 2f - contentWidth / 2f;
+        LayoutTabs(left, contentWidth);
         if (!tabBar!.activeSelf) tabBar.SetActive(true);
 
         if (Tab >= 0)
         {
             overlay!.SetActive(false);
-            LayoutSet(grid, shown, top + (contentWidth - setWidth) / 2f, setWidth, tableWidth,
+            LayoutSet(grid, shown, left + (contentWidth - setWidth) / 2f, setWidth, tableWidth,
                 row);
         }
         else
         {
             setOverlay!.SetActive(false);
-            LayoutOutfit(grid, outfit, top + (contentWidth - outfitWidth) / 2f, tableWidth, row);
+            LayoutOutfit(grid, outfit, left + (contentWidth - outfitWidth) / 2f, tableWidth, row);
         }
 
         // The grid root gets the content's height so the whole view fits inside the masked area.
@@ -460,7 +460,7 @@ internal static class WardrobeWindow
     private static void BuildTabs(InventoryGui gui, InventoryGrid grid, RectTransform anchor)
     {
         var font = gui.m_containerName;
-        var close = gui.m_takeAllButton;
+        var template = gui.m_takeAllButton;
         // Five tabs: the outfit, then four sets; the button index minus one is the tab number.
         const int cells = 5;
         tabBar = Root("GC_WardrobeTabs", grid, anchor);
@@ -471,7 +471,7 @@ internal static class WardrobeWindow
             // Copied into a local so each lambda keeps its own tab number instead of the loop
             // variable.
             var tab = i - 1;
-            tabButtons[i] = MakeButton(tabBar.transform, close, font,
+            tabButtons[i] = MakeButton(tabBar.transform, template, font,
                 () => SelectTab(tab), out tabTexts[i]);
         }
 
@@ -517,9 +517,9 @@ internal static class WardrobeWindow
 
         setHint = Text(parent, font, 15f, TextAlignmentOptions.Left);
         setHint.color = ItemColor;
-        renameButton = MakeButton(parent, close, font, Rename, out renameText);
+        renameButton = MakeButton(parent, template, font, Rename, out renameText);
         renameText.text = GcLoc.Get("gcof_set_rename");
-        wearButton = MakeButton(parent, close, font, Wear, out wearText);
+        wearButton = MakeButton(parent, template, font, Wear, out wearText);
     }
 
     /// <summary>
@@ -676,16 +676,16 @@ internal static class WardrobeWindow
                 // line within it; leashes always go to table 2.
                 var table = pos.y == 0 ? GearTable[pos.x] : 2;
                 var line = pos.y == 0 ? GearLine[pos.x] : pos.x;
-                var outfitX = left + table * (tableWidth + TableGap);
+                var tableX = left + table * (tableWidth + TableGap);
                 var rowTop = tableTop - HeaderHeight - line * row;
-                x = outfitX + LabelWidth;
+                x = tableX + LabelWidth;
                 elementY = rowTop;
                 var item = set.GetItemAt(pos.x, pos.y);
                 SetText(setNames[column], setNames[column].text, NameColor);
                 SetText(setItems![column], item != null
                     ? Localization.instance.Localize(item.m_shared.m_name) : empty, ItemColor);
-                Place(setNames[column].rectTransform, outfitX, rowTop - 3f, 142f, row * 0.5f);
-                Place(setItems[column].rectTransform, outfitX, rowTop - row * 0.5f, 142f,
+                Place(setNames[column].rectTransform, tableX, rowTop - 3f, 142f, row * 0.5f);
+                Place(setItems[column].rectTransform, tableX, rowTop - row * 0.5f, 142f,
                     row * 0.38f);
             }
             else
@@ -766,7 +766,7 @@ internal static class WardrobeWindow
     private static Sprite? SetGhost(int gearSlot)
     {
         // A cached hit, even a cached null, is returned without another search.
-        return ghosts.TryGetValue(SetGhostKeys[gearSlot], out var sibling) ? sibling
+        return ghosts.TryGetValue(SetGhostKeys[gearSlot], out var cached) ? cached
             : ItemGhost(SetGhostKeys[gearSlot], SetGhostItems[gearSlot],
                 item => Sets.GearSlot(item) == gearSlot);
     }
@@ -1015,8 +1015,8 @@ internal static class WardrobeWindow
             var dy = y + 0.5f - height / 2f;
             // The lid curve is a parabola reaching 6.5 pixels above and below the centre and
             // closing at 11 pixels to each side.
-            var law = 6.5f * (1f - dx * dx / (half * half));
-            var lid = Mathf.Abs(dx) < half && Mathf.Abs(Mathf.Abs(dy) - law) < 1f;
+            var lidCurve = 6.5f * (1f - dx * dx / (half * half));
+            var lid = Mathf.Abs(dx) < half && Mathf.Abs(Mathf.Abs(dy) - lidCurve) < 1f;
             var pupil = open && dx * dx + dy * dy < 3f * 3f;
             // The closed eye adds a slash along the texture's diagonal.
             var closed = !open && Mathf.Abs(dy - dx * height / width) < 1f;
@@ -1059,18 +1059,18 @@ internal static class WardrobeWindow
             targetSize = panelSize + new Vector2(widen, raise);
 
             panel.GetWorldCorners(corners);
-            var was = corners[1];
+            var panelCorner = corners[1];
             grid.GetWorldCorners(corners);
             // The grid's top left corner is kept at the same distance from the panel's top left
             // corner after resizing.
-            var gap = corners[1] - was;
+            var gap = corners[1] - panelCorner;
             grid.sizeDelta +=
                 new Vector2(Stretched(grid, 0) ? 0f : widen, Stretched(grid, 1) ? 0f : raise);
             panel.sizeDelta = targetSize;
             panel.GetWorldCorners(corners);
-            was = corners[1];
+            panelCorner = corners[1];
             grid.GetWorldCorners(corners);
-            grid.position += was + gap - corners[1];
+            grid.position += panelCorner + gap - corners[1];
         }
         // Set again every frame because the engine may reset the panel's size.
         panel.sizeDelta = targetSize;
@@ -1134,7 +1134,7 @@ internal static class WardrobeWindow
 
         // A text counts with its small parent frame; texts far off to the right
         // are not taken into account.
-        var divider = corners[2].x - corners[1].x;
+        var inventoryWidth = corners[2].x - corners[1].x;
         var captions = new[] { gui.m_armor, gui.m_weight };
         foreach (var caption in captions)
         {
@@ -1142,12 +1142,12 @@ internal static class WardrobeWindow
 
             RectTransform rt;
             if (caption.transform.parent is not RectTransform bar
-                || !(bar.rect.width * bar.lossyScale.x < divider / 3f))
+                || !(bar.rect.width * bar.lossyScale.x < inventoryWidth / 3f))
                 rt = caption.rectTransform;
             else rt = bar;
             rt.GetWorldCorners(corners);
             // Texts reaching more than half the inventory's width past its right edge are ignored.
-            if (corners[2].x < right + divider / 2f) right = Mathf.Max(right, corners[2].x);
+            if (corners[2].x < right + inventoryWidth / 2f) right = Mathf.Max(right, corners[2].x);
         }
 
         // The leash bar beyond the inventory's border.
@@ -1193,7 +1193,7 @@ internal static class WardrobeWindow
             columns = Mathf.Max(columns, element.Position.x + 1);
 
         // The elements go back to the plain centred grid.
-        var offset = new Vector2(((RectTransform)grid.transform).rect.width / 2f
+        var gridOffset = new Vector2(((RectTransform)grid.transform).rect.width / 2f
             - columns * grid.m_elementSpace / 2f, 0f);
         foreach (var element in grid.m_elements)
         {
@@ -1203,7 +1203,7 @@ internal static class WardrobeWindow
                 Object.Destroy(ghost.gameObject);
             var rt = (RectTransform)element.transform;
             rt.localScale = Vector3.one;
-            rt.anchoredPosition = offset + new Vector2(element.Position.x * grid.m_elementSpace,
+            rt.anchoredPosition = gridOffset + new Vector2(element.Position.x * grid.m_elementSpace,
                 -element.Position.y * grid.m_elementSpace);
             if (element.transform.Find("binding")?.GetComponent<TMP_Text>() is { } binding)
                 binding.enabled = false;
