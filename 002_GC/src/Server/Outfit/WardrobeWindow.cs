@@ -111,7 +111,7 @@ internal static class WardrobeWindow
         if (bar != null) needed = Mathf.Max(needed, SupplyLink.Shown(bar));
         // Rounds the needed supply cells up to whole rows of eight and keeps the result between 1
         // and 8 rows; 9 cells give (9 + 7) / 8 = 2 rows, 0 cells still give 1 row.
-        return Mathf.Clamp((needed + 8 - 1) / 8, 1, 8);
+        return Mathf.Clamp((needed + Sets.Width - 1) / Sets.Width, 1, Sets.SupplyRows);
     }
 
     internal static void Init(ConfigFile config)
@@ -242,9 +242,9 @@ internal static class WardrobeWindow
         // The texts are read once; later language changes are not picked up until restart.
         if (names != null) return;
 
-        names = new string[18];
-        helps = new string[18];
-        for (var slot = 0; slot < 18; slot++)
+        names = new string[Outfits.Slots];
+        helps = new string[Outfits.Slots];
+        for (var slot = 0; slot < Outfits.Slots; slot++)
         {
             names[slot] = GcLoc.Get("gcof_slot_" + slot);
             // The help text takes the slot's name as its argument, so each slot gets its own help.
@@ -261,7 +261,7 @@ internal static class WardrobeWindow
     {
         Texts();
         // Out-of-range slots give an empty name instead of throwing.
-        return slot >= 0 && slot < 18 ? names![slot] : "";
+        return slot >= 0 && slot < Outfits.Slots ? names![slot] : "";
     }
 
     /// <param name="gui">The engine's inventory window.</param>
@@ -318,7 +318,7 @@ internal static class WardrobeWindow
         var sets = Sets.Of(player);
         // Tab 4 or above is out of range for the four sets, and set tabs need the player's sets;
         // either falls back to the outfit tab.
-        if (Tab >= 4 || Tab >= 0 && sets == null) Tab = -1;
+        if (Tab >= Sets.Count || Tab >= 0 && sets == null) Tab = -1;
 
         // The worn set shows the live gear instead of its stored inventory.
         var shown = Tab < 0 ? outfit : Tab == Sets.Worn ? LiveSet.Of(player) : sets![Tab];
@@ -488,14 +488,14 @@ internal static class WardrobeWindow
         }
 
         // Eight gear captions followed by one per leash slot.
-        setNames = new TMP_Text[8 + LeashLink.Slots];
+        setNames = new TMP_Text[Sets.GearSlots + LeashLink.Slots];
         setItems = new TMP_Text[setNames.Length];
         for (var i = 0; i < setNames.Length; i++)
         {
             setNames![i] = Text(parent, font, 17f, TextAlignmentOptions.BottomLeft);
             setItems![i] = Text(parent, font, 13f, TextAlignmentOptions.TopLeft);
             // Leash captions are numbered from Alt+1.
-            setNames[i].text = i < 8 ? Sets.SlotName(i) : "Alt+" + (i - 8 + 1);
+            setNames[i].text = i < Sets.GearSlots ? Sets.SlotName(i) : "Alt+" + (i - Sets.GearSlots + 1);
         }
 
         // The bar headers carry their help in a smaller, dimmer colour through rich-text tags.
@@ -648,7 +648,7 @@ internal static class WardrobeWindow
         for (var i = 0; i < setNames!.Length; i++)
         {
             // The eight gear captions always show; leash captions only with leashes loaded.
-            var visible = i < 8 || LeashLink.Loaded;
+            var visible = i < Sets.GearSlots || LeashLink.Loaded;
             if (setNames[i].gameObject.activeSelf != visible)
             {
                 setNames[i].gameObject.SetActive(visible);
@@ -660,7 +660,7 @@ internal static class WardrobeWindow
         {
             var pos = element.Position;
             // Supply cells beyond the bar's size only show while they hold an item.
-            var shown = (pos.y != 10 || LeashLink.Loaded && pos.x < LeashLink.Slots)
+            var shown = (pos.y != Sets.LeashRow || LeashLink.Loaded && pos.x < LeashLink.Slots)
                 && (!Sets.IsSupplyRow(pos.y) || SupplyLink.Loaded
                     && (Sets.SupplyIndex(pos) < SupplyLink.Slots || set.GetItemAt(pos.x, pos.y) != null));
             if (element.gameObject.activeSelf != shown) element.gameObject.SetActive(shown);
@@ -668,14 +668,14 @@ internal static class WardrobeWindow
 
             // Gear and leash cells sit in the tables beside their captions; the
             // other rows form the bars.
-            var column = pos.y == 0 ? pos.x : pos.y == 10 ? 8 + pos.x : -1;
+            var column = pos.y == Sets.GearRow ? pos.x : pos.y == Sets.LeashRow ? Sets.GearSlots + pos.x : -1;
             float x, elementY;
             if (column >= 0)
             {
                 // GearTable and GearLine place each of the eight gear slots in table 0 or 1 and a
                 // line within it; leashes always go to table 2.
-                var table = pos.y == 0 ? GearTable[pos.x] : 2;
-                var line = pos.y == 0 ? GearLine[pos.x] : pos.x;
+                var table = pos.y == Sets.GearRow ? GearTable[pos.x] : 2;
+                var line = pos.y == Sets.GearRow ? GearLine[pos.x] : pos.x;
                 var tableX = left + table * (tableWidth + TableGap);
                 var rowTop = tableTop - HeaderHeight - line * row;
                 x = tableX + LabelWidth;
@@ -693,8 +693,8 @@ internal static class WardrobeWindow
                 x = left + pos.x * row;
                 // Row 1 is the hotbar; rows from 2 on stack the supply rows below the supply
                 // header.
-                elementY = pos.y == 1 ? barTop[0] - SectionHeight
-                    : barTop[1] - SectionHeight - (pos.y - 2) * row;
+                elementY = pos.y == Sets.HotbarRow ? barTop[0] - SectionHeight
+                    : barTop[1] - SectionHeight - (pos.y - Sets.SupplyRow) * row;
             }
 
             var rt = (RectTransform)element.transform;
@@ -704,7 +704,7 @@ internal static class WardrobeWindow
                 elementY - (1f - rt.pivot.y) * size.y);
 
             // Hotbar cells show their key.
-            var key = pos.y == 1 ? (pos.x + 1).ToString() : "";
+            var key = pos.y == Sets.HotbarRow ? (pos.x + 1).ToString() : "";
             if (element.transform.Find("binding")?.GetComponent<TMP_Text>() is { } binding)
             {
                 // Only hotbar cells show their key from 1 to 8; the text is only set when it
@@ -715,13 +715,13 @@ internal static class WardrobeWindow
 
             if (element.m_button != null && element.m_button.image != null)
                 element.m_button.image.color = Color.white;
-            Ghost(element, pos.y == 0 ? SetGhost(pos.x) : pos.y == 10
+            Ghost(element, pos.y == Sets.GearRow ? SetGhost(pos.x) : pos.y == Sets.LeashRow
                 ? ItemGhost(LeashGhostItem, LeashGhostItem) : null);
 
             if (!element.m_used)
             {
                 var kind = Sets.Kind(pos.y);
-                element.m_tooltip.m_topic = pos.y == 0 ? Sets.SlotName(pos.x) : GcLoc.Get(RowTopics[kind]);
+                element.m_tooltip.m_topic = pos.y == Sets.GearRow ? Sets.SlotName(pos.x) : GcLoc.Get(RowTopics[kind]);
                 element.m_tooltip.m_text = GcLoc.Get(live ? LiveHelps[kind] : RowHelps[kind]);
             }
         }
@@ -939,10 +939,10 @@ internal static class WardrobeWindow
             headers[table].color = template.color;
         }
 
-        rowNames = new TMP_Text[18];
-        rowItems = new TMP_Text[18];
-        eyes = new Image[18];
-        for (var slot = 0; slot < 18; slot++)
+        rowNames = new TMP_Text[Outfits.Slots];
+        rowItems = new TMP_Text[Outfits.Slots];
+        eyes = new Image[Outfits.Slots];
+        for (var slot = 0; slot < Outfits.Slots; slot++)
         {
             rowNames[slot] = Text(rt, template, 17f, TextAlignmentOptions.BottomLeft);
             rowItems[slot] = Text(rt, template, 13f, TextAlignmentOptions.TopLeft);
@@ -1237,7 +1237,7 @@ internal static class WardrobeWindow
             var newLot = Sets.IsSupplyRow(pos.y) && Sets.SupplyIndex(pos) >= SupplyLink.Slots;
             // Putting an item back on its own cell is always allowed.
             if (occupant == item
-                || target == from && set >= 0 && pos.y != 0 && !newLot
+                || target == from && set >= 0 && pos.y != Sets.GearRow && !newLot
                     && Sets.SameArea(pos.y, item.m_gridPos.y)) return null;
             if (set >= 0 && Sets.Refuse(set, item, pos) is { } here) return here;
             // On a swap out of a set, the other item has to fit the cell the dragged one leaves.
@@ -1388,24 +1388,24 @@ internal static class WardrobeWindow
         var gearSlot = Sets.GearSlot(item);
         // Gear slots 6 and 7 may also fall back to the bars, while slots 0 to 5 only go to their
         // own cell.
-        var gear = gearSlot >= 0 && gearSlot < 6;
+        var gear = gearSlot >= 0 && gearSlot < Sets.RightHand;
         // Leashes only go to the leash row, up to the number of leash slots.
-        if (Sets.Allows(item, 10)) free = FreeIn(set, 10, LeashLink.Slots);
-        else if (gearSlot >= 0 && set.GetItemAt(gearSlot, 0) == null)
-            free = new Vector2i(gearSlot, 0);
+        if (Sets.Allows(item, Sets.LeashRow)) free = FreeIn(set, Sets.LeashRow, LeashLink.Slots);
+        else if (gearSlot >= 0 && set.GetItemAt(gearSlot, Sets.GearRow) == null)
+            free = new Vector2i(gearSlot, Sets.GearRow);
 
         // Supplies try their own rows first, other items the hotbar.
-        var lines = Sets.IsSupply(item) ? new[] { 2, 1 } : new[] { 1, 10 };
+        var lines = Sets.IsSupply(item) ? new[] { Sets.SupplyRow, Sets.HotbarRow } : new[] { Sets.HotbarRow, Sets.LeashRow };
         // Rows past the set's height are skipped, and the first row that allows the item wins.
         foreach (var row in lines) if (!free.HasValue && !gear && row < Sets.Height && Sets.Allows(item, row))
-            free = row == 2
-                ? FreeSupply(set) : FreeIn(set, row, row == 10 ? LeashLink.Slots : 8);
+            free = row == Sets.SupplyRow
+                ? FreeSupply(set) : FreeIn(set, row, row == Sets.LeashRow ? LeashLink.Slots : Sets.Width);
 
         if (free == null)
         {
             // The reason is checked against the gear cell or the first hotbar cell so the player
             // sees why nothing fit.
-            var reason = Sets.Refuse(Tab, item, gear ? new Vector2i(gearSlot, 0) : new Vector2i(0, 1));
+            var reason = Sets.Refuse(Tab, item, gear ? new Vector2i(gearSlot, Sets.GearRow) : new Vector2i(0, Sets.HotbarRow));
             player.Message(MessageHud.MessageType.Center,
                 reason ?? (gear ? GcLoc.Get("gcof_set_slot_taken", Sets.SlotName(gearSlot))
                 : GcLoc.Get("gcof_set_full")));
@@ -1435,7 +1435,7 @@ internal static class WardrobeWindow
         {
             // Supply cell 9 sits at column 1 of row 3; cells in rows past the set's height are
             // skipped.
-            var cell = new Vector2i(i % 8, 2 + i / 8);
+            var cell = new Vector2i(i % Sets.Width, Sets.SupplyRow + i / Sets.Width);
             if (cell.y < set.GetHeight() && set.GetItemAt(cell.x, cell.y) == null) return cell;
         }
 
