@@ -96,8 +96,8 @@ internal static class Plugin
 			return;
 		}
 		EnsureLoaded();
-		string n = GcPortalNames.Clean(name);
-		bool present = Stored.Contains(n);
+		string cleaned = GcPortalNames.Clean(name);
+		bool present = Stored.Contains(cleaned);
 		if (add == present) //! Nichts zu tun, keine neue Version
 		{
 			SendList(sender);
@@ -109,14 +109,14 @@ internal static class Plugin
 			return;
 		}
 		if (add)
-			Stored.Add(n);
+			Stored.Add(cleaned);
 		else
-			Stored.Remove(n);
+			Stored.Remove(cleaned);
 		List<string> normal = GcPortalNames.Normalize(Stored);
 		Stored.Clear();
 		Stored.AddRange(normal);
 		Save();
-		Log.LogInfo($"Portalnamen: '{n}' {(add ? "hinzugefügt" : "entfernt")} von {sender}.");
+		Log.LogInfo($"Portalnamen: '{cleaned}' {(add ? "hinzugefügt" : "entfernt")} von {sender}.");
 		SendList(0); //! an alle
 	}
 
