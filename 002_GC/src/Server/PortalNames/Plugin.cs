@@ -191,8 +191,8 @@ internal static class GameStartPatch
 	private static void Postfix()
 	{
 		Plugin.ResetClient();
-		ZRoutedRpc.instance.Register(Plugin.RpcRequest, (Action<long>)Plugin.OnRequest);
-		ZRoutedRpc.instance.Register<bool, string>(Plugin.RpcEdit, (Action<long, bool, string>)Plugin.OnEdit);
-		ZRoutedRpc.instance.Register<ZPackage>(Plugin.RpcList, (Action<long, ZPackage>)Plugin.OnList);
+		ZRoutedRpc.instance.Register(Plugin.RpcRequest, Plugin.OnRequest);
+		ZRoutedRpc.instance.Register<bool, string>(Plugin.RpcEdit, Plugin.OnEdit);
+		ZRoutedRpc.instance.Register<ZPackage>(Plugin.RpcList, Plugin.OnList);
 	}
 }
