@@ -277,12 +277,12 @@ namespace GC.Server.Supplies
             {
                 return;
             }
-            bool equipped = zones.GetGlobalKey(KeepEquippedKey);
-            bool acrobat = zones.GetGlobalKey(DeleteUnequippedKey);
+            bool keepEquipped = zones.GetGlobalKey(KeepEquippedKey);
+            bool deleteUnequipped = zones.GetGlobalKey(DeleteUnequippedKey);
             // With neither key set, deletion removes equipped and unequipped items alike; with one
             // of them only unequipped items go.
-            bool everything = !equipped && !acrobat;
-            if (zones.GetGlobalKey(DeleteItemsKey) || acrobat)
+            bool everything = !keepEquipped && !deleteUnequipped;
+            if (zones.GetGlobalKey(DeleteItemsKey) || deleteUnequipped)
             {
                 foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(bar.GetAllItems()))
                 {
@@ -303,7 +303,7 @@ namespace GC.Server.Supplies
             {
                 foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(bar.GetAllItems()))
                 {
-                    if (item.m_equipped && !equipped)
+                    if (item.m_equipped && !keepEquipped)
                     {
                         player.UnequipItem(item, false);
                     }
@@ -606,18 +606,18 @@ namespace GC.Server.Supplies
             }
             RectTransform line = SupplyBar.line;
             float scale = Mathf.Max(0.0001f, line.lossyScale.x);
-            float element0 = grid.m_elementSpace;
-            float spacing = element0 * scale;
+            float elementSpace = grid.m_elementSpace;
+            float spacing = elementSpace * scale;
             float titleWidth = LabelSlots * spacing;
             int cols = Math.Min(shown, Width);
             // Rounds up: 9 slots give 2 rows, 8 give 1.
             int rowsTotal = (shown + Width - 1) / Width;
-            float rowGap = top - Gap * scale;
+            float barTop = top - Gap * scale;
             float barSpace = (rowsTotal > 1 && scrollbar != null) ? (barWidth + Gap) * scale : 0f;
             // Scale fits the columns into the space left of title and scrollbar, held between 0.35
             // and 0.85 of slot size.
             float scaleFit = Mathf.Clamp(Mathf.Min(MaxScale, (right - left - titleWidth - barSpace) / (cols * spacing)), MinScale, MaxScale);
-            float row = element0 * scaleFit;
+            float row = elementSpace * scaleFit;
             // So viele Reihen zeigen, wie eingestellt und unter dem Inventar noch Platz ist,
             // der Rest per Scrollbalken.
             int visibleRows = Math.Min(rowsTotal, Mathf.Clamp(VisibleRows.Value, 1, Rows));
@@ -627,19 +627,19 @@ namespace GC.Server.Supplies
                 float below = 48f * scale + ContainerHeight(gui);
                 // Rows that fit between the bar's top and the screen bottom, keeping room for the
                 // buttons and an open chest; at least one row always stays.
-                int fits = Mathf.FloorToInt((rowGap - below - limit.Value) / (row * scale));
+                int fits = Mathf.FloorToInt((barTop - below - limit.Value) / (row * scale));
                 visibleRows = Math.Max(1, Math.Min(visibleRows, fits));
             }
             bool scrolling = rowsTotal > visibleRows;
             float height = visibleRows * row;
             float width = cols * row;
             float total = height + Gap + ButtonHeight;
-            line.position = new Vector3(left, rowGap, line.position.z);
+            line.position = new Vector3(left, barTop, line.position.z);
             line.sizeDelta = new Vector2((right - left) / scale, total);
             RectTransform title = label.rectTransform;
             title.anchoredPosition = Vector2.zero;
-            title.sizeDelta = new Vector2(LabelSlots * element0 - Gap, row);
-            float pad = LabelSlots * element0;
+            title.sizeDelta = new Vector2(LabelSlots * elementSpace - Gap, row);
+            float pad = LabelSlots * elementSpace;
             viewport.anchoredPosition = new Vector2(pad, 0);
             viewport.sizeDelta = new Vector2(width, height);
             content.sizeDelta = new Vector2(width, rowsTotal * row);
@@ -659,28 +659,28 @@ namespace GC.Server.Supplies
                 {
                     scrollbar.gameObject.SetActive(scrolling);
                 }
-                RectTransform bar = (RectTransform)scrollbar.transform;
-                bar.anchoredPosition = new Vector2(pad + width + Gap / 2, 0);
-                bar.sizeDelta = new Vector2(barWidth, height);
+                RectTransform scrollbarRect = (RectTransform)scrollbar.transform;
+                scrollbarRect.anchoredPosition = new Vector2(pad + width + Gap / 2, 0);
+                scrollbarRect.sizeDelta = new Vector2(barWidth, height);
             }
-            float buttonX = LabelSlots * element0;
+            float buttonX = LabelSlots * elementSpace;
             float buttonWidth = ((right - left) / scale - buttonX - Gap) / 2;
             PlaceButton(fillButton, buttonX, -(height + Gap), buttonWidth);
             PlaceButton(storeButton, buttonX + buttonWidth + Gap, -(height + Gap), buttonWidth);
             player.GetWorldCorners(corners);
             // Positive when the bar and buttons reach below the panel's bottom edge plus a 12 unit
             // margin; the panel then grows down by that much.
-            float overflow = corners[0].y - (rowGap - total * scale - 12f * scale);
+            float overflow = corners[0].y - (barTop - total * scale - 12f * scale);
             if (overflow > 0)
             {
-                float feetParent = Mathf.Max(0.0001f, player.parent != null ? player.parent.lossyScale.y : 1f);
-                player.offsetMin = playerOffsetMin - new Vector2(0, overflow / feetParent);
+                float playerParentScale = Mathf.Max(0.0001f, player.parent != null ? player.parent.lossyScale.y : 1f);
+                player.offsetMin = playerOffsetMin - new Vector2(0, overflow / playerParentScale);
                 // The grid is only moved back when its anchors stretch vertically, since only then
                 // does growing the panel stretch it too.
                 if (!Mathf.Approximately(playerGrid.anchorMin.y, playerGrid.anchorMax.y))
                 {
-                    float halfParent = Mathf.Max(0.0001f, playerGrid.parent != null ? playerGrid.parent.lossyScale.y : 1f);
-                    playerGrid.offsetMin = playerGridOffsetMin + new Vector2(0, overflow / halfParent);
+                    float gridParentScale = Mathf.Max(0.0001f, playerGrid.parent != null ? playerGrid.parent.lossyScale.y : 1f);
+                    playerGrid.offsetMin = playerGridOffsetMin + new Vector2(0, overflow / gridParentScale);
                 }
             }
             playerOffsetSet = player.offsetMin;
@@ -861,9 +861,9 @@ namespace GC.Server.Supplies
                 scrollbar.direction = Scrollbar.Direction.BottomToTop;
                 float width = ((RectTransform)barTemplate.transform).rect.width;
                 barWidth = width > 1 ? width : 10f;
-                RectTransform bar = (RectTransform)scrollRoot.transform;
-                bar.anchorMin = bar.anchorMax = new Vector2(0f, 1f);
-                bar.pivot = new Vector2(0f, 1f);
+                RectTransform scrollbarRect = (RectTransform)scrollRoot.transform;
+                scrollbarRect.anchorMin = scrollbarRect.anchorMax = new Vector2(0f, 1f);
+                scrollbarRect.pivot = new Vector2(0f, 1f);
                 scroll.verticalScrollbar = scrollbar;
                 scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.Permanent;
             }
@@ -876,9 +876,9 @@ namespace GC.Server.Supplies
             InventoryGrid inventoryGrid = gridRoot.GetComponent<InventoryGrid>();
             // Slot elements copied from the player grid are destroyed; the grid builds its own for
             // the bar inventory.
-            foreach (Transform root in inventoryGrid.m_gridRoot)
+            foreach (Transform child in inventoryGrid.m_gridRoot)
             {
-                UnityEngine.Object.Destroy(root.gameObject);
+                UnityEngine.Object.Destroy(child.gameObject);
             }
             RectTransform rect = (RectTransform)gridRoot.transform;
             rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
