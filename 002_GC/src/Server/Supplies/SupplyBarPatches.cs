@@ -64,7 +64,7 @@ internal static class SupplyBarSelectPatch
                 return true;
             }
 
-            (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, refusalDrag);
+            Player.m_localPlayer?.Message(MessageHud.MessageType.Center, refusalDrag);
             return false;
         }
 
@@ -96,7 +96,7 @@ internal static class SupplyBarDropPatch
             return true;
         }
 
-        (Player.m_localPlayer as Character)?.Message(MessageHud.MessageType.Center, refusal);
+        Player.m_localPlayer?.Message(MessageHud.MessageType.Center, refusal);
         // Reports the drop as failed so callers do not treat the item as moved.
         __result = false;
         return false;
