@@ -270,13 +270,13 @@ namespace GC.Server.Supplies
             var wanted = new List<ItemDrop.ItemData>();
             foreach (var slot in bar.GetAllItems())
             {
-                var hardLocked = Gc.IsLocked(slot);
+                var locked = Gc.IsLocked(slot);
                 // Filling wants bar slots that accept more and are not full; storing wants every
                 // slot that is not locked.
                 if (fill
                     ? SupplyBar.Index(slot.m_gridPos) < SupplyBar.Count && TakesNew(slot)
                       && slot.m_stack < slot.m_shared.m_maxStackSize
-                    : !hardLocked)
+                    : !locked)
                     wanted.Add(slot);
             }
             var result = new List<Container>();
