@@ -299,7 +299,7 @@ namespace GC.Server.Leash
             {
                 Quaternion hand = Quaternion.AngleAxis(35f, Vector3.forward)
                     * Quaternion.AngleAxis(-30f, Vector3.right)
-                    * Quaternion.AngleAxis(HearingRange, Vector3.up);
+                    * Quaternion.AngleAxis(90f, Vector3.up);
                 Sprite sprite = RenderManager.Instance.Render(new RenderManager.RenderRequest(prefab)
                 {
                     Width = 128,
