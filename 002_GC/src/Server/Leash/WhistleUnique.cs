@@ -196,9 +196,9 @@ namespace GC.Server.Leash
             // Finished or vanished holds are swept here, on each new lure, so the dictionary does
             // not grow while the same monsters are lured again.
             ForgetDone();
-            // The clamp borrows SongRadius as its upper bound, so a lure holds at most 10 seconds
+            // The clamp keeps a lure at most 10 seconds
             // whatever the caller sends; a negative length becomes 0 and ends on the next check.
-            Lured[ai] = new LureHold { Animal = animal, Until = Time.time + Mathf.Clamp(seconds, 0f, SongRadius) };
+            Lured[ai] = new LureHold { Animal = animal, Until = Time.time + Mathf.Clamp(seconds, 0f, 10f) };
             ai.m_targetCreature = animal;
             ai.m_targetStatic = null;
             ai.m_lastKnownTargetPos = animal.transform.position;
