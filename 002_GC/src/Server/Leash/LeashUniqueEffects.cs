@@ -218,9 +218,9 @@ namespace GC.Server.Leash
                 return;
             // Chance is min(antlers, 75) percent; on success the stagger multiplier is raised to
             // at least 100 so the hit staggers.
-            if (LeashMagic.LeashSpecies(attacker) == Moose && UnityEngine.Random.value * WisdomMax <
-                Mathf.Min(bond.Antlers, GuardCap))
-                hit.m_staggerMultiplier = Mathf.Max(hit.m_staggerMultiplier, WisdomMax);
+            if (LeashMagic.LeashSpecies(attacker) == Moose && UnityEngine.Random.value * 100f <
+                Mathf.Min(bond.Antlers, 75f))
+                hit.m_staggerMultiplier = Mathf.Max(hit.m_staggerMultiplier, 100f);
         }
 
         private static string[] FindsIn(Heightmap.Biome biome)
