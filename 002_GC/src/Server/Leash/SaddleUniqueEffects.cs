@@ -427,8 +427,8 @@ internal static class SaddleUniqueEffects
 		var velocity = animal.GetVelocity();
 		velocity.y = 0f;
 		// The animal must move at least 60 percent of its run speed, and never under 2 m/s;
-		// example run speed 8 gives 4.8 m/s. FacingTime doubles as this factor.
-		var fast = Mathf.Max(2f, animal.m_runSpeed * FacingTime);
+		// example run speed 8 gives 4.8 m/s.
+		var fast = Mathf.Max(2f, animal.m_runSpeed * 0.6f);
 		if (forward.sqrMagnitude < 0.01f || velocity.magnitude < fast) return;
 		forward.Normalize();
 		var origin = animal.transform.position;
