@@ -762,7 +762,7 @@ namespace GC.Server.Courier
                 Vector3 next = Bezier(from, departControl, end, p);
                 Vector3 ahead = Bezier(from, departControl, end, Mathf.Min(1f, p + 0.02f));
                 carrier.Fly(next, ahead - next, Time.deltaTime,
-                    ApproachSeconds * Mathf.Clamp01(t / GrabSeconds));
+                    12f * Mathf.Clamp01(t / 2.5f));
                 pitch = Mathf.MoveTowards(pitch, 50f, 40f * Time.deltaTime);
                 // The last argument blends the cart's pose toward hanging over the first second,
                 // so it does not jump under the hand.
